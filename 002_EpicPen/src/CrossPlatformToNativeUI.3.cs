@@ -1,0 +1,241 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Linq;
+using Microsoft.FSharp.Core;
+using Microsoft.FSharp.Collections;
+using System.Reactive.Linq;
+
+public static partial class CrossPlatformToNativeUI
+{
+  public static partial class NativeUI
+  {
+    internal static void to(CrossPlatformUI.AnimationType animationType, FSharpOption<double> from, double toValue, FSharpOption<TimeSpan> delay, TimeSpan duration, CrossPlatformUI.AnimationEase ease, FSharpOption<FSharpFunc<Unit, Unit>> complete, AppKit.NSView viewNative, Unit unitVar)
+    {
+        // Tags 0 and 1 animate opacity and scale, tags 6 and 7 animate bounds, and every other tag
+        // animates position; this key path is also the key the animation is added under.
+        var keyPath = animationType.Tag == 0 ? "opacity" : animationType.Tag == 1 ? "transform.scale" : animationType.Tag == 6 || animationType.Tag == 7 ? "bounds" : "position";
+        var animation = CoreAnimation.CABasicAnimation.FromKeyPath(keyPath);
+        animation.Duration = duration.TotalSeconds;
+
+        // BeginTime of 0 starts at once; a delay is added to the current media time, so 0.5 s of
+        // delay starts half a second after this call.
+        animation.BeginTime = delay == null ? 0 : CoreAnimation.CAAnimation.CurrentMediaTime() + delay.Value.TotalSeconds;
+
+        var onCompleted = new AnimationCompletion(complete);
+        animation.AnimationStopped += (sender, e) => onCompleted.Invoke(e);
+
+        // The start point begins as the layer's current position and only the axis matching the
+        // tag is replaced by "from", so a move along X keeps the current Y.
+        var startPosition = viewNative.Layer.Position;
+        if (from != null)
+        {
+            if (animationType.Tag == 2 || animationType.Tag == 3)
+            {
+                startPosition.X = new NFloat(from.Value);
+            }
+            else if (animationType.Tag == 4 || animationType.Tag == 5)
+            {
+                startPosition.Y = new NFloat(from.Value);
+            }
+        }
+
+        CoreGraphics.CGRect newSize = viewNative.Layer.Bounds;
+        // The targets are held in refs and passed to the start handler, which reads the same final
+        // position or bounds the animation was built with.
+        var targetSize = new FSharpRef<CoreGraphics.CGPoint>(viewNative.Layer.Position);
+        var targetSize2 = new FSharpRef<CoreGraphics.CGRect>(viewNative.Layer.Bounds);
+
+        if (animationType.Tag == 1)
+        {
+            // Scale is animated about the centre: the transform is reset and the anchor is moved
+            // to the middle, so the position is set to half the frame size to keep the layer in
+            // place, e.g. 200 x 100 gives (100, 50).
+            viewNative.Layer.Transform = CoreAnimation.CATransform3D.Identity;
+            viewNative.Layer.AnchorPoint = new CoreGraphics.CGPoint(0.5, 0.5);
+            viewNative.Layer.Position = new CoreGraphics.CGPoint(viewNative.Frame.Width / 2, viewNative.Frame.Height / 2);
+        }
+
+        switch (animationType.Tag) {
+            case 0: case 1:
+                if (from != null) {animation.From = Foundation.NSNumber.FromFloat((float) from.Value);}
+                animation.To = Foundation.NSNumber.FromFloat((float) toValue);
+                break;
+            case 6: case 7:
+                if (from != null)
+                {
+                    // Only the chosen dimension takes "from"; the other keeps its current bounds
+                    // value, e.g. bounds 0,0,300,40 with tag 6 and from 120 starts at 0,0,120,40.
+                    if (animationType.Tag == 6) {newSize.Width = new NFloat(from.Value);} else {newSize.Height = new NFloat(from.Value);}
+                    animation.From = Foundation.NSValue.FromCGRect(newSize);
+                }
+                else
+                {
+                    animation.From = Foundation.NSValue.FromCGRect(viewNative.Layer.Bounds);
+                }
+                var targetBounds = targetSize2.contents;
+                if (animationType.Tag == 6) {targetBounds.Width = new NFloat(toValue);} else {targetBounds.Height = new NFloat(toValue);}
+                targetSize2.contents = targetBounds;
+                animation.To = Foundation.NSValue.FromCGRect(targetSize2.contents);
+                break;
+            default:
+                animation.From = (Foundation.NSValue.FromCGPoint(startPosition));
+                var targetPosition = targetSize.contents;
+                // Tags 3 and 5 use position as the key path but leave the target point unchanged,
+                // so only tags 2 and 4 move toward toValue.
+                if (animationType.Tag == 2) {targetPosition.X = new NFloat(toValue);} else if (animationType.Tag == 4) {targetPosition.Y = new NFloat(toValue);}
+                targetSize.contents = targetPosition;
+                animation.To = (Foundation.NSValue.FromCGPoint(targetSize.contents));
+                break;
+        }
+
+        // Any ease other than linear uses one fixed cubic curve given by these control points.
+        animation.TimingFunction = ease.IsLinear ? CoreAnimation.CAMediaTimingFunction.FromName(CoreAnimation.CAMediaTimingFunction.Linear) : CoreAnimation.CAMediaTimingFunction.FromControlPoints(0.19f, 1.0f, 0.22f, 1.0f);
+
+        var onStopped = new AnimationStoppedHandler(viewNative, animation);
+        animation.AnimationStopped += (sender, e) => onStopped.Invoke(e);
+
+        // Before the animation is added, the layer or frame is set to its starting value so the
+        // view shows that value from the moment it is added, including during any delay.
+        CoreGraphics.CGRect frame;
+        switch (animationType.Tag)
+        {
+            case 0:
+                if (from != null)
+                {
+                    viewNative.Layer.Opacity = (float) from.Value;
+                }
+                break;
+            case 1:
+                if (from != null)
+                {
+                    viewNative.Layer.Transform = CoreAnimation.CATransform3D.Identity.Scale(new NFloat(from.Value));
+                }
+                break;
+            case 4: case 5:
+                frame = viewNative.Frame;
+                frame.Y = startPosition.Y;
+                viewNative.Frame = frame;
+                break;
+            case 6: case 7:
+                frame = viewNative.Frame;
+                if (animationType.Tag == 7)
+                {
+                    frame.Height = newSize.Height;
+                }
+                else
+                {
+                    frame.Width = newSize.Width;
+                }
+                viewNative.Frame = frame;
+                break;
+            default:
+                // Every tag not otherwise listed (2 and 3) pins the frame's X to the start X,
+                // which is the "from" value only for tags 2 and 3.
+                frame = viewNative.Frame;
+                frame.X = startPosition.X;
+                viewNative.Frame = frame;
+                break;
+        }
+
+        var onStarted = new AnimationStartedHandler(animationType, toValue, viewNative, animation, targetSize, targetSize2);
+        animation.AnimationStarted += (sender, e) => onStarted.Invoke(e);
+
+        // The animation is added under its key path, so a later animation on the same key path
+        // replaces this one.
+        viewNative.Layer.AddAnimation(animation, keyPath);
+    }
+
+    public static IDisposable loadContainerProperties(CrossPlatformUI.Container<AppKit.NSKey, AppKit.NSImage> container, CrossPlatformUI.Content<AppKit.NSKey, AppKit.NSImage> content, CoreGraphics.CGRect parentFrame, ViewOrWindow view)
+    {
+        // The container gets a native lookup before any subscription is made.
+        container.getNativeContainer.OnNext(new NativeContainerLookup(view));
+
+        // Every subscription is pushed onto this shared list, which the tooltip handler also
+        // receives and the returned disposable wraps.
+        var disposables = new FSharpRef<FSharpList<IDisposable>>(ListModule.Empty<IDisposable>());
+
+        // Layer settings apply only to views; windows have no layer set up here.
+        if (!(view is ViewOrWindow.Window))
+        {
+            var item = ((ViewOrWindow.View) view).item;
+            item.NSView.WantsLayer = true;
+            item.NSView.Layer.Opaque = true;
+            item.CPContent = FSharpOption<CrossPlatformUI.Content<AppKit.NSKey, AppKit.NSImage>>.Some(content);
+        }
+        
+        disposables.contents = FSharpList<IDisposable>.Cons(FSharp.Control.Reactive.ObservableModule.subscribe(new TooltipHandler(view, disposables), container.tooltip), disposables.contents);
+        
+        var item2 = container.dispose;
+
+        disposables.contents = FSharpList<IDisposable>.Cons(FSharp.Control.Reactive.ObservableModule.subscribe(new DisposeHandler(view), item2), disposables.contents);
+
+        // The shadow is turned on by a whole-word "shadow" in the space-separated tag; "shadowed"
+        // does not match.
+        var elem = container.tag.Split(' ').FirstOrDefault(tag => tag == "shadow");
+
+        if (elem != null)
+        {
+            var nsShadow = new AppKit.NSShadow();
+            nsShadow.ShadowBlurRadius = 4;
+            var nsShadowVar = nsShadow;
+
+            if (view is ViewOrWindow.Window window)
+            {
+                // A window uses its own shadow flag; a view gets an NSShadow with a blur radius of
+                // 4.
+                window.item.HasShadow = elem != null;
+            }
+            else if (view is ViewOrWindow.View viewVar)
+            {
+                var item = viewVar.item;
+                item.NSView.Shadow = nsShadowVar;
+            }
+        }
+
+        if (!(view is ViewOrWindow.Window))
+        {
+            var item = ((ViewOrWindow.View) view).item;
+            item.NSView.Layer.BorderColor = CoreGraphics.CGColor.CreateSrgb(new NFloat(0.8), new NFloat(0), new NFloat(0.1), new NFloat(1));
+            item.NSView.Layer.MasksToBounds = true;
+        }
+
+        // DistinctUntilChanged drops repeated values, so handlers run only when a value changes.
+        disposables.contents = FSharpList<IDisposable>.Cons(FSharp.Control.Reactive.ObservableModule.subscribe(new NameHandler(view), container.name.DistinctUntilChanged()), disposables.contents);
+
+        container.inputHitTest.OnNext(new HitTestLookup(view));
+
+        if (!(view is ViewOrWindow.Window))
+        {
+            var item = ((ViewOrWindow.View) view).item;
+            // Height and width are combined, so sizing waits until each has produced at least one
+            // value, then runs again whenever either changes.
+            disposables.contents = FSharpList<IDisposable>.Cons(FSharp.Control.Reactive.ObservableModule.subscribe(new SizeHandler(parentFrame, item), FSharp.Control.Reactive.ObservableModule.combineLatest(container.height, container.width).DistinctUntilChanged()), disposables.contents);
+        }
+        
+        disposables.contents = FSharpList<IDisposable>.Cons(FSharp.Control.Reactive.ObservableModule.subscribe(new MarginHandler(view), FSharp.Control.Reactive.ObservableModule.combineLatest(container.marginPrivate, container.margin).DistinctUntilChanged()), disposables.contents);
+
+        if (view is ViewOrWindow.View containerView)
+        {
+            containerView.item.CPContainer = FSharpOption<CrossPlatformUI.Container<AppKit.NSKey, AppKit.NSImage>>.Some(container);
+        }
+
+        disposables.contents = FSharpList<IDisposable>.Cons(FSharp.Control.Reactive.ObservableModule.subscribe(new OpacityHandler(view), container.opacity.DistinctUntilChanged()), disposables.contents);
+
+        disposables.contents = FSharpList<IDisposable>.Cons(FSharp.Control.Reactive.ObservableModule.subscribe(new VisibilityHandler(view), container.visible.DistinctUntilChanged()), disposables.contents);
+
+        if (!(view is ViewOrWindow.Window))
+        {
+            var item = ((ViewOrWindow.View) view).item;
+            disposables.contents = FSharpList<IDisposable>.Cons(FSharp.Control.Reactive.ObservableModule.subscribe(new HitTestVisibilityHandler(item), container.hitTestVisible.DistinctUntilChanged()), disposables.contents);
+        }
+        
+        disposables.contents = FSharpList<IDisposable>.Cons(FSharp.Control.Reactive.ObservableModule.subscribe(new BackgroundHandler(view), container.background.DistinctUntilChanged()), disposables.contents);
+
+        // Animate requests are not filtered for duplicates, so each one runs even if it repeats
+        // the last.
+        disposables.contents = FSharpList<IDisposable>.Cons(FSharp.Control.Reactive.ObservableModule.subscribe(AnimateHandler.Instance, container.animate), disposables.contents);
+
+        return new ContainerDisposable(disposables);
+    }
+  }
+}

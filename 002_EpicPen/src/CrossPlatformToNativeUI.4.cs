@@ -1,0 +1,215 @@
+using System;
+using System.Linq;
+using System.Reactive.Linq;
+using System.Reactive.Subjects;
+using CrossPlatformUI;
+using EpicPenCommonUtils;
+using Foundation;
+using FSharp.Control.Reactive;
+using Microsoft.FSharp.Collections;
+using Microsoft.FSharp.Control;
+using Microsoft.FSharp.Core;
+using Microsoft.FSharp.Core.CompilerServices;
+using System.Runtime.InteropServices;
+using AppKit;
+using CoreGraphics;
+            
+public static partial class CrossPlatformToNativeUI
+{
+    public static partial class NativeUI
+    {
+        internal static EPTextView createTextView(EPView.ok view, Unit unitVar0)
+        {
+            EPTextView tV = new EPTextView();
+            tV.Frame = new CoreGraphics.CGRect(0.0, 0.0, (double)view.Frame.Width, (double)view.Frame.Height);
+            // Inset and line padding are zeroed so the measured used rect equals the text itself
+            // and margins are applied only by the container.
+            tV.TextContainerInset = CGSize.Empty;
+            tV.TextContainer.LineFragmentPadding = (NFloat)0.0;
+            // A fully transparent insertion point hides the system caret; a caret is instead
+            // positioned via the second text view.
+            tV.InsertionPointColor = NSColor.FromRgba((byte)0, (byte)0, (byte)0, (byte)0);
+            return tV;
+        }
+
+        internal static void fitTextView(Container<NSKey, NSImage> i, EPView.ok view, EPTextView textView, FSharpOption<double> width, Tuple<double,double,double,double> tupledArg1, EPTextView tv)
+        {
+            double mtop = tupledArg1.Item2;
+            double mbottom = tupledArg1.Item4;
+            { var matchValue = width;
+            // No fixed width: the text view grows with its content and the container takes the
+            // laid-out text width, keeping its own height.
+            if (matchValue == null)
+            {
+              tv.TextContainer.HeightTracksTextView = true;
+              tv.TextContainer.WidthTracksTextView = false;
+              // Layout must be forced before GetUsedRect, or the used rect can reflect stale text.
+              tv.LayoutManager.EnsureLayoutForTextContainer(tv.TextContainer);
+              var r = tv.LayoutManager.GetUsedRect(textView.TextContainer);
+              view.Frame = new CGRect(view.Frame.X, view.Frame.Y, r.Width, view.Frame.Height);
+              // Centres the used rect vertically inside the view after subtracting top and bottom
+              // margins, e.g. height 40, text 20, margins 4 and 6 give y = (40-20-4-6)/2 = 5.
+              r.Y = (NFloat)((view.Frame.Height - r.Height - mtop - mbottom) / 2.0);
+              tv.Frame = r;
+            }
+            else
+            {
+              double mw = matchValue.Value;
+              view.Frame = new CGRect(view.Frame.X, view.Frame.Y, mw, view.Frame.Height);
+              tv.Frame = new CGRect(tv.Frame.X, tv.Frame.Y, mw, tv.Frame.Height);
+            }
+            };
+            // Publishes the final container width so cross-platform layout can react to the
+            // measured size.
+            i.actualWidth.OnNext((double)view.Frame.Width);
+        }
+
+        internal static void updateTextView(Container<NSKey, NSImage> i, EPView.ok view, VerticalTextAlignment verticalTextAlign, FSharpOption<double> width, string textStr, double size, string name, Tuple<double,double,double,double> margin, EPTextView textView, EPTextView textViewDummy, Unit unitVar)
+        {
+            int cursorPos = (int)textView.SelectedRange.Location;
+            int offset = 0;
+            { offset = textStr.Length - textView.Value.Length; }
+            var font = NSFont.FromFontName(name, (NFloat)size);
+            textView.Font = font;
+            textViewDummy.Font = font;
+            // The dummy view carries a trailing space so its measured width leaves room for the
+            // caret after the last character; it is fitted after the real view so its width
+            // decides the container frame and actualWidth.
+            textViewDummy.Value = textStr + " ";
+            textView.Value = textStr;
+            NativeUI.fitTextView(i, view, textView, width, margin, textView);
+            NativeUI.fitTextView(i, view, textView, width, margin, textViewDummy);
+            // The caret is restored as old position plus the change in text length, so typing one
+            // character ahead of the caret keeps it after that character; clamped at 0 so a
+            // shrinking text cannot give a negative location.
+            textView.SelectedRange = new Foundation.NSRange((nint)Math.Max(0L, (long)cursorPos + (long)offset), (nint)0L);
+            textView.SizeToFit();
+            if (textStr.Contains("Unlock")) { textView.Frame = textView.Frame; }
+            else { }
+            // Space left after the text view is sized; negative when text is taller than the view,
+            // which then places it above or below the container edge.
+            double rest1 = (double)(view.Frame.Height - textView.Frame.Height) ;
+            switch (verticalTextAlign.Tag)
+            {
+              // Tag 1 centres vertically, tag 2 uses the full remaining space as the y offset,
+              // anything else pins y to 0.
+              case (int)(1):
+                  { 
+                    textView.Frame = new CGRect(textView.Frame.X, (NFloat)(rest1 / 2.0), textView.Frame.Width, textView.Frame.Height);
+                    
+                    break; 
+                  }
+              case (int)(2):
+                  { 
+                    textView.Frame = new CGRect(textView.Frame.X, (NFloat)(0.0 + rest1), textView.Frame.Width, textView.Frame.Height);
+                    break; 
+                  }
+              default: 
+                  {
+                    textView.Frame = new CGRect(textView.Frame.X, (NFloat)0.0, textView.Frame.Width, textView.Frame.Height);
+                    break;
+                  }
+              }
+        }
+
+        public static NSObject createTextBlock(Container<NSKey, NSImage> i, Content<NSKey, NSImage> c, BehaviorSubject<string> text, BehaviorSubject<double> fontSize, BehaviorSubject<FontWeight> fontWeight, BehaviorSubject<string> fontFamily, BehaviorSubject<CrossPlatformUI.Color> color, BehaviorSubject<TextAlignment> textAlignment, BehaviorSubject<VerticalTextAlignment> verticalTextAlignment, BehaviorSubject<Tuple<double,double>> expectedSizeOut, BehaviorSubject<bool> wordWrap, BehaviorSubject<FSharpOption<double>> maxWidth, FSharpOption<TextBox> textBox, FSharpFunc<IDisposable, Unit> addToDispList, FSharpOption<CGRect> parentFrame, FSharpOption<EPWindow> nwindow)
+        {
+            EPView.ok ps = new EPView.ok();
+            addToDispList.Invoke(NativeUI.loadContainerProperties(i, c, parentFrame.Value, NativeUI.ViewOrWindow.NewView(ps)));
+            EPTextView tv = NativeUI.createTextView(ps, null);
+            EPTextView tvCursor = NativeUI.createTextView(ps, null);
+            ps.AddSubview(tv);
+            // DistinctUntilChanged drops repeated font triples so the text is not re-laid out when
+            // an emitted value equals the previous one.
+            var vals = Observable.DistinctUntilChanged(FSharp.Control.Reactive.ObservableModule.combineLatest<string, Tuple<FontWeight, double>>(fontFamily, FSharp.Control.Reactive.ObservableModule.combineLatest<FontWeight, double>(fontWeight, fontSize)));
+            var s = FSharp.Control.Reactive.ObservableModule.map<Tuple<string,Tuple<FontWeight,double>>,Tuple<string,double>>(NativeUI.jd.ub, vals);
+
+            // Any change to alignment, text, margin, size or font reruns the full update, since
+            // each one affects the measured frame.
+            addToDispList.Invoke(FSharp.Control.Reactive.ObservableModule.subscribe(new NativeUI.je(i, ps, tv, tvCursor), Observable.DistinctUntilChanged(FSharp.Control.Reactive.ObservableModule.combineLatest(verticalTextAlignment, FSharp.Control.Reactive.ObservableModule.combineLatest(text, FSharp.Control.Reactive.ObservableModule.combineLatest(i.margin, FSharp.Control.Reactive.ObservableModule.combineLatest(i.height, FSharp.Control.Reactive.ObservableModule.combineLatest(i.width, s))))))));
+            addToDispList.Invoke(FSharp.Control.Reactive.ObservableModule.subscribe(new NativeUI.jf(tv), color));
+            addToDispList.Invoke(FSharp.Control.Reactive.ObservableModule.subscribe(new NativeUI.jg(tv, tvCursor), textAlignment));
+            IDisposable expectedSizeSubscription = FSharp.Control.Reactive.ObservableModule.subscribe(new NativeUI.ji(expectedSizeOut), FSharp.Control.Reactive.ObservableModule.map(new NativeUI.jh(textBox, tv), FSharp.Control.Reactive.ObservableModule.combineLatest(maxWidth, FSharp.Control.Reactive.ObservableModule.combineLatest(wordWrap, FSharp.Control.Reactive.ObservableModule.combineLatest(s, text)))));
+                // Read-only and non-selectable by default; a text box may later switch editing on
+                // through its editable stream.
+                tv.DrawsBackground = false;
+                tv.Editable = false;
+                tv.Selectable = false;
+                if (textBox != null)
+                { 
+                  TextBox textBoxValue = textBox.Value;
+                  addToDispList.Invoke(EpicPenCommonUtils.Utils.robustSubscribe<bool>(new NativeUI.jj(tv), textBoxValue.editable));
+                  addToDispList.Invoke(EpicPenCommonUtils.Utils.robustSubscribe<Tuple<CrossPlatformUI.Color,bool>>(new NativeUI.jk(tv), FSharp.Control.Reactive.ObservableModule.combineLatest(color, textBoxValue.caratVisible)));
+                  addToDispList.Invoke(EpicPenCommonUtils.Utils.robustSubscribe<Unit>(new NativeUI.jl(tv), textBoxValue.focus));
+                  Microsoft.FSharp.Control.CommonExtensions.AddToObservable<EventArgs>(RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new NativeUI.jm(tv), new NativeUI.jn(tv), NativeUI.jp.uc), new NativeUI.jq(text, tv));
+                  Microsoft.FSharp.Control.CommonExtensions.AddToObservable<EventArgs>(RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new NativeUI.jr(tv), new NativeUI.js(tv), NativeUI.ju.ud), new NativeUI.jv(tv, textBoxValue));
+                  { textBoxValue.getRectFromCharacterIndex.OnNext(new NativeUI.jw(tv, tvCursor)); }
+                };
+            // The view itself is added to the dispose list last so it is released with its
+            // subscriptions.
+            addToDispList.Invoke(ps);
+            return ps;
+        }
+
+        internal static void updateScreenEdgeDist(Window<NSKey> win, EPWindow nwindow, Unit unitVar0)
+        {
+            // Converts the window bottom from native, bottom-origin coordinates to the flipped,
+            // top-origin space.
+            double top = CrossPlatformToNativeUI.nativeScreenSpaceToFlippedScreenSpace((double)nwindow.Frame.Bottom);
+            NSScreen screen;
+            // A window off every screen has no Screen, so a fallback screen from NSScreen.Screens
+            // is chosen; Find throws if none matches.
+            if (nwindow.Screen == null)
+            {
+                screen = SeqModule.Find<NSScreen>(NativeUI.lr.uq, NSScreen.Screens);
+            }
+            else
+            {
+                FSharpOption<NSScreen> found = SeqModule.TryFind<NSScreen>(new NativeUI.ls(nwindow), NSScreen.Screens);
+                // If the window's screen is not found in the current list, the same fallback as
+                // above applies.
+                screen = found != null ? found.Value : SeqModule.Find<NSScreen>(NativeUI.lt.ur, NSScreen.Screens);
+            }
+            Console.WriteLine($"Screen.LocalizedName: {screen.LocalizedName}");
+            CGRect screenFrame = screen.Frame;
+            CGRect windowFrame = nwindow.Frame;
+            // Emits distances to left, right, bottom and top edges in native coordinates plus the
+            // screen id, e.g. window X 100 on screen X 0 gives left 100.
+            win.screenEdgeDist.OnNext(FSharpOption<Tuple<double,double,double,double,string>>.Some(new Tuple<double,double,double,double,string>((double)(windowFrame.X - screenFrame.X), (double)(screenFrame.Right - windowFrame.Right), (double)(screenFrame.Bottom - windowFrame.Bottom), (double)(windowFrame.Y - screenFrame.Y), CrossPlatformToNativeUI.getNSScreenId(screen))));
+        }
+
+        internal static Foundation.NSObject createComboBox(FSharpOption<CGRect> parentFrame, Content<NSKey, NSImage> abs, FSharpRef<FSharpList<IDisposable>> dispList, Unit unitVar)
+        {
+            // This cast throws if the content is not a ComboBox case.
+            CrossPlatformUI.Content<NSKey, NSImage>.ComboBox comboContent = (CrossPlatformUI.Content<NSKey, NSImage>.ComboBox)(object)abs;
+            Container<NSKey, NSImage> i = comboContent.Item1;
+            CrossPlatformUI.ComboBox c = comboContent.Item2;
+            var win = new EPView.EPComboBox();
+            IDisposable loseFocus = EpicPenCommonUtils.Utils.robustSubscribe<EventArgs>(new NativeUI.mx(c), RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new NativeUI.mt(win), new NativeUI.mu(win), NativeUI.mw.uz));
+            // Every subscription is pushed onto the shared list so the caller can dispose them all
+            // together.
+            dispList.contents = FSharpList<IDisposable>.Cons(loseFocus, dispList.contents);
+            IDisposable getFocus = EpicPenCommonUtils.Utils.robustSubscribe<EventArgs>(new NativeUI.nc(c), RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new NativeUI.my(win), new NativeUI.mz(win), NativeUI.nb.va));
+            dispList.contents = FSharpList<IDisposable>.Cons(getFocus, dispList.contents);
+            // Non-editable, so only listed items can be chosen.
+            win.Editable = false;
+
+            IDisposable loadPropertiesDisposable = NativeUI.loadContainerProperties(i, abs, parentFrame.Value, NativeUI.ViewOrWindow.NewView(win));
+            dispList.contents = FSharpList<IDisposable>.Cons(loadPropertiesDisposable, dispList.contents);
+            // Maps item keys to cells, shared between the items, value and selection handlers so
+            // they agree on the current item set; it starts empty until items emit.
+            FSharpRef<FSharpMap<string, NSComboBoxCell>> fref = new FSharpRef<FSharpMap<string, NSComboBoxCell>>(MapModule.OfList<string, NSComboBoxCell>(FSharpList<Tuple<string, NSComboBoxCell>>.Empty));
+            IDisposable getItemsDisposable = EpicPenCommonUtils.Utils.robustSubscribe<FSharpList<Tuple<string, string>>>(new NativeUI.ng(win, fref), c.items);
+            dispList.contents = FSharpList<IDisposable>.Cons(getItemsDisposable, dispList.contents);
+            IDisposable getValueDisposable = EpicPenCommonUtils.Utils.robustSubscribe<FSharpOption<string>>(new NativeUI.nh(win, fref), c.value);
+            dispList.contents = FSharpList<IDisposable>.Cons(getValueDisposable, dispList.contents);
+            // User selection changes are written back to the cross-platform value through the
+            // shared map.
+            IDisposable updateValueDisposable = EpicPenCommonUtils.Utils.robustSubscribe<EventArgs>(new NativeUI.nn(c, win, fref), RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new NativeUI.ni(win), new NativeUI.nj(win), NativeUI.nl.vd));
+            dispList.contents = FSharpList<IDisposable>.Cons(updateValueDisposable, dispList.contents);
+            IDisposable disp = win;
+            dispList.contents = FSharpList<IDisposable>.Cons(disp, dispList.contents);
+            return win;
+        }
+    }
+}
