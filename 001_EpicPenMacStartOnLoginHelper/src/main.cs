@@ -37,7 +37,7 @@ namespace EpicPen.Mac.StartOnLoginHelper
 #if DEBUG
                         path.Substring(0, findIndex) + "EpicPenDebug.app";
 #else
-                        path.Substring(0, findIndex + 26);
+                        path.Substring(0, findIndex - 29);
 #endif
                     NSWorkspace.SharedWorkspace.LaunchApplication(mainAppPath);
                 }
