@@ -9,7 +9,7 @@ using CoreAnimation;
 using CoreGraphics;
 using AVFoundation;
 using CoreMedia;
-using CrossPlatformUI;
+using static CrossPlatformUI;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
@@ -340,5 +340,26 @@ public static partial class CrossPlatformToNativeUI
         internal Subject<Tuple<NSKey[], NSKey>> keyDown;
         internal Subject<Tuple<NSKey[], NSKey>> keyUp;
         internal Subject<Tuple<NSKey[], NSKey>> flagsChanged;
+
+        public EPWindow()
+        {
+            isMouseDown = new BehaviorSubject<bool>(false);
+            keyDown = new Subject<Tuple<NSKey[], NSKey>>();
+            keyUp = new Subject<Tuple<NSKey[], NSKey>>();
+            flagsChanged = new Subject<Tuple<NSKey[], NSKey>>();
+        }
+
+        /// <summary>
+        /// Key events reach the subjects as the held modifiers and the key; they are not passed on.
+        /// </summary>
+        public override void KeyDown(NSEvent ev) => keyDown.OnNext(getKeysFromEvent(ev));
+
+        public override void KeyUp(NSEvent ev) => keyUp.OnNext(getKeysFromEvent(ev));
+
+        public override void FlagsChanged(NSEvent ev) => flagsChanged.OnNext(getKeysFromEvent(ev));
+
+        public void SetTopLevelWindowBehavior(TopMostMode mode) => new NativeUI.TopMostModeHandler(this).Invoke(mode);
+
+        public void SetWindowStyle(Style style) => new NativeUI.WindowStyleApplier(this).Invoke(style);
     }
 }

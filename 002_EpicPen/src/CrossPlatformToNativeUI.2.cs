@@ -9,7 +9,7 @@ using ObjCRuntime;
 using Microsoft.FSharp.Core;
 using Microsoft.FSharp.Core.CompilerServices;
 using Microsoft.FSharp.Control;
-using CrossPlatformUI;
+using static CrossPlatformUI;
 
 public static partial class CrossPlatformToNativeUI
 {
@@ -18,6 +18,12 @@ public static partial class CrossPlatformToNativeUI
     {
         public ShapeCanvas @this;
         public CAShapeLayer pathLayer;
+
+        internal LineShapeUpdater(ShapeCanvas @this, CAShapeLayer pathLayer)
+        {
+            this.@this = @this;
+            this.pathLayer = pathLayer;
+        }
 
         public override Unit Invoke(Tuple<Point, Tuple<Point, Tuple<bool, Tuple<double, Color>>>> tupledArg)
         {
@@ -51,6 +57,12 @@ public static partial class CrossPlatformToNativeUI
     {
         public ShapeCanvas @this;
         public CAShapeLayer pathLayer;
+
+        internal DashedRectUpdate(ShapeCanvas @this, CAShapeLayer pathLayer)
+        {
+            this.@this = @this;
+            this.pathLayer = pathLayer;
+        }
 
         public override Unit Invoke(Tuple<double[], Tuple<Point, Tuple<Point, Tuple<bool, Tuple<double, Color>>>>> tupledArg)
         {
@@ -88,6 +100,12 @@ public static partial class CrossPlatformToNativeUI
     {
         public ShapeCanvas @this;
         public ShapeLayers.CircleLayer ellipseLayer;
+
+        internal CircleLayerUpdate(ShapeCanvas @this, ShapeLayers.CircleLayer ellipseLayer)
+        {
+            this.@this = @this;
+            this.ellipseLayer = ellipseLayer;
+        }
 
         public override Unit Invoke(Tuple<Point, Tuple<Point, Tuple<bool, Tuple<double, Color>>>> tupledArg)
         {
@@ -130,6 +148,12 @@ public static partial class CrossPlatformToNativeUI
     {
         public ShapeCanvas @this;
         public CAShapeLayer pathLayer;
+
+        internal FilledPathUpdate(ShapeCanvas @this, CAShapeLayer pathLayer)
+        {
+            this.@this = @this;
+            this.pathLayer = pathLayer;
+        }
 
         public override Unit Invoke(Tuple<Point[], Color> tupledArg)
         {
@@ -289,8 +313,9 @@ public static partial class CrossPlatformToNativeUI
                     break;
             }
 
-            // Only SHAPE_RECT shapes are animated; every other shape leaves the layer untouched.
-            if (shape.IsSHAPE_RECT)
+            // Only ellipses, drawn by the circle layer, are animated; every other shape leaves the
+            // layer untouched.
+            if (shape.IsEllipse)
             {
                 var animation = CABasicAnimation.FromKeyPath(animationTypeStr);
                 animation.Duration = duration.TotalSeconds;
@@ -355,6 +380,14 @@ public static partial class CrossPlatformToNativeUI
         internal NSEventModifierMask commandKey;
         internal NSEventModifierMask commandShiftKey;
         internal int initializationCount;
+
+        public EPTextView()
+        {
+            @this = new FSharpRef<EPTextView>(this);
+            commandKey = NSEventModifierMask.CommandKeyMask;
+            commandShiftKey = NSEventModifierMask.CommandKeyMask | NSEventModifierMask.ShiftKeyMask;
+            initializationCount = 1;
+        }
 
         public override bool PerformKeyEquivalent(NSEvent ev)
         {

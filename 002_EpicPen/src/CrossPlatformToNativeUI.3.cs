@@ -21,7 +21,7 @@ public static partial class CrossPlatformToNativeUI
         // delay starts half a second after this call.
         animation.BeginTime = delay == null ? 0 : CoreAnimation.CAAnimation.CurrentMediaTime() + delay.Value.TotalSeconds;
 
-        var onCompleted = new AnimationCompletion(complete);
+        var onCompleted = new CompleteOnFinished(complete);
         animation.AnimationStopped += (sender, e) => onCompleted.Invoke(e);
 
         // The start point begins as the layer's current position and only the axis matching the
@@ -91,7 +91,7 @@ public static partial class CrossPlatformToNativeUI
         // Any ease other than linear uses one fixed cubic curve given by these control points.
         animation.TimingFunction = ease.IsLinear ? CoreAnimation.CAMediaTimingFunction.FromName(CoreAnimation.CAMediaTimingFunction.Linear) : CoreAnimation.CAMediaTimingFunction.FromControlPoints(0.19f, 1.0f, 0.22f, 1.0f);
 
-        var onStopped = new AnimationStoppedHandler(viewNative, animation);
+        var onStopped = new CleanupAfterAnimation(viewNative, animation);
         animation.AnimationStopped += (sender, e) => onStopped.Invoke(e);
 
         // Before the animation is added, the layer or frame is set to its starting value so the
@@ -137,7 +137,7 @@ public static partial class CrossPlatformToNativeUI
                 break;
         }
 
-        var onStarted = new AnimationStartedHandler(animationType, toValue, viewNative, animation, targetSize, targetSize2);
+        var onStarted = new ApplyFinalValueOnStart(animationType, toValue, viewNative, animation, targetSize, targetSize2);
         animation.AnimationStarted += (sender, e) => onStarted.Invoke(e);
 
         // The animation is added under its key path, so a later animation on the same key path
@@ -148,7 +148,7 @@ public static partial class CrossPlatformToNativeUI
     public static IDisposable loadContainerProperties(CrossPlatformUI.Container<AppKit.NSKey, AppKit.NSImage> container, CrossPlatformUI.Content<AppKit.NSKey, AppKit.NSImage> content, CoreGraphics.CGRect parentFrame, ViewOrWindow view)
     {
         // The container gets a native lookup before any subscription is made.
-        container.getNativeContainer.OnNext(new NativeContainerLookup(view));
+        container.getNativeContainer.OnNext(new ViewItemGetter(view));
 
         // Every subscription is pushed onto this shared list, which the tooltip handler also
         // receives and the returned disposable wraps.
@@ -163,11 +163,11 @@ public static partial class CrossPlatformToNativeUI
             item.CPContent = FSharpOption<CrossPlatformUI.Content<AppKit.NSKey, AppKit.NSImage>>.Some(content);
         }
         
-        disposables.contents = FSharpList<IDisposable>.Cons(FSharp.Control.Reactive.ObservableModule.subscribe(new TooltipHandler(view, disposables), container.tooltip), disposables.contents);
+        disposables.contents = FSharpList<IDisposable>.Cons(FSharp.Control.Reactive.ObservableModule.subscribe(new ToolTipSubscriber(view, disposables), container.tooltip), disposables.contents);
         
         var item2 = container.dispose;
 
-        disposables.contents = FSharpList<IDisposable>.Cons(FSharp.Control.Reactive.ObservableModule.subscribe(new DisposeHandler(view), item2), disposables.contents);
+        disposables.contents = FSharpList<IDisposable>.Cons(FSharp.Control.Reactive.ObservableModule.subscribe(new ViewDisposer(view), item2), disposables.contents);
 
         // The shadow is turned on by a whole-word "shadow" in the space-separated tag; "shadowed"
         // does not match.
@@ -200,42 +200,42 @@ public static partial class CrossPlatformToNativeUI
         }
 
         // DistinctUntilChanged drops repeated values, so handlers run only when a value changes.
-        disposables.contents = FSharpList<IDisposable>.Cons(FSharp.Control.Reactive.ObservableModule.subscribe(new NameHandler(view), container.name.DistinctUntilChanged()), disposables.contents);
+        disposables.contents = FSharpList<IDisposable>.Cons(FSharp.Control.Reactive.ObservableModule.subscribe(new IdentifierSetter(view), container.name.DistinctUntilChanged()), disposables.contents);
 
-        container.inputHitTest.OnNext(new HitTestLookup(view));
+        container.inputHitTest.OnNext(new HitTestContentFinder(view));
 
         if (!(view is ViewOrWindow.Window))
         {
             var item = ((ViewOrWindow.View) view).item;
             // Height and width are combined, so sizing waits until each has produced at least one
             // value, then runs again whenever either changes.
-            disposables.contents = FSharpList<IDisposable>.Cons(FSharp.Control.Reactive.ObservableModule.subscribe(new SizeHandler(parentFrame, item), FSharp.Control.Reactive.ObservableModule.combineLatest(container.height, container.width).DistinctUntilChanged()), disposables.contents);
+            disposables.contents = FSharpList<IDisposable>.Cons(FSharp.Control.Reactive.ObservableModule.subscribe(new FrameSizeUpdater(parentFrame, item), FSharp.Control.Reactive.ObservableModule.combineLatest(container.height, container.width).DistinctUntilChanged()), disposables.contents);
         }
         
-        disposables.contents = FSharpList<IDisposable>.Cons(FSharp.Control.Reactive.ObservableModule.subscribe(new MarginHandler(view), FSharp.Control.Reactive.ObservableModule.combineLatest(container.marginPrivate, container.margin).DistinctUntilChanged()), disposables.contents);
+        disposables.contents = FSharpList<IDisposable>.Cons(FSharp.Control.Reactive.ObservableModule.subscribe(new RectangleChangeHandler(view), FSharp.Control.Reactive.ObservableModule.combineLatest(container.marginPrivate, container.margin).DistinctUntilChanged()), disposables.contents);
 
         if (view is ViewOrWindow.View containerView)
         {
             containerView.item.CPContainer = FSharpOption<CrossPlatformUI.Container<AppKit.NSKey, AppKit.NSImage>>.Some(container);
         }
 
-        disposables.contents = FSharpList<IDisposable>.Cons(FSharp.Control.Reactive.ObservableModule.subscribe(new OpacityHandler(view), container.opacity.DistinctUntilChanged()), disposables.contents);
+        disposables.contents = FSharpList<IDisposable>.Cons(FSharp.Control.Reactive.ObservableModule.subscribe(new ViewAlphaSetter(view), container.opacity.DistinctUntilChanged()), disposables.contents);
 
-        disposables.contents = FSharpList<IDisposable>.Cons(FSharp.Control.Reactive.ObservableModule.subscribe(new VisibilityHandler(view), container.visible.DistinctUntilChanged()), disposables.contents);
+        disposables.contents = FSharpList<IDisposable>.Cons(FSharp.Control.Reactive.ObservableModule.subscribe(new ViewVisibilitySetter(view), container.visible.DistinctUntilChanged()), disposables.contents);
 
         if (!(view is ViewOrWindow.Window))
         {
             var item = ((ViewOrWindow.View) view).item;
-            disposables.contents = FSharpList<IDisposable>.Cons(FSharp.Control.Reactive.ObservableModule.subscribe(new HitTestVisibilityHandler(item), container.hitTestVisible.DistinctUntilChanged()), disposables.contents);
+            disposables.contents = FSharpList<IDisposable>.Cons(FSharp.Control.Reactive.ObservableModule.subscribe(new HitTestVisibleSetter(item), container.hitTestVisible.DistinctUntilChanged()), disposables.contents);
         }
         
-        disposables.contents = FSharpList<IDisposable>.Cons(FSharp.Control.Reactive.ObservableModule.subscribe(new BackgroundHandler(view), container.background.DistinctUntilChanged()), disposables.contents);
+        disposables.contents = FSharpList<IDisposable>.Cons(FSharp.Control.Reactive.ObservableModule.subscribe(new BackgroundColorSetter(view), container.background.DistinctUntilChanged()), disposables.contents);
 
         // Animate requests are not filtered for duplicates, so each one runs even if it repeats
         // the last.
-        disposables.contents = FSharpList<IDisposable>.Cons(FSharp.Control.Reactive.ObservableModule.subscribe(AnimateHandler.Instance, container.animate), disposables.contents);
+        disposables.contents = FSharpList<IDisposable>.Cons(FSharp.Control.Reactive.ObservableModule.subscribe(RunAnimations.Instance, container.animate), disposables.contents);
 
-        return new ContainerDisposable(disposables);
+        return new DisposeList(disposables);
     }
   }
 }

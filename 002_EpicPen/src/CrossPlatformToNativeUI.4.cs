@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
-using CrossPlatformUI;
+using static CrossPlatformUI;
 using EpicPenCommonUtils;
 using Foundation;
 using FSharp.Control.Reactive;
@@ -18,7 +18,7 @@ public static partial class CrossPlatformToNativeUI
 {
     public static partial class NativeUI
     {
-        internal static EPTextView createTextView(EPView.ok view, Unit unitVar0)
+        internal static EPTextView createTextView(EPView.EPBareView view, Unit unitVar0)
         {
             EPTextView tV = new EPTextView();
             tV.Frame = new CoreGraphics.CGRect(0.0, 0.0, (double)view.Frame.Width, (double)view.Frame.Height);
@@ -32,7 +32,7 @@ public static partial class CrossPlatformToNativeUI
             return tV;
         }
 
-        internal static void fitTextView(Container<NSKey, NSImage> i, EPView.ok view, EPTextView textView, FSharpOption<double> width, Tuple<double,double,double,double> tupledArg1, EPTextView tv)
+        internal static void fitTextView(Container<NSKey, NSImage> i, EPView.EPBareView view, EPTextView textView, FSharpOption<double> width, Tuple<double,double,double,double> tupledArg1, EPTextView tv)
         {
             double mtop = tupledArg1.Item2;
             double mbottom = tupledArg1.Item4;
@@ -64,7 +64,7 @@ public static partial class CrossPlatformToNativeUI
             i.actualWidth.OnNext((double)view.Frame.Width);
         }
 
-        internal static void updateTextView(Container<NSKey, NSImage> i, EPView.ok view, VerticalTextAlignment verticalTextAlign, FSharpOption<double> width, string textStr, double size, string name, Tuple<double,double,double,double> margin, EPTextView textView, EPTextView textViewDummy, Unit unitVar)
+        internal static void updateTextView(Container<NSKey, NSImage> i, EPView.EPBareView view, VerticalTextAlignment verticalTextAlign, FSharpOption<double> width, string textStr, double size, string name, Tuple<double,double,double,double> margin, EPTextView textView, EPTextView textViewDummy, Unit unitVar)
         {
             int cursorPos = (int)textView.SelectedRange.Location;
             int offset = 0;
@@ -114,7 +114,7 @@ public static partial class CrossPlatformToNativeUI
 
         public static NSObject createTextBlock(Container<NSKey, NSImage> i, Content<NSKey, NSImage> c, BehaviorSubject<string> text, BehaviorSubject<double> fontSize, BehaviorSubject<FontWeight> fontWeight, BehaviorSubject<string> fontFamily, BehaviorSubject<CrossPlatformUI.Color> color, BehaviorSubject<TextAlignment> textAlignment, BehaviorSubject<VerticalTextAlignment> verticalTextAlignment, BehaviorSubject<Tuple<double,double>> expectedSizeOut, BehaviorSubject<bool> wordWrap, BehaviorSubject<FSharpOption<double>> maxWidth, FSharpOption<TextBox> textBox, FSharpFunc<IDisposable, Unit> addToDispList, FSharpOption<CGRect> parentFrame, FSharpOption<EPWindow> nwindow)
         {
-            EPView.ok ps = new EPView.ok();
+            EPView.EPBareView ps = new EPView.EPBareView();
             addToDispList.Invoke(NativeUI.loadContainerProperties(i, c, parentFrame.Value, NativeUI.ViewOrWindow.NewView(ps)));
             EPTextView tv = NativeUI.createTextView(ps, null);
             EPTextView tvCursor = NativeUI.createTextView(ps, null);
@@ -122,7 +122,7 @@ public static partial class CrossPlatformToNativeUI
             // DistinctUntilChanged drops repeated font triples so the text is not re-laid out when
             // an emitted value equals the previous one.
             var vals = Observable.DistinctUntilChanged(FSharp.Control.Reactive.ObservableModule.combineLatest<string, Tuple<FontWeight, double>>(fontFamily, FSharp.Control.Reactive.ObservableModule.combineLatest<FontWeight, double>(fontWeight, fontSize)));
-            var s = FSharp.Control.Reactive.ObservableModule.map<Tuple<string,Tuple<FontWeight,double>>,Tuple<string,double>>(NativeUI.jd.ub, vals);
+            var s = FSharp.Control.Reactive.ObservableModule.map<Tuple<string,Tuple<FontWeight,double>>,Tuple<string,double>>(NativeUI.FontNameSelector.Instance, vals);
 
             // Any change to alignment, text, margin, size or font reruns the full update, since
             // each one affects the measured frame.
@@ -141,8 +141,8 @@ public static partial class CrossPlatformToNativeUI
                   addToDispList.Invoke(EpicPenCommonUtils.Utils.robustSubscribe<bool>(new NativeUI.jj(tv), textBoxValue.editable));
                   addToDispList.Invoke(EpicPenCommonUtils.Utils.robustSubscribe<Tuple<CrossPlatformUI.Color,bool>>(new NativeUI.jk(tv), FSharp.Control.Reactive.ObservableModule.combineLatest(color, textBoxValue.caratVisible)));
                   addToDispList.Invoke(EpicPenCommonUtils.Utils.robustSubscribe<Unit>(new NativeUI.jl(tv), textBoxValue.focus));
-                  Microsoft.FSharp.Control.CommonExtensions.AddToObservable<EventArgs>(RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new NativeUI.jm(tv), new NativeUI.jn(tv), NativeUI.jp.uc), new NativeUI.jq(text, tv));
-                  Microsoft.FSharp.Control.CommonExtensions.AddToObservable<EventArgs>(RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new NativeUI.jr(tv), new NativeUI.js(tv), NativeUI.ju.ud), new NativeUI.jv(tv, textBoxValue));
+                  Microsoft.FSharp.Control.CommonExtensions.AddToObservable<EventArgs>(RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new NativeUI.jm(tv), new NativeUI.jn(tv), NativeUI.EventHandlerFactory.Instance), new NativeUI.jq(text, tv));
+                  Microsoft.FSharp.Control.CommonExtensions.AddToObservable<EventArgs>(RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new NativeUI.jr(tv), new NativeUI.js(tv), NativeUI.EventHandlerFactory.Instance), new NativeUI.jv(tv, textBoxValue));
                   { textBoxValue.getRectFromCharacterIndex.OnNext(new NativeUI.jw(tv, tvCursor)); }
                 };
             // The view itself is added to the dispose list last so it is released with its
@@ -161,14 +161,14 @@ public static partial class CrossPlatformToNativeUI
             // is chosen; Find throws if none matches.
             if (nwindow.Screen == null)
             {
-                screen = SeqModule.Find<NSScreen>(NativeUI.lr.uq, NSScreen.Screens);
+                screen = SeqModule.Find<NSScreen>(NativeUI.MainScreenPredicate.Instance, NSScreen.Screens);
             }
             else
             {
-                FSharpOption<NSScreen> found = SeqModule.TryFind<NSScreen>(new NativeUI.ls(nwindow), NSScreen.Screens);
+                FSharpOption<NSScreen> found = SeqModule.TryFind<NSScreen>(new NativeUI.WindowOnScreenPredicate(nwindow), NSScreen.Screens);
                 // If the window's screen is not found in the current list, the same fallback as
                 // above applies.
-                screen = found != null ? found.Value : SeqModule.Find<NSScreen>(NativeUI.lt.ur, NSScreen.Screens);
+                screen = found != null ? found.Value : SeqModule.Find<NSScreen>(NativeUI.MainScreenSelector.Instance, NSScreen.Screens);
             }
             Console.WriteLine($"Screen.LocalizedName: {screen.LocalizedName}");
             CGRect screenFrame = screen.Frame;
@@ -185,11 +185,11 @@ public static partial class CrossPlatformToNativeUI
             Container<NSKey, NSImage> i = comboContent.Item1;
             CrossPlatformUI.ComboBox c = comboContent.Item2;
             var win = new EPView.EPComboBox();
-            IDisposable loseFocus = EpicPenCommonUtils.Utils.robustSubscribe<EventArgs>(new NativeUI.mx(c), RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new NativeUI.mt(win), new NativeUI.mu(win), NativeUI.mw.uz));
+            IDisposable loseFocus = EpicPenCommonUtils.Utils.robustSubscribe<EventArgs>(new NativeUI.mx(c), RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new NativeUI.mt(win), new NativeUI.mu(win), NativeUI.EventHandlerFactory.Instance));
             // Every subscription is pushed onto the shared list so the caller can dispose them all
             // together.
             dispList.contents = FSharpList<IDisposable>.Cons(loseFocus, dispList.contents);
-            IDisposable getFocus = EpicPenCommonUtils.Utils.robustSubscribe<EventArgs>(new NativeUI.nc(c), RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new NativeUI.my(win), new NativeUI.mz(win), NativeUI.nb.va));
+            IDisposable getFocus = EpicPenCommonUtils.Utils.robustSubscribe<EventArgs>(new NativeUI.nc(c), RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new NativeUI.my(win), new NativeUI.mz(win), NativeUI.EventHandlerFactory.Instance));
             dispList.contents = FSharpList<IDisposable>.Cons(getFocus, dispList.contents);
             // Non-editable, so only listed items can be chosen.
             win.Editable = false;
@@ -205,7 +205,7 @@ public static partial class CrossPlatformToNativeUI
             dispList.contents = FSharpList<IDisposable>.Cons(getValueDisposable, dispList.contents);
             // User selection changes are written back to the cross-platform value through the
             // shared map.
-            IDisposable updateValueDisposable = EpicPenCommonUtils.Utils.robustSubscribe<EventArgs>(new NativeUI.nn(c, win, fref), RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new NativeUI.ni(win), new NativeUI.nj(win), NativeUI.nl.vd));
+            IDisposable updateValueDisposable = EpicPenCommonUtils.Utils.robustSubscribe<EventArgs>(new NativeUI.nn(c, win, fref), RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new NativeUI.ni(win), new NativeUI.nj(win), NativeUI.EventHandlerFactory.Instance));
             dispList.contents = FSharpList<IDisposable>.Cons(updateValueDisposable, dispList.contents);
             IDisposable disp = win;
             dispList.contents = FSharpList<IDisposable>.Cons(disp, dispList.contents);

@@ -17,7 +17,7 @@ using Foundation;
 using Microsoft.FSharp.Core;
 using Microsoft.FSharp.Collections;
 
-using CrossPlatformUI;
+using static CrossPlatformUI;
 using static CrossPlatformUI.EpicPenUIImplementationUtils;
 using static EpicPenCommonUtils.Utils;
 
@@ -284,7 +284,7 @@ public static partial class CrossPlatformToNativeUI {
                     });
                     addToDisposableList.Invoke(loadedSubscription);
 
-                    w.ContentView = new EPView.EPView(); //need this empty view otherwise I can't see any constraints because this NSWindow's content view would be null
+                    w.ContentView = new EPView.EPBareView(); //need this empty view otherwise I can't see any constraints because this NSWindow's content view would be null
 
                     addToDisposableList.Invoke(loadContainerProperties(container, abs, w.Frame, ViewOrWindow.NewWindow(w)));
 
@@ -299,10 +299,9 @@ public static partial class CrossPlatformToNativeUI {
                     });
                     addToDisposableList.Invoke(canvasesSubscriber);
 
+                    // Once the window is built, its container reports loaded on the main thread.
                     Task t = new Task(delegate {
-                        container.loaded.Subscribe(delegate (Unit _) {
-                            loaded(w);
-                        });
+                        new MainThreadDispatcher(container, w).Invoke(null);
                     });
 
                     t.Start();
@@ -344,7 +343,7 @@ public static partial class CrossPlatformToNativeUI {
                     var grid = (Content.Grid) abs;
                     var container = grid.Item1;
                     var _abs = grid.Item2;
-                    var bv = new EPView.EPView();
+                    var bv = new EPView.EPBareView();
                     addToDisposableList.Invoke(loadContainerProperties(container, abs, parentFrame.Value, ViewOrWindow.NewView(bv)));
 
                     var childSubscription = childSubscriber(
@@ -431,7 +430,7 @@ public static partial class CrossPlatformToNativeUI {
                     var container = border.Item1;
                     var contentOut = border.Item2;
                     var borderConfig = border.Item3;
-                    var bv = new EPView.EPView();
+                    var bv = new EPView.EPBareView();
 
                     addToDisposableList.Invoke(loadContainerProperties(container, abs, parentFrame.Value, ViewOrWindow.NewView(bv)));
 
@@ -443,7 +442,7 @@ public static partial class CrossPlatformToNativeUI {
                         });
 
                     bv.AddSubview(rectangleView);
-                    var clippingSubview = new EPView.EPView();
+                    var clippingSubview = new EPView.EPBareView();
                     clippingSubview.WantsLayer = true;
 
                     // The clipping subview is inset by the border thickness. When a size has no
@@ -502,8 +501,8 @@ public static partial class CrossPlatformToNativeUI {
                                   tx.textAlignment, tx.verticalAlignment, tx.expectedSize, tx.wordWrap, tx.maxWidth, FSharpOption<CrossPlatformUI.TextBox>.Some
                                   (tx), addToDisposableList, parentFrame, nwindow);
                 }
-                case Content.Tags.View: {
-                    return tu(parentFrame, abs, disposableList, null);
+                case Content.Tags.ComboBox: {
+                    return createComboBox(parentFrame, abs, disposableList, null);
                 }
                 case Content.Tags.Image: {
                     var image = (Content.Image) abs;
@@ -543,7 +542,7 @@ public static partial class CrossPlatformToNativeUI {
                     var vid = (Content.Video) abs;
                     var video = vid.Item2;
                     var container = vid.Item1;
-                    var nsView = new EPView.EPView();
+                    var nsView = new EPView.EPBareView();
                     addToDisposableList.Invoke(loadContainerProperties(container, abs, parentFrame.Value, ViewOrWindow.NewView(nsView)));
 
                     var did_play_end_notification = new FSharpRef<FSharpOption<NSObject>>(null);
@@ -613,7 +612,7 @@ public static partial class CrossPlatformToNativeUI {
                 case Content.Tags.Ellipse: {
                     var ellipseView_ = (Content.Ellipse) abs;
                     var container = ellipseView_.Item;
-                    var eev = new EPView.EPView();
+                    var eev = new EPView.EPBareView();
 
                     addToDisposableList.Invoke(loadContainerProperties(container, abs, parentFrame.Value, ViewOrWindow.NewView(eev)));
 
@@ -632,7 +631,7 @@ public static partial class CrossPlatformToNativeUI {
                     var rectangle = (Content.Rectangle) abs;
                     var container = rectangle.Item1;
                     var color = rectangle.Item2;
-                    var eev = new EPView.EPView();
+                    var eev = new EPView.EPBareView();
 
                     addToDisposableList.Invoke(loadContainerProperties(container, abs, parentFrame.Value, ViewOrWindow.NewView(eev)));
 
@@ -659,6 +658,38 @@ public static partial class CrossPlatformToNativeUI {
                     return (NSObject) wpfElement_.Item;
                 }
             }
+        }
+    
+        /// <summary>
+        /// Raised to tear down every native node: each disposes everything it holds.
+        /// </summary>
+        public static event FSharpHandler<Unit> deinit;
+
+        /// <summary>
+        /// A child view taken out of its parent is removed and disposed with all it holds.
+        /// </summary>
+        internal static void deinitChild(NSView child) => DisposeUtils.DisposeEx(child);
+
+        /// <summary>
+        /// Keeps native children in step with the content arrays: each array's new contents are
+        /// created and added in array order, so later ones lie on top, and contents no longer in it
+        /// are removed. The flag is false at every call site and changes nothing.
+        /// </summary>
+        internal static IDisposable childSubscriber<TChild>(FSharpFunc<Content, TChild> create, FSharpFunc<TChild, Unit> add, FSharpFunc<TChild, Unit> remove, bool flag, IObservable<Content[]> children)
+        {
+            var current = new System.Collections.Generic.List<Tuple<Content, TChild>>();
+            return robustSubscribe(FSharpFunc<Content[], Unit>.FromConverter(delegate (Content[] contents) {
+                foreach (var old in current.Where(c => !contents.Contains(c.Item1)).ToList()) {
+                    current.Remove(old);
+                    remove.Invoke(old.Item2);
+                }
+                foreach (var content in contents.Where(c => !current.Any(old => old.Item1.Equals(c)))) {
+                    var child = create.Invoke(content);
+                    current.Add(Tuple.Create(content, child));
+                    add.Invoke(child);
+                }
+                return null;
+            }), children);
         }
     }
 }

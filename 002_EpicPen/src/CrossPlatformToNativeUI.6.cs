@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using AppKit;
-using EPView;
-using CrossPlatformUI;
+using static EPView;
+using static CrossPlatformUI;
 using CoreGraphics;
 using Foundation;
 using CoreAnimation;

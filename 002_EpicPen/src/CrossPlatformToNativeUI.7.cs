@@ -3,20 +3,20 @@ using System.Diagnostics;
 using System.Reactive.Subjects;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using CrossPlatformUI;
+using static CrossPlatformUI;
 using CoreAnimation;
 using CoreGraphics;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Core;
 using Unit = Microsoft.FSharp.Core.Unit;
 using AppKit;
-using EPView;
+using static EPView;
 using Foundation;
 using ObjCRuntime;
 
 public static partial class CrossPlatformToNativeUI {
   public static partial class NativeUI {
-    internal sealed partial class ia : FSharpFunc<Tuple<Tuple<Double, Double, Double, Double>, Tuple<Double, Double, Double, Double>>, Unit> {
+    internal sealed partial class RectangleChangeHandler : FSharpFunc<Tuple<Tuple<Double, Double, Double, Double>, Tuple<Double, Double, Double, Double>>, Unit> {
       /// <summary>
       /// Moves a view so its frame origin is the sum of the two tuples' first two components. For
       /// example, 10 and 5 give X = 15. Windows are left where they are.
@@ -216,6 +216,15 @@ public static partial class CrossPlatformToNativeUI {
       }
     }
     
+    /// <summary>
+    /// Runs the completion callback, if there is one.
+    /// </summary>
+    internal static void tm(FSharpOption<FSharpFunc<Unit, Unit>> complete, Unit unitVar) {
+      if (complete != null) {
+        complete.Value.Invoke(null);
+      }
+    }
+
     [Serializable]
     internal sealed class AddCleanupStoppedHandler : FSharpFunc<EventHandler<CAAnimationStateEventArgs>, Unit> {
       public CABasicAnimation anim;
@@ -408,7 +417,7 @@ public static partial class CrossPlatformToNativeUI {
       /// ends or is removed, the view then already holds its final state rather than snapping back.
       /// </summary>
       public override Unit Invoke(EventArgs x) {
-        NativeUI.tn(this.animationType, this.toValue, this.viewNative, this.anim, this.toPosition, this.toBounds, (Unit) null);
+        NativeUI.ApplyAnimationValue(this.animationType, this.toValue, this.viewNative, this.anim, this.toPosition, this.toBounds, (Unit) null);
         return (Unit) null;
       }
     }
@@ -446,6 +455,10 @@ public static partial class CrossPlatformToNativeUI {
     [SpecialName]
     internal sealed class DisposeList : IDisposable {
       public FSharpRef<FSharpList<System.IDisposable>> dispList;
+
+      internal DisposeList(FSharpRef<FSharpList<System.IDisposable>> dispList) {
+        this.dispList = dispList;
+      }
       
       /// <summary>
       /// Disposes every element from head to tail in list order. The last F# list node is the empty
@@ -510,6 +523,16 @@ public static partial class CrossPlatformToNativeUI {
       internal FontNameSelector() {
       }
 
+      /// <summary>
+      /// Every family is shown in a Helvetica face of the asked weight, or in plain Helvetica when
+      /// no such face is installed. The size is passed through.
+      /// </summary>
+      public override Tuple<string, double> Invoke(Tuple<string, Tuple<FontWeight, double>> tupledArg) {
+        string[] faces = ArrayModule.Filter(HelveticaFamilyMatcher.Instance, NSFontManager.SharedFontManager.AvailableFonts);
+        FSharpOption<string> face = ArrayModule.TryFind(new FontWeightSuffixMatcher(tupledArg.Item2.Item1), faces);
+        return new Tuple<string, double>(face == null ? "Helvetica" : face.Value, tupledArg.Item2.Item2);
+      }
+
       internal static readonly FontNameSelector Instance = new FontNameSelector();
     }
 
@@ -517,18 +540,24 @@ public static partial class CrossPlatformToNativeUI {
     internal sealed partial class je : FSharpFunc<Tuple<VerticalTextAlignment, Tuple<string, Tuple<Tuple<double, double, double, double>, Tuple<FSharpOption<double>, Tuple<FSharpOption<double>, Tuple<string, double>>>>>>, Unit> {
       public Container<NSKey, NSImage> i;
       
-      public EPView.ok view;
+      public EPView.EPBareView view;
       
       public EPTextView textView;
       
       public EPTextView textViewDummy;
       
       [DebuggerNonUserCode]
-      internal je(Container<NSKey, NSImage> i, EPView.ok view, EPTextView textView, EPTextView textViewDummy) {
+      internal je(Container<NSKey, NSImage> i, EPView.EPBareView view, EPTextView textView, EPTextView textViewDummy) {
         this.i = i;
         this.view = view;
         this.textView = textView;
         this.textViewDummy = textViewDummy;
+      }
+
+      public override Unit Invoke(Tuple<VerticalTextAlignment, Tuple<string, Tuple<Tuple<double, double, double, double>, Tuple<FSharpOption<double>, Tuple<FSharpOption<double>, Tuple<string, double>>>>>> tupledArg) {
+        var (verticalTextAlign, (text, (margin, (height, (width, (name, size)))))) = tupledArg;
+        NativeUI.updateTextView(i, view, verticalTextAlign, width, text, size, name, margin, textView, textViewDummy, null);
+        return null;
       }
     }
   }

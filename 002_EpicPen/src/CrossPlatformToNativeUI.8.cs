@@ -6,7 +6,7 @@ using AppKit;
 using CoreGraphics;
 using Foundation;
 using ObjCRuntime;
-using CrossPlatformUI;
+using static CrossPlatformUI;
 using EpicPenUI;
 
 public static partial class CrossPlatformToNativeUI
@@ -411,14 +411,14 @@ public static partial class CrossPlatformToNativeUI
             }
 
             /// <summary>
-            /// The closed signal is raised before the subscription list is handed to ts and before
+            /// The closed signal is raised before the subscription list is disposed and before
             /// the child views are removed, so observers of closed still see a live window and its
             /// views.
             /// </summary>
             public override Unit Invoke(EventArgs args)
             {
                 win.closed.OnNext(null);
-                ts(dispList, null);
+                InkWindow.Mac.disposeAndClear(dispList);
                 // Child views of the content view are removed and disposed here, so anything
                 // holding them must not use them after the window closes.
                 DisposeUtils.RemoveAndDisposeChildSubViews(nwindow.ContentView);

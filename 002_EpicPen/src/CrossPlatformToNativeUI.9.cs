@@ -2,7 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using AppKit;
-using CrossPlatformUI;
+using static CrossPlatformUI;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
 
@@ -250,8 +250,9 @@ public static partial class CrossPlatformToNativeUI
 
             internal void Invoke(EventArgs e)
             {
-                // The event args are ignored; every firing calls tt with the same window pair.
-                tt(win, nwindow, null);
+                // The event args are ignored; every firing recomputes the screen-edge
+                // distances of the same window pair.
+                updateScreenEdgeDist(win, nwindow, null);
             }
         }
 
@@ -274,7 +275,7 @@ public static partial class CrossPlatformToNativeUI
             {
                 // The Unit value is ignored; this does the same work as WindowRefreshHandler for
                 // observable sources.
-                tt(win, nwindow, null);
+                updateScreenEdgeDist(win, nwindow, null);
             }
         }
 
@@ -634,6 +635,23 @@ public static partial class CrossPlatformToNativeUI
             {
                 this.parentFrame = parentFrame;
                 this.borderInnerView = borderInnerView;
+            }
+
+            /// <summary>
+            /// The inner view sits at (left, top). Explicit sizes lose both border edges, e.g. width
+            /// 100 with left 4 and right 6 gives an inner width of 90; without an explicit height the
+            /// fallback takes twice the parent height before removing the top and bottom border.
+            /// </summary>
+            public override Unit Invoke(Tuple<FSharpOption<double>, Tuple<FSharpOption<double>, Tuple<double, double, double, double>>> t)
+            {
+                var (height, (width, (left, top, right, bottom))) = t;
+                var frame = borderInnerView.Frame;
+                frame.X = new NFloat(left);
+                frame.Y = new NFloat(top);
+                frame.Width = width != null ? new NFloat(width.Value - left - right) : parentFrame.Value.Width - new NFloat(left) - new NFloat(right);
+                frame.Height = height != null ? new NFloat(height.Value - top - bottom) : parentFrame.Value.Height * new NFloat(2d) - new NFloat(top) - new NFloat(bottom);
+                borderInnerView.Frame = frame;
+                return null;
             }
         }
     }

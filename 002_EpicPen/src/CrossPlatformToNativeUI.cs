@@ -4,12 +4,13 @@ using AppKit;
 using CoreAnimation;
 using CoreGraphics;
 using Foundation;
-using CrossPlatformUI;
+using static CrossPlatformUI;
 using System.Reactive.Subjects;
 using Microsoft.FSharp.Core;
 using Microsoft.FSharp.Collections;
 using FSharp.Control.Reactive;
 using EpicPenCommonUtils;
+using System.Reactive.Linq;
 using AnimationArgs = System.Tuple<CrossPlatformUI.AnimationType, Microsoft.FSharp.Core.FSharpOption<double>, double, Microsoft.FSharp.Core.FSharpOption<System.TimeSpan>, System.TimeSpan, CrossPlatformUI.AnimationEase, Microsoft.FSharp.Core.FSharpOption<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>>>;
 using AnimationSubject = System.Reactive.Subjects.Subject<System.Tuple<CrossPlatformUI.AnimationType, Microsoft.FSharp.Core.FSharpOption<double>, double, Microsoft.FSharp.Core.FSharpOption<System.TimeSpan>, System.TimeSpan, CrossPlatformUI.AnimationEase, Microsoft.FSharp.Core.FSharpOption<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>>>>;
 
@@ -150,6 +151,21 @@ public static partial class CrossPlatformToNativeUI
         internal BehaviorSubject<Color> col;
         internal double thicknessRef;
 
+        /// <summary>
+        /// Each thickness change stores the new width and redraws the border.
+        /// </summary>
+        public EPRectangleView(BehaviorSubject<Color> col, IObservable<Tuple<double, double, double, double>> thickness)
+        {
+            this.col = col;
+            Utils.robustSubscribe(new ThicknessUpdater { view = this }, thickness);
+            Utils.robustSubscribe(new NeedsDisplayInvalidator { view = this }, thickness.Select(_ => (Unit)null));
+        }
+
+        /// <summary>
+        /// The tuple is (height, width); None gives 0.
+        /// </summary>
+        public void drawBorder(Tuple<FSharpOption<double>, FSharpOption<double>> heightWidth) => new NativeUI.BorderSizeSetter(this).Invoke(heightWidth);
+
         public override void DrawRect(CGRect dirtyRect)
         {
             base.DrawRect(dirtyRect);
@@ -210,7 +226,25 @@ public static partial class CrossPlatformToNativeUI
 
     public class EPImageView2 : EPView.EPBareView
     {
-        internal FSharpRef<FSharpOption<NSImage>> nsimage;
+        internal FSharpRef<FSharpOption<NSImage>> nsimage = new FSharpRef<FSharpOption<NSImage>>(null);
+
+        /// <summary>
+        /// Raised to clear every image view.
+        /// </summary>
+        public static event EventHandler<Unit> dropEvent;
+
+        /// <summary>
+        /// Null clears the image. Setting it redraws the view.
+        /// </summary>
+        public NSImage Image
+        {
+            get => nsimage.Value == null ? null : nsimage.Value.Value;
+            set
+            {
+                nsimage.Value = value == null ? null : FSharpOption<NSImage>.Some(value);
+                NeedsDisplay = true;
+            }
+        }
 
         public override void DrawRect(CGRect dirtyRect)
         {
@@ -248,6 +282,16 @@ public static partial class CrossPlatformToNativeUI
 
     public class ShapeCanvas : EPView.EPBareView
     {
+        /// <summary>
+        /// The canvas itself, for the updaters that redraw it.
+        /// </summary>
+        internal FSharpRef<ShapeCanvas> @this;
+
+        public ShapeCanvas()
+        {
+            @this = new FSharpRef<ShapeCanvas>(this);
+        }
+
         /// <summary>
         /// Each access builds a new adder bound to this canvas, for F# callers that expect a
         /// function value.

@@ -6,11 +6,12 @@ using System.Reactive;
 using System.Reactive.Subjects;
 using CoreGraphics;
 using System.Reactive.Linq;
-using CrossPlatformUI;
+using static CrossPlatformUI;
 using System.Diagnostics;
+using Unit = Microsoft.FSharp.Core.Unit;
 
 [CompilationMapping(SourceConstructFlags.Module)]
-static public class EPView
+static public partial class EPView
 {
     /// <summary>
     /// Native view that hands mouse, wheel and size changes to the cross-platform Container held in
@@ -21,11 +22,11 @@ static public class EPView
     [CompilationMapping(SourceConstructFlags.ObjectType)]
     public class EPNSView : NSView, EPView.IEPView
     {
-        internal FSharpRef<bool> hitTestVisible;
-        internal FSharpRef<bool> dragsWindow;
-        internal FSharpRef<FSharpOption<CrossPlatformUI.Container<NSKey,NSImage>>> cpContainer;
-        internal FSharpRef<FSharpOption<CrossPlatformUI.Content<NSKey,NSImage>>> cpContent;
-        internal FSharpRef<FSharpOption<NSTrackingArea>> trackingArea;
+        internal FSharpRef<bool> hitTestVisible = new FSharpRef<bool>(true);
+        internal FSharpRef<bool> dragsWindow = new FSharpRef<bool>(false);
+        internal FSharpRef<FSharpOption<CrossPlatformUI.Container<NSKey,NSImage>>> cpContainer = new FSharpRef<FSharpOption<CrossPlatformUI.Container<NSKey, NSImage>>>(null);
+        internal FSharpRef<FSharpOption<CrossPlatformUI.Content<NSKey,NSImage>>> cpContent = new FSharpRef<FSharpOption<CrossPlatformUI.Content<NSKey, NSImage>>>(null);
+        internal FSharpRef<FSharpOption<NSTrackingArea>> trackingArea = new FSharpRef<FSharpOption<NSTrackingArea>>(null);
 
         /// <summary>
         /// A flipped view puts the origin at the top-left with y growing downward.
@@ -207,313 +208,12 @@ static public class EPView
                 return this;
             }
         }
-    }
 
-    /// <summary>
-    /// Same forwarding as EPNSView. Wheel events are not overridden here and keep NSScrollView's
-    /// own scrolling.
-    /// </summary>
-    [Serializable]
-    [CompilationMapping(SourceConstructFlags.ObjectType)]
-    public class EPScrollView : NSScrollView, EPView.IEPView
-    {
-        internal FSharpRef<bool> hitTestVisible;
-        internal FSharpRef<bool> dragsWindow;
-        internal FSharpRef<FSharpOption<CrossPlatformUI.Container<NSKey,NSImage>>> cpContainer;
-        internal FSharpRef<FSharpOption<CrossPlatformUI.Content<NSKey,NSImage>>> cpContent;
-        internal FSharpRef<FSharpOption<NSTrackingArea>> trackingArea;
-
-        public override bool IsFlipped
-        {
-            get { 
-                return true; 
-            }
-        }
-
-        public override void MouseUp(NSEvent ev)
-        {
-            if (EPView.EPViewInternalUtils.mouseUp(this, this.cpContainer.contents, ev))
-                base.MouseUp(ev);
-        }
-
-        public override void MouseDown(NSEvent ev)
-        {
-            if (EPView.EPViewInternalUtils.mouseDown(this, this.cpContainer.contents, ev))
-                base.MouseDown(ev);
-        }
-       
-        public override void MouseEntered(NSEvent ev)
-        {
-            if (EPView.EPViewInternalUtils.mouseEntered(this, this.cpContainer.contents, ev))
-                base.MouseEntered(ev);
-        }
-       
-        public override void MouseExited(NSEvent ev)
-        {
-            if (EPView.EPViewInternalUtils.mouseExited(this, this.cpContainer.contents, ev))
-                base.MouseExited(ev);
-        }
-       
-        public override void MouseMoved(NSEvent ev)
-        {
-            if (EPView.EPViewInternalUtils.mouseMoved(this, this.cpContainer.contents, ev))
-                base.MouseMoved(ev);
-        }
-       
-        public override void MouseDragged(NSEvent ev)
-        {
-            base.MouseDragged(ev);
-            if (EPView.EPViewInternalUtils.mouseDragged(this, cpContainer.contents, ev))
-                base.MouseDragged(ev);
-        }
-
-        public override NSView HitTest(CGPoint p)
-        {
-            if (this.hitTestVisible.contents)
-                return base.HitTest(p);
-            return null;
-        }
-
-        public override bool IsOpaque
-        {
-            get {
-                return false;
-            }
-        }
-
-        public override void UpdateTrackingAreas()
-        {
-            base.UpdateTrackingAreas();
-            EPView.EPViewInternalUtils.updateTrackingArea(this, cpContainer.contents, this.trackingArea);
-        }
-
-        public override bool AcceptsFirstMouse(NSEvent _arg1)
-        {
-            return true;
-        }
-
-        public override bool MouseDownCanMoveWindow
-        {
-            get {
-                return false;
-            }
-        }
-
-        public override CGRect Frame
-        {
-            set {
-                base.Frame = value;
-                var container = this.cpContainer.contents;
-                if (container != null)
-                {
-                    var c = container.Value;
-                    c.actualWidth.OnNext(value.Width);
-                    c.actualHeight.OnNext(value.Height);
-                }
-            }
-        }
-
-        Microsoft.FSharp.Core.FSharpOption<CrossPlatformUI.Container<NSKey,NSImage>>  EPView.IEPView.CPContainer
-        {
-            get {
-                return this.cpContainer.contents;
-            }
-            set {
-                this.cpContainer.contents = value;
-            }
-        }
-
-        Microsoft.FSharp.Core.FSharpOption<CrossPlatformUI.Content<NSKey,NSImage>>  EPView.IEPView.CPContent
-        {
-            get {
-                return this.cpContent.contents;
-            }
-            set {
-                this.cpContent.contents = value;
-            }
-        }
-
-        bool EPView.IEPView.HitTestVisible 
-        {
-            get {
-                return this.hitTestVisible.contents;
-            }
-            set {
-                this.hitTestVisible.contents = value;
-            }
-        }
-
-        bool EPView.IEPView.DragsWindow
-        {
-            get {
-                return this.dragsWindow.contents;
-            }
-            set {
-                this.dragsWindow.contents = value;
-            }
-        }
-
-        NSView EPView.IEPView.NSView 
-        {
-            get {
-                return this;
-            }
-        }
-    }
-
-    /// <summary>
-    /// Same forwarding as EPNSView, applied to a combo box.
-    /// </summary>
-    [Serializable]
-    [CompilationMapping(SourceConstructFlags.ObjectType)]
-    public class EPComboBox : NSComboBox, EPView.IEPView
-    {
-        internal FSharpRef<bool> hitTestVisible;
-        internal FSharpRef<bool> dragsWindow;
-        internal FSharpRef<FSharpOption<CrossPlatformUI.Container<NSKey,NSImage>>> cpContainer;
-        internal FSharpRef<FSharpOption<CrossPlatformUI.Content<NSKey,NSImage>>> cpContent;
-        internal FSharpRef<FSharpOption<NSTrackingArea>> trackingArea;
-
-        public override bool IsFlipped
-        {
-            get { 
-                return true; 
-            }
-        }
-
-        public override void MouseUp(NSEvent ev)
-        {
-            if (EPView.EPViewInternalUtils.mouseUp(this, this.cpContainer.contents, ev))
-                base.MouseUp(ev);
-        }
-
-        public override void MouseDown(NSEvent ev)
-        {
-            if (EPView.EPViewInternalUtils.mouseDown(this, this.cpContainer.contents, ev))
-                base.MouseDown(ev);
-        }
-       
-        public override void MouseEntered(NSEvent ev)
-        {
-            if (EPView.EPViewInternalUtils.mouseEntered(this, this.cpContainer.contents, ev))
-                base.MouseEntered(ev);
-        }
-       
-        public override void MouseExited(NSEvent ev)
-        {
-            if (EPView.EPViewInternalUtils.mouseExited(this, this.cpContainer.contents, ev))
-                base.MouseExited(ev);
-        }
-       
-        public override void MouseMoved(NSEvent ev)
-        {
-            if (EPView.EPViewInternalUtils.mouseMoved(this, this.cpContainer.contents, ev))
-                base.MouseMoved(ev);
-        }
-       
-        public override void MouseDragged(NSEvent ev)
-        {
-            base.MouseDragged(ev);
-            if (EPView.EPViewInternalUtils.mouseDragged(this, cpContainer.contents, ev))
-                base.MouseDragged(ev);
-        }
-
-        public override NSView HitTest(CGPoint p)
-        {
-            if (this.hitTestVisible.contents)
-                return base.HitTest(p);
-            return null;
-        }
-
-        public override bool IsOpaque
-        {
-            get {
-                return false;
-            }
-        }
-
-        public override void UpdateTrackingAreas()
-        {
-            base.UpdateTrackingAreas();
-            EPView.EPViewInternalUtils.updateTrackingArea(this, cpContainer.contents, this.trackingArea);
-        }
-
-        public override bool AcceptsFirstMouse(NSEvent _arg1)
-        {
-            return true;
-        }
-
-        public override bool MouseDownCanMoveWindow
-        {
-            get {
-                return false;
-            }
-        }
-
-        public override CGRect Frame
-        {
-            set {
-                base.Frame = value;
-                var container = this.cpContainer.contents;
-                if (container != null)
-                {
-                    var c = container.Value;
-                    c.actualWidth.OnNext(value.Width);
-                    c.actualHeight.OnNext(value.Height);
-                }
-            }
-        }
-
-        Microsoft.FSharp.Core.FSharpOption<CrossPlatformUI.Container<NSKey,NSImage>>  EPView.IEPView.CPContainer
-        {
-            get {
-                return this.cpContainer.contents;
-            }
-            set {
-                this.cpContainer.contents = value;
-            }
-        }
-
-        Microsoft.FSharp.Core.FSharpOption<CrossPlatformUI.Content<NSKey,NSImage>>  EPView.IEPView.CPContent
-        {
-            get {
-                return this.cpContent.contents;
-            }
-            set {
-                this.cpContent.contents = value;
-            }
-        }
-
-        bool EPView.IEPView.HitTestVisible 
-        {
-            get {
-                return this.hitTestVisible.contents;
-            }
-            set {
-                this.hitTestVisible.contents = value;
-            }
-        }
-
-        bool EPView.IEPView.DragsWindow
-        {
-            get {
-                return this.dragsWindow.contents;
-            }
-            set {
-                this.dragsWindow.contents = value;
-            }
-        }
-
-        NSView EPView.IEPView.NSView 
-        {
-            get {
-                return this;
-            }
-        }
+        void EPView.IEPView.SpecialDispose() => this.Dispose();
     }
 
     [CompilationMapping(SourceConstructFlags.Module)]
-    static public class EPViewInternalUtils
+    static public partial class EPViewInternalUtils
     {
         /// <summary>
         /// The MarkHandled closure shares the caller's ref cell, so a handler that invokes it sets
@@ -522,39 +222,6 @@ static public class EPView
         static internal CrossPlatformUI.MouseArgs makeMouseArgs(double x, double y, bool leftButtonPressed, FSharpRef<bool> handled)
         {
             return new CrossPlatformUI.MouseArgs(new CrossPlatformUI.Point(x, y), null, leftButtonPressed, new EPView.EPViewInternalUtils.MarkHandled(handled));
-        }
-
-        /// <summary>
-        /// Converts a window-space event location into view-local coordinates with y measured from
-        /// the top. For example, bounds at window (100, 50), frame height 200 and a click at window
-        /// (130, 80) give x = 30 and y = 200 - 30 = 170. The button mask must equal exactly 1, so
-        /// left plus right (3) counts as not pressed.
-        /// </summary>
-        static public CrossPlatformUI.MouseArgs evToArgs(NSView _this, FSharpRef<bool> handled, NSEvent ev)
-        {
-            var boundsInScreen = _this.ConvertRectToView(_this.Bounds, null);
-            return makeMouseArgs((double)(ev.LocationInWindow.X - boundsInScreen.X), (double)(_this.Frame.Height - (ev.LocationInWindow.Y - boundsInScreen.Y)), (int)AppKit.NSEvent.CurrentPressedMouseButtons == 1, handled);
-        }
-
-        /// <summary>
-        /// Drags are published on the same mouseMove subject as plain moves.
-        /// </summary>
-        static public bool mouseDragged(NSView _this, FSharpOption<CrossPlatformUI.Container<NSKey,NSImage>> cpContainer, NSEvent ev)
-        {
-            FSharpRef<bool> handled = new FSharpRef<bool>(false);
-            if (cpContainer != null)
-            {
-                var c = cpContainer.Value;
-                // only send when the mouse is still in the view
-                if (c.mouseMove.HasObservers && _this.Bounds.Contains(_this.ConvertPointFromView(ev.LocationInWindow, null)))
-                {
-                    // Event args are built only when someone is subscribed and the pointer is
-                    // still inside the bounds, with the window point first converted into this
-                    // view's coordinates. Drags outside the bounds are dropped.
-                    c.mouseMove.OnNext(evToArgs(_this, handled, ev));
-                }
-            }
-            return false;
         }
 
         /// <summary>
@@ -579,51 +246,6 @@ static public class EPView
                 this.handled.contents = true;
                 return null;
             }
-        }
-    }
-
-    /// <summary>
-    /// Is used internally to enable standard code to execute and provides 
-    /// functionality required by Cross Platform UI.
-    /// </summary>
-    [CompilationMapping(SourceConstructFlags.ObjectType)]
-    public interface IEPView
-    {
-        /// <summary>
-        /// None (null) means the view has no cross-platform container, and then size changes are
-        /// not published.
-        /// </summary>
-        FSharpOption<CrossPlatformUI.Container<NSKey,NSImage>> CPContainer
-        {
-            get;
-            set;
-        }
-
-        FSharpOption<CrossPlatformUI.Content<NSKey,NSImage>> CPContent
-        {
-            get;
-            set;
-        }
-
-        bool HitTestVisible
-        {
-            get;
-            set;
-        }
-
-        bool DragsWindow
-        { 
-            get ;
-            set;
-        }
-
-        /// <summary>
-        /// Returns the instance itself, so F# code can reach the NSView API of any of the three
-        /// view types through this interface.
-        /// </summary>
-        NSView NSView
-        {
-            get;
         }
     }
 }

@@ -2,26 +2,32 @@ using System;
 using System.Collections.Generic;
 using AppKit;
 using CoreGraphics;
-using CrossPlatformUI;
+using static CrossPlatformUI;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Core;
 using ObjCRuntime;
+using System.Runtime.InteropServices;
 
 public static partial class EPView
 {
+    /// <summary>
+    /// The 0–255 channels become 0–1 components, as in NativeUI.absColToGCColor.
+    /// </summary>
+    public static NSColor CPColorToNSColor(Color c) => NSColor.FromRgba(new NFloat(c.R / 255.0), new NFloat(c.G / 255.0), new NFloat(c.B / 255.0), new NFloat(c.A / 255.0));
+
     public class EPBareView : NSView, IEPView
     {
         /// <summary>
         /// Shared mutable cells. The IEPView setters write contents, so every holder of the same
         /// ref sees the change.
         /// </summary>
-        internal FSharpRef<bool> hitTestVisible;
-        internal FSharpRef<bool> dragsWindow;
+        internal FSharpRef<bool> hitTestVisible = new FSharpRef<bool>(true);
+        internal FSharpRef<bool> dragsWindow = new FSharpRef<bool>(false);
 
-        internal FSharpRef<FSharpOption<Container<NSKey, NSImage>>> cpContainer;
-        internal FSharpRef<FSharpOption<Content<NSKey, NSImage>>> cpContent;
+        internal FSharpRef<FSharpOption<Container<NSKey, NSImage>>> cpContainer = new FSharpRef<FSharpOption<Container<NSKey, NSImage>>>(null);
+        internal FSharpRef<FSharpOption<Content<NSKey, NSImage>>> cpContent = new FSharpRef<FSharpOption<Content<NSKey, NSImage>>>(null);
 
-        internal FSharpRef<FSharpOption<NSTrackingArea>> trackingArea;
+        internal FSharpRef<FSharpOption<NSTrackingArea>> trackingArea = new FSharpRef<FSharpOption<NSTrackingArea>>(null);
 
         /// <summary>
         /// Top-left origin with y growing downward. The conversion in evToArgs relies on this.
@@ -143,17 +149,32 @@ public static partial class EPView
         /// Disposes the managed wrapper of this native view.
         /// </summary>
         void IEPView.SpecialDispose() => this.Dispose();
+
+        /// <summary>
+        /// Adds the child above the subviews already there.
+        /// </summary>
+        public void AddChildOnTop(NSView child) => new CrossPlatformToNativeUI.NativeUI.SubviewAdder(this).Invoke(child);
+
+        /// <summary>
+        /// Rounds the corners by half the width, so a square view shows as a circle.
+        /// </summary>
+        public void drawEllipse(FSharpOption<double> width) => new CrossPlatformToNativeUI.NativeUI.HalfCornerRadiusSetter(this).Invoke(width);
+
+        /// <summary>
+        /// The value of a Rectangle content is the corner radius of its view.
+        /// </summary>
+        public void setColor(double cornerRadius) => new CrossPlatformToNativeUI.NativeUI.CornerRadiusSetter(this).Invoke(cornerRadius);
     }
 
     public class EPScrollView : NSScrollView, IEPView
     {
-        internal FSharpRef<bool> hitTestVisible;
-        internal FSharpRef<bool> dragsWindow;
+        internal FSharpRef<bool> hitTestVisible = new FSharpRef<bool>(true);
+        internal FSharpRef<bool> dragsWindow = new FSharpRef<bool>(false);
 
-        internal FSharpRef<FSharpOption<Container<NSKey, NSImage>>> cpContainer;
-        internal FSharpRef<FSharpOption<Content<NSKey, NSImage>>> cpContent;
+        internal FSharpRef<FSharpOption<Container<NSKey, NSImage>>> cpContainer = new FSharpRef<FSharpOption<Container<NSKey, NSImage>>>(null);
+        internal FSharpRef<FSharpOption<Content<NSKey, NSImage>>> cpContent = new FSharpRef<FSharpOption<Content<NSKey, NSImage>>>(null);
 
-        internal FSharpRef<FSharpOption<NSTrackingArea>> trackingArea;
+        internal FSharpRef<FSharpOption<NSTrackingArea>> trackingArea = new FSharpRef<FSharpOption<NSTrackingArea>>(null);
 
         public override bool IsFlipped => true;
 
@@ -243,13 +264,13 @@ public static partial class EPView
 
     public class EPComboBox : NSComboBox, IEPView
     {
-        internal FSharpRef<bool> hitTestVisible;
-        internal FSharpRef<bool> dragsWindow;
+        internal FSharpRef<bool> hitTestVisible = new FSharpRef<bool>(true);
+        internal FSharpRef<bool> dragsWindow = new FSharpRef<bool>(false);
 
-        internal FSharpRef<FSharpOption<Container<NSKey, NSImage>>> cpContainer;
-        internal FSharpRef<FSharpOption<Content<NSKey, NSImage>>> cpContent;
+        internal FSharpRef<FSharpOption<Container<NSKey, NSImage>>> cpContainer = new FSharpRef<FSharpOption<Container<NSKey, NSImage>>>(null);
+        internal FSharpRef<FSharpOption<Content<NSKey, NSImage>>> cpContent = new FSharpRef<FSharpOption<Content<NSKey, NSImage>>>(null);
 
-        internal FSharpRef<FSharpOption<NSTrackingArea>> trackingArea;
+        internal FSharpRef<FSharpOption<NSTrackingArea>> trackingArea = new FSharpRef<FSharpOption<NSTrackingArea>>(null);
 
         public override bool IsFlipped => true;
 
@@ -434,9 +455,9 @@ public static partial class EPView
             {
                 var container = cpContainer.Value;
 
-                // No args are built unless mouseMove has observers and the event location lies
-                // within Bounds.
-                if (container.mouseMove.HasObservers && @this.Bounds.Contains(ev.LocationInWindow))
+                // No args are built unless mouseMove has observers and the event location, converted
+                // into this view's coordinates, lies within Bounds.
+                if (container.mouseMove.HasObservers && @this.Bounds.Contains(@this.ConvertPointFromView(ev.LocationInWindow, null)))
                 {
                     var args = evToArgs(@this, handled, ev);
 
@@ -451,6 +472,70 @@ public static partial class EPView
 
             // Always returns false, so the callers never forward the drag to base a second time.
             return false;
+        }
+
+        public static void viewDidMoveToSuperview(FSharpOption<Container<NSKey, NSImage>> cpContainer)
+        {
+            // The container learns that its native view has been placed in (or taken out of) a
+            // view hierarchy.
+            if (cpContainer != null)
+                cpContainer.Value.loaded.OnNext(null);
+        }
+
+        /// <summary>
+        /// Pushes the event to the container's subject. The result is true, so the caller passes the
+        /// event on to base, unless a subscriber marked it handled.
+        /// </summary>
+        internal static bool raise(NSView @this, FSharpOption<Container<NSKey, NSImage>> cpContainer, NSEvent ev, Func<Container<NSKey, NSImage>, System.Reactive.Subjects.Subject<MouseArgs>> subject)
+        {
+            var handled = new FSharpRef<bool>(false);
+            if (cpContainer != null)
+                subject(cpContainer.Value).OnNext(evToArgs(@this, handled, ev));
+            return !handled.contents;
+        }
+
+        public static bool mouseDown(NSView @this, FSharpOption<Container<NSKey, NSImage>> cpContainer, NSEvent ev) => raise(@this, cpContainer, ev, c => c.mouseDown);
+
+        public static bool mouseUp(NSView @this, FSharpOption<Container<NSKey, NSImage>> cpContainer, NSEvent ev) => raise(@this, cpContainer, ev, c => c.mouseUp);
+
+        public static bool mouseEntered(NSView @this, FSharpOption<Container<NSKey, NSImage>> cpContainer, NSEvent ev) => raise(@this, cpContainer, ev, c => c.mouseEnter);
+
+        public static bool mouseExited(NSView @this, FSharpOption<Container<NSKey, NSImage>> cpContainer, NSEvent ev) => raise(@this, cpContainer, ev, c => c.mouseLeave);
+
+        /// <summary>
+        /// As in mouseDragged, a tablet point reaches stylusMove before mouseMove.
+        /// </summary>
+        public static bool mouseMoved(NSView @this, FSharpOption<Container<NSKey, NSImage>> cpContainer, NSEvent ev)
+        {
+            var handled = new FSharpRef<bool>(false);
+            if (cpContainer != null)
+            {
+                var args = evToArgs(@this, handled, ev);
+                if (args.pressure != null)
+                    cpContainer.Value.stylusMove.OnNext(args);
+                cpContainer.Value.mouseMove.OnNext(args);
+            }
+            return !handled.contents;
+        }
+
+        public static bool scrollWheel(NSView @this, FSharpOption<Container<NSKey, NSImage>> cpContainer, NSEvent ev)
+        {
+            if (cpContainer != null)
+                cpContainer.Value.mouseWheel.OnNext((double)ev.ScrollingDeltaY);
+            return true;
+        }
+
+        /// <summary>
+        /// Replaces the view's tracking area with one over its visible rect, so it gets entered,
+        /// exited and moved events.
+        /// </summary>
+        public static void updateTrackingArea(NSView @this, FSharpOption<Container<NSKey, NSImage>> cpContainer, FSharpRef<FSharpOption<NSTrackingArea>> trackingArea)
+        {
+            if (trackingArea.contents != null)
+                @this.RemoveTrackingArea(trackingArea.contents.Value);
+            var area = new NSTrackingArea(@this.Bounds, NSTrackingAreaOptions.MouseEnteredAndExited | NSTrackingAreaOptions.MouseMoved | NSTrackingAreaOptions.ActiveAlways | NSTrackingAreaOptions.InVisibleRect, @this, null);
+            @this.AddTrackingArea(area);
+            trackingArea.contents = FSharpOption<NSTrackingArea>.Some(area);
         }
 
         internal sealed class MarkHandledFunc : FSharpFunc<Unit, Unit>

@@ -51,14 +51,14 @@ namespace InkWindow
                 = makeCursor(NSColor.FromRgba(1.0f, 0.0f, 0.0f, 0.8f), NSColor.FromRgba(1.0f, 1.0f, 1.0f, 0.4f));
 
             /// <summary>
-            /// Pencil, Highlighter and Eraser get a cursor; BrushMode and any other case give None
+            /// Pen, Highlighter and Eraser get a cursor; Cursor and any other case give None
             /// (null).
             /// </summary>
             public static FSharpOption<NSCursor> brushModeToCursor(ViewModel.BrushMode _arg1)
             {
-                if (_arg1.IsBrushMode)
+                if (_arg1.IsCursor)
                     return null;
-                else if (_arg1.IsPencil)
+                else if (_arg1.IsPen)
                     return FSharpOption<NSCursor>.Some(pencil);
                 else if (_arg1.IsHighlighter)
                     return FSharpOption<NSCursor>.Some(highlighter);

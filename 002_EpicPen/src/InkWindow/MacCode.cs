@@ -8,10 +8,12 @@ using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using AppKit;
 using CoreGraphics;
-using CrossPlatformToNativeUI;
+using static CrossPlatformToNativeUI;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
+using CoreAnimation;
+using Foundation;
 using Point = CrossPlatformUI.Point;
 using Color = CrossPlatformUI.Color;
 using StylusPoint = CrossPlatformUI.StylusPoint;
@@ -89,7 +91,7 @@ namespace InkWindow
                 new BehaviorSubject<double>(0.0),
                 disposeAll);
 
-            EPView.ok cutout = new CutoutView(container, cutoutController);
+            EPView.EPBareView cutout = new CutoutView(container, cutoutController);
             dispList.contents = FSharpList<IDisposable>.Cons(cutout, dispList.contents);
 
             FSharpFunc<Unit, Unit> invalidate = FuncConvert.FromAction<Unit>(_ => cutout.NeedsDisplay = true);
@@ -121,7 +123,7 @@ namespace InkWindow
         /// Cursor changes are sent to the main thread. Nothing is set while no cursor has been
         /// chosen (None).
         /// </summary>
-        internal static void setCursorOnMainThread(EPView.ok inkCanvasView, FSharpRef<FSharpOption<NSCursor>> currentCursor)
+        internal static void setCursorOnMainThread(EPView.EPBareView inkCanvasView, FSharpRef<FSharpOption<NSCursor>> currentCursor)
         {
             inkCanvasView.BeginInvokeOnMainThread(() =>
             {
@@ -153,9 +155,9 @@ namespace InkWindow
 
             // nativeInkCanvas holds two views: inkCanvasView for finished strokes, and the preview
             // view added after it, which shows the stroke being drawn.
-            var inkCanvasView = new EPView.ok();
+            var inkCanvasView = new EPView.EPBareView();
             var inkCanvasViewPreview = new InkStrokeView();
-            var nativeInkCanvas = new EPView.ok();
+            var nativeInkCanvas = new EPView.EPBareView();
 
             dispList.contents = FSharpList<IDisposable>.Cons(inkCanvasView, dispList.contents);
             dispList.contents = FSharpList<IDisposable>.Cons(inkCanvasViewPreview, dispList.contents);
@@ -317,6 +319,8 @@ namespace InkWindow
                     addFadingStrokeView(inkCanvasView, fadingInkCanvasViews, stroke, null);
                 foreach (var sv in inkCanvasView.Subviews.Cast<InkStrokeView>())
                     sv.Redraw();
+                // Listeners learn that the strokes were replaced.
+                propertyChanged.OnNext(null);
             });
 
             var mouseDownSubs = container.mouseDown.Subscribe(refreshCursor);
@@ -329,7 +333,7 @@ namespace InkWindow
                 var previous = pair.Item1;
                 var current = pair.Item2;
 
-                if (!currentEditingMode.IsEraser)
+                if (!currentEditingMode.IsEraseByStroke)
                     return;
 
                 // When both events are mid-drag, the line between them is split into points spaced
@@ -374,7 +378,7 @@ namespace InkWindow
             FSharpFunc<EpicPen.InkWindow.InkCursor, Unit> setCursor = FuncConvert.FromAction<EpicPen.InkWindow.InkCursor>(cursor =>
             {
                 FSharpOption<NSCursor> newCursor;
-                if (cursor.IsInk)
+                if (cursor.IsPencil)
                     newCursor = FSharpOption<NSCursor>.Some(Cursors.pencil);
                 else if (cursor.IsHighlighter)
                     newCursor = FSharpOption<NSCursor>.Some(Cursors.highlighter);
@@ -563,7 +567,7 @@ namespace InkWindow
             public override bool Equals(object obj) => obj is NativeInkStroke obj2 && Equals(obj2);
         }
 
-        public class InkStrokeView : EPView.ok
+        public class InkStrokeView : EPView.EPBareView
         {
             internal FSharpOption<NativeInkStroke> stroke;
 
@@ -641,6 +645,27 @@ namespace InkWindow
             {
                 this.point = point;
             }
+
+            /// <summary>
+            /// The stroke is hit when the point lies within half its thickness of one of its
+            /// segments (or of its only point).
+            /// </summary>
+            public override FSharpOption<NativeInkStroke> Invoke(NativeInkStroke stroke)
+            {
+                var pts = stroke.points.Select(p => p.Item1).ToList();
+                for (int i = 0; i < pts.Count; i++)
+                {
+                    Point a = pts[i];
+                    Point b = pts[Math.Min(i + 1, pts.Count - 1)];
+                    double dx = b.X - a.X, dy = b.Y - a.Y;
+                    double lengthSquared = dx * dx + dy * dy;
+                    double t = lengthSquared == 0.0 ? 0.0 : Math.Max(0.0, Math.Min(1.0, ((point.X - a.X) * dx + (point.Y - a.Y) * dy) / lengthSquared));
+                    double ex = point.X - (a.X + t * dx), ey = point.Y - (a.Y + t * dy);
+                    if (Math.Sqrt(ex * ex + ey * ey) <= stroke.thickness / 2.0)
+                        return FSharpOption<NativeInkStroke>.Some(stroke);
+                }
+                return null;
+            }
         }
 
         internal sealed partial class IsHitStrokeView : FSharpFunc<InkStrokeView, bool>
@@ -651,15 +676,95 @@ namespace InkWindow
             {
                 this.hitLines = hitLines;
             }
+
+            public override bool Invoke(InkStrokeView view) => view.Stroke != null && ListModule.Contains(view.Stroke.Value, hitLines);
         }
 
         internal sealed partial class GetStrokes : FSharpFunc<Unit, EpicPen.InkCanvas.Stroke[]>
         {
-            public EPView.ok inkCanvasView;
+            public EPView.EPBareView inkCanvasView;
 
-            internal GetStrokes(EPView.ok inkCanvasView)
+            internal GetStrokes(EPView.EPBareView inkCanvasView)
             {
                 this.inkCanvasView = inkCanvasView;
+            }
+
+            /// <summary>
+            /// The strokes of the stroke views, back in the form they were loaded in.
+            /// </summary>
+            public override EpicPen.InkCanvas.Stroke[] Invoke(Unit unitVar)
+            {
+                return inkCanvasView.Subviews.Cast<InkStrokeView>()
+                    .Where(view => view.Stroke != null)
+                    .Select(view => view.Stroke.Value)
+                    .Select(stroke => new EpicPen.InkCanvas.Stroke(
+                        stroke.points.Select(p => new EpicPen.InkCanvas.StrokePoint(p.Item1, p.Item2)).ToArray(),
+                        stroke.thickness,
+                        stroke.cpColor,
+                        stroke.isHighlighter))
+                    .ToArray();
+            }
+        }
+
+        /// <summary>
+        /// Shows the stroke in a new view over the whole canvas. With a fade (delay, duration) the
+        /// view fades out once the delay has passed and is then removed; it is kept in fadingViews
+        /// until then, so clearFadingStrokes can take it away early.
+        /// </summary>
+        internal static void addFadingStrokeView(EPView.EPBareView inkCanvasView, FSharpRef<FSharpList<InkStrokeView>> fadingViews, NativeInkStroke stroke, FSharpOption<Tuple<TimeSpan, TimeSpan>> fade)
+        {
+            var view = new InkStrokeView();
+            view.WantsLayer = true;
+            view.Frame = inkCanvasView.Bounds;
+            view.Stroke = FSharpOption<NativeInkStroke>.Some(stroke);
+            inkCanvasView.AddSubview(view);
+            view.Redraw();
+            if (fade != null)
+            {
+                fadingViews.contents = FSharpList<InkStrokeView>.Cons(view, fadingViews.contents);
+                var fadeOut = CABasicAnimation.FromKeyPath("opacity");
+                fadeOut.From = NSNumber.FromFloat(view.Layer.Opacity);
+                fadeOut.To = NSNumber.FromFloat(0f);
+                fadeOut.BeginTime = CAAnimation.CurrentMediaTime() + fade.Value.Item1.TotalSeconds;
+                fadeOut.Duration = fade.Value.Item2.TotalSeconds;
+                fadeOut.AnimationStopped += (sender, e) =>
+                {
+                    if (e.Finished && view.Handle != ObjCRuntime.NativeHandle.Zero)
+                    {
+                        view.RemoveFromSuperview();
+                        DisposeUtils.DisposeEx(view);
+                    }
+                };
+                view.Layer.AddAnimation(fadeOut, "fade");
+            }
+        }
+
+        internal static void addStandardStrokeView(EPView.EPBareView inkCanvasView, FSharpRef<FSharpList<InkStrokeView>> fadingViews, EpicPen.InkCanvas.Stroke stroke, FSharpOption<Tuple<TimeSpan, TimeSpan>> fade)
+        {
+            addFadingStrokeView(inkCanvasView, fadingViews, StandardInkStrokeToNativeInkStroke(stroke), fade);
+        }
+
+        /// <summary>
+        /// Dims the whole view with the controller's colour except the inner rectangle, which stays
+        /// clear.
+        /// </summary>
+        public class CutoutView : EPView.EPBareView
+        {
+            internal EpicPen.InkWindow.CutoutController controller;
+
+            public CutoutView(CrossPlatformUI.Container<NSKey, NSImage> container, EpicPen.InkWindow.CutoutController controller)
+            {
+                this.controller = controller;
+            }
+
+            public override void DrawRect(CGRect dirtyRect)
+            {
+                CGContext ctx = NSGraphicsContext.CurrentContext.CGContext;
+                ctx.SaveState();
+                ctx.SetFillColor(EPView.CPColorToNSColor(controller.color.Value).CGColor);
+                ctx.FillRect(Bounds);
+                ctx.ClearRect(new CGRect(controller.innerRectX.Value, controller.innerRectY.Value, controller.innerRectWidth.Value, controller.innerRectHeight.Value));
+                ctx.RestoreState();
             }
         }
 
