@@ -5,12 +5,13 @@ using System.Collections.Generic;
 using Microsoft.FSharp.Core;
 using Microsoft.FSharp.Collections;
 using EpicPen.InkCanvas;
-using EpicPen.InkWindow;
-using CrossPlatformUI;
+using static EpicPen.InkWindow;
+using static CrossPlatformUI;
 using ViewModel;
 using EpicPenCommonUtils;
 using FSharp.Control.Reactive;
 using Color = CrossPlatformUI.Color;
+using Utils = EpicPenCommonUtils.Utils;
 
 public static class InkSurface
 {
@@ -102,7 +103,7 @@ public static class InkSurface
 
         addToDispList.Invoke(
             Utils.subscribeOnThread(
-                FSharpFunc<ViewModel.Color, Unit>.FromConverter(_arg1 => inkCanvasStandard.SetColor.Invoke(UIUtils.vmColToAbsCol(_arg1))),
+                FSharpFunc<ViewModel.Color, Unit>.FromConverter(_arg1 => inkCanvasStandard.SetColor.Invoke(ViewModel.Utils.VMColorToCPColor(_arg1))),
                 toolsViewModel.CurrentColor
             )
         );
