@@ -859,6 +859,23 @@ public static partial class ShapesSurface
   }
 
   /// <summary>
+  /// The two barb ends of an arrow head at tip: the direction back to start, turned by +30° and
+  /// -30°, with a length that grows with the pen width. A zero-length arrow folds both barbs onto
+  /// the tip.
+  /// </summary>
+  internal static Tuple<CrossPlatformUI.Point, CrossPlatformUI.Point> kb(CrossPlatformUI.Point start, CrossPlatformUI.Point tip, ViewModel.PenSize penSize)
+  {
+    double dx = start.X - tip.X;
+    double dy = start.Y - tip.Y;
+    double length = Math.Sqrt(dx * dx + dy * dy);
+    double scale = length > 0.0 ? (EpicPen.Core.penSizeToFloat.Invoke(penSize) * 3.0 + 10.0) / length : 0.0;
+    CrossPlatformUI.Point back = new CrossPlatformUI.Point(dx * scale, dy * scale);
+    CrossPlatformUI.Point barb1 = ShapesSurface.rotateBy(Math.PI / 6.0).Invoke(back);
+    CrossPlatformUI.Point barb2 = ShapesSurface.rotateBy(-Math.PI / 6.0).Invoke(back);
+    return new Tuple<CrossPlatformUI.Point, CrossPlatformUI.Point>(new CrossPlatformUI.Point(tip.X + barb1.X, tip.Y + barb1.Y), new CrossPlatformUI.Point(tip.X + barb2.X, tip.Y + barb2.Y));
+  }
+
+  /// <summary>
   /// This updates the preview for the current mode during a drag. It only pushes new values into
   /// the subjects the preview shapes are bound to.
   /// </summary>
@@ -1096,12 +1113,12 @@ public static partial class ShapesSurface
       this.arrowHeadStroke2 = arrowHeadStroke2;
     }
     /// <summary>
-    /// kd turns the view model colour into a platform colour once, and that one value goes to all
+    /// VMColorToCPColor turns the view model colour into a platform colour once, and that one value goes to all
     /// five strokes.
     /// </summary>
     public override Unit Invoke(ViewModel.Color color1)
     {
-      CrossPlatformUI.Color color2 = ShapesSurface.kd(color1);
+      CrossPlatformUI.Color color2 = ViewModel.Utils.VMColorToCPColor(color1);
       this.lineStroke.color.OnNext(color2);
       this.arrowHeadStroke1.color.OnNext(color2);
       this.arrowHeadStroke2.color.OnNext(color2);
