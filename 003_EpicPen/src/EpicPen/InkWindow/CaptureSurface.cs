@@ -8,8 +8,9 @@ using Microsoft.FSharp.Core;
 using Microsoft.FSharp.Collections;
 using static CrossPlatformUI;
 
-namespace EpicPen.InkWindow
+namespace EpicPen
 {
+    public static partial class InkWindow {
     public static partial class CaptureSurface
 	{
 		private const int ScreenshotBrushModeTag = 9;
@@ -336,6 +337,63 @@ namespace EpicPen.InkWindow
 		/// </summary>
 		internal static IObservable<Tuple<string, FSharpOption<string>>> localizedText(BehaviorSubject<ViewModel.Lang> lang, FSharpList<Tuple<ViewModel.Lang, string>> str, string hotKeyStr) =>
 			global::FSharp.Control.Reactive.ObservableModule.map<FSharpFunc<FSharpList<Tuple<ViewModel.Lang, string>>, string>, Tuple<string, FSharpOption<string>>>(new LocalizedTextFunc(str), UIUtils.langMap(lang));
+
+        /// <summary>
+        /// The rect spanned by two corner points, whichever way they lie.
+        /// </summary>
+        internal static FRect pointsToFRect(Point a, Point b) =>
+            new FRect(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), Math.Abs(a.X - b.X), Math.Abs(a.Y - b.Y));
+
+        internal static EpicPen.InkWindow.Rect frectToRect(FRect r) =>
+            new EpicPen.InkWindow.Rect((int)Math.Round(r.x), (int)Math.Round(r.y), (int)Math.Round(r.width), (int)Math.Round(r.height));
+
+        /// <summary>
+        /// UI units to scaled units, as scaleRect does for a rect.
+        /// </summary>
+        internal static Point scalePoint(double scale, Point p) => new Point(p.X * scale, p.Y * scale);
+
+        /// <summary>
+        /// Draws one selection outline around captureRect, or hides it when there is none. An
+        /// outline whose flag is set lies one pixel further out.
+        /// </summary>
+        internal static void applySelectionRectangle<Keys>(Window<Keys> window, FSharpOption<EpicPen.InkWindow.Rect> captureRect, StrokeProperties stroke, Tuple<BehaviorSubject<Point>, BehaviorSubject<Point>> points, bool outer)
+        {
+            if (captureRect == null)
+                stroke.visible.OnNext(false);
+            else
+                CaptureSurface.updateSelectionRectangle<Keys>(window, captureRect, stroke, points.Item2, points.Item1, outer ? 1 : 0, null);
+        }
+
+        /// <summary>
+        /// Keeps an outline one pixel wide at every UI scale.
+        /// </summary>
+        internal static void scaleSelectionRectangle(double scale, StrokeProperties stroke, BehaviorSubject<Point> p1, BehaviorSubject<Point> p2, bool outer)
+        {
+            stroke.thickness.OnNext(1.0 / scale);
+        }
+
+        internal static void completeSelectionWith<Keys, NativeBitmapImage>(Container<Keys, NativeBitmapImage> captureButtonsRevealGrid, BehaviorSubject<bool> rectDragable, FSharpRef<FSharpOption<EpicPen.InkWindow.Rect>> currentRect, FSharpFunc<Tuple<Point, Point>, FSharpOption<EpicPen.InkWindow.Rect>> pointsToCaptureRect, FSharpOption<Tuple<Point, Point>> rect, bool shouldShowButtonsInsideRect) =>
+            CaptureSurface.completeSelection<Keys, NativeBitmapImage>(captureButtonsRevealGrid, rectDragable, currentRect, pointsToCaptureRect, shouldShowButtonsInsideRect, rect, null);
+
+        /// <summary>
+        /// The FRect order after x: y, width, then height.
+        /// </summary>
+        internal static int compareFields(FRect a, FRect b, Unit unitVar) => CaptureSurface.compareFieldsWith(LanguagePrimitives.GenericComparer, a, b, null);
+
+        internal static int compareFieldsWith(IComparer comp, FRect a, FRect b, Unit unitVar)
+        {
+            int result = compareFloat(comp, a._y, b._y);
+            if (result != 0)
+                return result;
+            result = compareFloat(comp, a._width, b._width);
+            return result != 0 ? result : compareFloat(comp, a._height, b._height);
+        }
+
+        /// <summary>
+        /// NaN equals NaN here, matching the hash.
+        /// </summary>
+        internal static bool equalsFields(FRect a, FRect b, Unit unitVar) =>
+            a._x.Equals(b._x) && a._y.Equals(b._y) && a._width.Equals(b._width) && a._height.Equals(b._height);
 
         /// <summary>
         /// Rectangle with double coordinates in the F# record style. Equality and hashing are
@@ -1011,7 +1069,7 @@ namespace EpicPen.InkWindow
 					showInsideRect = rect.y - captureButtonsGrid.height.Value.Value < 0.0;
 				}
 
-				if (state.Tag == EpicPen.MouseUtils.DragState.Tags.Start)
+				if (state.Tag == EpicPen.MouseUtils.DragState.Tags.DragStart)
 				{
 					Utils.trace("CaptureSurface.DragState.Start");
 					// A new drag clears closing, so cancel can work again after a previous cancel.
@@ -1031,7 +1089,7 @@ namespace EpicPen.InkWindow
 					return null;
 				}
 
-				if (state.Tag == EpicPen.MouseUtils.DragState.Tags.End)
+				if (state.Tag == EpicPen.MouseUtils.DragState.Tags.DragEnd)
 				{
 					Utils.trace("CaptureSurface.DragState.End");
 					// dragInProgress is cleared 10 ms later, on the UI thread. Until then, a
@@ -1109,6 +1167,15 @@ namespace EpicPen.InkWindow
 			{
 				this.str = str;
 			}
+
+			/// <summary>
+			/// The hot-key text of localizedText is not handed to this closure, so the second
+			/// item is always None.
+			/// </summary>
+			public override Tuple<string, FSharpOption<string>> Invoke(FSharpFunc<FSharpList<Tuple<ViewModel.Lang, string>>, string> pick)
+			{
+				return new Tuple<string, FSharpOption<string>>(pick.Invoke(str), null);
+			}
 		}
 
 		internal sealed partial class ScaleRectFunc : FSharpFunc<FRect, FRect>
@@ -1118,6 +1185,11 @@ namespace EpicPen.InkWindow
 			internal ScaleRectFunc(double scale)
 			{
 				this.scale = scale;
+			}
+
+			public override FRect Invoke(FRect r)
+			{
+				return new FRect(r.x * scale, r.y * scale, r.width * scale, r.height * scale);
 			}
 		}
 
@@ -1129,7 +1201,17 @@ namespace EpicPen.InkWindow
 			{
 				this.amount = amount;
 			}
+
+			/// <summary>
+			/// Moves the top-left corner out by amount and grows the size by the same amount, so
+			/// the bottom-right corner stays where it is. A negative amount shrinks the rect.
+			/// </summary>
+			public override FRect Invoke(FRect r)
+			{
+				return new FRect(r.x - amount, r.y - amount, r.width + amount, r.height + amount);
+			}
 		}
 
     }
+}
 }
