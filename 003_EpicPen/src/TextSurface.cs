@@ -1,4 +1,4 @@
-using EpicPen.InkWindow;
+using static EpicPen.InkWindow;
 using FSharp.Control.Reactive;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Core;
@@ -171,6 +171,58 @@ public static partial class TextSurface
 	}
 
 	/// <summary>
+	/// Commits the live text where it stands: the text box lies at (400, 400 - vertical offset)
+	/// inside the live grid, so the item gets that point in surface coordinates, with the current
+	/// pen size and colour. The box is then emptied and all items, newest first, become one undo
+	/// state.
+	/// </summary>
+	static void liveTextBoxHasLostFocusImpl<Keys, NativeBitmapImage>(
+		BehaviorSubject<ViewModel.Color> penColor,
+		FSharpFunc<TextItem[], Unit> addNewUndoState,
+		FSharpRef<FSharpList<Tuple<TextItem, CrossPlatformUI.Content<Keys, NativeBitmapImage>>>> textItems,
+		BehaviorSubject<ViewModel.PenSize> penSize,
+		BehaviorSubject<double> liveTextGridVerticalOffset,
+		CrossPlatformUI.TextBox liveTextTextBox,
+		CrossPlatformUI.Container<Keys, NativeBitmapImage> liveTextGrid,
+		BehaviorSubject<CrossPlatformUI.Content<Keys, NativeBitmapImage>[]> commitContents,
+		Unit unitVar0)
+	{
+		var gridMargin = liveTextGrid.margin.Value;
+		var item = new TextItem(liveTextTextBox.text.Value, penSize.Value,
+			new CrossPlatformUI.Point(gridMargin.Item1 + 400.0, gridMargin.Item2 + 400.0 - liveTextGridVerticalOffset.Value),
+			ViewModel.Utils.VMColorToCPColor(penColor.Value));
+		var element = textItemToUIElement<Keys, NativeBitmapImage>(item);
+		CrossPlatformUI.addChild<Keys, NativeBitmapImage>(commitContents, element);
+		textItems.contents = FSharpList<Tuple<TextItem, CrossPlatformUI.Content<Keys, NativeBitmapImage>>>.Cons(new Tuple<TextItem, CrossPlatformUI.Content<Keys, NativeBitmapImage>>(item, element), textItems.contents);
+		liveTextTextBox.text.OnNext("");
+		addNewUndoState.Invoke((
+			from pair in textItems.contents
+			select pair.Item1
+		).ToArray());
+	}
+
+	/// <summary>
+	/// The text box and text block containers.
+	/// </summary>
+	static CrossPlatformUI.Container<Keys, NativeBitmapImage> createNewContainerTB<Keys, NativeBitmapImage>() =>
+		CrossPlatformUI.createNewContainerAlt<Keys, NativeBitmapImage>();
+
+	/// <summary>
+	/// The carat blinks while it is shown: half a second fading out, half a second fading in.
+	/// </summary>
+	static readonly FSharpList<Tuple<double, double, double>> caratBlink =
+		ListModule.OfArray(new[] { Tuple.Create(0.5, 1.0, 0.0), Tuple.Create(0.5, 0.0, 1.0) });
+
+	static void setTextCaratVisible<Keys, NativeBitmapImage>(CrossPlatformUI.Container<Keys, NativeBitmapImage> carat, bool visible)
+	{
+		carat.visible.OnNext(visible);
+		if (visible)
+		{
+			animateCarat(carat, caratBlink, caratBlink);
+		}
+	}
+
+	/// <summary>
 	/// Builds a colored bar that tracks pen size and color. It is used both for the mouse cursor
 	/// and for the text carat. It ignores hit testing so it never steals mouse events from the
 	/// surface beneath it.
@@ -213,7 +265,7 @@ public static partial class TextSurface
 		FSharpFunc<TextItem[], Unit> addNewUndoState,
 		IObservable<CrossPlatformUI.Point> eraseMousePos,
 		CrossPlatformUI.Container<Keys, NativeBitmapImage> windowContainer,
-		Images.Images<NativeBitmapImage> images,
+		Images.ImageProvider<NativeBitmapImage> images,
 		FSharpFunc<IDisposable, Unit> addToDispList)
 	{
 
@@ -229,8 +281,8 @@ public static partial class TextSurface
 		// the item that belongs to a hit element.
 		var textItems = new FSharpRef<FSharpList<Tuple<TextItem, CrossPlatformUI.Content<Keys, NativeBitmapImage>>>>(FSharpList<Tuple<TextItem, CrossPlatformUI.Content<Keys, NativeBitmapImage>>>.Empty);
 
-		var textBoxHasFocus = new Subject<object>();
-		var penSizeDelayed = new Subject<ViewModel.PenSize>();
+		var textBoxHasFocus = new System.Reactive.Subjects.Subject<object>();
+		var penSizeDelayed = new System.Reactive.Subjects.Subject<ViewModel.PenSize>();
 
 		var isMouseOnSurface = new BehaviorSubject<bool>(false);
 		addToDispList.Invoke(EpicPenCommonUtils.Utils.robustSubscribe(action<CrossPlatformUI.MouseArgs>(args => isMouseOnSurface.OnNext(true)), container.mouseEnter));
