@@ -6,15 +6,17 @@ using EpicPen;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using ViewModel;
-using CrossPlatformUI;
+using static CrossPlatformUI;
 using FSharp.Control.Reactive;
-using InkSurface;
+using static InkSurface;
 using EpicPenCommonUtils;
-using ShapesSurface;
+using static ShapesSurface;
 using Microsoft.FSharp.Reflection;
 using System.Reflection;
 using System.Globalization;
 using Microsoft.FSharp.Collections;
+using Color = CrossPlatformUI.Color;
+using Utils = EpicPenCommonUtils.Utils;
 
 namespace EpicPen
 {
@@ -22,7 +24,7 @@ namespace EpicPen
   {
     internal static void mouseWheelSubscription<Keys, NativeBitmapImage>(LoadInkWindowParams<Keys, NativeBitmapImage> pars, FSharpFunc<IDisposable, Unit> addToDispList, Container<Keys, NativeBitmapImage> elem) 
     {
-      Subject<double> objectArg = elem.mouseWheel;
+      System.Reactive.Subjects.Subject<double> objectArg = elem.mouseWheel;
       // The subscription is registered for disposal so it ends together with the window.
       addToDispList.Invoke(Utils.robustSubscribe<double>(new InkWindow.MouseWheelSizeChange<Keys, NativeBitmapImage>(pars), objectArg));
     }
@@ -33,6 +35,22 @@ namespace EpicPen
       Tuple<UnionCaseInfo, object[]> patternInput = FSharpValue.GetUnionFields(x, typeof(T), (FSharpOption<BindingFlags>)null);
       UnionCaseInfo unionCase = patternInput.Item1;
       return unionCase.Name;
+    }
+
+    /// <summary>
+    /// The text of the named element, which must be a TextBlock.
+    /// </summary>
+    internal static TextBlock getTextBlock<Keys, NativeBitmapImage>(FSharpFunc<string, Content<Keys, NativeBitmapImage>> getContent, string name)
+    {
+      return ((Content<Keys, NativeBitmapImage>.TextBlock)getContent.Invoke(name)).Item2;
+    }
+
+    /// <summary>
+    /// Maps a point of the unit circle onto the ellipse with centre origin and the given radii.
+    /// </summary>
+    internal static Point scaleCirclePoint(double height, double width, Point origin, Point p)
+    {
+      return new Point(origin.X + p.X * width, origin.Y + p.Y * height);
     }
 
     internal sealed class DisposeAll : FSharpFunc<Unit, Unit>
@@ -284,16 +302,16 @@ namespace EpicPen
           return null;
         }
         Utils.trace("strokes were changed");
-        return newInkUndoState.Invoke(inkCanvasController.getStrokes.Invoke(null));
+        return newInkUndoState.Invoke(inkCanvasController.getCurrentStrokes.Invoke(null));
       }
     }
 
     internal sealed class RestoreUndoState : FSharpFunc<Tuple<InkCanvas.Stroke[], TextItem[]>, Unit>
     {
       public FSharpRef<bool> undoInProgress;
-      public Subject<TextItem[]> newTextUndoState;
+      public System.Reactive.Subjects.Subject<TextItem[]> newTextUndoState;
       public InkSurfaceController inkCanvasController;
-      internal RestoreUndoState(FSharpRef<bool> undoInProgress, Subject<TextItem[]> newTextUndoState, InkSurfaceController inkCanvasController)
+      internal RestoreUndoState(FSharpRef<bool> undoInProgress, System.Reactive.Subjects.Subject<TextItem[]> newTextUndoState, InkSurfaceController inkCanvasController)
       {
         this.undoInProgress = undoInProgress;
         this.newTextUndoState = newTextUndoState;
@@ -305,7 +323,7 @@ namespace EpicPen
         // a state does not record itself as a new undo state. The flag must be set before
         // setStrokes and cleared after it.
         undoInProgress.contents = true;
-        inkCanvasController.setStrokes.Invoke(tupledArg.Item1);
+        inkCanvasController.setCurrentStrokes.Invoke(tupledArg.Item1);
         undoInProgress.contents = false;
         newTextUndoState.OnNext(tupledArg.Item2);
         return null;
@@ -406,7 +424,7 @@ namespace EpicPen
         }
         inkCanvasController.addStroke.Invoke(new Tuple<Point[], Color, double, bool>(points, color, thickness, isHighlighter));
         // After the stroke is added, the full stroke list is recorded as one undo state.
-        return newInkUndoState.Invoke(inkCanvasController.getStrokes.Invoke(null));
+        return newInkUndoState.Invoke(inkCanvasController.getCurrentStrokes.Invoke(null));
       }
     }
 
@@ -594,7 +612,7 @@ namespace EpicPen
         // Clearing the strokes is guarded the same way, so emptying the canvas here adds no stroke
         // undo state through OnStrokesChanged.
         undoInProgress.contents = true;
-        inkCanvasController.setStrokes.Invoke(new InkCanvas.Stroke[0]);
+        inkCanvasController.setCurrentStrokes.Invoke(new InkCanvas.Stroke[0]);
         undoInProgress.contents = false;
         return null;
       }
