@@ -1,5 +1,6 @@
 // Stand-in for the macOS framework AppKit: running applications are this machine's processes whose
-// command line names a program inside a bundle; launching a bundle starts its Contents/MacOS program.
+// command line names a program inside a bundle; launching a bundle starts its Contents/MacOS program and
+// reports it on standard error.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -43,6 +44,11 @@ namespace AppKit
     public class NSWorkspace : NSObject
     {
         public static NSWorkspace SharedWorkspace { get; } = new NSWorkspace();
+
+        public static NSString ActiveSpaceDidChangeNotification { get; } = new NSString("NSWorkspaceActiveSpaceDidChangeNotification");
+
+        /// <summary>The workspace's own centre (there are no spaces here, so nothing is posted to it).</summary>
+        public NSNotificationCenter NotificationCenter { get; } = new NSNotificationCenter();
 
         /// <summary>Starts the bundle's program unless it runs already; false where there is none.</summary>
         public bool LaunchApplication(string appName)

@@ -1,6 +1,6 @@
 // Stand-in for the macOS framework Foundation: the main thread's run loop. It runs the work handed to the
-// main thread in order, each input line of the stand-in input device, and the due timers, until it is
-// stopped.
+// main thread in order (each input line of the stand-in input device among it), the due timers (NSTimer,
+// Core Animation), and, once the queue has drained, AppKit's display pass, until it is stopped.
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -12,10 +12,17 @@ namespace Foundation
         private static readonly object gate = new object();
         private static readonly Queue<Action> queue = new Queue<Action>();
         private static readonly List<Tuple<DateTime, Action>> timers = new List<Tuple<DateTime, Action>>();
-        private static Thread mainThread;
         private static bool stopped;
 
-        internal static bool IsMainThread => mainThread == null || mainThread == Thread.CurrentThread;
+        /// <summary>The thread of the last loop run; before any, the first thread that used the stand-in.</summary>
+        internal static Thread MainThread { get; private set; } = Thread.CurrentThread;
+
+        internal static bool IsMainThread => MainThread == Thread.CurrentThread;
+
+        /// <summary>Called by the first use of the stand-in, so that its thread counts as the main thread.</summary>
+        internal static void Touch() { }
+
+        static MainLoop() { }
 
         internal static void Post(Action action)
         {
@@ -66,10 +73,10 @@ namespace Foundation
             }
         }
 
-        /// <summary>Runs the loop on the calling thread until Stop, or until the deadline passes.</summary>
+        /// <summary>Runs the loop on the calling thread, which becomes the main thread, until Stop or the deadline.</summary>
         internal static void Run(DateTime deadline)
         {
-            mainThread = Thread.CurrentThread;
+            MainThread = Thread.CurrentThread;
             var previous = SynchronizationContext.Current;
             SynchronizationContext.SetSynchronizationContext(new MainLoopContext());
             try
@@ -77,31 +84,45 @@ namespace Foundation
                 while (true)
                 {
                     Action next = null;
+                    var idle = false;
                     lock (gate)
                     {
-                        if (stopped || DateTime.UtcNow >= deadline) return;
+                        if (stopped)
+                        {
+                            stopped = false;
+                            return;
+                        }
+                        var now = DateTime.UtcNow;
+                        if (now >= deadline) return;
                         if (queue.Count > 0)
                         {
                             next = queue.Dequeue();
                         }
                         else
                         {
-                            var now = DateTime.UtcNow;
-                            var wake = deadline;
+                            Tuple<DateTime, Action> first = null;
                             foreach (var timer in timers)
+                                if (first == null || timer.Item1 < first.Item1) first = timer;
+                            if (first != null && first.Item1 <= now)
                             {
-                                if (timer.Item1 <= now) { next = timer.Item2; timers.Remove(timer); break; }
-                                if (timer.Item1 < wake) wake = timer.Item1;
+                                timers.Remove(first);
+                                next = first.Item2;
                             }
-                            if (next == null)
+                            else if (AppKit.Display.Dirty)
                             {
+                                idle = true;
+                            }
+                            else
+                            {
+                                var wake = first != null && first.Item1 < deadline ? first.Item1 : deadline;
                                 var wait = wake - now;
                                 Monitor.Wait(gate, wait > TimeSpan.FromSeconds(1) ? TimeSpan.FromSeconds(1) : wait);
                                 continue;
                             }
                         }
                     }
-                    next();
+                    if (idle) AppKit.Display.Pass();
+                    else next();
                 }
             }
             finally

@@ -1,15 +1,45 @@
 // Stand-in for the macOS framework Foundation: NSObject keeps a handle until Dispose and hands work to the
-// stand-in's main loop.
+// stand-in's main loop; notifications are kept by a plain in-process notification centre; threads compare
+// by reference, the main loop's thread being the main thread.
 using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using ObjCRuntime;
 
 namespace Foundation
 {
-    public class NSObject : IDisposable, INativeObject
+    /// <summary>Handles of the stand-in's native objects (NSObject, CGColor, CGPath, ...), found again by number.</summary>
+    internal static class NativeObjects
     {
         private static long lastHandle;
-        private NativeHandle handle = new NativeHandle((IntPtr)Interlocked.Increment(ref lastHandle));
+        private static readonly Dictionary<IntPtr, WeakReference<object>> live = new Dictionary<IntPtr, WeakReference<object>>();
+
+        internal static NativeHandle New(object owner)
+        {
+            var handle = (IntPtr)Interlocked.Increment(ref lastHandle);
+            lock (live) live[handle] = new WeakReference<object>(owner);
+            return new NativeHandle(handle);
+        }
+
+        internal static object Find(IntPtr handle)
+        {
+            lock (live) return live.TryGetValue(handle, out var w) && w.TryGetTarget(out var o) ? o : null;
+        }
+
+        internal static void Forget(IntPtr handle)
+        {
+            lock (live) live.Remove(handle);
+        }
+    }
+
+    public class NSObject : IDisposable, INativeObject
+    {
+        static NSObject() { MainLoop.Touch(); }
+
+        private NativeHandle handle;
+
+        public NSObject() { handle = NativeObjects.New(this); }
 
         public virtual NativeHandle Handle => handle;
 
@@ -21,15 +51,75 @@ namespace Foundation
 
         protected virtual void Dispose(bool disposing)
         {
+            NativeObjects.Forget(handle);
             handle = NativeHandle.Zero;
         }
 
         public void InvokeOnMainThread(Action action) => MainLoop.Invoke(action);
 
         public void BeginInvokeOnMainThread(Action action) => MainLoop.Post(action);
+
+        /// <summary>Objects with a Foundation counterpart (NSObject, string); null for anything else.</summary>
+        public static NSObject FromObject(object obj) =>
+            obj is NSObject o ? o : obj is string s ? new NSString(s) : null;
+
+        public virtual NSObject ValueForKey(NSString key) => null;
     }
 
     public class NSNotification : NSObject
     {
+    }
+
+    /// <summary>Keeps the observers (nothing in the stand-in posts the notifications the program observes).</summary>
+    public class NSNotificationCenter : NSObject
+    {
+        public static NSNotificationCenter DefaultCenter { get; } = new NSNotificationCenter();
+
+        private readonly List<Observer> observers = new List<Observer>();
+
+        private sealed class Observer : NSObject
+        {
+            internal string Name;
+            internal Action<NSNotification> Notify;
+            internal NSObject From;
+        }
+
+        public NSObject AddObserver(NSString aName, Action<NSNotification> notify, NSObject fromObject)
+        {
+            var o = new Observer { Name = aName?.ToString(), Notify = notify, From = fromObject };
+            lock (observers) observers.Add(o);
+            return o;
+        }
+
+        public NSObject AddObserver(NSString aName, Action<NSNotification> notify) => AddObserver(aName, notify, null);
+
+        public void RemoveObserver(NSObject observer)
+        {
+            lock (observers) observers.Remove(observer as Observer);
+        }
+    }
+
+    public class NSThread : NSObject
+    {
+        private static readonly ConditionalWeakTable<Thread, NSThread> threads = new ConditionalWeakTable<Thread, NSThread>();
+
+        public static NSThread Current => threads.GetValue(Thread.CurrentThread, _ => new NSThread());
+
+        /// <summary>The main loop's thread; before any loop runs, the first thread that used the stand-in.</summary>
+        public static NSThread MainThread => threads.GetValue(MainLoop.MainThread, _ => new NSThread());
+    }
+
+    [AttributeUsage(AttributeTargets.Method | AttributeTargets.Property | AttributeTargets.Class)]
+    public class ExportAttribute : Attribute
+    {
+        public ExportAttribute(string selector) { Selector = selector; }
+
+        public string Selector { get; }
+    }
+
+    [AttributeUsage(AttributeTargets.Method)]
+    public class ActionAttribute : ExportAttribute
+    {
+        public ActionAttribute(string selector) : base(selector) { }
     }
 }
