@@ -195,7 +195,7 @@ namespace CoreGraphics
 
         public void StrokeRectWithWidth(CGRect rect, NFloat width) => Recording.Add("stroke-rect", state.Stroke, width, state.Alpha, rect);
 
-        public void DrawImage(CGRect rect, CGImage image) => Recording.Add("image", null, 0, state.Alpha, rect);
+        public void DrawImage(CGRect rect, CGImage image) => Recording.Add($"image-{image.Width}x{image.Height}", null, 0, state.Alpha, rect);
 
         public void AddEllipseInRect(CGRect rect) => path.Add(rect);
 
