@@ -1,7 +1,8 @@
 // Stand-in for the macOS input devices (mouse, tablet, keyboard, status bar, Dock) of AppKit: lines on
 // standard input, one event each, handled in order on the main loop. Mouse events go to the topmost
-// visible window under the point that takes mouse events, then through HitTest to a view; drags and the
-// release go to the view that got the press; tracking areas report entering, leaving and moving; keys go
+// visible window under the point that takes mouse events, then through HitTest to a view (a press on no
+// window of the app goes to another app: the key window stops being key); drags and the release go to the
+// view that got the press; tracking areas report entering, leaving and moving; keys go
 // to the key window's first responder, else to the global monitors. The README lists the commands.
 using System;
 using System.Globalization;
@@ -102,10 +103,14 @@ namespace AppKit
                     Track(false, true);
                     break;
                 case "down":
-                    NSEvent.CurrentPressedMouseButtons = 1;
                     Track(false, false);
+                    NSEvent.CurrentPressedMouseButtons = 1;
                     var window = WindowAt(pointer);
-                    if (window == null) return;
+                    if (window == null)
+                    {
+                        NSWindow.Key?.ResignKey();
+                        return;
+                    }
                     var ev = MouseEvent(NSEventType.LeftMouseDown, window, pressure);
                     var view = window.ContentView.HitTest(ev.LocationInWindow);
                     var wasKey = window.IsKeyWindow;

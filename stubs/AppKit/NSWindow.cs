@@ -125,7 +125,11 @@ namespace AppKit
         {
             visible = false;
             Display.Dirty = true;
-            if (Key != this) return;
+            if (Key == this) ResignKey();
+        }
+
+        internal void ResignKey()
+        {
             Key = null;
             DidResignKey?.Invoke(this, EventArgs.Empty);
         }

@@ -3,33 +3,42 @@
 // by reference, the main loop's thread being the main thread.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using ObjCRuntime;
 
 namespace Foundation
 {
-    /// <summary>Handles of the stand-in's native objects (NSObject, CGColor, CGPath, ...), found again by number.</summary>
+    /// <summary>Handles: numbers that are non-zero until the object is disposed. The native (non-NSObject)
+    /// objects (CGColor, CGPath, ...) are kept by handle, so that Runtime.GetNSObject finds them.</summary>
     internal static class NativeObjects
     {
         private static long lastHandle;
-        private static readonly Dictionary<IntPtr, WeakReference<object>> live = new Dictionary<IntPtr, WeakReference<object>>();
+        private static readonly Dictionary<IntPtr, WeakReference<object>> kept = new Dictionary<IntPtr, WeakReference<object>>();
 
-        internal static NativeHandle New(object owner)
+        internal static NativeHandle Next() => new NativeHandle((IntPtr)Interlocked.Increment(ref lastHandle));
+
+        internal static NativeHandle Keep(object owner)
         {
-            var handle = (IntPtr)Interlocked.Increment(ref lastHandle);
-            lock (live) live[handle] = new WeakReference<object>(owner);
-            return new NativeHandle(handle);
+            var handle = Next();
+            lock (kept)
+            {
+                if (kept.Count > 0 && kept.Count % 4096 == 0)
+                    foreach (var dead in kept.Where(e => !e.Value.TryGetTarget(out _)).Select(e => e.Key).ToList()) kept.Remove(dead);
+                kept[handle] = new WeakReference<object>(owner);
+            }
+            return handle;
         }
 
         internal static object Find(IntPtr handle)
         {
-            lock (live) return live.TryGetValue(handle, out var w) && w.TryGetTarget(out var o) ? o : null;
+            lock (kept) return kept.TryGetValue(handle, out var w) && w.TryGetTarget(out var o) ? o : null;
         }
 
         internal static void Forget(IntPtr handle)
         {
-            lock (live) live.Remove(handle);
+            lock (kept) kept.Remove(handle);
         }
     }
 
@@ -39,7 +48,7 @@ namespace Foundation
 
         private NativeHandle handle;
 
-        public NSObject() { handle = NativeObjects.New(this); }
+        public NSObject() { handle = NativeObjects.Next(); }
 
         public virtual NativeHandle Handle => handle;
 
@@ -51,7 +60,6 @@ namespace Foundation
 
         protected virtual void Dispose(bool disposing)
         {
-            NativeObjects.Forget(handle);
             handle = NativeHandle.Zero;
         }
 

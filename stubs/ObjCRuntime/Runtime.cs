@@ -1,5 +1,5 @@
-// Stand-in for the macOS framework ObjCRuntime (no Objective-C runtime here): a selector is its name, and
-// Runtime.GetNSObject finds the object behind a handle among the stand-in's native objects.
+// Stand-in for the macOS framework ObjCRuntime (no Objective-C runtime here): a selector is its name; native
+// objects (CGColor, CGPath, ...) have handles, and Runtime.GetNSObject wraps the one behind a handle.
 using System;
 using Foundation;
 
@@ -14,11 +14,11 @@ namespace ObjCRuntime
 
     public static class Runtime
     {
-        /// <summary>The NSObject with this handle; a CGColor's handle gives an NSObject that holds the colour.</summary>
+        /// <summary>An NSObject that holds the native object (e.g. a CGColor) with this handle, or null.</summary>
         public static NSObject GetNSObject(NativeHandle ptr)
         {
             var found = NativeObjects.Find(ptr);
-            return found as NSObject ?? (found == null ? null : new NSValue(found));
+            return found == null ? null : new NSValue(found);
         }
     }
 
@@ -27,7 +27,7 @@ namespace ObjCRuntime
     {
         private NativeHandle handle;
 
-        protected NativeObject() { handle = NativeObjects.New(this); }
+        protected NativeObject() { handle = NativeObjects.Keep(this); }
 
         public NativeHandle Handle => handle;
 
