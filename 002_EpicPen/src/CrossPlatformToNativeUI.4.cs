@@ -211,5 +211,271 @@ public static partial class CrossPlatformToNativeUI
             dispList.contents = FSharpList<IDisposable>.Cons(disp, dispList.contents);
             return win;
         }
+    
+        internal sealed class jf : FSharpFunc<CrossPlatformUI.Color, Unit>
+        {
+            public EPTextView tv;
+            internal jf(EPTextView tv) { this.tv = tv; }
+            public override Unit Invoke(CrossPlatformUI.Color color) { tv.TextColor = EPView.CPColorToNSColor(color); return null; }
+        }
+
+        /// <summary>
+        /// Both text views take the alignment, so the measured caret positions match the text.
+        /// </summary>
+        internal sealed class jg : FSharpFunc<TextAlignment, Unit>
+        {
+            public EPTextView tv;
+            public EPTextView tvCursor;
+            internal jg(EPTextView tv, EPTextView tvCursor) { this.tv = tv; this.tvCursor = tvCursor; }
+            public override Unit Invoke(TextAlignment alignment)
+            {
+                tv.Alignment = alignment.Tag == TextAlignment.Tags.Right ? NSTextAlignment.Right : NSTextAlignment.Left;
+                tvCursor.Alignment = tv.Alignment;
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// The size the text takes in its font, measured in a scratch text view; with word wrap its
+        /// width is at most maxWidth.
+        /// </summary>
+        internal sealed class jh : FSharpFunc<Tuple<FSharpOption<double>, Tuple<bool, Tuple<Tuple<string, double>, string>>>, Tuple<double, double>>
+        {
+            public FSharpOption<TextBox> textBox;
+            public EPTextView tv;
+            internal jh(FSharpOption<TextBox> textBox, EPTextView tv) { this.textBox = textBox; this.tv = tv; }
+            public override Tuple<double, double> Invoke(Tuple<FSharpOption<double>, Tuple<bool, Tuple<Tuple<string, double>, string>>> tupledArg)
+            {
+                var (maxWidth, (wordWrap, ((fontName, size), text))) = tupledArg;
+                var measure = new NSTextView();
+                measure.Font = NSFont.FromFontName(fontName, (NFloat)size);
+                measure.Value = text;
+                measure.LayoutManager.EnsureLayoutForTextContainer(measure.TextContainer);
+                var used = measure.LayoutManager.GetUsedRect(measure.TextContainer);
+                measure.Dispose();
+                double width = wordWrap && maxWidth != null ? Math.Min((double)used.Width, maxWidth.Value) : (double)used.Width;
+                return new Tuple<double, double>(width, (double)used.Height);
+            }
+        }
+
+        internal sealed class ji : FSharpFunc<Tuple<double, double>, Unit>
+        {
+            public BehaviorSubject<Tuple<double, double>> expectedSizeOut;
+            internal ji(BehaviorSubject<Tuple<double, double>> expectedSizeOut) { this.expectedSizeOut = expectedSizeOut; }
+            public override Unit Invoke(Tuple<double, double> size) { expectedSizeOut.OnNext(size); return null; }
+        }
+
+        internal sealed class jj : FSharpFunc<bool, Unit>
+        {
+            public EPTextView tv;
+            internal jj(EPTextView tv) { this.tv = tv; }
+            public override Unit Invoke(bool editable) { tv.Editable = editable; tv.Selectable = editable; return null; }
+        }
+
+        /// <summary>
+        /// The system caret takes the text colour while the carat is visible and is transparent
+        /// otherwise.
+        /// </summary>
+        internal sealed class jk : FSharpFunc<Tuple<CrossPlatformUI.Color, bool>, Unit>
+        {
+            public EPTextView tv;
+            internal jk(EPTextView tv) { this.tv = tv; }
+            public override Unit Invoke(Tuple<CrossPlatformUI.Color, bool> tupledArg)
+            {
+                tv.InsertionPointColor = tupledArg.Item2 ? EPView.CPColorToNSColor(tupledArg.Item1) : NSColor.FromRgba((byte)0, (byte)0, (byte)0, (byte)0);
+                return null;
+            }
+        }
+
+        internal sealed class jl : FSharpFunc<Unit, Unit>
+        {
+            public EPTextView tv;
+            internal jl(EPTextView tv) { this.tv = tv; }
+            public override Unit Invoke(Unit unitVar) { tv.Window?.MakeFirstResponder(tv); return null; }
+        }
+
+        internal sealed class jm : FSharpFunc<EventHandler, Unit>
+        {
+            public EPTextView tv;
+            internal jm(EPTextView tv) { this.tv = tv; }
+            public override Unit Invoke(EventHandler handler) { tv.TextDidChange += handler; return null; }
+        }
+
+        internal sealed class jn : FSharpFunc<EventHandler, Unit>
+        {
+            public EPTextView tv;
+            internal jn(EPTextView tv) { this.tv = tv; }
+            public override Unit Invoke(EventHandler handler) { tv.TextDidChange -= handler; return null; }
+        }
+
+        internal sealed class jq : FSharpFunc<EventArgs, Unit>
+        {
+            public BehaviorSubject<string> text;
+            public EPTextView tv;
+            internal jq(BehaviorSubject<string> text, EPTextView tv) { this.text = text; this.tv = tv; }
+            public override Unit Invoke(EventArgs e) { text.OnNext(tv.Value); return null; }
+        }
+
+        internal sealed class jr : FSharpFunc<EventHandler, Unit>
+        {
+            public EPTextView tv;
+            internal jr(EPTextView tv) { this.tv = tv; }
+            public override Unit Invoke(EventHandler handler) { tv.DidChangeSelection += handler; return null; }
+        }
+
+        internal sealed class js : FSharpFunc<EventHandler, Unit>
+        {
+            public EPTextView tv;
+            internal js(EPTextView tv) { this.tv = tv; }
+            public override Unit Invoke(EventHandler handler) { tv.DidChangeSelection -= handler; return null; }
+        }
+
+        internal sealed class jv : FSharpFunc<EventArgs, Unit>
+        {
+            public EPTextView tv;
+            public TextBox textBox;
+            internal jv(EPTextView tv, TextBox textBox) { this.tv = tv; this.textBox = textBox; }
+            public override Unit Invoke(EventArgs e)
+            {
+                textBox.selection.OnNext(FSharpOption<Tuple<int, int>>.Some(new Tuple<int, int>((int)tv.SelectedRange.Location, (int)tv.SelectedRange.Length)));
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// The box (left, top, width, height) of the character at the index, read from the caret
+        /// view, whose trailing space gives the end of the text a box too. Where there is no
+        /// character the left edge is infinite.
+        /// </summary>
+        internal sealed class jw : FSharpFunc<int, Tuple<double, double, double, double>>
+        {
+            public EPTextView tv;
+            public EPTextView tvCursor;
+            internal jw(EPTextView tv, EPTextView tvCursor) { this.tv = tv; this.tvCursor = tvCursor; }
+            public override Tuple<double, double, double, double> Invoke(int index)
+            {
+                CGRect r = tvCursor.LayoutManager.BoundingRectForGlyphRange(new NSRange(index, 1), tvCursor.TextContainer);
+                if (r.Width == 0 && r.Height == 0)
+                    return new Tuple<double, double, double, double>(double.PositiveInfinity, 0.0, 0.0, 0.0);
+                return new Tuple<double, double, double, double>((double)(r.X + tv.Frame.X), (double)(r.Y + tv.Frame.Y), (double)r.Width, (double)r.Height);
+            }
+        }
+
+        internal sealed class mt : FSharpFunc<EventHandler, Unit>
+        {
+            public EPView.EPComboBox win;
+            internal mt(EPView.EPComboBox win) { this.win = win; }
+            public override Unit Invoke(EventHandler handler) { win.WillDismiss += handler; return null; }
+        }
+
+        internal sealed class mu : FSharpFunc<EventHandler, Unit>
+        {
+            public EPView.EPComboBox win;
+            internal mu(EPView.EPComboBox win) { this.win = win; }
+            public override Unit Invoke(EventHandler handler) { win.WillDismiss -= handler; return null; }
+        }
+
+        internal sealed class mx : FSharpFunc<EventArgs, Unit>
+        {
+            public ComboBox c;
+            internal mx(ComboBox c) { this.c = c; }
+            public override Unit Invoke(EventArgs e) { c.isDropDownOpen.OnNext(false); return null; }
+        }
+
+        internal sealed class my : FSharpFunc<EventHandler, Unit>
+        {
+            public EPView.EPComboBox win;
+            internal my(EPView.EPComboBox win) { this.win = win; }
+            public override Unit Invoke(EventHandler handler) { win.WillPopUp += handler; return null; }
+        }
+
+        internal sealed class mz : FSharpFunc<EventHandler, Unit>
+        {
+            public EPView.EPComboBox win;
+            internal mz(EPView.EPComboBox win) { this.win = win; }
+            public override Unit Invoke(EventHandler handler) { win.WillPopUp -= handler; return null; }
+        }
+
+        internal sealed class nc : FSharpFunc<EventArgs, Unit>
+        {
+            public ComboBox c;
+            internal nc(ComboBox c) { this.c = c; }
+            public override Unit Invoke(EventArgs e) { c.isDropDownOpen.OnNext(true); return null; }
+        }
+
+        /// <summary>
+        /// Keys come from the second element of each pair and titles from the first; a repeated key
+        /// keeps one cell, and cells are added in key order.
+        /// </summary>
+        internal sealed class ng : FSharpFunc<FSharpList<Tuple<string, string>>, Unit>
+        {
+            public EPView.EPComboBox win;
+            public FSharpRef<FSharpMap<string, NSComboBoxCell>> fref;
+            internal ng(EPView.EPComboBox win, FSharpRef<FSharpMap<string, NSComboBoxCell>> fref) { this.win = win; this.fref = fref; }
+            public override Unit Invoke(FSharpList<Tuple<string, string>> items)
+            {
+                fref.contents = MapModule.OfSeq(items.Select(t => new Tuple<string, NSComboBoxCell>(t.Item2, new NSComboBoxCell(t.Item1))));
+                win.RemoveAll();
+                foreach (var cell in fref.contents.Select(o => o.Value))
+                {
+                    win.Add(cell);
+                }
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Selection is skipped once the native combo box has no handle. The value must be a key
+        /// from the latest item list, or the map lookup throws.
+        /// </summary>
+        internal sealed class nh : FSharpFunc<FSharpOption<string>, Unit>
+        {
+            public EPView.EPComboBox win;
+            public FSharpRef<FSharpMap<string, NSComboBoxCell>> fref;
+            internal nh(EPView.EPComboBox win, FSharpRef<FSharpMap<string, NSComboBoxCell>> fref) { this.win = win; this.fref = fref; }
+            public override Unit Invoke(FSharpOption<string> value)
+            {
+                if (win.Handle != ObjCRuntime.NativeHandle.Zero)
+                {
+                    win.Select(value != null ? fref.contents[value.Value] : null);
+                }
+                return null;
+            }
+        }
+
+        internal sealed class ni : FSharpFunc<EventHandler, Unit>
+        {
+            public EPView.EPComboBox win;
+            internal ni(EPView.EPComboBox win) { this.win = win; }
+            public override Unit Invoke(EventHandler handler) { win.SelectionChanged += handler; return null; }
+        }
+
+        internal sealed class nj : FSharpFunc<EventHandler, Unit>
+        {
+            public EPView.EPComboBox win;
+            internal nj(EPView.EPComboBox win) { this.win = win; }
+            public override Unit Invoke(EventHandler handler) { win.SelectionChanged -= handler; return null; }
+        }
+
+        /// <summary>
+        /// Finds the key of the selected cell in the current map and writes it to the value.
+        /// </summary>
+        internal sealed class nn : FSharpFunc<EventArgs, Unit>
+        {
+            public ComboBox c;
+            public EPView.EPComboBox win;
+            public FSharpRef<FSharpMap<string, NSComboBoxCell>> fref;
+            internal nn(ComboBox c, EPView.EPComboBox win, FSharpRef<FSharpMap<string, NSComboBoxCell>> fref) { this.c = c; this.win = win; this.fref = fref; }
+            public override Unit Invoke(EventArgs e)
+            {
+                if (win.SelectedValue != null)
+                {
+                    var item = (NSComboBoxCell)win.SelectedValue;
+                    var key = fref.contents.First(itm => Equals(itm.Value, item)).Key;
+                    c.value.OnNext(FSharpOption<string>.Some(key));
+                }
+                return null;
+            }
+        }
     }
 }

@@ -663,7 +663,7 @@ public static partial class CrossPlatformToNativeUI {
         /// <summary>
         /// Raised to tear down every native node: each disposes everything it holds.
         /// </summary>
-        public static event FSharpHandler<Unit> deinit;
+        public static event Microsoft.FSharp.Control.FSharpHandler<Unit> deinit;
 
         /// <summary>
         /// A child view taken out of its parent is removed and disposed with all it holds.

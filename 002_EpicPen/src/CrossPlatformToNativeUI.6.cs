@@ -15,6 +15,7 @@ using Microsoft.FSharp.Reflection;
 using System.Runtime.InteropServices;
 using Microsoft.FSharp.Collections;
 using static EpicPenCommonUIUtils.TransitionModule;
+using Unit = Microsoft.FSharp.Core.Unit;
 
 public static partial class CrossPlatformToNativeUI
 {

@@ -87,9 +87,9 @@ public static partial class CrossPlatformToNativeUI
 
     public class EPWindowDelegate : NSWindowDelegate
     {
-        internal Subject<Unit> windowMoved;
+        internal System.Reactive.Subjects.Subject<Unit> windowMoved;
 
-        public Subject<Unit> WindowMoved => windowMoved;
+        public System.Reactive.Subjects.Subject<Unit> WindowMoved => windowMoved;
     }
 
     internal sealed class KeySelector : FSharpFunc<Tuple<bool, NSKey>, NSKey>

@@ -112,9 +112,21 @@ namespace AppKit
         public NSTextAlignment Alignment { get; set; }
         public bool Editable { get; set; } = true;
         public bool Selectable { get; set; } = true;
-        public NSRange SelectedRange { get; set; }
+        private NSRange selectedRange;
 
-        public event EventHandler TextDidChange, TextDidEndEditing;
+        /// <summary>A change of the selection raises DidChangeSelection.</summary>
+        public NSRange SelectedRange
+        {
+            get => selectedRange;
+            set
+            {
+                var changed = value.Location != selectedRange.Location || value.Length != selectedRange.Length;
+                selectedRange = value;
+                if (changed) DidChangeSelection?.Invoke(this, EventArgs.Empty);
+            }
+        }
+
+        public event EventHandler TextDidChange, TextDidEndEditing, DidChangeSelection;
 
         internal void EndEditing() => TextDidEndEditing?.Invoke(this, EventArgs.Empty);
 
@@ -195,6 +207,27 @@ namespace AppKit
             var size = Owner.TextSize;
             return new CGRect(0, 0, size.Width, size.Height);
         }
+
+        /// <summary>The box of the glyph range's first character (0.6 x 1.2 font size per character, lines
+        /// one under the other); empty where the text has no character at that index.</summary>
+        public CGRect BoundingRectForGlyphRange(NSRange glyphRange, NSTextContainer container)
+        {
+            var text = Owner.Value;
+            var index = (int)glyphRange.Location;
+            if (index < 0 || index >= text.Length) return new CGRect(0, 0, 0, 0);
+            var size = (double)(Owner.Font?.PointSize ?? 12);
+            var before = text.Substring(0, index);
+            var line = before.Split('\n');
+            return new CGRect(line[^1].Length * 0.6 * size, (line.Length - 1) * 1.2 * size, 0.6 * size, 1.2 * size);
+        }
+    }
+
+    /// <summary>The fonts installed on the stand-in machine.</summary>
+    public class NSFontManager : NSObject
+    {
+        public static NSFontManager SharedFontManager { get; } = new NSFontManager();
+
+        public string[] AvailableFonts { get; } = { "Helvetica", "Helvetica-Bold", "Helvetica-Light", "Menlo-Regular" };
     }
 
     public class NSFont : NSObject

@@ -192,6 +192,8 @@ namespace CoreGraphics
         public void SetAlpha(NFloat alpha) => state.Alpha = alpha;
 
         public void FillEllipseInRect(CGRect rect) => Recording.Add("fill-ellipse", state.Fill, 0, state.Alpha, rect);
+        public void FillRect(CGRect rect) => Recording.Add("fill-rect", state.Fill, 0, state.Alpha, rect);
+        public void ClearRect(CGRect rect) => Recording.Add("clear-rect", null, 0, state.Alpha, rect);
 
         public void StrokeRectWithWidth(CGRect rect, NFloat width) => Recording.Add("stroke-rect", state.Stroke, width, state.Alpha, rect);
 

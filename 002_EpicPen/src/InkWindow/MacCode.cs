@@ -219,7 +219,7 @@ namespace InkWindow
 
             // The drag stream comes from the preview container, the top subview, and both drawing
             // and erasing subscribe to it.
-            var standardDragObservable = EpicPen.MouseUtils.getDragObservableCrossPlatform<NSKey, NSImage>(container2, new BehaviorSubject<bool>(false), new BehaviorSubject<bool>(false), true);
+            var standardDragObservable = EpicPen.MouseUtils.getDragObservableCrossPlatformWithStylus<NSKey, NSImage>(container2, new BehaviorSubject<bool>(false), new BehaviorSubject<bool>(false), true);
 
             // A placeholder until the first drag start; onDrag only adds to it while a drag is in
             // progress.
@@ -742,6 +742,15 @@ namespace InkWindow
         internal static void addStandardStrokeView(EPView.EPBareView inkCanvasView, FSharpRef<FSharpList<InkStrokeView>> fadingViews, EpicPen.InkCanvas.Stroke stroke, FSharpOption<Tuple<TimeSpan, TimeSpan>> fade)
         {
             addFadingStrokeView(inkCanvasView, fadingViews, StandardInkStrokeToNativeInkStroke(stroke), fade);
+        }
+
+        public static class Utils
+        {
+            /// <summary>
+            /// Fading ink waits two seconds, then fades out over one; without it strokes stay.
+            /// </summary>
+            public static FSharpOption<Tuple<TimeSpan, TimeSpan>> fadingInkModeToTimeSpans(ViewModel.FadingInkMode mode) =>
+                mode.Tag == ViewModel.FadingInkMode.Tags.On ? FSharpOption<Tuple<TimeSpan, TimeSpan>>.Some(new Tuple<TimeSpan, TimeSpan>(TimeSpan.FromSeconds(2.0), TimeSpan.FromSeconds(1.0))) : null;
         }
 
         /// <summary>
