@@ -12,7 +12,7 @@ namespace EpicPen.Tests
     public class CaptureSurfaceTests
     {
         private static FSharpOption<Rect> Capture(double scale, double x1, double y1, double x2, double y2) =>
-            CaptureSurface.pointsToCaptureRect(Window(scale), Tuple.Create(new Point(x1, y1), new Point(x2, y2)));
+            CaptureSurface.pointsToCaptureRect(Window<int>(scale), Tuple.Create(new Point(x1, y1), new Point(x2, y2)));
 
         [Fact]
         public void ADragGivesTheRectInScaledPixelsAndAClickGivesNone()
@@ -33,7 +33,7 @@ namespace EpicPen.Tests
         [Fact]
         public void TheButtonStripSitsBesideTheRectOnTheDragsEndSideOrInsideItWhenAsked()
         {
-            var window = Window(2);
+            var window = Window<int>(2);
             var cutout = new CutoutController(new BehaviorSubject<CrossPlatformUI.Color>(Colors.black), new BehaviorSubject<double>(0), new BehaviorSubject<double>(0), new BehaviorSubject<double>(0), new BehaviorSubject<double>(0), null);
             var buttons = createNewContainer<int, object>();
             buttons.height.OnNext(FSharpOption<double>.Some(30));

@@ -20,7 +20,7 @@ namespace EpicPen.Tests
         public void ClicksPassThroughOnlyWithTheCursorOnVisibleInkWithoutBoardOrWhenTheInkIsHidden()
         {
             var tools = Tools(BrushMode.Pen);
-            var window = Window(1);
+            var window = Window<int>(1);
             var pushed = new List<bool>();
             window.clickThrough.Subscribe(pushed.Add);
             new SubscribeClickThrough<int, object>(Params(tools, null, null), window, Into(new List<IDisposable>())).Invoke(null);

@@ -28,7 +28,7 @@ namespace EpicPen.Tests
                 new BehaviorSubject<WhiteboardMode>(WhiteboardMode.Off), new BehaviorSubject<bool>(true));
         }
 
-        internal static Window<int> Window(double uiScale) => new Window<int>(null, null, new Subject<FSharpFunc<Point, Point>>(), new Subject<Tuple<Point, FSharpOption<string>>>(),
+        internal static Window<K> Window<K>(double uiScale) => new Window<K>(null, null, new Subject<FSharpFunc<Point, Point>>(), new Subject<Tuple<Point, FSharpOption<string>>>(),
             new BehaviorSubject<double>(uiScale), new Subject<FSharpFunc<Unit, Unit>>(), new Subject<Unit>(), new Subject<Unit>(), new Subject<Unit>(), new Subject<Unit>(), new Subject<Unit>(),
             new BehaviorSubject<bool>(false), new BehaviorSubject<TopMostMode>(TopMostMode.Status), new BehaviorSubject<Style>(Style.Borderless), new BehaviorSubject<string>(""),
             new Subject<FSharpOption<Tuple<double, double, double, double, string>>>(), new BehaviorSubject<bool>(true), new BehaviorSubject<bool>(false),

@@ -38,7 +38,7 @@ namespace AppKit
 
         private static double Num(string s) => double.Parse(s, CultureInfo.InvariantCulture);
 
-        private static void Handle(string line, string[] w)
+        internal static void Handle(string line, string[] w)
         {
             switch (w[0])
             {
