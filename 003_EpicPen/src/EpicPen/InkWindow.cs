@@ -140,7 +140,7 @@ namespace EpicPen
         // A null friendly name is shown as an empty string. InvariantCulture keeps the format the
         // same across locales.
         window.title.OnNext(string.Format(CultureInfo.InvariantCulture, "Epic Pen Content Surface: {0}", name != null ? name : ""));
-        getTextBlock<Keys, NativeBitmapImage>(getContent, "titleTextBlock").text.OnNext(string.Format(CultureInfo.InvariantCulture, "Device Name: {0}\rUI Scale: {1:F2}", screenInfo.freindlyName, 1d));
+        getTextBlock<Keys, NativeBitmapImage>(getContent, "titleTextBlock").text.OnNext(string.Format(CultureInfo.InvariantCulture, "Device Name: {0}\rUI Scale: {1:F2}", screenInfo.freindlyName, uiScale));
         // The window is moved to its screen's origin each time the scale changes.
         window.left.OnNext((double)screenInfo.bounds.x);
         window.top.OnNext((double)screenInfo.bounds.y);

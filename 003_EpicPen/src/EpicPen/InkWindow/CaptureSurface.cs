@@ -653,7 +653,7 @@ namespace EpicPen
 				capturePath.height.OnNext(new FSharpOption<double>(height));
 				captureCanvas.height.OnNext(new FSharpOption<double>(height));
 				captureDragGrid.height.OnNext(new FSharpOption<double>(height));
-				cutoutContainer.height.OnNext(new FSharpOption<double>(width));
+				cutoutContainer.height.OnNext(new FSharpOption<double>(height));
 				return null;
 			}
 		}
