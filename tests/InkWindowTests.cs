@@ -14,7 +14,8 @@ namespace EpicPen.Tests
     {
         private static LoadInkWindowParams<int, object> Params(ToolsViewModel tools, BehaviorSubject<bool> wheelSizes, List<string> calls) =>
             new LoadInkWindowParams<int, object>(tools, 0, null, new ScreenInfo("screen", new Rect(0, 0, 800, 600)), null, wheelSizes,
-                FSharpFunc<Unit, Unit>.FromConverter(_ => { calls.Add("up"); return null; }), FSharpFunc<Unit, Unit>.FromConverter(_ => { calls.Add("down"); return null; }));
+                FSharpFunc<Unit, Unit>.FromConverter(_ => { calls.Add("up"); return null; }), FSharpFunc<Unit, Unit>.FromConverter(_ => { calls.Add("down"); return null; }),
+                null, null, null, null, 1, OSType.MacOS, null);
 
         [Fact]
         public void ClicksPassThroughOnlyWithTheCursorOnVisibleInkWithoutBoardOrWhenTheInkIsHidden()

@@ -195,7 +195,9 @@ namespace EpicPen
 
     /// <summary>
     /// What one ink window needs from the app. takeScreenshot gets the region with its screen
-    /// (None for the whole screen) and whether to copy to the clipboard.
+    /// (None for the whole screen) and whether to copy to the clipboard. uiScale is the screen's
+    /// pixels per UI unit (screenInfo.bounds are pixels); createInkCanvas and createCutout are the
+    /// native factories; keyHandler gets the window's key downs and ups.
     /// </summary>
     [Serializable]
     public sealed class LoadInkWindowParams<K, I>
@@ -208,7 +210,14 @@ namespace EpicPen
       public BehaviorSubject<bool> mouseWheelChangesSize { get; }
       public FSharpFunc<Unit, Unit> penSizeUp { get; }
       public FSharpFunc<Unit, Unit> penSizeDown { get; }
-      public LoadInkWindowParams(ViewModel.ToolsViewModel viewModel, int index, FSharpFunc<UndoState, Unit> addNewUndoState, ScreenInfo screenInfo, FSharpFunc<Tuple<FSharpOption<Tuple<Rect, ScreenInfo>>, bool>, Unit> takeScreenshot, BehaviorSubject<bool> mouseWheelChangesSize, FSharpFunc<Unit, Unit> penSizeUp, FSharpFunc<Unit, Unit> penSizeDown)
+      public FSharpFunc<Tuple<CrossPlatformUI.Window<K>, BehaviorSubject<ViewModel.Color>, BehaviorSubject<double>, double, double>, Tuple<StandardInkCanvas, CrossPlatformUI.Container<K, I>, CrossPlatformUI.Content<K, I>>> createInkCanvas { get; }
+      public FSharpFunc<CrossPlatformUI.Window<K>, Tuple<CutoutController, CrossPlatformUI.Container<K, I>, CrossPlatformUI.Content<K, I>>> createCutout { get; }
+      public Images.ImageProvider<I> images { get; }
+      public FSharpFunc<Tuple<bool, bool, K[], K>, Unit> keyHandler { get; }
+      public double uiScale { get; }
+      public ViewModel.OSType osType { get; }
+      public BehaviorSubject<bool> isShiftDown { get; }
+      public LoadInkWindowParams(ViewModel.ToolsViewModel viewModel, int index, FSharpFunc<UndoState, Unit> addNewUndoState, ScreenInfo screenInfo, FSharpFunc<Tuple<FSharpOption<Tuple<Rect, ScreenInfo>>, bool>, Unit> takeScreenshot, BehaviorSubject<bool> mouseWheelChangesSize, FSharpFunc<Unit, Unit> penSizeUp, FSharpFunc<Unit, Unit> penSizeDown, FSharpFunc<Tuple<CrossPlatformUI.Window<K>, BehaviorSubject<ViewModel.Color>, BehaviorSubject<double>, double, double>, Tuple<StandardInkCanvas, CrossPlatformUI.Container<K, I>, CrossPlatformUI.Content<K, I>>> createInkCanvas, FSharpFunc<CrossPlatformUI.Window<K>, Tuple<CutoutController, CrossPlatformUI.Container<K, I>, CrossPlatformUI.Content<K, I>>> createCutout, Images.ImageProvider<I> images, FSharpFunc<Tuple<bool, bool, K[], K>, Unit> keyHandler, double uiScale, ViewModel.OSType osType, BehaviorSubject<bool> isShiftDown)
       {
         this.viewModel = viewModel;
         this.index = index;
@@ -218,6 +227,43 @@ namespace EpicPen
         this.mouseWheelChangesSize = mouseWheelChangesSize;
         this.penSizeUp = penSizeUp;
         this.penSizeDown = penSizeDown;
+        this.createInkCanvas = createInkCanvas;
+        this.createCutout = createCutout;
+        this.images = images;
+        this.keyHandler = keyHandler;
+        this.uiScale = uiScale;
+        this.osType = osType;
+        this.isShiftDown = isShiftDown;
+      }
+    }
+
+    /// <summary>
+    /// One loaded ink window: content is its Content.Window, to render and show through window;
+    /// clearAll takes whether it is the last screen; restoreUndoState takes the strokes and texts.
+    /// </summary>
+    [Serializable]
+    public sealed class LoadedInkWindow<K, I>
+    {
+      public CrossPlatformUI.Content<K, I> content { get; }
+      public CrossPlatformUI.Window<K> window { get; }
+      public FSharpFunc<bool, Unit> clearAll { get; }
+      public FSharpFunc<Tuple<InkCanvas.Stroke[], TextItem[]>, Unit> restoreUndoState { get; }
+      public FSharpFunc<Unit, Unit> close { get; }
+      public FSharpFunc<FSharpFunc<Unit, Unit>, Unit> dispatch { get; }
+      public FSharpFunc<Unit, System.Collections.Generic.IEnumerable<InkCanvas.Stroke>> strokes { get; }
+      public FSharpFunc<Unit, Unit> updateTopMost { get; }
+      public FSharpFunc<Unit, Unit> dispose { get; }
+      public LoadedInkWindow(CrossPlatformUI.Content<K, I> content, CrossPlatformUI.Window<K> window, FSharpFunc<bool, Unit> clearAll, FSharpFunc<Tuple<InkCanvas.Stroke[], TextItem[]>, Unit> restoreUndoState, FSharpFunc<Unit, Unit> close, FSharpFunc<FSharpFunc<Unit, Unit>, Unit> dispatch, FSharpFunc<Unit, System.Collections.Generic.IEnumerable<InkCanvas.Stroke>> strokes, FSharpFunc<Unit, Unit> updateTopMost, FSharpFunc<Unit, Unit> dispose)
+      {
+        this.content = content;
+        this.window = window;
+        this.clearAll = clearAll;
+        this.restoreUndoState = restoreUndoState;
+        this.close = close;
+        this.dispatch = dispatch;
+        this.strokes = strokes;
+        this.updateTopMost = updateTopMost;
+        this.dispose = dispose;
       }
     }
   }
