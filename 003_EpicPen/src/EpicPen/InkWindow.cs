@@ -53,6 +53,54 @@ namespace EpicPen
       return new Point(origin.X + p.X * width, origin.Y + p.Y * height);
     }
 
+    /// <summary>
+    /// The element under content whose container is named name, searched depth first through
+    /// the child lists; None when there is none.
+    /// </summary>
+    internal static FSharpOption<Content<Keys, NativeBitmapImage>> findNamed<Keys, NativeBitmapImage>(string name, Content<Keys, NativeBitmapImage> content)
+    {
+      object[] fields = FSharpValue.GetUnionFields(content, typeof(Content<Keys, NativeBitmapImage>), (FSharpOption<BindingFlags>)null).Item2;
+      Container<Keys, NativeBitmapImage> container = unionField<Container<Keys, NativeBitmapImage>, Keys, NativeBitmapImage>(content);
+      if (container != null && container.name.Value != null && container.name.Value.Value == name)
+      {
+        return FSharpOption<Content<Keys, NativeBitmapImage>>.Some(content);
+      }
+      foreach (object field in fields)
+      {
+        Content<Keys, NativeBitmapImage>[] children = field is BehaviorSubject<Content<Keys, NativeBitmapImage>[]> many ? many.Value : field is BehaviorSubject<Content<Keys, NativeBitmapImage>> one ? new[] { one.Value } : new Content<Keys, NativeBitmapImage>[0];
+        foreach (Content<Keys, NativeBitmapImage> child in children)
+        {
+          FSharpOption<Content<Keys, NativeBitmapImage>> found = findNamed(name, child);
+          if (found != null)
+          {
+            return found;
+          }
+        }
+      }
+      return null;
+    }
+
+    /// <summary>
+    /// The first field of the element that is a T (its container, its child list), or null.
+    /// </summary>
+    internal static T unionField<T, Keys, NativeBitmapImage>(Content<Keys, NativeBitmapImage> content) where T : class =>
+      (T)Array.Find(FSharpValue.GetUnionFields(content, typeof(Content<Keys, NativeBitmapImage>), (FSharpOption<BindingFlags>)null).Item2, field => field is T);
+
+    internal static Container<Keys, NativeBitmapImage> namedContainer<Keys, NativeBitmapImage>(string name)
+    {
+      Container<Keys, NativeBitmapImage> container = createNewContainer<Keys, NativeBitmapImage>();
+      container.name.OnNext(FSharpOption<string>.Some(name));
+      return container;
+    }
+
+    internal static Content<Keys, NativeBitmapImage> grid<Keys, NativeBitmapImage>(Container<Keys, NativeBitmapImage> container, params Content<Keys, NativeBitmapImage>[] children) =>
+      Content<Keys, NativeBitmapImage>.NewGrid(container, new BehaviorSubject<Content<Keys, NativeBitmapImage>[]>(children));
+
+    internal static TextBlock createTextBlock(double fontSize, Color color) =>
+      new TextBlock(new BehaviorSubject<string>(""), new BehaviorSubject<double>(fontSize), new BehaviorSubject<FontWeight>(FontWeight.SemiBold), new BehaviorSubject<string>("Segoe UI"),
+        new BehaviorSubject<Color>(color), new BehaviorSubject<TextAlignment>(TextAlignment.Left), new BehaviorSubject<VerticalTextAlignment>(VerticalTextAlignment.Top),
+        new BehaviorSubject<Tuple<double, double>>(Tuple.Create(0.0, 0.0)), new BehaviorSubject<bool>(false), new BehaviorSubject<FSharpOption<double>>(null));
+
     internal sealed class DisposeAll : FSharpFunc<Unit, Unit>
     {
       public FSharpRef<FSharpList<IDisposable>> dispList;

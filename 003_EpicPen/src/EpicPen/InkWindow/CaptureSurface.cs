@@ -17,6 +17,128 @@ namespace EpicPen
 
 		private const int ScreenshotRegionBrushModeTag = 10;
 
+		/// <summary>
+		/// How many red test bars AddDebugRectangleFunc draws in the capture canvas: none.
+		/// </summary>
+		private const int DebugRectangleCount = 0;
+
+		/// <summary>
+		/// The capture layer of one window, shown in the two capture modes while captureEnabled
+		/// holds. In region mode a drag on the drag grid selects a region, which the cutout leaves
+		/// undimmed and the Save, Copy and Cancel buttons act on; a click elsewhere on the layer
+		/// cancels. Whole-screen mode releases at once, with no region, to be saved.
+		/// </summary>
+		public static Content<Keys, NativeBitmapImage> createCaptureSurface<Keys, NativeBitmapImage>(Window<Keys> window, Container<Keys, NativeBitmapImage> windowContainer, BehaviorSubject<ViewModel.BrushMode> brushMode, IObservable<bool> captureEnabled, FSharpFunc<Tuple<FSharpOption<EpicPen.InkWindow.Rect>, bool>, Unit> release, FSharpFunc<Unit, Unit> cancel, FSharpFunc<Window<Keys>, Tuple<CutoutController, Container<Keys, NativeBitmapImage>, Content<Keys, NativeBitmapImage>>> createCutout, Images.ImageProvider<NativeBitmapImage> images, BehaviorSubject<ViewModel.Lang> lang, ViewModel.OSType osType, FSharpFunc<IDisposable, Unit> addToDispList)
+		{
+			Tuple<CutoutController, Container<Keys, NativeBitmapImage>, Content<Keys, NativeBitmapImage>> cutout = createCutout.Invoke(window);
+			CutoutController cutoutController = cutout.Item1;
+			Container<Keys, NativeBitmapImage> cutoutContainer = cutout.Item2;
+			// Half-transparent black dims the surface.
+			cutoutController.color.OnNext(new Color(128, 0, 0, 0));
+			var captureSurfaceContainer = namedContainer<Keys, NativeBitmapImage>("captureSurface");
+			var captureGrid = namedContainer<Keys, NativeBitmapImage>("captureGrid");
+			var captureGridInner = namedContainer<Keys, NativeBitmapImage>("captureGridInner");
+			var capturePath = namedContainer<Keys, NativeBitmapImage>("capturePath");
+			var captureCanvas = namedContainer<Keys, NativeBitmapImage>("captureCanvas");
+			var captureDragGrid = namedContainer<Keys, NativeBitmapImage>("captureDragGrid");
+			captureDragGrid.background.OnNext(new FSharpOption<Color>(Colors.transparent));
+			var captureButtonsGrid = namedContainer<Keys, NativeBitmapImage>("captureButtonsGrid");
+			var captureButtonsRevealGrid = namedContainer<Keys, NativeBitmapImage>("captureButtonsRevealGrid");
+			foreach (var strip in new[] { captureButtonsGrid, captureButtonsRevealGrid })
+			{
+				strip.width.OnNext(new FSharpOption<double>(90.0));
+				strip.height.OnNext(new FSharpOption<double>(30.0));
+			}
+			captureButtonsGrid.visible.OnNext(false);
+			TextBlock captureDimensionsTopTextBlock = createTextBlock(10.0, Colors.white);
+			TextBlock captureDimensionsBottomTextBlock = createTextBlock(10.0, Colors.white);
+			captureDimensionsBottomTextBlock.verticalAlignment.OnNext(VerticalTextAlignment.Bottom);
+			var dimensionsTop = namedContainer<Keys, NativeBitmapImage>("captureDimensionsTopTextBlock");
+			var dimensionsBottom = namedContainer<Keys, NativeBitmapImage>("captureDimensionsBottomTextBlock");
+			dimensionsTop.hitTestVisible.OnNext(false);
+			dimensionsBottom.hitTestVisible.OnNext(false);
+
+			// A white outline and a black one a pixel further out show on any background.
+			var pathChildren = new BehaviorSubject<Content<Keys, NativeBitmapImage>[]>(new Content<Keys, NativeBitmapImage>[0]);
+			Tuple<StrokeProperties, Tuple<BehaviorSubject<Point>, BehaviorSubject<Point>>, bool> outline(Color color, bool outer)
+			{
+				StrokeProperties stroke = createStrokeProperties();
+				stroke.visible.OnNext(false);
+				stroke.color.OnNext(color);
+				var points = Tuple.Create(new BehaviorSubject<Point>(zeroPoint), new BehaviorSubject<Point>(zeroPoint));
+				addChild(pathChildren, Content<Keys, NativeBitmapImage>.NewContentShape(Shape.NewRectangle(stroke, points)));
+				return Tuple.Create(stroke, points, outer);
+			}
+			var selectionRectangles = ListModule.OfArray(new[] { outline(Colors.white, false), outline(Colors.black, true) });
+
+			var rectDragable = new BehaviorSubject<bool>(false);
+			var currentRect = new FSharpRef<FSharpOption<EpicPen.InkWindow.Rect>>(null);
+			var dragInProgress = new FSharpRef<bool>(false);
+			var closing = new FSharpRef<bool>(false);
+			var screenshotOfRegion = new BehaviorSubject<bool>(false);
+			var pointsToCaptureRect = new PointsToCaptureRectFunc<Keys>(window);
+
+			var revealChildren = new BehaviorSubject<Content<Keys, NativeBitmapImage>[]>(new Content<Keys, NativeBitmapImage>[0]);
+			void button(string name, double left, FSharpFunc<Color, BitmapImage<NativeBitmapImage>> fillImageOf, FSharpFunc<Color, BitmapImage<NativeBitmapImage>> strokeImageOf, string tip, FSharpFunc<MouseArgs, Unit> click)
+			{
+				var b = namedContainer<Keys, NativeBitmapImage>(name);
+				b.width.OnNext(new FSharpOption<double>(30.0));
+				b.height.OnNext(new FSharpOption<double>(30.0));
+				b.margin.OnNext(Tuple.Create(left, 0.0, 0.0, 0.0));
+				var children = new BehaviorSubject<Content<Keys, NativeBitmapImage>[]>(new Content<Keys, NativeBitmapImage>[0]);
+				addButtonImages(addToDispList, b, children, fillImageOf, Colors.white, new Color(255, 230, 230, 230), new Color(255, 200, 200, 200), strokeImageOf, new Color(255, 64, 64, 64), Colors.black, Colors.black);
+				var content = Content<Keys, NativeBitmapImage>.NewGrid(b, children);
+				b.tooltip.OnNext(new FSharpOption<Tuple<IObservable<Tuple<string, FSharpOption<string>>>, Content<Keys, NativeBitmapImage>>>(Tuple.Create(localizedText(lang, ListModule.OfArray(new[] { Tuple.Create(ViewModel.Lang.English, tip) }), ""), content)));
+				addToDispList.Invoke(Utils.robustSubscribe(click, b.mouseUp));
+				addChild(revealChildren, content);
+			}
+			button("captureSaveButton", 0.0, new FolderFillImageFunc<NativeBitmapImage>(images), new FolderStrokeImageFunc<NativeBitmapImage>(images), "Save", new SaveClickFunc<Keys>(release, window, selectionRectangles, currentRect));
+			button("captureCopyButton", 30.0, new ClipboardFillImageFunc<NativeBitmapImage>(images), new ClipboardStrokeImageFunc<NativeBitmapImage>(images), "Copy", new CopyClickFunc<Keys>(release, window, selectionRectangles, currentRect));
+			var cancelClick = new CancelClickFunc(cancel, selectionRectangles, dragInProgress, closing);
+			button("captureCancelButton", 60.0, new CloseFillImageFunc<NativeBitmapImage>(images), new CloseStrokeImageFunc<NativeBitmapImage>(images), "Cancel", cancelClick);
+			// A click on the layer outside the buttons cancels; the mouse-up that ends a drag on the
+			// drag grid reaches it too, and cancelCapture lets that one pass.
+			addToDispList.Invoke(Utils.robustSubscribe(cancelClick, captureGrid.mouseUp));
+
+			var surface = grid(captureSurfaceContainer, cutout.Item3,
+				grid(captureGrid, grid(captureGridInner, Content<Keys, NativeBitmapImage>.NewCanvas(capturePath, pathChildren), grid(captureCanvas), grid(captureDragGrid))),
+				grid(captureButtonsGrid, Content<Keys, NativeBitmapImage>.NewGrid(captureButtonsRevealGrid, revealChildren), Content<Keys, NativeBitmapImage>.NewTextBlock(dimensionsTop, captureDimensionsTopTextBlock), Content<Keys, NativeBitmapImage>.NewTextBlock(dimensionsBottom, captureDimensionsBottomTextBlock)));
+
+			// A plain click on the drag grid cancels through the same once-only cancel as a click
+			// elsewhere on the layer.
+			var drags = global::FSharp.Control.Reactive.ObservableModule.filter(new RectDragableFunc(rectDragable), EpicPen.MouseUtils.getDragObservableCrossPlatform(captureDragGrid, new BehaviorSubject<bool>(false), new BehaviorSubject<bool>(false), !osType.IsWindows));
+			addToDispList.Invoke(Utils.robustSubscribe(new DragFunc<Keys, NativeBitmapImage>(FSharpFunc<Unit, Unit>.FromConverter(unitVar => cancelClick.Invoke(null)), window, cutoutController, cutoutContainer, captureSurfaceContainer, captureDragGrid, captureButtonsGrid, captureButtonsRevealGrid, captureDimensionsTopTextBlock, captureDimensionsBottomTextBlock, selectionRectangles, rectDragable, currentRect, dragInProgress, closing, pointsToCaptureRect), drags));
+			// DragFunc takes UI units; the drag in screen pixels goes only to the trace.
+			addToDispList.Invoke(Utils.robustSubscribe(FSharpFunc<Tuple<Point, Point, EpicPen.MouseUtils.DragState>, Unit>.FromConverter(drag =>
+			{
+				Utils.trace(string.Format(CultureInfo.InvariantCulture, "capture drag in pixels: ({0:F1}, {1:F1}) to ({2:F1}, {3:F1})", drag.Item1.X, drag.Item1.Y, drag.Item2.X, drag.Item2.Y));
+				return null;
+			}), global::FSharp.Control.Reactive.ObservableModule.map(new ScaleDragPointsFunc<Keys>(window), drags)));
+
+			// screenshotOfRegion is set before ScreenshotModeFunc reads it for the same mode.
+			addToDispList.Invoke(Utils.robustSubscribe(FSharpFunc<ViewModel.BrushMode, Unit>.FromConverter(mode =>
+			{
+				screenshotOfRegion.OnNext(mode.Tag == ScreenshotRegionBrushModeTag);
+				return null;
+			}), brushMode));
+			addToDispList.Invoke(Utils.robustSubscribe(new ScreenshotModeFunc<Keys, NativeBitmapImage>(screenshotOfRegion, cutoutController, captureSurfaceContainer, captureDragGrid, captureButtonsGrid, captureButtonsRevealGrid, selectionRectangles, rectDragable, currentRect, pointsToCaptureRect), global::FSharp.Control.Reactive.ObservableModule.map(new IsCaptureBrushModeFunc(), brushMode)));
+			addToDispList.Invoke(Utils.robustSubscribe(new SurfaceVisibilityFunc<Keys, NativeBitmapImage>(captureSurfaceContainer), global::FSharp.Control.Reactive.ObservableModule.combineLatest(captureEnabled, brushMode)));
+			// The whole screen goes with a fresh None, not with a region left from an earlier capture.
+			addToDispList.Invoke(Utils.robustSubscribe(FSharpFunc<ViewModel.BrushMode, Unit>.FromConverter(mode =>
+			{
+				if (mode.Tag == ScreenshotBrushModeTag)
+					CaptureSurface.releaseCapture<Keys>(window, release, selectionRectangles, new FSharpRef<FSharpOption<EpicPen.InkWindow.Rect>>(null), false);
+				return null;
+			}), brushMode));
+
+			IObservable<double> size(BehaviorSubject<FSharpOption<double>> side) => System.Reactive.Linq.Observable.Select(System.Reactive.Linq.Observable.Where(side, x => x != null), x => x.Value);
+			addToDispList.Invoke(Utils.robustSubscribe(new ResizeContainersFunc<Keys, NativeBitmapImage>(cutoutContainer, captureSurfaceContainer, captureGrid, captureGridInner, capturePath, captureDragGrid, captureCanvas), global::FSharp.Control.Reactive.ObservableModule.combineLatest(size(windowContainer.height), size(windowContainer.width))));
+			addToDispList.Invoke(Utils.robustSubscribe(new ScaleSelectionRectanglesFunc(selectionRectangles), window.uiScale));
+			var getChildren = FSharpFunc<string, BehaviorSubject<Content<Keys, NativeBitmapImage>[]>>.FromConverter(name => unionField<BehaviorSubject<Content<Keys, NativeBitmapImage>[]>, Keys, NativeBitmapImage>(findNamed(name, surface).Value));
+			ListModule.Iterate(new AddDebugRectangleFunc<Keys, NativeBitmapImage>(window, getChildren), ListModule.Initialize(DebugRectangleCount, new IdentityFunc()));
+			return surface;
+		}
+
 		internal static void updateSelectionRectangle<Keys>(Window<Keys> window, FSharpOption<EpicPen.InkWindow.Rect> captureRect, StrokeProperties s, 
 			BehaviorSubject<Point> p2, BehaviorSubject<Point> p1, int expand, Unit unitVar)
 		{
