@@ -101,6 +101,78 @@ namespace EpicPen
         new BehaviorSubject<Color>(color), new BehaviorSubject<TextAlignment>(TextAlignment.Left), new BehaviorSubject<VerticalTextAlignment>(VerticalTextAlignment.Top),
         new BehaviorSubject<Tuple<double, double>>(Tuple.Create(0.0, 0.0)), new BehaviorSubject<bool>(false), new BehaviorSubject<FSharpOption<double>>(null));
 
+    /// <summary>
+    /// The unit circle as 65 points, the last closing it; AddShapeStroke scales it to an ellipse.
+    /// </summary>
+    internal static readonly Point[] circlePoints = ArrayModule.Initialize(65, FSharpFunc<int, Point>.FromConverter(i => new Point(Math.Cos(i * Math.PI / 32.0), Math.Sin(i * Math.PI / 32.0))));
+
+    /// <summary>
+    /// Builds the overlay window of one screen. Its layers, from the bottom: the whiteboard, the
+    /// text, the ink, the shapes, the capture surface and the border markers with the title (hidden
+    /// once loaded). The text lies under the ink, which hands it the eraser's points; the layers
+    /// above the ink take hits only in their own modes.
+    /// </summary>
+    public static LoadedInkWindow<Keys, NativeBitmapImage> loadInkWindow<Keys, NativeBitmapImage>(LoadInkWindowParams<Keys, NativeBitmapImage> pars)
+    {
+      FSharpRef<FSharpList<IDisposable>> dispList = new FSharpRef<FSharpList<IDisposable>>(FSharpList<IDisposable>.Empty);
+      FSharpFunc<IDisposable, Unit> addToDispList = new AddToDispList(dispList);
+      ToolsViewModel viewModel = pars.viewModel;
+      Rect bounds = pars.screenInfo.bounds;
+      // Every tool uses the pen size, so the wheel and the size keys change them all.
+      BehaviorSubject<bool> toolsTrackTheirOwnSize = new BehaviorSubject<bool>(false);
+      Window<Keys> window = new Window<Keys>(pars.keyHandler, pars.keyHandler, new System.Reactive.Subjects.Subject<FSharpFunc<Point, Point>>(),
+        new BehaviorSubject<Tuple<Point, FSharpOption<string>>>(Tuple.Create(new Point(bounds.x, bounds.y), FSharpOption<string>.Some(pars.screenInfo.freindlyName))),
+        new BehaviorSubject<double>(pars.uiScale), new System.Reactive.Subjects.Subject<FSharpFunc<Unit, Unit>>(), new System.Reactive.Subjects.Subject<Unit>(), new System.Reactive.Subjects.Subject<Unit>(), new System.Reactive.Subjects.Subject<Unit>(), new System.Reactive.Subjects.Subject<Unit>(), new System.Reactive.Subjects.Subject<Unit>(),
+        new BehaviorSubject<bool>(false), new BehaviorSubject<TopMostMode>(TopMostMode.Status), new BehaviorSubject<Style>(Style.Borderless), new BehaviorSubject<string>(""),
+        new System.Reactive.Subjects.Subject<FSharpOption<Tuple<double, double, double, double, string>>>(), new BehaviorSubject<bool>(false), new BehaviorSubject<bool>(false),
+        new BehaviorSubject<double>(bounds.x), new BehaviorSubject<double>(bounds.y), new System.Reactive.Subjects.Subject<Unit>());
+      Container<Keys, NativeBitmapImage> windowContainer = createNewContainer<Keys, NativeBitmapImage>();
+      windowContainer.background.OnNext(FSharpOption<Color>.Some(Colors.transparent));
+      new ApplySize<Keys, NativeBitmapImage>(windowContainer, window).Invoke(Tuple.Create((double)bounds.height, Tuple.Create((double)bounds.width, pars.uiScale)));
+
+      Container<Keys, NativeBitmapImage> root = namedContainer<Keys, NativeBitmapImage>("inkWindowGrid");
+      BehaviorSubject<Content<Keys, NativeBitmapImage>[]> layers = new BehaviorSubject<Content<Keys, NativeBitmapImage>[]>(new[] { grid(namedContainer<Keys, NativeBitmapImage>("whiteboard")) });
+      Content<Keys, NativeBitmapImage> content = Content<Keys, NativeBitmapImage>.NewWindow(windowContainer, new BehaviorSubject<Content<Keys, NativeBitmapImage>>(Content<Keys, NativeBitmapImage>.NewGrid(root, layers)), window);
+      FSharpFunc<string, Content<Keys, NativeBitmapImage>> getContent = FSharpFunc<string, Content<Keys, NativeBitmapImage>>.FromConverter(name => findNamed(name, content).Value);
+      FSharpFunc<string, Container<Keys, NativeBitmapImage>> getContainer = FSharpFunc<string, Container<Keys, NativeBitmapImage>>.FromConverter(name => unionField<Container<Keys, NativeBitmapImage>, Keys, NativeBitmapImage>(getContent.Invoke(name)));
+      addToDispList.Invoke(Utils.robustSubscribe(new ApplyWhiteboardMode<Keys, NativeBitmapImage>(pars, getContainer), ObservableModule.map(FSharpFunc<WhiteboardMode, Tuple<FSharpOption<int>, WhiteboardMode>>.FromConverter(mode => Tuple.Create((FSharpOption<int>)null, mode)), viewModel.WhiteboardMode)));
+
+      Tuple<Content<Keys, NativeBitmapImage>, Container<Keys, NativeBitmapImage>, InkSurfaceController> ink = createInkSurfaceStandard(viewModel, window.uiScale, new InkCanvas.Stroke[0], toolsTrackTheirOwnSize, window, windowContainer, pars.createInkCanvas, addToDispList);
+      Container<Keys, NativeBitmapImage> inkCanvasContainer = ink.Item2;
+      InkSurfaceController inkCanvasController = ink.Item3;
+      FSharpRef<bool> undoInProgress = new FSharpRef<bool>(false);
+      FSharpFunc<InkCanvas.Stroke[], Unit> newInkUndoState = new NewStrokeUndoState(pars.addNewUndoState);
+      // Collected, erased and replaced strokes (the replacement on load too) each record the
+      // strokes as one undo state; restores and clears are not recorded.
+      addToDispList.Invoke(Utils.robustSubscribe(new OnStrokesChanged(undoInProgress, newInkUndoState, inkCanvasController), inkCanvasController.newUndoState));
+
+      // The eraser's points on the ink canvas, from mouse drags and pressed stylus moves, erase
+      // the texts beneath.
+      System.Reactive.Subjects.Subject<TextItem[]> newTextUndoState = new System.Reactive.Subjects.Subject<TextItem[]>();
+      IObservable<Point> eraseMousePos = Observable.Merge(
+        ObservableModule.map(FSharpFunc<Tuple<Point, Point, MouseUtils.DragState>, Point>.FromConverter(drag => drag.Item2), ObservableModule.filter(new NotDragEnd(), MouseUtils.getDragObservableCrossPlatform(inkCanvasContainer, new BehaviorSubject<bool>(false), Observable.Return(false), !pars.osType.IsWindows))),
+        ObservableModule.map(new MousePoint(), ObservableModule.filter(new LeftButtonDown(), inkCanvasContainer.stylusMove)));
+      Tuple<Content<Keys, NativeBitmapImage>, FSharpFunc<Unit, Unit>, FSharpFunc<Unit, IEnumerable<TextItem>>> text = TextSurface.createTextSurface(new TextItem[0], viewModel.BrushMode, window.active, viewModel, toolsTrackTheirOwnSize, viewModel.CurrentColor, newTextUndoState, new NewTextUndoState<Keys, NativeBitmapImage>(pars), eraseMousePos, windowContainer, pars.images, addToDispList);
+
+      Content<Keys, NativeBitmapImage> shapes = createShapesSurface<Keys, NativeBitmapImage>(viewModel.BrushMode, viewModel.CurrentColor, viewModel, toolsTrackTheirOwnSize, new AddShapeStroke(newInkUndoState, inkCanvasController, circlePoints), pars.isShiftDown, window.uiScale, pars.osType, addToDispList);
+
+      FSharpRef<BrushMode> previousBrushMode = new FSharpRef<BrushMode>(viewModel.BrushMode.Value);
+      addToDispList.Invoke(Utils.robustSubscribe(new TrackBrushMode(previousBrushMode, new FSharpRef<BrushMode>(viewModel.BrushMode.Value)), viewModel.BrushMode));
+      Content<Keys, NativeBitmapImage> capture = CaptureSurface.createCaptureSurface(window, windowContainer, viewModel.BrushMode, ObservableModule.map(new IsCaptureMode(), viewModel.BrushMode),
+        new ReleaseCapture<Keys, NativeBitmapImage>(pars, window, previousBrushMode), new RestoreBrushMode<Keys, NativeBitmapImage>(pars, previousBrushMode), pars.createCutout, pars.images, new BehaviorSubject<Lang>(Lang.English), pars.osType, addToDispList);
+
+      Content<Keys, NativeBitmapImage> borderMarkers = grid(namedContainer<Keys, NativeBitmapImage>("BorderMarkersGrid"), Content<Keys, NativeBitmapImage>.NewTextBlock(namedContainer<Keys, NativeBitmapImage>("titleTextBlock"), createTextBlock(12.0, Colors.white)));
+      layers.OnNext(ArrayModule.Append(layers.Value, new[] { text.Item1, ink.Item1, shapes, capture, borderMarkers }));
+
+      new SubscribeClickThrough<Keys, NativeBitmapImage>(pars, window, addToDispList).Invoke(null);
+      // Hidden ink hides the whole window.
+      addToDispList.Invoke(Utils.robustSubscribe(new ApplyVisibility<Keys, NativeBitmapImage>(windowContainer, inkCanvasContainer), ObservableModule.map(FSharpFunc<bool, Tuple<bool, bool>>.FromConverter(visible => Tuple.Create(false, visible)), viewModel.InkVisible)));
+      mouseWheelSubscription(pars, addToDispList, root);
+      addToDispList.Invoke(Utils.robustSubscribe(new OnLoaded<Keys, NativeBitmapImage>(window, getContent, getContainer, window.uiScale, addToDispList, pars.screenInfo), windowContainer.loaded));
+      return new LoadedInkWindow<Keys, NativeBitmapImage>(content, window, new ClearAll(undoInProgress, inkCanvasController, text.Item2), new RestoreUndoState(undoInProgress, newTextUndoState, inkCanvasController),
+        new CloseWindow<Keys>(window), new Dispatch<Keys>(window), new StrokesAsSequence(inkCanvasController.getCurrentStrokes), new UpdateTopMost<Keys>(window), new DisposeAll(dispList));
+    }
+
     internal sealed class DisposeAll : FSharpFunc<Unit, Unit>
     {
       public FSharpRef<FSharpList<IDisposable>> dispList;
