@@ -1,8 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Reactive.Subjects;
+using System.Threading;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Core;
 using Xunit;
+using ViewModel;
 using static CrossPlatformUI;
 using static EpicPen.InkWindow;
 using static EpicPen.Tests.Ui;
@@ -61,6 +64,35 @@ namespace EpicPen.Tests
             place(100, 100, 100, 100, false);
             Assert.Equal("", top.text.Value);
             Assert.False(outline.visible.Value);
+        }
+
+        [Fact]
+        public void ARegionDraggedInAWindowIsCopiedWithItsScreenAndThePenComesBack()
+        {
+            FSharpFunc<T, Unit> ignore<T>() => FSharpFunc<T, Unit>.FromConverter(_ => null);
+            BehaviorSubject<double> zero() => new BehaviorSubject<double>(0);
+            var tools = Tools(BrushMode.Pen);
+            var shots = new List<Tuple<FSharpOption<Tuple<Rect, ScreenInfo>>, bool>>();
+            var none = new Subject<Unit>();
+            var canvas = new StandardInkCanvas(ignore<InkCursor>(), ignore<EpicPen.InkCanvas.Stroke[]>(), ignore<CrossPlatformUI.Color>(), ignore<double>(), ignore<StandardInkCanvasEditMode>(), ignore<bool>(), null, null, null, null, none, none, none, null);
+            var cutout = new CutoutController(new BehaviorSubject<CrossPlatformUI.Color>(Colors.black), zero(), zero(), zero(), zero(), null);
+            var loaded = loadInkWindow(new LoadInkWindowParams<int, object>(tools, 0, ignore<UndoState>(), new ScreenInfo("screen", new Rect(0, 0, 800, 600)), Into(shots), new BehaviorSubject<bool>(false), null, null,
+                FSharpFunc<Tuple<Window<int>, BehaviorSubject<ViewModel.Color>, BehaviorSubject<double>, double, double>, Tuple<StandardInkCanvas, Container<int, object>, Content<int, object>>>.FromConverter(_ => Tuple.Create(canvas, createNewContainer<int, object>(), Content<int, object>.NewWPFElement("ink"))),
+                FSharpFunc<Window<int>, Tuple<CutoutController, Container<int, object>, Content<int, object>>>.FromConverter(_ => Tuple.Create(cutout, createNewContainer<int, object>(), Content<int, object>.NewWPFElement("cutout"))),
+                new Images.ImageProvider<object>(FSharpFunc<Tuple<CrossPlatformUI.Color, string>, object>.FromConverter(x => x)), null, 1, OSType.MacOS, new BehaviorSubject<bool>(false)));
+            loaded.window.dispatch.Subscribe(f => f.Invoke(null));
+            Container<int, object> named(string name) => unionField<Container<int, object>, int, object>(findNamed(name, loaded.content).Value);
+
+            tools.BrushMode.OnNext(BrushMode.RegionCapture);
+            Drag(named("captureDragGrid"), 100, 100, 300, 250);
+            Assert.Equal((200.0, 150.0), (cutout.innerRectWidth.Value, cutout.innerRectHeight.Value));
+            Thread.Sleep(20);
+            named("captureCopyButton").mouseUp.OnNext(Mouse(10, 10, false));
+            SpinWait.SpinUntil(() => shots.Count > 0, 2000);
+
+            var shot = Assert.Single(shots);
+            Assert.Equal((101, 101, 200, 150, "screen", true), (shot.Item1.Value.Item1.x, shot.Item1.Value.Item1.y, shot.Item1.Value.Item1.width, shot.Item1.Value.Item1.height, shot.Item1.Value.Item2.freindlyName, shot.Item2));
+            Assert.Equal(BrushMode.Pen, tools.BrushMode.Value);
         }
     }
 }
