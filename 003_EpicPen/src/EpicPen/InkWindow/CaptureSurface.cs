@@ -101,7 +101,7 @@ namespace EpicPen
 			addToDispList.Invoke(Utils.robustSubscribe(cancelClick, captureGrid.mouseUp));
 
 			var surface = grid(captureSurfaceContainer, cutout.Item3,
-				grid(captureGrid, grid(captureGridInner, Content<Keys, NativeBitmapImage>.NewCanvas(capturePath, pathChildren), grid(captureCanvas), grid(captureDragGrid))),
+				grid(captureGrid, grid(captureGridInner, Content<Keys, NativeBitmapImage>.NewCanvas(capturePath, pathChildren), Content<Keys, NativeBitmapImage>.NewCanvas(captureCanvas, new BehaviorSubject<Content<Keys, NativeBitmapImage>[]>(new Content<Keys, NativeBitmapImage>[0])), grid(captureDragGrid))),
 				grid(captureButtonsGrid, Content<Keys, NativeBitmapImage>.NewGrid(captureButtonsRevealGrid, revealChildren), Content<Keys, NativeBitmapImage>.NewTextBlock(dimensionsTop, captureDimensionsTopTextBlock), Content<Keys, NativeBitmapImage>.NewTextBlock(dimensionsBottom, captureDimensionsBottomTextBlock)));
 
 			// A plain click on the drag grid cancels through the same once-only cancel as a click
