@@ -144,7 +144,8 @@ public static partial class CrossPlatformToNativeUI {
                     // The frame is set only after height, width and topLeft have each produced a
                     // value. Both sizes must hold a value at that point. topLeft is deduplicated
                     // on its point alone, so a change only in its second item does not resize the
-                    // window.
+                    // window. topLeft is in flipped screen space, so the native (bottom-left) Y is its
+                    // converted bottom edge.
                     var frameD = container.height
                         .CombineLatest(container.width.CombineLatest(win.topLeft.DistinctUntilChanged(x => x.Item1), (width, topLeft) => Tuple.Create(width, topLeft)),
                                        (height, rest) => Tuple.Create(height, rest))
@@ -152,7 +153,7 @@ public static partial class CrossPlatformToNativeUI {
                             var (height, (width, (p, _))) = x;
                             if (w == null) return;
                             var frm = w.Frame;
-                            frm.X = new NFloat(p.X); frm.Y = new NFloat(p.Y);
+                            frm.X = new NFloat(p.X); frm.Y = new NFloat(flippedScreenSpaceToNativeScreenSpace(p.Y + height.Value));
                             frm.Width = new NFloat(width.Value); frm.Height = new NFloat(height.Value);
                             w.SetFrame(frm, true);
                         });

@@ -121,7 +121,7 @@ namespace EpicPen
       // Every tool uses the pen size, so the wheel and the size keys change them all.
       BehaviorSubject<bool> toolsTrackTheirOwnSize = new BehaviorSubject<bool>(false);
       Window<Keys> window = new Window<Keys>(pars.keyHandler, pars.keyHandler, new System.Reactive.Subjects.Subject<FSharpFunc<Point, Point>>(),
-        new BehaviorSubject<Tuple<Point, FSharpOption<string>>>(Tuple.Create(new Point(bounds.x, bounds.y), FSharpOption<string>.Some(pars.screenInfo.freindlyName))),
+        new BehaviorSubject<Tuple<Point, FSharpOption<string>>>(Tuple.Create(new Point(bounds.x / pars.uiScale, bounds.y / pars.uiScale), FSharpOption<string>.Some(pars.screenInfo.freindlyName))),
         new BehaviorSubject<double>(pars.uiScale), new System.Reactive.Subjects.Subject<FSharpFunc<Unit, Unit>>(), new System.Reactive.Subjects.Subject<Unit>(), new System.Reactive.Subjects.Subject<Unit>(), new System.Reactive.Subjects.Subject<Unit>(), new System.Reactive.Subjects.Subject<Unit>(), new System.Reactive.Subjects.Subject<Unit>(),
         new BehaviorSubject<bool>(false), new BehaviorSubject<TopMostMode>(TopMostMode.Status), new BehaviorSubject<Style>(Style.Borderless), new BehaviorSubject<string>(""),
         new System.Reactive.Subjects.Subject<FSharpOption<Tuple<double, double, double, double, string>>>(), new BehaviorSubject<bool>(false), new BehaviorSubject<bool>(false),

@@ -148,13 +148,13 @@ namespace EpicPen.Mac
         }
 
         /// <summary>
-        /// Captures the region of its screen, or the main screen, to the pasteboard or to a PNG file
+        /// Captures the region (in pixels) of its screen, or the main screen, to the pasteboard or to a PNG file
         /// in the user's Pictures folder.
         /// </summary>
         internal Unit takeScreenshot(Tuple<FSharpOption<Tuple<Rect, ScreenInfo>>, bool> request)
         {
             var (region, toPasteboard) = request;
-            var main = NSScreen.Screens[0];
+            var main = NSScreen.Screens.FirstOrDefault(s => region != null && s.LocalizedName == region.Value.Item2.freindlyName) ?? NSScreen.Screens[0];
             double scale = (double)main.BackingScaleFactor;
             Rect rect = region == null ? new Rect(0, 0, (int)(main.Frame.Width * scale), (int)(main.Frame.Height * scale)) : region.Value.Item1;
             Rect screen = region == null ? new Rect(0, 0, 0, 0) : region.Value.Item2.bounds;
