@@ -154,17 +154,12 @@ namespace AppKit
         private static NSCursor current;
         private readonly string name;
 
-        private NSCursor(string name) { this.name = name; }
-
         /// <summary>Named after the image's Name, else "image WxH" and the colours drawn into it.</summary>
         public NSCursor(NSImage newImage, CGPoint aPoint)
         {
             name = newImage.Name ?? string.Join(" ", new[] { "image " + newImage.SizeText }.Concat(newImage.Drawn.Ops.Select(o => o.Color).Distinct()));
         }
 
-        public static NSCursor ArrowCursor { get; } = new NSCursor("arrow");
-        public static NSCursor IBeamCursor { get; } = new NSCursor("ibeam");
-        public static NSCursor CrosshairCursor { get; } = new NSCursor("crosshair");
 
         /// <summary>Prints "cursor: NAME" on standard error when the cursor changes.</summary>
         public void Set()

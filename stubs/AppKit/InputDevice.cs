@@ -176,7 +176,7 @@ namespace AppKit
             var location = new CGPoint(pointer.X - window.Frame.X, pointer.Y - window.Frame.Y);
             window.ContentView.HitTest(location)?.ScrollWheel(new NSEvent
             {
-                Type = NSEventType.ScrollWheel, LocationInWindow = location, ScrollingDeltaY = (NFloat)dy, DeltaY = (NFloat)dy,
+                Type = NSEventType.ScrollWheel, LocationInWindow = location, ScrollingDeltaY = (NFloat)dy,
             });
         }
 

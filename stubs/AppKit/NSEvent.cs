@@ -57,8 +57,6 @@ namespace AppKit
         public string Characters { get; internal set; }
         public string CharactersIgnoringModifiers { get; internal set; }
         public NFloat ScrollingDeltaY { get; internal set; }
-        public NFloat DeltaY { get; internal set; }
-        public bool HasPreciseScrollingDeltas => false;
 
         /// <summary>1 while the left button is down, else 0.</summary>
         public static nuint CurrentPressedMouseButtons { get; internal set; }
@@ -79,6 +77,5 @@ namespace AppKit
             return monitor;
         }
 
-        public static void RemoveMonitor(NSObject eventMonitor) => Monitors.Remove(eventMonitor as Monitor);
     }
 }

@@ -31,7 +31,6 @@ namespace AppKit
         /// <summary>The windows not closed, in the order they were made.</summary>
         internal static readonly List<NSWindow> All = new List<NSWindow>();
         internal static NSWindow Key;
-        private static int lastNumber;
         private static long lastOrder;
 
         private CGRect frame;
@@ -43,13 +42,10 @@ namespace AppKit
         public NSWindow()
         {
             All.Add(this);
-            WindowNumber = ++lastNumber;
             ContentView = new NSView();
         }
 
         public event EventHandler DidChangeBackingProperties, DidMove, WillClose, DidResignKey, DidBecomeKey, DidEndLiveResize;
-
-        public nint WindowNumber { get; }
 
         /// <summary>In screen coordinates: origin at the main screen's bottom-left, y up.</summary>
         public CGRect Frame => frame;

@@ -12,10 +12,6 @@ namespace AppKit
 {
     public class NSRunningApplication : NSObject
     {
-        private NSRunningApplication(int processIdentifier) { ProcessIdentifier = processIdentifier; }
-
-        public int ProcessIdentifier { get; }
-
         public static NSRunningApplication[] GetRunningApplications(string bundleIdentifier)
         {
             var found = new List<NSRunningApplication>();
@@ -28,7 +24,7 @@ namespace AppKit
                 catch (UnauthorizedAccessException) { continue; }
                 var bundle = args.Select(BundleOfProgram).FirstOrDefault(b => b != null);
                 if (bundle != null && NSBundle.InfoValue(bundle, "CFBundleIdentifier") == bundleIdentifier)
-                    found.Add(new NSRunningApplication(pid));
+                    found.Add(new NSRunningApplication());
             }
             return found.ToArray();
         }

@@ -1,6 +1,6 @@
 // Stand-in for the macOS framework Foundation: the main thread's run loop. It runs the work handed to the
-// main thread in order (each input line of the stand-in input device among it), the due timers (NSTimer,
-// Core Animation), and, once the queue has drained, AppKit's display pass, until it is stopped.
+// main thread in order (each input line of the stand-in input device among it), the due timers (Core
+// Animation), and, once the queue has drained, AppKit's display pass, until it is stopped.
 using System;
 using System.Collections.Generic;
 using System.Threading;

@@ -1,5 +1,5 @@
 // Stand-in for the macOS framework Foundation: NSRunLoop runs the stand-in's main loop on the calling
-// thread until a date; NSTimer is a timer of that loop; NSDate a point in time.
+// thread until a date; NSDate is a point in time.
 using System;
 
 namespace Foundation
@@ -21,26 +21,5 @@ namespace Foundation
 
         /// <summary>Runs the main loop (work, timers, animations, display) on this thread until the date.</summary>
         public void RunUntil(NSDate date) => MainLoop.Run(date.Utc);
-    }
-
-    public class NSTimer : NSObject
-    {
-        private bool valid = true;
-
-        public static NSTimer CreateScheduledTimer(TimeSpan interval, bool repeats, Action<NSTimer> block)
-        {
-            var timer = new NSTimer();
-            void Fire()
-            {
-                if (!timer.valid) return;
-                if (repeats) MainLoop.After(interval, Fire);
-                else timer.valid = false;
-                block(timer);
-            }
-            MainLoop.After(interval, Fire);
-            return timer;
-        }
-
-        public void Invalidate() => valid = false;
     }
 }
