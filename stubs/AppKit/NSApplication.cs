@@ -75,7 +75,7 @@ namespace AppKit
         {
             (Delegate as NSApplicationDelegate)?.DidFinishLaunching(new NSNotification());
             InputDevice.Start();
-            MainLoop.Run(DateTime.MaxValue);
+            MainLoop.Run();
         }
 
         /// <summary>Tells the delegate (WillTerminate), then stops the main loop, so Run returns.</summary>

@@ -73,8 +73,8 @@ namespace Foundation
             }
         }
 
-        /// <summary>Runs the loop on the calling thread, which becomes the main thread, until Stop or the deadline.</summary>
-        internal static void Run(DateTime deadline)
+        /// <summary>Runs the loop on the calling thread, which becomes the main thread, until Stop.</summary>
+        internal static void Run()
         {
             MainThread = Thread.CurrentThread;
             var previous = SynchronizationContext.Current;
@@ -93,7 +93,6 @@ namespace Foundation
                             return;
                         }
                         var now = DateTime.UtcNow;
-                        if (now >= deadline) return;
                         if (queue.Count > 0)
                         {
                             next = queue.Dequeue();
@@ -114,8 +113,7 @@ namespace Foundation
                             }
                             else
                             {
-                                var wake = first != null && first.Item1 < deadline ? first.Item1 : deadline;
-                                var wait = wake - now;
+                                var wait = first != null ? first.Item1 - now : TimeSpan.FromSeconds(1);
                                 Monitor.Wait(gate, wait > TimeSpan.FromSeconds(1) ? TimeSpan.FromSeconds(1) : wait);
                                 continue;
                             }
