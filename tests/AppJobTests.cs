@@ -164,11 +164,12 @@ namespace EpicPen.Tests
         [Fact]
         public void AWholeScreenCaptureIsSavedAsAPicture()
         {
-            var errors = App("key ctrl+cmd+s; wait 300").errors;
-            Assert.Contains("screen captured 1920x1080 at 0,0", errors);
+            var (output, errors) = App(Pen + "key ctrl+cmd+s; wait 300; " + Stroke + "screen", "1920x1080+0+0,1280x1024+1920+0");
+            Assert.Equal(new[] { "screen captured 1920x1080 at 0,0" }, errors.Split('\n').Where(l => l.StartsWith("screen captured")));
             var png = Directory.GetFiles(Path.Combine(home, "Pictures"), "*.png").Single();
-            Assert.Contains("saved " + png, errors);
+            Assert.Equal(new[] { "saved " + png }, errors.Split('\n').Where(l => l.StartsWith("saved")));
             Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(png).Take(4));
+            Assert.Equal(new[] { "stroke-lines x2 #FF0000FF width 8" }, Strokes(output));
         }
 
         [Fact]

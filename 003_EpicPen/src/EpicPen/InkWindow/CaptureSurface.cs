@@ -26,7 +26,8 @@ namespace EpicPen
 		/// The capture layer of one window, shown in the two capture modes while captureEnabled
 		/// holds. In region mode a drag on the drag grid selects a region, which the cutout leaves
 		/// undimmed and the Save, Copy and Cancel buttons act on; a click elsewhere on the layer
-		/// cancels. Whole-screen mode releases at once, with no region, to be saved.
+		/// cancels. Whole-screen mode releases at once, with no region, to be saved, in the main
+		/// screen's window.
 		/// </summary>
 		public static Content<Keys, NativeBitmapImage> createCaptureSurface<Keys, NativeBitmapImage>(Window<Keys> window, Container<Keys, NativeBitmapImage> windowContainer, BehaviorSubject<ViewModel.BrushMode> brushMode, IObservable<bool> captureEnabled, FSharpFunc<Tuple<FSharpOption<EpicPen.InkWindow.Rect>, bool>, Unit> release, FSharpFunc<Unit, Unit> cancel, FSharpFunc<Window<Keys>, Tuple<CutoutController, Container<Keys, NativeBitmapImage>, Content<Keys, NativeBitmapImage>>> createCutout, Images.ImageProvider<NativeBitmapImage> images, BehaviorSubject<ViewModel.Lang> lang, ViewModel.OSType osType, FSharpFunc<IDisposable, Unit> addToDispList)
 		{
@@ -123,10 +124,11 @@ namespace EpicPen
 			}), brushMode));
 			addToDispList.Invoke(Utils.robustSubscribe(new ScreenshotModeFunc<Keys, NativeBitmapImage>(screenshotOfRegion, cutoutController, captureSurfaceContainer, captureDragGrid, captureButtonsGrid, captureButtonsRevealGrid, selectionRectangles, rectDragable, currentRect, pointsToCaptureRect), global::FSharp.Control.Reactive.ObservableModule.map(new IsCaptureBrushModeFunc(), brushMode)));
 			addToDispList.Invoke(Utils.robustSubscribe(new SurfaceVisibilityFunc<Keys, NativeBitmapImage>(captureSurfaceContainer), global::FSharp.Control.Reactive.ObservableModule.combineLatest(captureEnabled, brushMode)));
-			// The whole screen goes with a fresh None, not with a region left from an earlier capture.
+			// The whole screen goes with a fresh None, not with a region left from an earlier capture,
+			// and from the main screen's window alone (its top-left is the origin), so it is taken once.
 			addToDispList.Invoke(Utils.robustSubscribe(FSharpFunc<ViewModel.BrushMode, Unit>.FromConverter(mode =>
 			{
-				if (mode.Tag == ScreenshotBrushModeTag)
+				if (mode.Tag == ScreenshotBrushModeTag && window.left.Value == 0.0 && window.top.Value == 0.0)
 					CaptureSurface.releaseCapture<Keys>(window, release, selectionRectangles, new FSharpRef<FSharpOption<EpicPen.InkWindow.Rect>>(null), false);
 				return null;
 			}), brushMode));
