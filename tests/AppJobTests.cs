@@ -155,6 +155,7 @@ namespace EpicPen.Tests
             const string region = "key ctrl+cmd+g; down 100 100; drag 200 200; drag 300 250; up 300 250; wait 400; ";
             var (output, errors) = App(region + "screen; down 255 257; up 255 257; wait 300; " + region + "down 225 257; up 225 257; wait 300; " + region + "down 285 257; up 285 257; wait 300; screen");
             Assert.Contains("draw fill-rect x1 #00000080 alpha 1 box 0,0 1920x1080\n          draw clear-rect x1 alpha 1 box 101,101 200x150", output);
+            Assert.Contains("EPBareView frame 0,0 54x30\n            EPTextView frame 0,0 48x12 text \"200, 150\"", output);
             Assert.Equal(new[] { "screen captured 200x150 at 101,101", "pasteboard: image 200x150", "screen captured 200x150 at 101,101" },
                 errors.Split('\n').Where(l => l.StartsWith("screen") || l.StartsWith("pasteboard")));
             Assert.Single(Directory.GetFiles(Path.Combine(home, "Pictures"), "*.png"));
@@ -191,7 +192,7 @@ namespace EpicPen.Tests
         public void EachDrawingToolShowsItsCursorOnTheCanvas()
         {
             var errors = App(Pen + "move 300 300; wait 400; key ctrl+cmd+h; move 2000 300; move 310 310; wait 400; key ctrl+cmd+e; move 2000 300; move 330 330; wait 400").errors;
-            Assert.Equal(new[] { "cursor: image 30x30 #000000FF #FFFFFFCC", "cursor: image 30x30 #FFFF0080 #00000000", "cursor: image 30x30 #FF0000CC #FFFFFF66" },
+            Assert.Equal(new[] { "cursor: image 30x30 #000000FF #FFFFFFCC hotspot 15,15", "cursor: image 30x30 #FFFF0080 #00000000 hotspot 15,15", "cursor: image 30x30 #FF0000CC #FFFFFF66 hotspot 15,15" },
                 errors.Split('\n').Where(l => l.StartsWith("cursor")));
         }
 

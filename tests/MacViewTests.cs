@@ -47,8 +47,10 @@ namespace EpicPen.Tests
             grid.opacity.OnNext(0.5);
             grid.background.OnNext(FSharpOption<Color>.Some(Colors.red));
             var line = Shape.NewLine(createStrokeProperties(), Tuple.Create(new BehaviorSubject<Point>(zeroPoint), new BehaviorSubject<Point>(new Point(5, 5))));
+            var noDashes = new StrokeProperties(new BehaviorSubject<bool>(true), new BehaviorSubject<double>(2), new BehaviorSubject<Color>(Colors.red), new BehaviorSubject<double[]>(null));
+            var rectangle = Shape.NewRectangle(noDashes, Tuple.Create(new BehaviorSubject<Point>(new Point(10, 10)), new BehaviorSubject<Point>(new Point(100, 50))));
             var children = new BehaviorSubject<Content<NSKey, NSImage>[]>(new[] {
-                Content<NSKey, NSImage>.NewCanvas(Sized(300, 200), new BehaviorSubject<Content<NSKey, NSImage>[]>(new[] { Content<NSKey, NSImage>.NewContentShape(line) })),
+                Content<NSKey, NSImage>.NewCanvas(Sized(300, 200), new BehaviorSubject<Content<NSKey, NSImage>[]>(new[] { Content<NSKey, NSImage>.NewContentShape(line), Content<NSKey, NSImage>.NewContentShape(rectangle) })),
                 Content<NSKey, NSImage>.NewTextBox(Sized(100, 30), createNewTextBox()),
                 Content<NSKey, NSImage>.NewImage(Sized(16, 16), new BehaviorSubject<FSharpOption<BitmapImage<NSImage>>>(FSharpOption<BitmapImage<NSImage>>.Some(new BitmapImage<NSImage>(new NSImage(new CGSize(16, 16)))))),
                 Content<NSKey, NSImage>.NewEllipse(Sized(40, 40)),
@@ -61,7 +63,7 @@ namespace EpicPen.Tests
             Assert.Equal(0.5, (double)view.AlphaValue);
             Assert.Equal(new NFloat[] { 1, 0, 0, 1 }, view.Layer.BackgroundColor.Components);
             Assert.Equal(new[] { typeof(ShapeCanvas), typeof(EPView.EPBareView), typeof(EPImageView2), typeof(EPView.EPBareView), typeof(EPView.EPBareView) }, view.Subviews.Select(v => v.GetType()));
-            Assert.Single(view.Subviews[0].Layer.Sublayers.OfType<CoreAnimation.CAShapeLayer>());
+            Assert.Equal(2, view.Subviews[0].Layer.Sublayers.OfType<CoreAnimation.CAShapeLayer>().Count(layer => layer.Path != null));
             Assert.IsType<EPTextView>(view.Subviews[1].Subviews.Single());
             Assert.NotNull(((EPImageView2)view.Subviews[2]).Image);
             Assert.Equal(20, (double)view.Subviews[3].Layer.CornerRadius);
@@ -71,6 +73,26 @@ namespace EpicPen.Tests
             grid.hitTestVisible.OnNext(false);
             Assert.True(view.Hidden);
             Assert.Null(view.HitTest(new CGPoint(50, 50)));
+        }
+
+        [Fact]
+        public void AnimationsMoveAShapeToItsTargetAndScaleAViewInPlace()
+        {
+            var c = Sized(200, 100);
+            c.margin.OnNext(Tuple.Create(10.0, 20.0, 0.0, 0.0));
+            var view = (NSView)NativeUI.absContentNSView(Content<NSKey, NSImage>.NewEllipse(c), null,
+                FSharpOption<CGRect>.Some(new CGRect(0, 0, 800, 600)), FSharpOption<Window<NSKey>>.Some(Window<NSKey>(1)), null);
+            CGPoint Animate(AnimationType type, double to)
+            {
+                c.animate.OnNext(Microsoft.FSharp.Collections.ListModule.Singleton(Tuple.Create(c, type, (FSharpOption<double>)null, to,
+                    (FSharpOption<TimeSpan>)null, TimeSpan.FromSeconds(1), AnimationEase.Linear, (FSharpOption<FSharpFunc<Unit, Unit>>)null)));
+                return view.Layer.Animations.TryGetValue("position", out var a) ? (CGPoint)((Foundation.NSValue)((CoreAnimation.CABasicAnimation)a).To).Value : default;
+            }
+
+            Assert.Equal(new CGPoint(50, 20), Animate(AnimationType.ShapeX, 50));
+            Assert.Equal(new CGPoint(10, 60), Animate(AnimationType.ShapeY, 60));
+            Animate(AnimationType.Zoom, 2);
+            Assert.Equal(new CGRect(10, 20, 200, 100), view.Layer.Frame);
         }
 
         [Fact]

@@ -77,8 +77,8 @@ public static partial class CrossPlatformToNativeUI
             pathLayer.StrokeColor = EPView.CPColorToNSColor(col).CGColor;
             pathLayer.Hidden = !isVisible;
 
-            // An empty array leaves the previous dash pattern unchanged.
-            if (lineSegmentsLengths == null || lineSegmentsLengths.Length > 0)
+            // A missing or empty array leaves the previous dash pattern unchanged.
+            if (lineSegmentsLengths != null && lineSegmentsLengths.Length > 0)
             {
                 pathLayer.LineDashPattern = Array.ConvertAll(lineSegmentsLengths, el => NSNumber.FromFloat((float)el));
             }

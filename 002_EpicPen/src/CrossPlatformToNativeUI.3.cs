@@ -48,11 +48,11 @@ public static partial class CrossPlatformToNativeUI
         if (animationType.Tag == 1)
         {
             // Scale is animated about the centre: the transform is reset and the anchor is moved
-            // to the middle, so the position is set to half the frame size to keep the layer in
-            // place, e.g. 200 x 100 gives (100, 50).
+            // to the middle, so the position is set to the frame's centre to keep the layer in
+            // place, e.g. 200 x 100 at (10, 20) gives (110, 70).
             viewNative.Layer.Transform = CoreAnimation.CATransform3D.Identity;
             viewNative.Layer.AnchorPoint = new CoreGraphics.CGPoint(0.5, 0.5);
-            viewNative.Layer.Position = new CoreGraphics.CGPoint(viewNative.Frame.Width / 2, viewNative.Frame.Height / 2);
+            viewNative.Layer.Position = new CoreGraphics.CGPoint(viewNative.Frame.X + viewNative.Frame.Width / 2, viewNative.Frame.Y + viewNative.Frame.Height / 2);
         }
 
         switch (animationType.Tag) {
@@ -80,9 +80,8 @@ public static partial class CrossPlatformToNativeUI
             default:
                 animation.From = (Foundation.NSValue.FromCGPoint(startPosition));
                 var targetPosition = targetSize.contents;
-                // Tags 3 and 5 use position as the key path but leave the target point unchanged,
-                // so only tags 2 and 4 move toward toValue.
-                if (animationType.Tag == 2) {targetPosition.X = new NFloat(toValue);} else if (animationType.Tag == 4) {targetPosition.Y = new NFloat(toValue);}
+                // Tags 2 and 3 move X toward toValue, tags 4 and 5 move Y.
+                if (animationType.Tag == 2 || animationType.Tag == 3) {targetPosition.X = new NFloat(toValue);} else if (animationType.Tag == 4 || animationType.Tag == 5) {targetPosition.Y = new NFloat(toValue);}
                 targetSize.contents = targetPosition;
                 animation.To = (Foundation.NSValue.FromCGPoint(targetSize.contents));
                 break;

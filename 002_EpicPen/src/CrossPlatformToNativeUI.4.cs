@@ -45,7 +45,7 @@ public static partial class CrossPlatformToNativeUI
               tv.TextContainer.WidthTracksTextView = false;
               // Layout must be forced before GetUsedRect, or the used rect can reflect stale text.
               tv.LayoutManager.EnsureLayoutForTextContainer(tv.TextContainer);
-              var r = tv.LayoutManager.GetUsedRect(textView.TextContainer);
+              var r = tv.LayoutManager.GetUsedRect(tv.TextContainer);
               view.Frame = new CGRect(view.Frame.X, view.Frame.Y, r.Width, view.Frame.Height);
               // Centres the used rect vertically inside the view after subtracting top and bottom
               // margins, e.g. height 40, text 20, margins 4 and 6 give y = (40-20-4-6)/2 = 5.
@@ -130,6 +130,7 @@ public static partial class CrossPlatformToNativeUI
             addToDispList.Invoke(FSharp.Control.Reactive.ObservableModule.subscribe(new NativeUI.jf(tv), color));
             addToDispList.Invoke(FSharp.Control.Reactive.ObservableModule.subscribe(new NativeUI.jg(tv, tvCursor), textAlignment));
             IDisposable expectedSizeSubscription = FSharp.Control.Reactive.ObservableModule.subscribe(new NativeUI.ji(expectedSizeOut), FSharp.Control.Reactive.ObservableModule.map(new NativeUI.jh(textBox, tv), FSharp.Control.Reactive.ObservableModule.combineLatest(maxWidth, FSharp.Control.Reactive.ObservableModule.combineLatest(wordWrap, FSharp.Control.Reactive.ObservableModule.combineLatest(s, text)))));
+            addToDispList.Invoke(expectedSizeSubscription);
                 // Read-only and non-selectable by default; a text box may later switch editing on
                 // through its editable stream.
                 tv.DrawsBackground = false;

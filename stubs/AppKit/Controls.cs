@@ -201,9 +201,11 @@ namespace AppKit
 
         public void EnsureLayoutForTextContainer(NSTextContainer container) { }
 
-        /// <summary>The rectangle the owning text view's text takes (see NSText's measure).</summary>
+        /// <summary>The rectangle the owning text view's text takes (see NSText's measure); empty for a
+        /// container of another text view, which this layout manager does not lay out.</summary>
         public CGRect GetUsedRect(NSTextContainer container)
         {
+            if (container != Owner.TextContainer) return new CGRect(0, 0, 0, 0);
             var size = Owner.TextSize;
             return new CGRect(0, 0, size.Width, size.Height);
         }

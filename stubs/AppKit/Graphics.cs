@@ -154,10 +154,11 @@ namespace AppKit
         private static NSCursor current;
         private readonly string name;
 
-        /// <summary>Named after the image's Name, else "image WxH" and the colours drawn into it.</summary>
+        /// <summary>Named after the image's Name, else "image WxH", the colours drawn into it and "hotspot X,Y".</summary>
         public NSCursor(NSImage newImage, CGPoint aPoint)
         {
-            name = newImage.Name ?? string.Join(" ", new[] { "image " + newImage.SizeText }.Concat(newImage.Drawn.Ops.Select(o => o.Color).Distinct()));
+            name = newImage.Name ?? string.Join(" ", new[] { "image " + newImage.SizeText }.Concat(newImage.Drawn.Ops.Select(o => o.Color).Distinct())
+                .Append("hotspot " + CGRect.Num(aPoint.X) + "," + CGRect.Num(aPoint.Y)));
         }
 
 

@@ -29,9 +29,8 @@ namespace InkWindow
 
                 img.UnlockFocus();
 
-                // The hotspot is the image origin, so the drawn point is the cursor's corner
-                // rather than its centre.
-                return new NSCursor(img, new CGPoint());
+                // The hotspot is the image centre, so ink lands at the middle of the circle.
+                return new NSCursor(img, new CGPoint(15.0, 15.0));
             }
 
             public static NSCursor pencil
