@@ -24,7 +24,7 @@ public static partial class CrossPlatformToNativeUI
             }
 
             public override Unit Invoke(FSharpHandler<Unit> eventDelegate) {
-                new FSharpEvent<Unit>().Publish.RemoveHandler(eventDelegate);
+                deinit -= eventDelegate;
                 return null;
             }
         }

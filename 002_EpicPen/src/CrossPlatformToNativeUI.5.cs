@@ -437,10 +437,10 @@ public static partial class CrossPlatformToNativeUI {
 
                     var rectangleView = new EPRectangleView(borderConfig.color, borderConfig.thickness);
 
-                    container.height.CombineLatest(container.width, (height, width) => Tuple.Create(height, width))
+                    addToDisposableList.Invoke(container.height.CombineLatest(container.width, (height, width) => Tuple.Create(height, width))
                         .Subscribe(delegate (Tuple<FSharpOption<double>, FSharpOption<double>> size) {
                             rectangleView.drawBorder(size);
-                        });
+                        }));
 
                     bv.AddSubview(rectangleView);
                     var clippingSubview = new EPView.EPBareView();
@@ -448,18 +448,17 @@ public static partial class CrossPlatformToNativeUI {
 
                     // The clipping subview is inset by the border thickness. When a size has no
                     // value, the parent frame's size is used instead.
-                    container.height.CombineLatest(container.width.CombineLatest(borderConfig.thickness, (width, thickness) => Tuple.Create(width, thickness)),
+                    addToDisposableList.Invoke(container.height.CombineLatest(container.width.CombineLatest(borderConfig.thickness, (width, thickness) => Tuple.Create(width, thickness)),
                                                    (height, rest) => Tuple.Create(height, rest))
                         .Subscribe(delegate (Tuple<FSharpOption<double>, Tuple<FSharpOption<double>, Tuple<double, double, double, double>>> values) {
-                            var (height, (width, (left, _, right, _))) = values;
+                            var (height, (width, (left, top, right, bottom))) = values;
                             var frameWidth = width != null ? width.Value : (double) parentFrame.Value.Width;
                             var frameHeight = height != null ? height.Value : (double) parentFrame.Value.Height;
 
-                            // For example, with width 100, height 50, left 2 and right 3, the
-                            // frame becomes (2, 0, 97, 48). The left thickness is also subtracted
-                            // from the height.
-                            clippingSubview.Frame = new CGRect(left, 0, frameWidth - right, frameHeight - left);
-                        });
+                            // For example, with width 100, height 50, left 2, top 1, right 3 and
+                            // bottom 4, the frame becomes (2, 1, 95, 45).
+                            clippingSubview.Frame = new CGRect(left, top, frameWidth - left - right, frameHeight - top - bottom);
+                        }));
 
                     bv.AddSubview(clippingSubview);
 
@@ -528,12 +527,15 @@ public static partial class CrossPlatformToNativeUI {
 
                     addToDisposableList.Invoke(su);
 
-                    // This is a static event, so a drop raised anywhere clears this view's image.
-                    EPImageView2.dropEvent += delegate (object sender, Unit _) {
+                    // This is a static event, so a drop raised anywhere clears this view's image
+                    // until the view is torn down.
+                    EventHandler<Unit> onDrop = delegate (object sender, Unit _) {
                         nsimageview.Image = null;
                     };
+                    EPImageView2.dropEvent += onDrop;
 
                     addToDisposableList.Invoke(Disposable.Create(delegate {
+                        EPImageView2.dropEvent -= onDrop;
                         nsimageview.Image = null;
                     }));
                     return nsimageview;

@@ -640,7 +640,7 @@ public static partial class CrossPlatformToNativeUI
             /// <summary>
             /// The inner view sits at (left, top). Explicit sizes lose both border edges, e.g. width
             /// 100 with left 4 and right 6 gives an inner width of 90; without an explicit height the
-            /// fallback takes twice the parent height before removing the top and bottom border.
+            /// fallback takes the parent height less the top and bottom border.
             /// </summary>
             public override Unit Invoke(Tuple<FSharpOption<double>, Tuple<FSharpOption<double>, Tuple<double, double, double, double>>> t)
             {
@@ -649,7 +649,7 @@ public static partial class CrossPlatformToNativeUI
                 frame.X = new NFloat(left);
                 frame.Y = new NFloat(top);
                 frame.Width = width != null ? new NFloat(width.Value - left - right) : parentFrame.Value.Width - new NFloat(left) - new NFloat(right);
-                frame.Height = height != null ? new NFloat(height.Value - top - bottom) : parentFrame.Value.Height * new NFloat(2d) - new NFloat(top) - new NFloat(bottom);
+                frame.Height = height != null ? new NFloat(height.Value - top - bottom) : parentFrame.Value.Height - new NFloat(top) - new NFloat(bottom);
                 borderInnerView.Frame = frame;
                 return null;
             }

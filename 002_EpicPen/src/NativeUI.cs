@@ -38,9 +38,9 @@ public static partial class CrossPlatformToNativeUI
           bfr.X = new NFloat(borderSize_x);
           bfr.Y = new NFloat(borderSize_y);
           bfr.Width = OptionModule.DefaultValue(parentFrame.Value.Width - new NFloat(borderSize_x) - new NFloat(borderSize.Item3), non_border_w_);
-          // Without an explicit height, the fallback takes twice the parent height before removing
-          // the top and bottom border.
-          bfr.Height = OptionModule.DefaultValue(parentFrame.Value.Height * new NFloat(2d) - new NFloat(borderSize_y) - new NFloat(borderSize.Item4), non_border_h_);
+          // Without an explicit height, the fallback takes the parent height less the top and
+          // bottom border.
+          bfr.Height = OptionModule.DefaultValue(parentFrame.Value.Height - new NFloat(borderSize_y) - new NFloat(borderSize.Item4), non_border_h_);
           borderInnerView.Frame = bfr;
         };
 

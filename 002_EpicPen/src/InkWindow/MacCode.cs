@@ -626,9 +626,11 @@ namespace InkWindow
 
             public override void UpdateTrackingAreas()
             {
+                foreach (var area in TrackingAreas()) RemoveTrackingArea(area);
                 base.UpdateTrackingAreas();
-                // A tracking area is added on every update, with cursor-update and in-drag events,
-                // so the view keeps receiving enter and cursor events while a stroke is dragged.
+                // A tracking area is added on every update, in place of the ones before it, with
+                // cursor-update and in-drag events, so the view keeps receiving enter and cursor
+                // events while a stroke is dragged.
                 AddTrackingArea(new NSTrackingArea(this.Bounds,
                     NSTrackingAreaOptions.MouseEnteredAndExited | NSTrackingAreaOptions.MouseMoved | NSTrackingAreaOptions.CursorUpdate
                     | NSTrackingAreaOptions.ActiveAlways | NSTrackingAreaOptions.AssumeInside | NSTrackingAreaOptions.InVisibleRect
