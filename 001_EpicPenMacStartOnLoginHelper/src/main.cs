@@ -41,6 +41,7 @@ namespace EpicPen.Mac.StartOnLoginHelper
 #endif
                     NSWorkspace.SharedWorkspace.LaunchApplication(mainAppPath);
                 }
+                Terminate();
             }
 
             private static void Terminate()
