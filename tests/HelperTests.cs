@@ -38,10 +38,10 @@ namespace EpicPen.Tests
             var root = Directory.CreateTempSubdirectory("layout").FullName;
             var main = Path.Combine(root, "EpicPen.app");
             var helper = Path.Combine(main, "Contents/Library/LoginItems/EpicPen.Mac.StartOnLoginHelper.app");
-            var published = Run("dotnet", $"publish \"{Repo}/001_EpicPenMacStartOnLoginHelper\" -c Release -o \"{helper}/Contents/MacOS\"");
+            var published = Run("dotnet", $"publish \"{Repo}/EpicPen.Mac.StartOnLoginHelper\" -c Release -o \"{helper}/Contents/MacOS\"");
             Assert.True(published.code == 0, published.output);
-            File.Copy(Path.Combine(Repo, "001_EpicPenMacStartOnLoginHelper/Info.plist"), Path.Combine(helper, "Contents/Info.plist"));
-            File.Copy(Path.Combine(Repo, "002_EpicPen/Info.plist"), Path.Combine(main, "Contents/Info.plist"));
+            File.Copy(Path.Combine(Repo, "EpicPen.Mac.StartOnLoginHelper/Info.plist"), Path.Combine(helper, "Contents/Info.plist"));
+            File.Copy(Path.Combine(Repo, "EpicPen/Info.plist"), Path.Combine(main, "Contents/Info.plist"));
             var marker = Path.Combine(root, "started");
             var program = Path.Combine(main, "Contents/MacOS/EpicPen");
             Directory.CreateDirectory(Path.GetDirectoryName(program));
