@@ -114,7 +114,7 @@ namespace EpicPen.Mac
             }
             else
             {
-                return LayerActions.m.mac.pk(this, obj, (null));
+                return StartupValues.CompareMacOSInfo(this, obj, (null));
             }
         }
 
@@ -141,7 +141,7 @@ namespace EpicPen.Mac
             }
             else
             {
-                return LayerActions.m.mac.pl(this, obj, other, (null));
+                return StartupValues.CompareMacOSInfoWithComparer(this, obj, other, (null));
             }
         }
 
@@ -464,7 +464,7 @@ namespace EpicPen.Mac
         [EntryPoint]
         public static int Main(string[] args)
         {
-            int _ = LayerActions.m.mac.pj = 0;
+            StartupValues.Init = 0;
             // Init must run before SharedApplication is read or AppKit types are used.
             AppKit.NSApplication.Init();
             AppKit.NSApplication nsApplication = AppKit.NSApplication.SharedApplication;

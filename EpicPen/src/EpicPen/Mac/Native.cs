@@ -14,7 +14,7 @@ namespace EpicPen.Mac
         {
             get
             {
-                return LayerActions.m.mac.pe;
+                return StartupValues.pe;
             }
         }
 
@@ -38,7 +38,7 @@ namespace EpicPen.Mac
         {
             get
             {
-                return LayerActions.m.mac.pf;
+                return StartupValues.pf;
             }
         }
 
@@ -47,7 +47,7 @@ namespace EpicPen.Mac
         {
             get
             {
-                return LayerActions.m.mac.pg;
+                return StartupValues.pg;
             }
         }
 
@@ -56,7 +56,7 @@ namespace EpicPen.Mac
         {
             get
             {
-                return LayerActions.m.mac.ph;
+                return StartupValues.ph;
             }
         }
 
@@ -286,7 +286,7 @@ public struct EventHotKeyID : IEquatable<EventHotKeyID>, global::System.Collecti
         {
             get
             {
-                return LayerActions.m.mac.pi;
+                return StartupValues.pi;
             }
         }
 
@@ -412,7 +412,7 @@ public struct EventHotKeyID : IEquatable<EventHotKeyID>, global::System.Collecti
         {
             get
             {
-                return LayerActions.m.mac.pd;
+                return StartupValues.pd;
             }
         }
     }

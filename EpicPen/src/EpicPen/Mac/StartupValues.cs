@@ -1,25 +1,24 @@
 using System;
-using EpicPen.Mac;
 using Microsoft.FSharp.Core;
 
-namespace LayerActions.m
+namespace EpicPen.Mac
 {
     /// <summary>
     /// Start-up values of the Mac app, and the structural comparison of MacOSInfo records.
     /// </summary>
     [CompilationMapping(SourceConstructFlags.Module)]
-    internal static class mac
+    internal static class StartupValues
     {
         /// <summary>
         /// Setting this at start-up runs the static initialisation of the module.
         /// </summary>
-        internal static int pj { get; set; }
+        internal static int Init { get; set; }
 
         /// <summary>
         /// Compares name (ordinal), then major, minor and patch version; any record is greater
         /// than null.
         /// </summary>
-        internal static int pk(MacOSInfo a, MacOSInfo b, Unit unitVar)
+        internal static int CompareMacOSInfo(MacOSInfo a, MacOSInfo b, Unit unitVar)
         {
             if (b == null)
                 return 1;
@@ -36,6 +35,6 @@ namespace LayerActions.m
         /// <summary>
         /// The same comparison for CompareTo(object, IComparer); obj is b before its cast.
         /// </summary>
-        internal static int pl(MacOSInfo a, object obj, MacOSInfo b, Unit unitVar) => pk(a, b, unitVar);
+        internal static int CompareMacOSInfoWithComparer(MacOSInfo a, object obj, MacOSInfo b, Unit unitVar) => CompareMacOSInfo(a, b, unitVar);
     }
 }

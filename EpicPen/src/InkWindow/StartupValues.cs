@@ -1,9 +1,9 @@
 using System;
 using AppKit;
 
-namespace f.n;
+namespace InkWindow;
 
-internal static class Mac {
+internal static class StartupValues {
     /// <summary>
     /// Loaded once, when this class is first used.
     /// </summary>
