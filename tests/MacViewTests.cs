@@ -62,10 +62,10 @@ namespace EpicPen.Tests
             Assert.Equal(new CGRect(10, 20, 300, 200), view.Frame);
             Assert.Equal(0.5, (double)view.AlphaValue);
             Assert.Equal(new NFloat[] { 1, 0, 0, 1 }, view.Layer.BackgroundColor.Components);
-            Assert.Equal(new[] { typeof(ShapeCanvas), typeof(EPView.EPBareView), typeof(EPImageView2), typeof(EPView.EPBareView), typeof(EPView.EPBareView) }, view.Subviews.Select(v => v.GetType()));
+            Assert.Equal(new[] { typeof(ShapeCanvas), typeof(EPView.EPBareView), typeof(EPImageView), typeof(EPView.EPBareView), typeof(EPView.EPBareView) }, view.Subviews.Select(v => v.GetType()));
             Assert.Equal(2, view.Subviews[0].Layer.Sublayers.OfType<CoreAnimation.CAShapeLayer>().Count(layer => layer.Path != null));
             Assert.IsType<EPTextView>(view.Subviews[1].Subviews.Single());
-            Assert.NotNull(((EPImageView2)view.Subviews[2]).Image);
+            Assert.NotNull(((EPImageView)view.Subviews[2]).Image);
             Assert.Equal(20, (double)view.Subviews[3].Layer.CornerRadius);
             Assert.Equal(4, (double)view.Subviews[4].Layer.CornerRadius);
 

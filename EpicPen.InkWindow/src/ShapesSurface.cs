@@ -863,7 +863,7 @@ public static partial class ShapesSurface
   /// -30°, with a length that grows with the pen width. A zero-length arrow folds both barbs onto
   /// the tip.
   /// </summary>
-  internal static Tuple<CrossPlatformUI.Point, CrossPlatformUI.Point> kb(CrossPlatformUI.Point start, CrossPlatformUI.Point tip, ViewModel.PenSize penSize)
+  internal static Tuple<CrossPlatformUI.Point, CrossPlatformUI.Point> arrowHeadPoints(CrossPlatformUI.Point start, CrossPlatformUI.Point tip, ViewModel.PenSize penSize)
   {
     double dx = start.X - tip.X;
     double dy = start.Y - tip.Y;
@@ -915,12 +915,12 @@ public static partial class ShapesSurface
       arrowHeadStroke2.visible.OnNext(true);
       lineStart.OnNext(startPoint);
       lineEnd.OnNext(dragPoint);
-      // kb gets the pen size as well as both points, so the head geometry can change with pen
+      // arrowHeadPoints gets the pen size as well as both points, so the head geometry can change with pen
       // size. The same call is made in commitShape.
-      Tuple<CrossPlatformUI.Point, CrossPlatformUI.Point> tuple = ShapesSurface.kb(startPoint, dragPoint, penSize);
+      Tuple<CrossPlatformUI.Point, CrossPlatformUI.Point> tuple = ShapesSurface.arrowHeadPoints(startPoint, dragPoint, penSize);
       CrossPlatformUI.Point headPoint2 = tuple.Item2;
       CrossPlatformUI.Point headPoint1 = tuple.Item1;
-      // Both head strokes start at the drag point and end at one of the two points from kb.
+      // Both head strokes start at the drag point and end at one of the two points from arrowHeadPoints.
       arrowHeadStart1.OnNext(dragPoint);
       arrowHeadEnd1.OnNext(headPoint1);
       arrowHeadStart2.OnNext(dragPoint);
@@ -956,9 +956,9 @@ public static partial class ShapesSurface
     }
     else if (mode.IsArrow)
     {
-      // The arrow stores its tail, tip and the two head points from kb, which gets the same inputs
+      // The arrow stores its tail, tip and the two head points from arrowHeadPoints, which gets the same inputs
       // as the preview. The committed head therefore matches what was last shown.
-      Tuple<CrossPlatformUI.Point, CrossPlatformUI.Point> tuple = ShapesSurface.kb(startPoint, dragPoint, penSize);
+      Tuple<CrossPlatformUI.Point, CrossPlatformUI.Point> tuple = ShapesSurface.arrowHeadPoints(startPoint, dragPoint, penSize);
       drawnShape = ShapesSurface.DrawnShape.NewArrow(startPoint, dragPoint, tuple.Item1, tuple.Item2);
     }
     else

@@ -509,7 +509,7 @@ public static partial class CrossPlatformToNativeUI {
                     var image_ = image.Item2;
                     var container = image.Item1;
 
-                    var nsimageview = new EPImageView2();
+                    var nsimageview = new EPImageView();
 
                     addToDisposableList.Invoke(loadContainerProperties(container, abs, parentFrame.Value, ViewOrWindow.NewView(nsimageview)));
 
@@ -532,10 +532,10 @@ public static partial class CrossPlatformToNativeUI {
                     EventHandler<Unit> onDrop = delegate (object sender, Unit _) {
                         nsimageview.Image = null;
                     };
-                    EPImageView2.dropEvent += onDrop;
+                    EPImageView.dropEvent += onDrop;
 
                     addToDisposableList.Invoke(Disposable.Create(delegate {
-                        EPImageView2.dropEvent -= onDrop;
+                        EPImageView.dropEvent -= onDrop;
                         nsimageview.Image = null;
                     }));
                     return nsimageview;

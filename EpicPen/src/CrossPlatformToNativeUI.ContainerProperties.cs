@@ -9,7 +9,7 @@ public static partial class CrossPlatformToNativeUI
 {
   public static partial class NativeUI
   {
-    internal static void to(CrossPlatformUI.AnimationType animationType, FSharpOption<double> from, double toValue, FSharpOption<TimeSpan> delay, TimeSpan duration, CrossPlatformUI.AnimationEase ease, FSharpOption<FSharpFunc<Unit, Unit>> complete, AppKit.NSView viewNative, Unit unitVar)
+    internal static void animateView(CrossPlatformUI.AnimationType animationType, FSharpOption<double> from, double toValue, FSharpOption<TimeSpan> delay, TimeSpan duration, CrossPlatformUI.AnimationEase ease, FSharpOption<FSharpFunc<Unit, Unit>> complete, AppKit.NSView viewNative, Unit unitVar)
     {
         // Tags 0 and 1 animate opacity and scale, tags 6 and 7 animate bounds, and every other tag
         // animates position; this key path is also the key the animation is added under.

@@ -60,9 +60,9 @@ public static partial class CrossPlatformToNativeUI
         /// This is an F# unit to unit function that disposes the image it was built with.
         /// </summary>
         internal sealed class ImageDisposer : FSharpFunc<Unit, Unit> {
-            public EPImageView2 image;
+            public EPImageView image;
 
-            internal ImageDisposer(EPImageView2 image) {
+            internal ImageDisposer(EPImageView image) {
                 this.image = image;
             }
 
@@ -73,7 +73,7 @@ public static partial class CrossPlatformToNativeUI
         }
 
         internal sealed class ImageDisposable : IDisposable {
-            public EPImageView2 image;
+            public EPImageView image;
 
             void IDisposable.Dispose() {
                 image.Dispose();

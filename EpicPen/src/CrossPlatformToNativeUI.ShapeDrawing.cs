@@ -455,7 +455,7 @@ public static partial class CrossPlatformToNativeUI
             }
         }
 
-        public static CoreGraphics.CGColor absColToGCColor(Color absCol )
+        public static CoreGraphics.CGColor absColToCGColor(Color absCol )
         {
             // The 0–255 channels are scaled to 0–1 sRGB components. For example, 255 gives 1.0 and
             // 128 gives about 0.502.

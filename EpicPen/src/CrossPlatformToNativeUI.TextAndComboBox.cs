@@ -126,10 +126,10 @@ public static partial class CrossPlatformToNativeUI
 
             // Any change to alignment, text, margin, size or font reruns the full update, since
             // each one affects the measured frame.
-            addToDispList.Invoke(FSharp.Control.Reactive.ObservableModule.subscribe(new NativeUI.je(i, ps, tv, tvCursor), Observable.DistinctUntilChanged(FSharp.Control.Reactive.ObservableModule.combineLatest(verticalTextAlignment, FSharp.Control.Reactive.ObservableModule.combineLatest(text, FSharp.Control.Reactive.ObservableModule.combineLatest(i.margin, FSharp.Control.Reactive.ObservableModule.combineLatest(i.height, FSharp.Control.Reactive.ObservableModule.combineLatest(i.width, s))))))));
-            addToDispList.Invoke(FSharp.Control.Reactive.ObservableModule.subscribe(new NativeUI.jf(tv), color));
-            addToDispList.Invoke(FSharp.Control.Reactive.ObservableModule.subscribe(new NativeUI.jg(tv, tvCursor), textAlignment));
-            IDisposable expectedSizeSubscription = FSharp.Control.Reactive.ObservableModule.subscribe(new NativeUI.ji(expectedSizeOut), FSharp.Control.Reactive.ObservableModule.map(new NativeUI.jh(textBox, tv), FSharp.Control.Reactive.ObservableModule.combineLatest(maxWidth, FSharp.Control.Reactive.ObservableModule.combineLatest(wordWrap, FSharp.Control.Reactive.ObservableModule.combineLatest(s, text)))));
+            addToDispList.Invoke(FSharp.Control.Reactive.ObservableModule.subscribe(new NativeUI.TextViewUpdater(i, ps, tv, tvCursor), Observable.DistinctUntilChanged(FSharp.Control.Reactive.ObservableModule.combineLatest(verticalTextAlignment, FSharp.Control.Reactive.ObservableModule.combineLatest(text, FSharp.Control.Reactive.ObservableModule.combineLatest(i.margin, FSharp.Control.Reactive.ObservableModule.combineLatest(i.height, FSharp.Control.Reactive.ObservableModule.combineLatest(i.width, s))))))));
+            addToDispList.Invoke(FSharp.Control.Reactive.ObservableModule.subscribe(new NativeUI.TextColorSetter(tv), color));
+            addToDispList.Invoke(FSharp.Control.Reactive.ObservableModule.subscribe(new NativeUI.TextAlignmentSetter(tv, tvCursor), textAlignment));
+            IDisposable expectedSizeSubscription = FSharp.Control.Reactive.ObservableModule.subscribe(new NativeUI.ExpectedSizeNotifier(expectedSizeOut), FSharp.Control.Reactive.ObservableModule.map(new NativeUI.TextSizeMeasurer(textBox, tv), FSharp.Control.Reactive.ObservableModule.combineLatest(maxWidth, FSharp.Control.Reactive.ObservableModule.combineLatest(wordWrap, FSharp.Control.Reactive.ObservableModule.combineLatest(s, text)))));
             addToDispList.Invoke(expectedSizeSubscription);
                 // Read-only and non-selectable by default; a text box may later switch editing on
                 // through its editable stream.
@@ -139,12 +139,12 @@ public static partial class CrossPlatformToNativeUI
                 if (textBox != null)
                 { 
                   TextBox textBoxValue = textBox.Value;
-                  addToDispList.Invoke(EpicPenCommonUtils.Utils.robustSubscribe<bool>(new NativeUI.jj(tv), textBoxValue.editable));
-                  addToDispList.Invoke(EpicPenCommonUtils.Utils.robustSubscribe<Tuple<CrossPlatformUI.Color,bool>>(new NativeUI.jk(tv), FSharp.Control.Reactive.ObservableModule.combineLatest(color, textBoxValue.caratVisible)));
-                  addToDispList.Invoke(EpicPenCommonUtils.Utils.robustSubscribe<Unit>(new NativeUI.jl(tv), textBoxValue.focus));
-                  Microsoft.FSharp.Control.CommonExtensions.AddToObservable<EventArgs>(RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new NativeUI.jm(tv), new NativeUI.jn(tv), NativeUI.EventHandlerFactory.Instance), new NativeUI.jq(text, tv));
-                  Microsoft.FSharp.Control.CommonExtensions.AddToObservable<EventArgs>(RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new NativeUI.jr(tv), new NativeUI.js(tv), NativeUI.EventHandlerFactory.Instance), new NativeUI.jv(tv, textBoxValue));
-                  { textBoxValue.getRectFromCharacterIndex.OnNext(new NativeUI.jw(tv, tvCursor)); }
+                  addToDispList.Invoke(EpicPenCommonUtils.Utils.robustSubscribe<bool>(new NativeUI.EditableSetter(tv), textBoxValue.editable));
+                  addToDispList.Invoke(EpicPenCommonUtils.Utils.robustSubscribe<Tuple<CrossPlatformUI.Color,bool>>(new NativeUI.CaretColorSetter(tv), FSharp.Control.Reactive.ObservableModule.combineLatest(color, textBoxValue.caratVisible)));
+                  addToDispList.Invoke(EpicPenCommonUtils.Utils.robustSubscribe<Unit>(new NativeUI.TextViewFocuser(tv), textBoxValue.focus));
+                  Microsoft.FSharp.Control.CommonExtensions.AddToObservable<EventArgs>(RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new NativeUI.TextDidChangeSubscriber(tv), new NativeUI.TextDidChangeUnsubscriber(tv), NativeUI.EventHandlerFactory.Instance), new NativeUI.TextChangeForwarder(text, tv));
+                  Microsoft.FSharp.Control.CommonExtensions.AddToObservable<EventArgs>(RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new NativeUI.DidChangeSelectionSubscriber(tv), new NativeUI.DidChangeSelectionUnsubscriber(tv), NativeUI.EventHandlerFactory.Instance), new NativeUI.SelectionForwarder(tv, textBoxValue));
+                  { textBoxValue.getRectFromCharacterIndex.OnNext(new NativeUI.CharacterRectGetter(tv, tvCursor)); }
                 };
             // The view itself is added to the dispose list last so it is released with its
             // subscriptions.
@@ -186,11 +186,11 @@ public static partial class CrossPlatformToNativeUI
             Container<NSKey, NSImage> i = comboContent.Item1;
             CrossPlatformUI.ComboBox c = comboContent.Item2;
             var win = new EPView.EPComboBox();
-            IDisposable loseFocus = EpicPenCommonUtils.Utils.robustSubscribe<EventArgs>(new NativeUI.mx(c), RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new NativeUI.mt(win), new NativeUI.mu(win), NativeUI.EventHandlerFactory.Instance));
+            IDisposable loseFocus = EpicPenCommonUtils.Utils.robustSubscribe<EventArgs>(new NativeUI.DropDownClosedHandler(c), RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new NativeUI.WillDismissSubscriber(win), new NativeUI.WillDismissUnsubscriber(win), NativeUI.EventHandlerFactory.Instance));
             // Every subscription is pushed onto the shared list so the caller can dispose them all
             // together.
             dispList.contents = FSharpList<IDisposable>.Cons(loseFocus, dispList.contents);
-            IDisposable getFocus = EpicPenCommonUtils.Utils.robustSubscribe<EventArgs>(new NativeUI.nc(c), RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new NativeUI.my(win), new NativeUI.mz(win), NativeUI.EventHandlerFactory.Instance));
+            IDisposable getFocus = EpicPenCommonUtils.Utils.robustSubscribe<EventArgs>(new NativeUI.DropDownOpenedHandler(c), RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new NativeUI.WillPopUpSubscriber(win), new NativeUI.WillPopUpUnsubscriber(win), NativeUI.EventHandlerFactory.Instance));
             dispList.contents = FSharpList<IDisposable>.Cons(getFocus, dispList.contents);
             // Non-editable, so only listed items can be chosen.
             win.Editable = false;
@@ -200,34 +200,34 @@ public static partial class CrossPlatformToNativeUI
             // Maps item keys to cells, shared between the items, value and selection handlers so
             // they agree on the current item set; it starts empty until items emit.
             FSharpRef<FSharpMap<string, NSComboBoxCell>> fref = new FSharpRef<FSharpMap<string, NSComboBoxCell>>(MapModule.OfList<string, NSComboBoxCell>(FSharpList<Tuple<string, NSComboBoxCell>>.Empty));
-            IDisposable getItemsDisposable = EpicPenCommonUtils.Utils.robustSubscribe<FSharpList<Tuple<string, string>>>(new NativeUI.ng(win, fref), c.items);
+            IDisposable getItemsDisposable = EpicPenCommonUtils.Utils.robustSubscribe<FSharpList<Tuple<string, string>>>(new NativeUI.ComboBoxItemsUpdater(win, fref), c.items);
             dispList.contents = FSharpList<IDisposable>.Cons(getItemsDisposable, dispList.contents);
-            IDisposable getValueDisposable = EpicPenCommonUtils.Utils.robustSubscribe<FSharpOption<string>>(new NativeUI.nh(win, fref), c.value);
+            IDisposable getValueDisposable = EpicPenCommonUtils.Utils.robustSubscribe<FSharpOption<string>>(new NativeUI.ComboBoxSelectionUpdater(win, fref), c.value);
             dispList.contents = FSharpList<IDisposable>.Cons(getValueDisposable, dispList.contents);
             // User selection changes are written back to the cross-platform value through the
             // shared map.
-            IDisposable updateValueDisposable = EpicPenCommonUtils.Utils.robustSubscribe<EventArgs>(new NativeUI.nn(c, win, fref), RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new NativeUI.ni(win), new NativeUI.nj(win), NativeUI.EventHandlerFactory.Instance));
+            IDisposable updateValueDisposable = EpicPenCommonUtils.Utils.robustSubscribe<EventArgs>(new NativeUI.ComboBoxValueUpdater(c, win, fref), RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new NativeUI.SelectionChangedSubscriber(win), new NativeUI.SelectionChangedUnsubscriber(win), NativeUI.EventHandlerFactory.Instance));
             dispList.contents = FSharpList<IDisposable>.Cons(updateValueDisposable, dispList.contents);
             IDisposable disp = win;
             dispList.contents = FSharpList<IDisposable>.Cons(disp, dispList.contents);
             return win;
         }
     
-        internal sealed class jf : FSharpFunc<CrossPlatformUI.Color, Unit>
+        internal sealed class TextColorSetter : FSharpFunc<CrossPlatformUI.Color, Unit>
         {
             public EPTextView tv;
-            internal jf(EPTextView tv) { this.tv = tv; }
+            internal TextColorSetter(EPTextView tv) { this.tv = tv; }
             public override Unit Invoke(CrossPlatformUI.Color color) { tv.TextColor = EPView.CPColorToNSColor(color); return null; }
         }
 
         /// <summary>
         /// Both text views take the alignment, so the measured caret positions match the text.
         /// </summary>
-        internal sealed class jg : FSharpFunc<TextAlignment, Unit>
+        internal sealed class TextAlignmentSetter : FSharpFunc<TextAlignment, Unit>
         {
             public EPTextView tv;
             public EPTextView tvCursor;
-            internal jg(EPTextView tv, EPTextView tvCursor) { this.tv = tv; this.tvCursor = tvCursor; }
+            internal TextAlignmentSetter(EPTextView tv, EPTextView tvCursor) { this.tv = tv; this.tvCursor = tvCursor; }
             public override Unit Invoke(TextAlignment alignment)
             {
                 tv.Alignment = alignment.Tag == TextAlignment.Tags.Right ? NSTextAlignment.Right : NSTextAlignment.Left;
@@ -240,11 +240,11 @@ public static partial class CrossPlatformToNativeUI
         /// The size the text takes in its font, measured in a scratch text view; with word wrap its
         /// width is at most maxWidth.
         /// </summary>
-        internal sealed class jh : FSharpFunc<Tuple<FSharpOption<double>, Tuple<bool, Tuple<Tuple<string, double>, string>>>, Tuple<double, double>>
+        internal sealed class TextSizeMeasurer : FSharpFunc<Tuple<FSharpOption<double>, Tuple<bool, Tuple<Tuple<string, double>, string>>>, Tuple<double, double>>
         {
             public FSharpOption<TextBox> textBox;
             public EPTextView tv;
-            internal jh(FSharpOption<TextBox> textBox, EPTextView tv) { this.textBox = textBox; this.tv = tv; }
+            internal TextSizeMeasurer(FSharpOption<TextBox> textBox, EPTextView tv) { this.textBox = textBox; this.tv = tv; }
             public override Tuple<double, double> Invoke(Tuple<FSharpOption<double>, Tuple<bool, Tuple<Tuple<string, double>, string>>> tupledArg)
             {
                 var (maxWidth, (wordWrap, ((fontName, size), text))) = tupledArg;
@@ -259,17 +259,17 @@ public static partial class CrossPlatformToNativeUI
             }
         }
 
-        internal sealed class ji : FSharpFunc<Tuple<double, double>, Unit>
+        internal sealed class ExpectedSizeNotifier : FSharpFunc<Tuple<double, double>, Unit>
         {
             public BehaviorSubject<Tuple<double, double>> expectedSizeOut;
-            internal ji(BehaviorSubject<Tuple<double, double>> expectedSizeOut) { this.expectedSizeOut = expectedSizeOut; }
+            internal ExpectedSizeNotifier(BehaviorSubject<Tuple<double, double>> expectedSizeOut) { this.expectedSizeOut = expectedSizeOut; }
             public override Unit Invoke(Tuple<double, double> size) { expectedSizeOut.OnNext(size); return null; }
         }
 
-        internal sealed class jj : FSharpFunc<bool, Unit>
+        internal sealed class EditableSetter : FSharpFunc<bool, Unit>
         {
             public EPTextView tv;
-            internal jj(EPTextView tv) { this.tv = tv; }
+            internal EditableSetter(EPTextView tv) { this.tv = tv; }
             public override Unit Invoke(bool editable) { tv.Editable = editable; tv.Selectable = editable; return null; }
         }
 
@@ -277,10 +277,10 @@ public static partial class CrossPlatformToNativeUI
         /// The system caret takes the text colour while the carat is visible and is transparent
         /// otherwise.
         /// </summary>
-        internal sealed class jk : FSharpFunc<Tuple<CrossPlatformUI.Color, bool>, Unit>
+        internal sealed class CaretColorSetter : FSharpFunc<Tuple<CrossPlatformUI.Color, bool>, Unit>
         {
             public EPTextView tv;
-            internal jk(EPTextView tv) { this.tv = tv; }
+            internal CaretColorSetter(EPTextView tv) { this.tv = tv; }
             public override Unit Invoke(Tuple<CrossPlatformUI.Color, bool> tupledArg)
             {
                 tv.InsertionPointColor = tupledArg.Item2 ? EPView.CPColorToNSColor(tupledArg.Item1) : NSColor.FromRgba((byte)0, (byte)0, (byte)0, (byte)0);
@@ -288,54 +288,54 @@ public static partial class CrossPlatformToNativeUI
             }
         }
 
-        internal sealed class jl : FSharpFunc<Unit, Unit>
+        internal sealed class TextViewFocuser : FSharpFunc<Unit, Unit>
         {
             public EPTextView tv;
-            internal jl(EPTextView tv) { this.tv = tv; }
+            internal TextViewFocuser(EPTextView tv) { this.tv = tv; }
             public override Unit Invoke(Unit unitVar) { tv.Window?.MakeFirstResponder(tv); return null; }
         }
 
-        internal sealed class jm : FSharpFunc<EventHandler, Unit>
+        internal sealed class TextDidChangeSubscriber : FSharpFunc<EventHandler, Unit>
         {
             public EPTextView tv;
-            internal jm(EPTextView tv) { this.tv = tv; }
+            internal TextDidChangeSubscriber(EPTextView tv) { this.tv = tv; }
             public override Unit Invoke(EventHandler handler) { tv.TextDidChange += handler; return null; }
         }
 
-        internal sealed class jn : FSharpFunc<EventHandler, Unit>
+        internal sealed class TextDidChangeUnsubscriber : FSharpFunc<EventHandler, Unit>
         {
             public EPTextView tv;
-            internal jn(EPTextView tv) { this.tv = tv; }
+            internal TextDidChangeUnsubscriber(EPTextView tv) { this.tv = tv; }
             public override Unit Invoke(EventHandler handler) { tv.TextDidChange -= handler; return null; }
         }
 
-        internal sealed class jq : FSharpFunc<EventArgs, Unit>
+        internal sealed class TextChangeForwarder : FSharpFunc<EventArgs, Unit>
         {
             public BehaviorSubject<string> text;
             public EPTextView tv;
-            internal jq(BehaviorSubject<string> text, EPTextView tv) { this.text = text; this.tv = tv; }
+            internal TextChangeForwarder(BehaviorSubject<string> text, EPTextView tv) { this.text = text; this.tv = tv; }
             public override Unit Invoke(EventArgs e) { text.OnNext(tv.Value); return null; }
         }
 
-        internal sealed class jr : FSharpFunc<EventHandler, Unit>
+        internal sealed class DidChangeSelectionSubscriber : FSharpFunc<EventHandler, Unit>
         {
             public EPTextView tv;
-            internal jr(EPTextView tv) { this.tv = tv; }
+            internal DidChangeSelectionSubscriber(EPTextView tv) { this.tv = tv; }
             public override Unit Invoke(EventHandler handler) { tv.DidChangeSelection += handler; return null; }
         }
 
-        internal sealed class js : FSharpFunc<EventHandler, Unit>
+        internal sealed class DidChangeSelectionUnsubscriber : FSharpFunc<EventHandler, Unit>
         {
             public EPTextView tv;
-            internal js(EPTextView tv) { this.tv = tv; }
+            internal DidChangeSelectionUnsubscriber(EPTextView tv) { this.tv = tv; }
             public override Unit Invoke(EventHandler handler) { tv.DidChangeSelection -= handler; return null; }
         }
 
-        internal sealed class jv : FSharpFunc<EventArgs, Unit>
+        internal sealed class SelectionForwarder : FSharpFunc<EventArgs, Unit>
         {
             public EPTextView tv;
             public TextBox textBox;
-            internal jv(EPTextView tv, TextBox textBox) { this.tv = tv; this.textBox = textBox; }
+            internal SelectionForwarder(EPTextView tv, TextBox textBox) { this.tv = tv; this.textBox = textBox; }
             public override Unit Invoke(EventArgs e)
             {
                 textBox.selection.OnNext(FSharpOption<Tuple<int, int>>.Some(new Tuple<int, int>((int)tv.SelectedRange.Location, (int)tv.SelectedRange.Length)));
@@ -348,11 +348,11 @@ public static partial class CrossPlatformToNativeUI
         /// view, whose trailing space gives the end of the text a box too. Where there is no
         /// character the left edge is infinite.
         /// </summary>
-        internal sealed class jw : FSharpFunc<int, Tuple<double, double, double, double>>
+        internal sealed class CharacterRectGetter : FSharpFunc<int, Tuple<double, double, double, double>>
         {
             public EPTextView tv;
             public EPTextView tvCursor;
-            internal jw(EPTextView tv, EPTextView tvCursor) { this.tv = tv; this.tvCursor = tvCursor; }
+            internal CharacterRectGetter(EPTextView tv, EPTextView tvCursor) { this.tv = tv; this.tvCursor = tvCursor; }
             public override Tuple<double, double, double, double> Invoke(int index)
             {
                 CGRect r = tvCursor.LayoutManager.BoundingRectForGlyphRange(new NSRange(index, 1), tvCursor.TextContainer);
@@ -362,45 +362,45 @@ public static partial class CrossPlatformToNativeUI
             }
         }
 
-        internal sealed class mt : FSharpFunc<EventHandler, Unit>
+        internal sealed class WillDismissSubscriber : FSharpFunc<EventHandler, Unit>
         {
             public EPView.EPComboBox win;
-            internal mt(EPView.EPComboBox win) { this.win = win; }
+            internal WillDismissSubscriber(EPView.EPComboBox win) { this.win = win; }
             public override Unit Invoke(EventHandler handler) { win.WillDismiss += handler; return null; }
         }
 
-        internal sealed class mu : FSharpFunc<EventHandler, Unit>
+        internal sealed class WillDismissUnsubscriber : FSharpFunc<EventHandler, Unit>
         {
             public EPView.EPComboBox win;
-            internal mu(EPView.EPComboBox win) { this.win = win; }
+            internal WillDismissUnsubscriber(EPView.EPComboBox win) { this.win = win; }
             public override Unit Invoke(EventHandler handler) { win.WillDismiss -= handler; return null; }
         }
 
-        internal sealed class mx : FSharpFunc<EventArgs, Unit>
+        internal sealed class DropDownClosedHandler : FSharpFunc<EventArgs, Unit>
         {
             public ComboBox c;
-            internal mx(ComboBox c) { this.c = c; }
+            internal DropDownClosedHandler(ComboBox c) { this.c = c; }
             public override Unit Invoke(EventArgs e) { c.isDropDownOpen.OnNext(false); return null; }
         }
 
-        internal sealed class my : FSharpFunc<EventHandler, Unit>
+        internal sealed class WillPopUpSubscriber : FSharpFunc<EventHandler, Unit>
         {
             public EPView.EPComboBox win;
-            internal my(EPView.EPComboBox win) { this.win = win; }
+            internal WillPopUpSubscriber(EPView.EPComboBox win) { this.win = win; }
             public override Unit Invoke(EventHandler handler) { win.WillPopUp += handler; return null; }
         }
 
-        internal sealed class mz : FSharpFunc<EventHandler, Unit>
+        internal sealed class WillPopUpUnsubscriber : FSharpFunc<EventHandler, Unit>
         {
             public EPView.EPComboBox win;
-            internal mz(EPView.EPComboBox win) { this.win = win; }
+            internal WillPopUpUnsubscriber(EPView.EPComboBox win) { this.win = win; }
             public override Unit Invoke(EventHandler handler) { win.WillPopUp -= handler; return null; }
         }
 
-        internal sealed class nc : FSharpFunc<EventArgs, Unit>
+        internal sealed class DropDownOpenedHandler : FSharpFunc<EventArgs, Unit>
         {
             public ComboBox c;
-            internal nc(ComboBox c) { this.c = c; }
+            internal DropDownOpenedHandler(ComboBox c) { this.c = c; }
             public override Unit Invoke(EventArgs e) { c.isDropDownOpen.OnNext(true); return null; }
         }
 
@@ -408,11 +408,11 @@ public static partial class CrossPlatformToNativeUI
         /// Keys come from the second element of each pair and titles from the first; a repeated key
         /// keeps one cell, and cells are added in key order.
         /// </summary>
-        internal sealed class ng : FSharpFunc<FSharpList<Tuple<string, string>>, Unit>
+        internal sealed class ComboBoxItemsUpdater : FSharpFunc<FSharpList<Tuple<string, string>>, Unit>
         {
             public EPView.EPComboBox win;
             public FSharpRef<FSharpMap<string, NSComboBoxCell>> fref;
-            internal ng(EPView.EPComboBox win, FSharpRef<FSharpMap<string, NSComboBoxCell>> fref) { this.win = win; this.fref = fref; }
+            internal ComboBoxItemsUpdater(EPView.EPComboBox win, FSharpRef<FSharpMap<string, NSComboBoxCell>> fref) { this.win = win; this.fref = fref; }
             public override Unit Invoke(FSharpList<Tuple<string, string>> items)
             {
                 fref.contents = MapModule.OfSeq(items.Select(t => new Tuple<string, NSComboBoxCell>(t.Item2, new NSComboBoxCell(t.Item1))));
@@ -429,11 +429,11 @@ public static partial class CrossPlatformToNativeUI
         /// Selection is skipped once the native combo box has no handle. The value must be a key
         /// from the latest item list, or the map lookup throws.
         /// </summary>
-        internal sealed class nh : FSharpFunc<FSharpOption<string>, Unit>
+        internal sealed class ComboBoxSelectionUpdater : FSharpFunc<FSharpOption<string>, Unit>
         {
             public EPView.EPComboBox win;
             public FSharpRef<FSharpMap<string, NSComboBoxCell>> fref;
-            internal nh(EPView.EPComboBox win, FSharpRef<FSharpMap<string, NSComboBoxCell>> fref) { this.win = win; this.fref = fref; }
+            internal ComboBoxSelectionUpdater(EPView.EPComboBox win, FSharpRef<FSharpMap<string, NSComboBoxCell>> fref) { this.win = win; this.fref = fref; }
             public override Unit Invoke(FSharpOption<string> value)
             {
                 if (win.Handle != ObjCRuntime.NativeHandle.Zero)
@@ -444,29 +444,29 @@ public static partial class CrossPlatformToNativeUI
             }
         }
 
-        internal sealed class ni : FSharpFunc<EventHandler, Unit>
+        internal sealed class SelectionChangedSubscriber : FSharpFunc<EventHandler, Unit>
         {
             public EPView.EPComboBox win;
-            internal ni(EPView.EPComboBox win) { this.win = win; }
+            internal SelectionChangedSubscriber(EPView.EPComboBox win) { this.win = win; }
             public override Unit Invoke(EventHandler handler) { win.SelectionChanged += handler; return null; }
         }
 
-        internal sealed class nj : FSharpFunc<EventHandler, Unit>
+        internal sealed class SelectionChangedUnsubscriber : FSharpFunc<EventHandler, Unit>
         {
             public EPView.EPComboBox win;
-            internal nj(EPView.EPComboBox win) { this.win = win; }
+            internal SelectionChangedUnsubscriber(EPView.EPComboBox win) { this.win = win; }
             public override Unit Invoke(EventHandler handler) { win.SelectionChanged -= handler; return null; }
         }
 
         /// <summary>
         /// Finds the key of the selected cell in the current map and writes it to the value.
         /// </summary>
-        internal sealed class nn : FSharpFunc<EventArgs, Unit>
+        internal sealed class ComboBoxValueUpdater : FSharpFunc<EventArgs, Unit>
         {
             public ComboBox c;
             public EPView.EPComboBox win;
             public FSharpRef<FSharpMap<string, NSComboBoxCell>> fref;
-            internal nn(ComboBox c, EPView.EPComboBox win, FSharpRef<FSharpMap<string, NSComboBoxCell>> fref) { this.c = c; this.win = win; this.fref = fref; }
+            internal ComboBoxValueUpdater(ComboBox c, EPView.EPComboBox win, FSharpRef<FSharpMap<string, NSComboBoxCell>> fref) { this.c = c; this.win = win; this.fref = fref; }
             public override Unit Invoke(EventArgs e)
             {
                 if (win.SelectedValue != null)

@@ -118,7 +118,7 @@ public static partial class CrossPlatformToNativeUI {
           ViewOrWindow.View v = (ViewOrWindow.View)view;
           // None clears the layer colour, leaving it transparent. Windows are ignored entirely by
           // this setter.
-          v.item.NSView.Layer.BackgroundColor = c == null ? null : absColToGCColor(c.Value);
+          v.item.NSView.Layer.BackgroundColor = c == null ? null : absColToCGColor(c.Value);
           return null;
         }
       }
@@ -209,7 +209,7 @@ public static partial class CrossPlatformToNativeUI {
         // The completion callback only runs when the animation reached its end. An animation that
         // is removed or interrupted stops with Finished false and never calls it.
         if (a.Finished) {
-          NativeUI.tm(this.complete, (Unit)null);
+          NativeUI.runCompletion(this.complete, (Unit)null);
           return (Unit)null;
         }
         return (Unit)null;
@@ -219,7 +219,7 @@ public static partial class CrossPlatformToNativeUI {
     /// <summary>
     /// Runs the completion callback, if there is one.
     /// </summary>
-    internal static void tm(FSharpOption<FSharpFunc<Unit, Unit>> complete, Unit unitVar) {
+    internal static void runCompletion(FSharpOption<FSharpFunc<Unit, Unit>> complete, Unit unitVar) {
       if (complete != null) {
         complete.Value.Invoke(null);
       }
@@ -437,7 +437,7 @@ public static partial class CrossPlatformToNativeUI {
           // Entries whose native view handle is zero are skipped, so animations only start on
           // views that are still alive.
           if (!LanguagePrimitives.HashCompare.GenericEqualityIntrinsic<NativeHandle>(viewNative.Handle, new NativeHandle(IntPtr.Zero))) {
-            NativeUI.to(entry.Item2, entry.Item3, entry.Item4, entry.Item5, entry.Item6, entry.Item7, entry.Rest.Item1, viewNative, (Unit) null);
+            NativeUI.animateView(entry.Item2, entry.Item3, entry.Item4, entry.Item5, entry.Item6, entry.Item7, entry.Rest.Item1, viewNative, (Unit) null);
           }
         }
         return (Unit) null;
@@ -537,7 +537,7 @@ public static partial class CrossPlatformToNativeUI {
     }
 
     [Serializable]
-    internal sealed partial class je : FSharpFunc<Tuple<VerticalTextAlignment, Tuple<string, Tuple<Tuple<double, double, double, double>, Tuple<FSharpOption<double>, Tuple<FSharpOption<double>, Tuple<string, double>>>>>>, Unit> {
+    internal sealed partial class TextViewUpdater : FSharpFunc<Tuple<VerticalTextAlignment, Tuple<string, Tuple<Tuple<double, double, double, double>, Tuple<FSharpOption<double>, Tuple<FSharpOption<double>, Tuple<string, double>>>>>>, Unit> {
       public Container<NSKey, NSImage> i;
       
       public EPView.EPBareView view;
@@ -547,7 +547,7 @@ public static partial class CrossPlatformToNativeUI {
       public EPTextView textViewDummy;
       
       [DebuggerNonUserCode]
-      internal je(Container<NSKey, NSImage> i, EPView.EPBareView view, EPTextView textView, EPTextView textViewDummy) {
+      internal TextViewUpdater(Container<NSKey, NSImage> i, EPView.EPBareView view, EPTextView textView, EPTextView textViewDummy) {
         this.i = i;
         this.view = view;
         this.textView = textView;

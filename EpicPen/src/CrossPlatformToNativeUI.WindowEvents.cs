@@ -75,11 +75,11 @@ public static partial class CrossPlatformToNativeUI
             }
         }
 
-        internal sealed class CallbackEventHandlerAdapter
+        internal sealed class BackingPropertiesCallbackAdapter
         {
             public FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback;
 
-            public CallbackEventHandlerAdapter(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback)
+            public BackingPropertiesCallbackAdapter(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback)
             {
                 this.callback = callback;
             }
@@ -94,9 +94,9 @@ public static partial class CrossPlatformToNativeUI
             }
         }
 
-        internal sealed class CallbackEventHandlerFactory2 : FSharpFunc<FSharpFunc<object, FSharpFunc<EventArgs, Unit>>, EventHandler>
+        internal sealed class BackingPropertiesHandlerFactory : FSharpFunc<FSharpFunc<object, FSharpFunc<EventArgs, Unit>>, EventHandler>
         {
-            internal CallbackEventHandlerFactory2()
+            internal BackingPropertiesHandlerFactory()
             {
             }
 
@@ -106,10 +106,10 @@ public static partial class CrossPlatformToNativeUI
             /// </summary>
             public override EventHandler Invoke(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback)
             {
-                return new EventHandler(new CallbackEventHandlerAdapter(callback).Invoke);
+                return new EventHandler(new BackingPropertiesCallbackAdapter(callback).Invoke);
             }
 
-            internal static readonly CallbackEventHandlerFactory2 Instance = new CallbackEventHandlerFactory2();
+            internal static readonly BackingPropertiesHandlerFactory Instance = new BackingPropertiesHandlerFactory();
         }
 
         internal sealed class WindowScaleUpdater : FSharpFunc<EventArgs, Unit>
@@ -367,11 +367,11 @@ public static partial class CrossPlatformToNativeUI
             }
         }
 
-        internal sealed class EventCallbackAdapter
+        internal sealed class WillCloseCallbackAdapter
         {
             public FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback;
 
-            public EventCallbackAdapter(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback)
+            public WillCloseCallbackAdapter(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback)
             {
                 this.callback = callback;
             }
@@ -382,18 +382,18 @@ public static partial class CrossPlatformToNativeUI
             }
         }
 
-        internal sealed class EventCallbackHandlerFactory2 : FSharpFunc<FSharpFunc<object, FSharpFunc<EventArgs, Unit>>, EventHandler>
+        internal sealed class WillCloseHandlerFactory : FSharpFunc<FSharpFunc<object, FSharpFunc<EventArgs, Unit>>, EventHandler>
         {
-            internal EventCallbackHandlerFactory2()
+            internal WillCloseHandlerFactory()
             {
             }
 
             public override EventHandler Invoke(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback)
             {
-                return new EventHandler(new EventCallbackAdapter(callback).Invoke);
+                return new EventHandler(new WillCloseCallbackAdapter(callback).Invoke);
             }
 
-            internal static readonly EventCallbackHandlerFactory2 Instance = new EventCallbackHandlerFactory2();
+            internal static readonly WillCloseHandlerFactory Instance = new WillCloseHandlerFactory();
         }
 
         // signals the close, disposes the window's subscriptions and its child views
@@ -458,11 +458,11 @@ public static partial class CrossPlatformToNativeUI
             }
         }
 
-        internal sealed class EventArgsCallbackAdapter
+        internal sealed class DidBecomeKeyCallbackAdapter
         {
             public FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback;
 
-            public EventArgsCallbackAdapter(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback)
+            public DidBecomeKeyCallbackAdapter(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback)
             {
                 this.callback = callback;
             }
@@ -473,18 +473,18 @@ public static partial class CrossPlatformToNativeUI
             }
         }
 
-        internal sealed class EventArgsHandlerFactory : FSharpFunc<FSharpFunc<object, FSharpFunc<EventArgs, Unit>>, EventHandler>
+        internal sealed class DidBecomeKeyHandlerFactory : FSharpFunc<FSharpFunc<object, FSharpFunc<EventArgs, Unit>>, EventHandler>
         {
-            internal EventArgsHandlerFactory()
+            internal DidBecomeKeyHandlerFactory()
             {
             }
 
             public override EventHandler Invoke(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback)
             {
-                return new EventHandler(new EventArgsCallbackAdapter(callback).Invoke);
+                return new EventHandler(new DidBecomeKeyCallbackAdapter(callback).Invoke);
             }
 
-            internal static readonly EventArgsHandlerFactory Instance = new EventArgsHandlerFactory();
+            internal static readonly DidBecomeKeyHandlerFactory Instance = new DidBecomeKeyHandlerFactory();
         }
 
         internal sealed class ActivatedStateSetter : FSharpFunc<EventArgs, Unit>
@@ -539,11 +539,11 @@ public static partial class CrossPlatformToNativeUI
             }
         }
 
-        internal sealed class DelegateArgsCallbackAdapter
+        internal sealed class DidResignKeyCallbackAdapter
         {
             public FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback;
 
-            public DelegateArgsCallbackAdapter(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback)
+            public DidResignKeyCallbackAdapter(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback)
             {
                 this.callback = callback;
             }
@@ -554,18 +554,18 @@ public static partial class CrossPlatformToNativeUI
             }
         }
 
-        internal sealed class DelegateHandlerFactory : FSharpFunc<FSharpFunc<object, FSharpFunc<EventArgs, Unit>>, EventHandler>
+        internal sealed class DidResignKeyHandlerFactory : FSharpFunc<FSharpFunc<object, FSharpFunc<EventArgs, Unit>>, EventHandler>
         {
-            internal DelegateHandlerFactory()
+            internal DidResignKeyHandlerFactory()
             {
             }
 
             public override EventHandler Invoke(FSharpFunc<object, FSharpFunc<EventArgs, Unit>> callback)
             {
-                return new EventHandler(new DelegateArgsCallbackAdapter(callback).Invoke);
+                return new EventHandler(new DidResignKeyCallbackAdapter(callback).Invoke);
             }
 
-            internal static readonly DelegateHandlerFactory Instance = new DelegateHandlerFactory();
+            internal static readonly DidResignKeyHandlerFactory Instance = new DidResignKeyHandlerFactory();
         }
 
         internal sealed class DeactivatedStateSetter : FSharpFunc<EventArgs, Unit>

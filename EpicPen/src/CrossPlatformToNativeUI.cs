@@ -224,7 +224,7 @@ public static partial class CrossPlatformToNativeUI
         }
     }
 
-    public class EPImageView2 : EPView.EPBareView
+    public class EPImageView : EPView.EPBareView
     {
         internal FSharpRef<FSharpOption<NSImage>> nsimage = new FSharpRef<FSharpOption<NSImage>>(null);
 

@@ -11,7 +11,7 @@ using System.Runtime.InteropServices;
 public static partial class EPView
 {
     /// <summary>
-    /// The 0–255 channels become 0–1 components, as in NativeUI.absColToGCColor.
+    /// The 0–255 channels become 0–1 components, as in NativeUI.absColToCGColor.
     /// </summary>
     public static NSColor CPColorToNSColor(Color c) => NSColor.FromRgba(new NFloat(c.R / 255.0), new NFloat(c.G / 255.0), new NFloat(c.B / 255.0), new NFloat(c.A / 255.0));
 

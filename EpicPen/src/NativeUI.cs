@@ -16,10 +16,10 @@ public static partial class CrossPlatformToNativeUI
     /// Builds a view whose inner view is inset by the border and holds the children. parentFrame
     /// must be Some, since the fallback size reads parentFrame.Value.
     /// </summary>
-    public static EPView.ok absContentNSView(Content<NSKey, NSImage> content, NSApplicationDelegate appDelegate, FSharpOption<CGRect> parentFrame, FSharpOption<Window<NSKey>> window, FSharpOption<EPWindow> nwindow)
+    public static EPView.EPBareView absContentNSView(Content<NSKey, NSImage> content, NSApplicationDelegate appDelegate, FSharpOption<CGRect> parentFrame, FSharpOption<Window<NSKey>> window, FSharpOption<EPWindow> nwindow)
     {
-      var view = new EPView.ok();
-      var borderInnerView = new EPView.ok();
+      var view = new EPView.EPBareView();
+      var borderInnerView = new EPView.EPBareView();
       view.AddSubview(borderInnerView);
       Action<Tuple<FSharpOption<double>, Tuple<FSharpOption<double>, Tuple<double, double, double, double>>>> border =
         (t) =>
@@ -97,7 +97,7 @@ public static partial class CrossPlatformToNativeUI
       };
     }
 
-    public static void bindImage(EPImageView2 image, IObservable<Tuple<bool, FSharpOption<BitmapImage<NSImage>>>> source)
+    public static void bindImage(EPImageView image, IObservable<Tuple<bool, FSharpOption<BitmapImage<NSImage>>>> source)
     {
       source.Subscribe(t =>
       {
