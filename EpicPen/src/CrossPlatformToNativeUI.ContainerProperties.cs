@@ -4,6 +4,7 @@ using System.Linq;
 using Microsoft.FSharp.Core;
 using Microsoft.FSharp.Collections;
 using System.Reactive.Linq;
+using static CrossPlatformUI;
 
 public static partial class CrossPlatformToNativeUI
 {
@@ -11,9 +12,9 @@ public static partial class CrossPlatformToNativeUI
   {
     internal static void animateView(CrossPlatformUI.AnimationType animationType, FSharpOption<double> from, double toValue, FSharpOption<TimeSpan> delay, TimeSpan duration, CrossPlatformUI.AnimationEase ease, FSharpOption<FSharpFunc<Unit, Unit>> complete, AppKit.NSView viewNative, Unit unitVar)
     {
-        // Tags 0 and 1 animate opacity and scale, tags 6 and 7 animate bounds, and every other tag
+        // Opacity and Zoom animate opacity and scale, ShapeWidth and ShapeHeight animate bounds, and every other tag
         // animates position; this key path is also the key the animation is added under.
-        var keyPath = animationType.Tag == 0 ? "opacity" : animationType.Tag == 1 ? "transform.scale" : animationType.Tag == 6 || animationType.Tag == 7 ? "bounds" : "position";
+        var keyPath = animationType.Tag == AnimationType.Tags.Opacity ? "opacity" : animationType.Tag == AnimationType.Tags.Zoom ? "transform.scale" : animationType.Tag == AnimationType.Tags.ShapeWidth || animationType.Tag == AnimationType.Tags.ShapeHeight ? "bounds" : "position";
         var animation = CoreAnimation.CABasicAnimation.FromKeyPath(keyPath);
         animation.Duration = duration.TotalSeconds;
 
@@ -29,23 +30,23 @@ public static partial class CrossPlatformToNativeUI
         var startPosition = viewNative.Layer.Position;
         if (from != null)
         {
-            if (animationType.Tag == 2 || animationType.Tag == 3)
+            if (animationType.Tag == AnimationType.Tags.PositionX || animationType.Tag == AnimationType.Tags.ShapeX)
             {
                 startPosition.X = new NFloat(from.Value);
             }
-            else if (animationType.Tag == 4 || animationType.Tag == 5)
+            else if (animationType.Tag == AnimationType.Tags.Top || animationType.Tag == AnimationType.Tags.ShapeY)
             {
                 startPosition.Y = new NFloat(from.Value);
             }
         }
 
-        CoreGraphics.CGRect newSize = viewNative.Layer.Bounds;
+        CoreGraphics.CGRect startBounds = viewNative.Layer.Bounds;
         // The targets are held in refs and passed to the start handler, which reads the same final
         // position or bounds the animation was built with.
-        var targetSize = new FSharpRef<CoreGraphics.CGPoint>(viewNative.Layer.Position);
-        var targetSize2 = new FSharpRef<CoreGraphics.CGRect>(viewNative.Layer.Bounds);
+        var toPosition = new FSharpRef<CoreGraphics.CGPoint>(viewNative.Layer.Position);
+        var toBounds = new FSharpRef<CoreGraphics.CGRect>(viewNative.Layer.Bounds);
 
-        if (animationType.Tag == 1)
+        if (animationType.Tag == AnimationType.Tags.Zoom)
         {
             // Scale is animated about the centre: the transform is reset and the anchor is moved
             // to the middle, so the position is set to the frame's centre to keep the layer in
@@ -56,34 +57,34 @@ public static partial class CrossPlatformToNativeUI
         }
 
         switch (animationType.Tag) {
-            case 0: case 1:
+            case AnimationType.Tags.Opacity: case AnimationType.Tags.Zoom:
                 if (from != null) {animation.From = Foundation.NSNumber.FromFloat((float) from.Value);}
                 animation.To = Foundation.NSNumber.FromFloat((float) toValue);
                 break;
-            case 6: case 7:
+            case AnimationType.Tags.ShapeWidth: case AnimationType.Tags.ShapeHeight:
                 if (from != null)
                 {
                     // Only the chosen dimension takes "from"; the other keeps its current bounds
-                    // value, e.g. bounds 0,0,300,40 with tag 6 and from 120 starts at 0,0,120,40.
-                    if (animationType.Tag == 6) {newSize.Width = new NFloat(from.Value);} else {newSize.Height = new NFloat(from.Value);}
-                    animation.From = Foundation.NSValue.FromCGRect(newSize);
+                    // value, e.g. bounds 0,0,300,40 with ShapeWidth and from 120 starts at 0,0,120,40.
+                    if (animationType.Tag == AnimationType.Tags.ShapeWidth) {startBounds.Width = new NFloat(from.Value);} else {startBounds.Height = new NFloat(from.Value);}
+                    animation.From = Foundation.NSValue.FromCGRect(startBounds);
                 }
                 else
                 {
                     animation.From = Foundation.NSValue.FromCGRect(viewNative.Layer.Bounds);
                 }
-                var targetBounds = targetSize2.contents;
-                if (animationType.Tag == 6) {targetBounds.Width = new NFloat(toValue);} else {targetBounds.Height = new NFloat(toValue);}
-                targetSize2.contents = targetBounds;
-                animation.To = Foundation.NSValue.FromCGRect(targetSize2.contents);
+                var targetBounds = toBounds.contents;
+                if (animationType.Tag == AnimationType.Tags.ShapeWidth) {targetBounds.Width = new NFloat(toValue);} else {targetBounds.Height = new NFloat(toValue);}
+                toBounds.contents = targetBounds;
+                animation.To = Foundation.NSValue.FromCGRect(toBounds.contents);
                 break;
             default:
                 animation.From = (Foundation.NSValue.FromCGPoint(startPosition));
-                var targetPosition = targetSize.contents;
-                // Tags 2 and 3 move X toward toValue, tags 4 and 5 move Y.
-                if (animationType.Tag == 2 || animationType.Tag == 3) {targetPosition.X = new NFloat(toValue);} else if (animationType.Tag == 4 || animationType.Tag == 5) {targetPosition.Y = new NFloat(toValue);}
-                targetSize.contents = targetPosition;
-                animation.To = (Foundation.NSValue.FromCGPoint(targetSize.contents));
+                var targetPosition = toPosition.contents;
+                // PositionX and ShapeX move X toward toValue, Top and ShapeY move Y.
+                if (animationType.Tag == AnimationType.Tags.PositionX || animationType.Tag == AnimationType.Tags.ShapeX) {targetPosition.X = new NFloat(toValue);} else if (animationType.Tag == AnimationType.Tags.Top || animationType.Tag == AnimationType.Tags.ShapeY) {targetPosition.Y = new NFloat(toValue);}
+                toPosition.contents = targetPosition;
+                animation.To = (Foundation.NSValue.FromCGPoint(toPosition.contents));
                 break;
         }
 
@@ -98,45 +99,45 @@ public static partial class CrossPlatformToNativeUI
         CoreGraphics.CGRect frame;
         switch (animationType.Tag)
         {
-            case 0:
+            case AnimationType.Tags.Opacity:
                 if (from != null)
                 {
                     viewNative.Layer.Opacity = (float) from.Value;
                 }
                 break;
-            case 1:
+            case AnimationType.Tags.Zoom:
                 if (from != null)
                 {
                     viewNative.Layer.Transform = CoreAnimation.CATransform3D.Identity.Scale(new NFloat(from.Value));
                 }
                 break;
-            case 4: case 5:
+            case AnimationType.Tags.Top: case AnimationType.Tags.ShapeY:
                 frame = viewNative.Frame;
                 frame.Y = startPosition.Y;
                 viewNative.Frame = frame;
                 break;
-            case 6: case 7:
+            case AnimationType.Tags.ShapeWidth: case AnimationType.Tags.ShapeHeight:
                 frame = viewNative.Frame;
-                if (animationType.Tag == 7)
+                if (animationType.Tag == AnimationType.Tags.ShapeHeight)
                 {
-                    frame.Height = newSize.Height;
+                    frame.Height = startBounds.Height;
                 }
                 else
                 {
-                    frame.Width = newSize.Width;
+                    frame.Width = startBounds.Width;
                 }
                 viewNative.Frame = frame;
                 break;
             default:
-                // Every tag not otherwise listed (2 and 3) pins the frame's X to the start X,
-                // which is the "from" value only for tags 2 and 3.
+                // Every tag not otherwise listed (PositionX and ShapeX) pins the frame's X to the start X,
+                // which is the "from" value only for those two.
                 frame = viewNative.Frame;
                 frame.X = startPosition.X;
                 viewNative.Frame = frame;
                 break;
         }
 
-        var onStarted = new ApplyFinalValueOnStart(animationType, toValue, viewNative, animation, targetSize, targetSize2);
+        var onStarted = new ApplyFinalValueOnStart(animationType, toValue, viewNative, animation, toPosition, toBounds);
         animation.AnimationStarted += (sender, e) => onStarted.Invoke(e);
 
         // The animation is added under its key path, so a later animation on the same key path
@@ -164,9 +165,7 @@ public static partial class CrossPlatformToNativeUI
         
         disposables.contents = FSharpList<IDisposable>.Cons(FSharp.Control.Reactive.ObservableModule.subscribe(new ToolTipSubscriber(view, disposables), container.tooltip), disposables.contents);
         
-        var item2 = container.dispose;
-
-        disposables.contents = FSharpList<IDisposable>.Cons(FSharp.Control.Reactive.ObservableModule.subscribe(new ViewDisposer(view), item2), disposables.contents);
+        disposables.contents = FSharpList<IDisposable>.Cons(FSharp.Control.Reactive.ObservableModule.subscribe(new ViewDisposer(view), container.dispose), disposables.contents);
 
         // The shadow is turned on by a whole-word "shadow" in the space-separated tag; "shadowed"
         // does not match.
@@ -176,7 +175,6 @@ public static partial class CrossPlatformToNativeUI
         {
             var nsShadow = new AppKit.NSShadow();
             nsShadow.ShadowBlurRadius = 4;
-            var nsShadowVar = nsShadow;
 
             if (view is ViewOrWindow.Window window)
             {
@@ -187,7 +185,7 @@ public static partial class CrossPlatformToNativeUI
             else if (view is ViewOrWindow.View viewVar)
             {
                 var item = viewVar.item;
-                item.NSView.Shadow = nsShadowVar;
+                item.NSView.Shadow = nsShadow;
             }
         }
 

@@ -16,12 +16,12 @@ public static partial class CrossPlatformToNativeUI
     #region layers
     internal sealed class LineShapeUpdater : FSharpFunc<Tuple<Point, Tuple<Point, Tuple<bool, Tuple<double, Color>>>>, Unit>
     {
-        public ShapeCanvas @this;
+        public ShapeCanvas canvas;
         public CAShapeLayer pathLayer;
 
-        internal LineShapeUpdater(ShapeCanvas @this, CAShapeLayer pathLayer)
+        internal LineShapeUpdater(ShapeCanvas canvas, CAShapeLayer pathLayer)
         {
-            this.@this = @this;
+            this.canvas = canvas;
             this.pathLayer = pathLayer;
         }
 
@@ -48,19 +48,19 @@ public static partial class CrossPlatformToNativeUI
 
             pathLayer.SetNeedsDisplay();
             // The layer alone is not enough; the hosting view is also flagged so it redraws.
-            @this.@this.contents.NeedsDisplay = true;
+            canvas.@this.contents.NeedsDisplay = true;
             return null;
         }
     }
 
     internal sealed class DashedRectUpdate : FSharpFunc<Tuple<double[], Tuple<Point, Tuple<Point, Tuple<bool, Tuple<double, Color>>>>>, Unit>
     {
-        public ShapeCanvas @this;
+        public ShapeCanvas canvas;
         public CAShapeLayer pathLayer;
 
-        internal DashedRectUpdate(ShapeCanvas @this, CAShapeLayer pathLayer)
+        internal DashedRectUpdate(ShapeCanvas canvas, CAShapeLayer pathLayer)
         {
-            this.@this = @this;
+            this.canvas = canvas;
             this.pathLayer = pathLayer;
         }
 
@@ -91,19 +91,19 @@ public static partial class CrossPlatformToNativeUI
             pathLayer.Path = stroke;
 
             pathLayer.SetNeedsDisplay();
-            @this.@this.contents.NeedsDisplay = true;
+            canvas.@this.contents.NeedsDisplay = true;
             return null;
         }
     }
 
     internal sealed class CircleLayerUpdate : FSharpFunc<Tuple<Point, Tuple<Point, Tuple<bool, Tuple<double, Color>>>>, Unit>
     {
-        public ShapeCanvas @this;
+        public ShapeCanvas canvas;
         public ShapeLayers.CircleLayer ellipseLayer;
 
-        internal CircleLayerUpdate(ShapeCanvas @this, ShapeLayers.CircleLayer ellipseLayer)
+        internal CircleLayerUpdate(ShapeCanvas canvas, ShapeLayers.CircleLayer ellipseLayer)
         {
-            this.@this = @this;
+            this.canvas = canvas;
             this.ellipseLayer = ellipseLayer;
         }
 
@@ -116,7 +116,7 @@ public static partial class CrossPlatformToNativeUI
             var isVisible = tupledArg.Item2.Item2.Item1;
             var thickness = tupledArg.Item2.Item2.Item2.Item1;
             var col = tupledArg.Item2.Item2.Item2.Item2;
-            var contents = @this.@this.contents;
+            var contents = canvas.@this.contents;
 
             ellipseLayer.Hidden = !isVisible;
             ellipseLayer.SetNeedsDisplay();
@@ -146,12 +146,12 @@ public static partial class CrossPlatformToNativeUI
 
     internal sealed class FilledPathUpdate : FSharpFunc<Tuple<Point[], Color>, Unit>
     {
-        public ShapeCanvas @this;
+        public ShapeCanvas canvas;
         public CAShapeLayer pathLayer;
 
-        internal FilledPathUpdate(ShapeCanvas @this, CAShapeLayer pathLayer)
+        internal FilledPathUpdate(ShapeCanvas canvas, CAShapeLayer pathLayer)
         {
-            this.@this = @this;
+            this.canvas = canvas;
             this.pathLayer = pathLayer;
         }
 
@@ -169,7 +169,7 @@ public static partial class CrossPlatformToNativeUI
             pathLayer.Path = stroke;
 
             pathLayer.SetNeedsDisplay();
-            @this.@this.contents.NeedsDisplay = true;
+            canvas.@this.contents.NeedsDisplay = true;
             return null;
         }
     }
@@ -259,8 +259,7 @@ public static partial class CrossPlatformToNativeUI
             // animation removed before its end never reports completion.
             if (completed != null && finished)
             {
-                var value = completed.Value;
-                return value.Invoke(null);
+                return completed.Value.Invoke(null);
             }
             return null;
         }
@@ -323,9 +322,7 @@ public static partial class CrossPlatformToNativeUI
                 // presentation value.
                 if (!(fromValue == null))
                 {
-                    var fromValuePrinted = fromValue.Value;
-
-                    animation.From = NSNumber.FromFloat((float)fromValuePrinted);
+                    animation.From = NSNumber.FromFloat((float)fromValue.Value);
                 }
 
                 animation.To = NSNumber.FromFloat((float)toValue);
@@ -394,10 +391,10 @@ public static partial class CrossPlatformToNativeUI
             // Guards against the override running before construction has finished initialising
             // the fields.
             if (initializationCount < 1) LanguagePrimitives.IntrinsicFunctions.FailInit();
-            // Masking with 0xFFFF0000 keeps only the device-independent modifier bits, so left and
+            // Masking with DeviceIndependentModifierFlagsMask keeps only the device-independent modifier bits, so left and
             // right Command compare equal. Any extra modifier such as Option makes the match fail
             // and falls through to the base class.
-            if ((((ulong)ev.ModifierFlags) & 0xFFFF0000) == ((ulong)commandKey))
+            if ((((ulong)ev.ModifierFlags) & (ulong)NSEventModifierMask.DeviceIndependentModifierFlagsMask) == ((ulong)commandKey))
             {
                 switch (ev.CharactersIgnoringModifiers)
                 {
@@ -422,7 +419,7 @@ public static partial class CrossPlatformToNativeUI
                         return base.PerformKeyEquivalent(ev);
                 }
             }
-            else if ((((ulong)ev.ModifierFlags) & 0xFFFF0000) == ((ulong)commandShiftKey))
+            else if ((((ulong)ev.ModifierFlags) & (ulong)NSEventModifierMask.DeviceIndependentModifierFlagsMask) == ((ulong)commandShiftKey))
             {
                 switch (ev.CharactersIgnoringModifiers)
                 {
@@ -474,13 +471,11 @@ public static partial class CrossPlatformToNativeUI
                 var view1 = self as EPView.EPBareView;
                 if (view1 != null)
                 {
-                    EPView.EPBareView view_ = view1;
-                    return view_;
+                    return view1;
                 }
                 else
                 {
-                    var superview = self.Superview;
-                    self = superview;
+                    self = self.Superview;
                 }
             }
         }

@@ -21,7 +21,7 @@ public static partial class CrossPlatformToNativeUI
         internal static EPTextView createTextView(EPView.EPBareView view, Unit unitVar0)
         {
             EPTextView tV = new EPTextView();
-            tV.Frame = new CoreGraphics.CGRect(0.0, 0.0, (double)view.Frame.Width, (double)view.Frame.Height);
+            tV.Frame = new CoreGraphics.CGRect(0.0, 0.0, view.Frame.Width, view.Frame.Height);
             // Inset and line padding are zeroed so the measured used rect equals the text itself
             // and margins are applied only by the container.
             tV.TextContainerInset = CGSize.Empty;
@@ -32,10 +32,10 @@ public static partial class CrossPlatformToNativeUI
             return tV;
         }
 
-        internal static void fitTextView(Container<NSKey, NSImage> i, EPView.EPBareView view, EPTextView textView, FSharpOption<double> width, Tuple<double,double,double,double> tupledArg1, EPTextView tv)
+        internal static void fitTextView(Container<NSKey, NSImage> i, EPView.EPBareView view, EPTextView textView, FSharpOption<double> width, Tuple<double,double,double,double> margin, EPTextView tv)
         {
-            double mtop = tupledArg1.Item2;
-            double mbottom = tupledArg1.Item4;
+            double mtop = margin.Item2;
+            double mbottom = margin.Item4;
             { var matchValue = width;
             // No fixed width: the text view grows with its content and the container takes the
             // laid-out text width, keeping its own height.
@@ -61,14 +61,13 @@ public static partial class CrossPlatformToNativeUI
             };
             // Publishes the final container width so cross-platform layout can react to the
             // measured size.
-            i.actualWidth.OnNext((double)view.Frame.Width);
+            i.actualWidth.OnNext(view.Frame.Width);
         }
 
         internal static void updateTextView(Container<NSKey, NSImage> i, EPView.EPBareView view, VerticalTextAlignment verticalTextAlign, FSharpOption<double> width, string textStr, double size, string name, Tuple<double,double,double,double> margin, EPTextView textView, EPTextView textViewDummy, Unit unitVar)
         {
             int cursorPos = (int)textView.SelectedRange.Location;
-            int offset = 0;
-            { offset = textStr.Length - textView.Value.Length; }
+            int offset = textStr.Length - textView.Value.Length;
             var font = NSFont.FromFontName(name, (NFloat)size);
             textView.Font = font;
             textViewDummy.Font = font;
@@ -82,26 +81,26 @@ public static partial class CrossPlatformToNativeUI
             // The caret is restored as old position plus the change in text length, so typing one
             // character ahead of the caret keeps it after that character; clamped at 0 so a
             // shrinking text cannot give a negative location.
-            textView.SelectedRange = new Foundation.NSRange((nint)Math.Max(0L, (long)cursorPos + (long)offset), (nint)0L);
+            textView.SelectedRange = new Foundation.NSRange((nint)Math.Max(0L, (long)cursorPos + offset), 0);
             textView.SizeToFit();
             if (textStr.Contains("Unlock")) { textView.Frame = textView.Frame; }
             else { }
             // Space left after the text view is sized; negative when text is taller than the view,
             // which then places it above or below the container edge.
-            double rest1 = (double)(view.Frame.Height - textView.Frame.Height) ;
+            double remainingHeight = view.Frame.Height - textView.Frame.Height;
             switch (verticalTextAlign.Tag)
             {
-              // Tag 1 centres vertically, tag 2 uses the full remaining space as the y offset,
+              // Center centres vertically, Bottom uses the full remaining space as the y offset,
               // anything else pins y to 0.
-              case (int)(1):
+              case VerticalTextAlignment.Tags.Center:
                   { 
-                    textView.Frame = new CGRect(textView.Frame.X, (NFloat)(rest1 / 2.0), textView.Frame.Width, textView.Frame.Height);
+                    textView.Frame = new CGRect(textView.Frame.X, (NFloat)(remainingHeight / 2.0), textView.Frame.Width, textView.Frame.Height);
                     
                     break; 
                   }
-              case (int)(2):
+              case VerticalTextAlignment.Tags.Bottom:
                   { 
-                    textView.Frame = new CGRect(textView.Frame.X, (NFloat)(0.0 + rest1), textView.Frame.Width, textView.Frame.Height);
+                    textView.Frame = new CGRect(textView.Frame.X, (NFloat)(0.0 + remainingHeight), textView.Frame.Width, textView.Frame.Height);
                     break; 
                   }
               default: 
@@ -114,11 +113,11 @@ public static partial class CrossPlatformToNativeUI
 
         public static NSObject createTextBlock(Container<NSKey, NSImage> i, Content<NSKey, NSImage> c, BehaviorSubject<string> text, BehaviorSubject<double> fontSize, BehaviorSubject<FontWeight> fontWeight, BehaviorSubject<string> fontFamily, BehaviorSubject<CrossPlatformUI.Color> color, BehaviorSubject<TextAlignment> textAlignment, BehaviorSubject<VerticalTextAlignment> verticalTextAlignment, BehaviorSubject<Tuple<double,double>> expectedSizeOut, BehaviorSubject<bool> wordWrap, BehaviorSubject<FSharpOption<double>> maxWidth, FSharpOption<TextBox> textBox, FSharpFunc<IDisposable, Unit> addToDispList, FSharpOption<CGRect> parentFrame, FSharpOption<EPWindow> nwindow)
         {
-            EPView.EPBareView ps = new EPView.EPBareView();
-            addToDispList.Invoke(NativeUI.loadContainerProperties(i, c, parentFrame.Value, NativeUI.ViewOrWindow.NewView(ps)));
-            EPTextView tv = NativeUI.createTextView(ps, null);
-            EPTextView tvCursor = NativeUI.createTextView(ps, null);
-            ps.AddSubview(tv);
+            EPView.EPBareView view = new EPView.EPBareView();
+            addToDispList.Invoke(NativeUI.loadContainerProperties(i, c, parentFrame.Value, NativeUI.ViewOrWindow.NewView(view)));
+            EPTextView tv = NativeUI.createTextView(view, null);
+            EPTextView tvCursor = NativeUI.createTextView(view, null);
+            view.AddSubview(tv);
             // DistinctUntilChanged drops repeated font triples so the text is not re-laid out when
             // an emitted value equals the previous one.
             var vals = Observable.DistinctUntilChanged(FSharp.Control.Reactive.ObservableModule.combineLatest<string, Tuple<FontWeight, double>>(fontFamily, FSharp.Control.Reactive.ObservableModule.combineLatest<FontWeight, double>(fontWeight, fontSize)));
@@ -126,7 +125,7 @@ public static partial class CrossPlatformToNativeUI
 
             // Any change to alignment, text, margin, size or font reruns the full update, since
             // each one affects the measured frame.
-            addToDispList.Invoke(FSharp.Control.Reactive.ObservableModule.subscribe(new NativeUI.TextViewUpdater(i, ps, tv, tvCursor), Observable.DistinctUntilChanged(FSharp.Control.Reactive.ObservableModule.combineLatest(verticalTextAlignment, FSharp.Control.Reactive.ObservableModule.combineLatest(text, FSharp.Control.Reactive.ObservableModule.combineLatest(i.margin, FSharp.Control.Reactive.ObservableModule.combineLatest(i.height, FSharp.Control.Reactive.ObservableModule.combineLatest(i.width, s))))))));
+            addToDispList.Invoke(FSharp.Control.Reactive.ObservableModule.subscribe(new NativeUI.TextViewUpdater(i, view, tv, tvCursor), Observable.DistinctUntilChanged(FSharp.Control.Reactive.ObservableModule.combineLatest(verticalTextAlignment, FSharp.Control.Reactive.ObservableModule.combineLatest(text, FSharp.Control.Reactive.ObservableModule.combineLatest(i.margin, FSharp.Control.Reactive.ObservableModule.combineLatest(i.height, FSharp.Control.Reactive.ObservableModule.combineLatest(i.width, s))))))));
             addToDispList.Invoke(FSharp.Control.Reactive.ObservableModule.subscribe(new NativeUI.TextColorSetter(tv), color));
             addToDispList.Invoke(FSharp.Control.Reactive.ObservableModule.subscribe(new NativeUI.TextAlignmentSetter(tv, tvCursor), textAlignment));
             IDisposable expectedSizeSubscription = FSharp.Control.Reactive.ObservableModule.subscribe(new NativeUI.ExpectedSizeNotifier(expectedSizeOut), FSharp.Control.Reactive.ObservableModule.map(new NativeUI.TextSizeMeasurer(textBox, tv), FSharp.Control.Reactive.ObservableModule.combineLatest(maxWidth, FSharp.Control.Reactive.ObservableModule.combineLatest(wordWrap, FSharp.Control.Reactive.ObservableModule.combineLatest(s, text)))));
@@ -148,15 +147,15 @@ public static partial class CrossPlatformToNativeUI
                 };
             // The view itself is added to the dispose list last so it is released with its
             // subscriptions.
-            addToDispList.Invoke(ps);
-            return ps;
+            addToDispList.Invoke(view);
+            return view;
         }
 
         internal static void updateScreenEdgeDist(Window<NSKey> win, EPWindow nwindow, Unit unitVar0)
         {
             // Converts the window bottom from native, bottom-origin coordinates to the flipped,
             // top-origin space.
-            double top = CrossPlatformToNativeUI.nativeScreenSpaceToFlippedScreenSpace((double)nwindow.Frame.Bottom);
+            double top = CrossPlatformToNativeUI.nativeScreenSpaceToFlippedScreenSpace(nwindow.Frame.Bottom);
             NSScreen screen;
             // A window off every screen has no Screen, so a fallback screen from NSScreen.Screens
             // is chosen; Find throws if none matches.
@@ -176,41 +175,40 @@ public static partial class CrossPlatformToNativeUI
             CGRect windowFrame = nwindow.Frame;
             // Emits distances to left, right, bottom and top edges in native coordinates plus the
             // screen id, e.g. window X 100 on screen X 0 gives left 100.
-            win.screenEdgeDist.OnNext(FSharpOption<Tuple<double,double,double,double,string>>.Some(new Tuple<double,double,double,double,string>((double)(windowFrame.X - screenFrame.X), (double)(screenFrame.Right - windowFrame.Right), (double)(screenFrame.Bottom - windowFrame.Bottom), (double)(windowFrame.Y - screenFrame.Y), CrossPlatformToNativeUI.getNSScreenId(screen))));
+            win.screenEdgeDist.OnNext(FSharpOption<Tuple<double,double,double,double,string>>.Some(new Tuple<double,double,double,double,string>(windowFrame.X - screenFrame.X, screenFrame.Right - windowFrame.Right, screenFrame.Bottom - windowFrame.Bottom, windowFrame.Y - screenFrame.Y, CrossPlatformToNativeUI.getNSScreenId(screen))));
         }
 
         internal static Foundation.NSObject createComboBox(FSharpOption<CGRect> parentFrame, Content<NSKey, NSImage> abs, FSharpRef<FSharpList<IDisposable>> dispList, Unit unitVar)
         {
             // This cast throws if the content is not a ComboBox case.
-            CrossPlatformUI.Content<NSKey, NSImage>.ComboBox comboContent = (CrossPlatformUI.Content<NSKey, NSImage>.ComboBox)(object)abs;
+            CrossPlatformUI.Content<NSKey, NSImage>.ComboBox comboContent = (CrossPlatformUI.Content<NSKey, NSImage>.ComboBox)abs;
             Container<NSKey, NSImage> i = comboContent.Item1;
             CrossPlatformUI.ComboBox c = comboContent.Item2;
-            var win = new EPView.EPComboBox();
-            IDisposable loseFocus = EpicPenCommonUtils.Utils.robustSubscribe<EventArgs>(new NativeUI.DropDownClosedHandler(c), RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new NativeUI.WillDismissSubscriber(win), new NativeUI.WillDismissUnsubscriber(win), NativeUI.EventHandlerFactory.Instance));
+            var nativeComboBox = new EPView.EPComboBox();
+            IDisposable dropDownClosedSubscription = EpicPenCommonUtils.Utils.robustSubscribe<EventArgs>(new NativeUI.DropDownClosedHandler(c), RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new NativeUI.WillDismissSubscriber(nativeComboBox), new NativeUI.WillDismissUnsubscriber(nativeComboBox), NativeUI.EventHandlerFactory.Instance));
             // Every subscription is pushed onto the shared list so the caller can dispose them all
             // together.
-            dispList.contents = FSharpList<IDisposable>.Cons(loseFocus, dispList.contents);
-            IDisposable getFocus = EpicPenCommonUtils.Utils.robustSubscribe<EventArgs>(new NativeUI.DropDownOpenedHandler(c), RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new NativeUI.WillPopUpSubscriber(win), new NativeUI.WillPopUpUnsubscriber(win), NativeUI.EventHandlerFactory.Instance));
-            dispList.contents = FSharpList<IDisposable>.Cons(getFocus, dispList.contents);
+            dispList.contents = FSharpList<IDisposable>.Cons(dropDownClosedSubscription, dispList.contents);
+            IDisposable dropDownOpenedSubscription = EpicPenCommonUtils.Utils.robustSubscribe<EventArgs>(new NativeUI.DropDownOpenedHandler(c), RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new NativeUI.WillPopUpSubscriber(nativeComboBox), new NativeUI.WillPopUpUnsubscriber(nativeComboBox), NativeUI.EventHandlerFactory.Instance));
+            dispList.contents = FSharpList<IDisposable>.Cons(dropDownOpenedSubscription, dispList.contents);
             // Non-editable, so only listed items can be chosen.
-            win.Editable = false;
+            nativeComboBox.Editable = false;
 
-            IDisposable loadPropertiesDisposable = NativeUI.loadContainerProperties(i, abs, parentFrame.Value, NativeUI.ViewOrWindow.NewView(win));
+            IDisposable loadPropertiesDisposable = NativeUI.loadContainerProperties(i, abs, parentFrame.Value, NativeUI.ViewOrWindow.NewView(nativeComboBox));
             dispList.contents = FSharpList<IDisposable>.Cons(loadPropertiesDisposable, dispList.contents);
             // Maps item keys to cells, shared between the items, value and selection handlers so
             // they agree on the current item set; it starts empty until items emit.
-            FSharpRef<FSharpMap<string, NSComboBoxCell>> fref = new FSharpRef<FSharpMap<string, NSComboBoxCell>>(MapModule.OfList<string, NSComboBoxCell>(FSharpList<Tuple<string, NSComboBoxCell>>.Empty));
-            IDisposable getItemsDisposable = EpicPenCommonUtils.Utils.robustSubscribe<FSharpList<Tuple<string, string>>>(new NativeUI.ComboBoxItemsUpdater(win, fref), c.items);
+            FSharpRef<FSharpMap<string, NSComboBoxCell>> cellsByKey = new FSharpRef<FSharpMap<string, NSComboBoxCell>>(MapModule.OfList<string, NSComboBoxCell>(FSharpList<Tuple<string, NSComboBoxCell>>.Empty));
+            IDisposable getItemsDisposable = EpicPenCommonUtils.Utils.robustSubscribe<FSharpList<Tuple<string, string>>>(new NativeUI.ComboBoxItemsUpdater(nativeComboBox, cellsByKey), c.items);
             dispList.contents = FSharpList<IDisposable>.Cons(getItemsDisposable, dispList.contents);
-            IDisposable getValueDisposable = EpicPenCommonUtils.Utils.robustSubscribe<FSharpOption<string>>(new NativeUI.ComboBoxSelectionUpdater(win, fref), c.value);
+            IDisposable getValueDisposable = EpicPenCommonUtils.Utils.robustSubscribe<FSharpOption<string>>(new NativeUI.ComboBoxSelectionUpdater(nativeComboBox, cellsByKey), c.value);
             dispList.contents = FSharpList<IDisposable>.Cons(getValueDisposable, dispList.contents);
             // User selection changes are written back to the cross-platform value through the
             // shared map.
-            IDisposable updateValueDisposable = EpicPenCommonUtils.Utils.robustSubscribe<EventArgs>(new NativeUI.ComboBoxValueUpdater(c, win, fref), RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new NativeUI.SelectionChangedSubscriber(win), new NativeUI.SelectionChangedUnsubscriber(win), NativeUI.EventHandlerFactory.Instance));
+            IDisposable updateValueDisposable = EpicPenCommonUtils.Utils.robustSubscribe<EventArgs>(new NativeUI.ComboBoxValueUpdater(c, nativeComboBox, cellsByKey), RuntimeHelpers.CreateEvent<EventHandler, EventArgs>(new NativeUI.SelectionChangedSubscriber(nativeComboBox), new NativeUI.SelectionChangedUnsubscriber(nativeComboBox), NativeUI.EventHandlerFactory.Instance));
             dispList.contents = FSharpList<IDisposable>.Cons(updateValueDisposable, dispList.contents);
-            IDisposable disp = win;
-            dispList.contents = FSharpList<IDisposable>.Cons(disp, dispList.contents);
-            return win;
+            dispList.contents = FSharpList<IDisposable>.Cons(nativeComboBox, dispList.contents);
+            return nativeComboBox;
         }
     
         internal sealed class TextColorSetter : FSharpFunc<CrossPlatformUI.Color, Unit>
@@ -254,8 +252,8 @@ public static partial class CrossPlatformToNativeUI
                 measure.LayoutManager.EnsureLayoutForTextContainer(measure.TextContainer);
                 var used = measure.LayoutManager.GetUsedRect(measure.TextContainer);
                 measure.Dispose();
-                double width = wordWrap && maxWidth != null ? Math.Min((double)used.Width, maxWidth.Value) : (double)used.Width;
-                return new Tuple<double, double>(width, (double)used.Height);
+                double width = wordWrap && maxWidth != null ? Math.Min(used.Width, maxWidth.Value) : used.Width;
+                return new Tuple<double, double>(width, used.Height);
             }
         }
 
@@ -358,22 +356,22 @@ public static partial class CrossPlatformToNativeUI
                 CGRect r = tvCursor.LayoutManager.BoundingRectForGlyphRange(new NSRange(index, 1), tvCursor.TextContainer);
                 if (r.Width == 0 && r.Height == 0)
                     return new Tuple<double, double, double, double>(double.PositiveInfinity, 0.0, 0.0, 0.0);
-                return new Tuple<double, double, double, double>((double)(r.X + tv.Frame.X), (double)(r.Y + tv.Frame.Y), (double)r.Width, (double)r.Height);
+                return new Tuple<double, double, double, double>(r.X + tv.Frame.X, r.Y + tv.Frame.Y, r.Width, r.Height);
             }
         }
 
         internal sealed class WillDismissSubscriber : FSharpFunc<EventHandler, Unit>
         {
-            public EPView.EPComboBox win;
-            internal WillDismissSubscriber(EPView.EPComboBox win) { this.win = win; }
-            public override Unit Invoke(EventHandler handler) { win.WillDismiss += handler; return null; }
+            public EPView.EPComboBox nativeComboBox;
+            internal WillDismissSubscriber(EPView.EPComboBox nativeComboBox) { this.nativeComboBox = nativeComboBox; }
+            public override Unit Invoke(EventHandler handler) { nativeComboBox.WillDismiss += handler; return null; }
         }
 
         internal sealed class WillDismissUnsubscriber : FSharpFunc<EventHandler, Unit>
         {
-            public EPView.EPComboBox win;
-            internal WillDismissUnsubscriber(EPView.EPComboBox win) { this.win = win; }
-            public override Unit Invoke(EventHandler handler) { win.WillDismiss -= handler; return null; }
+            public EPView.EPComboBox nativeComboBox;
+            internal WillDismissUnsubscriber(EPView.EPComboBox nativeComboBox) { this.nativeComboBox = nativeComboBox; }
+            public override Unit Invoke(EventHandler handler) { nativeComboBox.WillDismiss -= handler; return null; }
         }
 
         internal sealed class DropDownClosedHandler : FSharpFunc<EventArgs, Unit>
@@ -385,16 +383,16 @@ public static partial class CrossPlatformToNativeUI
 
         internal sealed class WillPopUpSubscriber : FSharpFunc<EventHandler, Unit>
         {
-            public EPView.EPComboBox win;
-            internal WillPopUpSubscriber(EPView.EPComboBox win) { this.win = win; }
-            public override Unit Invoke(EventHandler handler) { win.WillPopUp += handler; return null; }
+            public EPView.EPComboBox nativeComboBox;
+            internal WillPopUpSubscriber(EPView.EPComboBox nativeComboBox) { this.nativeComboBox = nativeComboBox; }
+            public override Unit Invoke(EventHandler handler) { nativeComboBox.WillPopUp += handler; return null; }
         }
 
         internal sealed class WillPopUpUnsubscriber : FSharpFunc<EventHandler, Unit>
         {
-            public EPView.EPComboBox win;
-            internal WillPopUpUnsubscriber(EPView.EPComboBox win) { this.win = win; }
-            public override Unit Invoke(EventHandler handler) { win.WillPopUp -= handler; return null; }
+            public EPView.EPComboBox nativeComboBox;
+            internal WillPopUpUnsubscriber(EPView.EPComboBox nativeComboBox) { this.nativeComboBox = nativeComboBox; }
+            public override Unit Invoke(EventHandler handler) { nativeComboBox.WillPopUp -= handler; return null; }
         }
 
         internal sealed class DropDownOpenedHandler : FSharpFunc<EventArgs, Unit>
@@ -410,16 +408,16 @@ public static partial class CrossPlatformToNativeUI
         /// </summary>
         internal sealed class ComboBoxItemsUpdater : FSharpFunc<FSharpList<Tuple<string, string>>, Unit>
         {
-            public EPView.EPComboBox win;
-            public FSharpRef<FSharpMap<string, NSComboBoxCell>> fref;
-            internal ComboBoxItemsUpdater(EPView.EPComboBox win, FSharpRef<FSharpMap<string, NSComboBoxCell>> fref) { this.win = win; this.fref = fref; }
+            public EPView.EPComboBox nativeComboBox;
+            public FSharpRef<FSharpMap<string, NSComboBoxCell>> cellsByKey;
+            internal ComboBoxItemsUpdater(EPView.EPComboBox nativeComboBox, FSharpRef<FSharpMap<string, NSComboBoxCell>> cellsByKey) { this.nativeComboBox = nativeComboBox; this.cellsByKey = cellsByKey; }
             public override Unit Invoke(FSharpList<Tuple<string, string>> items)
             {
-                fref.contents = MapModule.OfSeq(items.Select(t => new Tuple<string, NSComboBoxCell>(t.Item2, new NSComboBoxCell(t.Item1))));
-                win.RemoveAll();
-                foreach (var cell in fref.contents.Select(o => o.Value))
+                cellsByKey.contents = MapModule.OfSeq(items.Select(t => new Tuple<string, NSComboBoxCell>(t.Item2, new NSComboBoxCell(t.Item1))));
+                nativeComboBox.RemoveAll();
+                foreach (var cell in cellsByKey.contents.Select(o => o.Value))
                 {
-                    win.Add(cell);
+                    nativeComboBox.Add(cell);
                 }
                 return null;
             }
@@ -431,14 +429,14 @@ public static partial class CrossPlatformToNativeUI
         /// </summary>
         internal sealed class ComboBoxSelectionUpdater : FSharpFunc<FSharpOption<string>, Unit>
         {
-            public EPView.EPComboBox win;
-            public FSharpRef<FSharpMap<string, NSComboBoxCell>> fref;
-            internal ComboBoxSelectionUpdater(EPView.EPComboBox win, FSharpRef<FSharpMap<string, NSComboBoxCell>> fref) { this.win = win; this.fref = fref; }
+            public EPView.EPComboBox nativeComboBox;
+            public FSharpRef<FSharpMap<string, NSComboBoxCell>> cellsByKey;
+            internal ComboBoxSelectionUpdater(EPView.EPComboBox nativeComboBox, FSharpRef<FSharpMap<string, NSComboBoxCell>> cellsByKey) { this.nativeComboBox = nativeComboBox; this.cellsByKey = cellsByKey; }
             public override Unit Invoke(FSharpOption<string> value)
             {
-                if (win.Handle != ObjCRuntime.NativeHandle.Zero)
+                if (nativeComboBox.Handle != ObjCRuntime.NativeHandle.Zero)
                 {
-                    win.Select(value != null ? fref.contents[value.Value] : null);
+                    nativeComboBox.Select(value != null ? cellsByKey.contents[value.Value] : null);
                 }
                 return null;
             }
@@ -446,16 +444,16 @@ public static partial class CrossPlatformToNativeUI
 
         internal sealed class SelectionChangedSubscriber : FSharpFunc<EventHandler, Unit>
         {
-            public EPView.EPComboBox win;
-            internal SelectionChangedSubscriber(EPView.EPComboBox win) { this.win = win; }
-            public override Unit Invoke(EventHandler handler) { win.SelectionChanged += handler; return null; }
+            public EPView.EPComboBox nativeComboBox;
+            internal SelectionChangedSubscriber(EPView.EPComboBox nativeComboBox) { this.nativeComboBox = nativeComboBox; }
+            public override Unit Invoke(EventHandler handler) { nativeComboBox.SelectionChanged += handler; return null; }
         }
 
         internal sealed class SelectionChangedUnsubscriber : FSharpFunc<EventHandler, Unit>
         {
-            public EPView.EPComboBox win;
-            internal SelectionChangedUnsubscriber(EPView.EPComboBox win) { this.win = win; }
-            public override Unit Invoke(EventHandler handler) { win.SelectionChanged -= handler; return null; }
+            public EPView.EPComboBox nativeComboBox;
+            internal SelectionChangedUnsubscriber(EPView.EPComboBox nativeComboBox) { this.nativeComboBox = nativeComboBox; }
+            public override Unit Invoke(EventHandler handler) { nativeComboBox.SelectionChanged -= handler; return null; }
         }
 
         /// <summary>
@@ -464,15 +462,15 @@ public static partial class CrossPlatformToNativeUI
         internal sealed class ComboBoxValueUpdater : FSharpFunc<EventArgs, Unit>
         {
             public ComboBox c;
-            public EPView.EPComboBox win;
-            public FSharpRef<FSharpMap<string, NSComboBoxCell>> fref;
-            internal ComboBoxValueUpdater(ComboBox c, EPView.EPComboBox win, FSharpRef<FSharpMap<string, NSComboBoxCell>> fref) { this.c = c; this.win = win; this.fref = fref; }
+            public EPView.EPComboBox nativeComboBox;
+            public FSharpRef<FSharpMap<string, NSComboBoxCell>> cellsByKey;
+            internal ComboBoxValueUpdater(ComboBox c, EPView.EPComboBox nativeComboBox, FSharpRef<FSharpMap<string, NSComboBoxCell>> cellsByKey) { this.c = c; this.nativeComboBox = nativeComboBox; this.cellsByKey = cellsByKey; }
             public override Unit Invoke(EventArgs e)
             {
-                if (win.SelectedValue != null)
+                if (nativeComboBox.SelectedValue != null)
                 {
-                    var item = (NSComboBoxCell)win.SelectedValue;
-                    var key = fref.contents.First(itm => Equals(itm.Value, item)).Key;
+                    var item = (NSComboBoxCell)nativeComboBox.SelectedValue;
+                    var key = cellsByKey.contents.First(itm => Equals(itm.Value, item)).Key;
                     c.value.OnNext(FSharpOption<string>.Some(key));
                 }
                 return null;

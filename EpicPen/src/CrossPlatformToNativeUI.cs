@@ -24,14 +24,14 @@ public static partial class CrossPlatformToNativeUI
     /// </summary>
     public static Tuple<NSKey[], NSKey> getKeysFromEvent(NSEvent ev)
     {
-        FSharpList<Tuple<bool, NSKey>> arr =
+        FSharpList<Tuple<bool, NSKey>> flaggedKeys =
             FSharpList<Tuple<bool, NSKey>>.Cons(new Tuple<bool, NSKey>((ev.ModifierFlags & NSEventModifierMask.ControlKeyMask) != 0, NSKey.Control),
             FSharpList<Tuple<bool, NSKey>>.Cons(new Tuple<bool, NSKey>((ev.ModifierFlags & NSEventModifierMask.CommandKeyMask) != 0, NSKey.Command),
             FSharpList<Tuple<bool, NSKey>>.Cons(new Tuple<bool, NSKey>((ev.ModifierFlags & NSEventModifierMask.ShiftKeyMask) != 0, NSKey.Shift),
             FSharpList<Tuple<bool, NSKey>>.Empty)));
         // Filter keeps only the pairs whose flag is set, and Map then drops the flag. List order
         // is preserved.
-        FSharpList<NSKey> pressed = ListModule.Map(KeySelector.Instance, ListModule.Filter(ModifierFlagSelector.Instance, arr));
+        FSharpList<NSKey> pressed = ListModule.Map(KeySelector.Instance, ListModule.Filter(ModifierFlagSelector.Instance, flaggedKeys));
         return new Tuple<NSKey[], NSKey>(ArrayModule.OfList(pressed), (NSKey)ev.KeyCode);
     }
 
@@ -56,7 +56,7 @@ public static partial class CrossPlatformToNativeUI
         // isMainScreen.
         NSScreen mainScreen = SeqModule.Find(MainScreenPredicate.Instance, NSScreen.Screens);
         NFloat mainScreenHeight = mainScreen.Frame.Height;
-        return (double)mainScreenHeight + correctedYPos;
+        return mainScreenHeight + correctedYPos;
     }
 
     /// <summary>
@@ -68,7 +68,7 @@ public static partial class CrossPlatformToNativeUI
         double correctedYPos = -nativeYPosition;
         NSScreen mainScreen = SeqModule.Find(MainScreenMatcher.Instance, NSScreen.Screens);
         NFloat mainScreenHeight = mainScreen.Frame.Height;
-        return (double)mainScreenHeight + correctedYPos;
+        return mainScreenHeight + correctedYPos;
     }
 
     public static string getNSScreenId(NSScreen screen)
@@ -149,7 +149,7 @@ public static partial class CrossPlatformToNativeUI
     public class EPRectangleView : EPView.EPBareView
     {
         internal BehaviorSubject<Color> col;
-        internal double thicknessRef;
+        internal double strokeWidth;
 
         /// <summary>
         /// Each thickness change stores the new width and redraws the border.
@@ -175,8 +175,8 @@ public static partial class CrossPlatformToNativeUI
             // the shared context.
             ctx.SaveState();
             ctx.SetStrokeColor(EPView.CPColorToNSColor(col.Value).CGColor);
-            ctx.StrokeRectWithWidth(dirtyRect, new NFloat(thicknessRef));
-            ctx.StrokeRectWithWidth(dirtyRect, new NFloat(thicknessRef * 2d));
+            ctx.StrokeRectWithWidth(dirtyRect, new NFloat(strokeWidth));
+            ctx.StrokeRectWithWidth(dirtyRect, new NFloat(strokeWidth * 2d));
             ctx.RestoreState();
         }
     }
@@ -188,7 +188,7 @@ public static partial class CrossPlatformToNativeUI
         public override Unit Invoke(Tuple<double, double, double, double> tupledArg)
         {
             // Only the first of the four values is used as the stroke width.
-            view.thicknessRef = tupledArg.Item1;
+            view.strokeWidth = tupledArg.Item1;
             return null;
         }
     }
@@ -317,7 +317,7 @@ public static partial class CrossPlatformToNativeUI
             CAShapeLayer shapeLayer = new CAShapeLayer();
             // The shape layer covers the whole canvas, so shape points are in canvas coordinates.
             // It is sized once, at the moment of adding.
-            shapeLayer.Frame = new CGRect(0d, 0d, (double)Layer.Bounds.Width, (double)Layer.Bounds.Height);
+            shapeLayer.Frame = new CGRect(0d, 0d, Layer.Bounds.Width, Layer.Bounds.Height);
 
             // The layer starts with no fill, and round joins and caps soften the ends of thick
             // strokes.
@@ -334,8 +334,8 @@ public static partial class CrossPlatformToNativeUI
                 case Shape.Rectangle rectangle:
                 {
                     StrokeProperties props = rectangle.Item1;
-                    BehaviorSubject<Point> endPoint = rectangle.Item2.Item2;
-                    BehaviorSubject<Point> startPoint = rectangle.Item2.Item1;
+                    BehaviorSubject<Point> size = rectangle.Item2.Item2;
+                    BehaviorSubject<Point> position = rectangle.Item2.Item1;
 
                     // combineLatest emits only after every source has produced a value. The
                     // BehaviorSubjects supply their current value at once, so the first draw
@@ -343,7 +343,7 @@ public static partial class CrossPlatformToNativeUI
                     IObservable<Tuple<bool, Tuple<double, Color>>> visibleThicknessAndColor =
                         ObservableModule.combineLatest(props.visible, ObservableModule.combineLatest(props.thickness, props.color));
                     IObservable<Tuple<Point, Tuple<Point, Tuple<bool, Tuple<double, Color>>>>> points =
-                        ObservableModule.combineLatest(endPoint, ObservableModule.combineLatest(startPoint, visibleThicknessAndColor));
+                        ObservableModule.combineLatest(size, ObservableModule.combineLatest(position, visibleThicknessAndColor));
                     Utils.robustSubscribe(new DashedRectUpdate(this, shapeLayer), ObservableModule.combineLatest(props.strokeDashArray, points));
 
                     Layer.AddSublayer(shapeLayer);
@@ -352,17 +352,17 @@ public static partial class CrossPlatformToNativeUI
                 case Shape.Ellipse ellipse:
                 {
                     StrokeProperties props = ellipse.Item1;
-                    BehaviorSubject<Point> endPoint = ellipse.Item2.Item2;
-                    BehaviorSubject<Point> startPoint = ellipse.Item2.Item1;
+                    BehaviorSubject<Point> size = ellipse.Item2.Item2;
+                    BehaviorSubject<Point> position = ellipse.Item2.Item1;
 
                     circleLayer.Actions = layerActions;
-                    circleLayer.Frame = new CGRect(0d, 0d, (double)Layer.Bounds.Width, (double)Layer.Bounds.Height);
+                    circleLayer.Frame = new CGRect(0d, 0d, Layer.Bounds.Width, Layer.Bounds.Height);
                     circleLayer.ContentsScale = Layer.ContentsScale;
 
                     IObservable<Tuple<bool, Tuple<double, Color>>> visibleThicknessAndColor =
                         ObservableModule.combineLatest(props.visible, ObservableModule.combineLatest(props.thickness, props.color));
                     Utils.robustSubscribe(new CircleLayerUpdate(this, circleLayer),
-                        ObservableModule.combineLatest(endPoint, ObservableModule.combineLatest(startPoint, visibleThicknessAndColor)));
+                        ObservableModule.combineLatest(size, ObservableModule.combineLatest(position, visibleThicknessAndColor)));
 
                     // The canvas layer gets the same action mapping as the circle layer, so
                     // implicit animations behave alike on both.
