@@ -67,10 +67,10 @@ public static partial class CrossPlatformToNativeUI {
             switch (abs.Tag) {
                 case Content.Tags.Window:
                 default: {
-                    var window_ = (Content.Window) abs;
-                    var win = window_.Item3;
-                    var container = window_.Item1;
-                    var canvases = window_.Item2;
+                    var windowContent = (Content.Window) abs;
+                    var win = windowContent.Item3;
+                    var container = windowContent.Item1;
+                    var canvases = windowContent.Item2;
 
                     var w = new EPWindow();
 
@@ -81,21 +81,18 @@ public static partial class CrossPlatformToNativeUI {
                     addToDisposableList.Invoke(robustSubscribe(FSharpFunc<Tuple<NSKey[], NSKey>, Unit>.FromConverter(delegate (Tuple<NSKey[], NSKey> keys) {
                         var (modifierKeys, keyPressed) = keys;
 
-                        var keyDown_ = win.keyDown;
-                        keyDown_.Invoke(Tuple.Create(true, false, modifierKeys, keyPressed));
+                        win.keyDown.Invoke(Tuple.Create(true, false, modifierKeys, keyPressed));
                         return null;
                     }), w.keyDown));
                     addToDisposableList.Invoke(robustSubscribe(FSharpFunc<Tuple<NSKey[], NSKey>, Unit>.FromConverter(delegate (Tuple<NSKey[], NSKey> keys) {
                         var (modifierKeys, keyPressed) = keys;
-                        var keyUp_ = win.keyUp;
-                        keyUp_.Invoke(Tuple.Create(false, false, modifierKeys, keyPressed));
+                        win.keyUp.Invoke(Tuple.Create(false, false, modifierKeys, keyPressed));
                         return null;
                     }), w.keyUp));
 
                     // Holds the last modifier set that was forwarded. It lets repeated
                     // flagsChanged events with an unchanged modifier set be filtered out.
                     NSKey[] prevKeyCodes = {};
-                    var keyUP_ = win.keyUp;
                     var keysChanged = FSharpFunc<KeyEvent, Unit>.FromConverter(delegate (KeyEvent val) {
                         var (_, isModifierChange, modifierKeys, _) = val;
                         // Only modifier-change events are filtered. Ordinary key down and key up
@@ -105,7 +102,7 @@ public static partial class CrossPlatformToNativeUI {
                             return null;
                         }
                         prevKeyCodes = modifierKeys;
-                        keyUP_.Invoke(val);
+                        win.keyUp.Invoke(val);
                         return null;
                     });
                     addToDisposableList.Invoke(robustSubscribe(keysChanged,
@@ -128,9 +125,9 @@ public static partial class CrossPlatformToNativeUI {
                     // A BehaviorSubject replays the current backing scale, so late subscribers
                     // such as the uiScale bridge get a value right away. It updates when the
                     // window moves to a display with a different scale.
-                    var scaleFactor = new BehaviorSubject<double>((double) w.BackingScaleFactor);
+                    var scaleFactor = new BehaviorSubject<double>(w.BackingScaleFactor);
                     w.DidChangeBackingProperties += delegate (object sender, EventArgs _) {
-                        scaleFactor.OnNext((double) w.BackingScaleFactor);
+                        scaleFactor.OnNext(w.BackingScaleFactor);
                     };
 
                     // The conversion reads the frame origin each time it is called, so it stays
@@ -138,7 +135,7 @@ public static partial class CrossPlatformToNativeUI {
                     // the screen point (130, 70) maps to (30, 20).
                     win.screenSpaceToWindowSpace.OnNext(FSharpFunc<CrossPlatformUI.Point, CrossPlatformUI.Point>.FromConverter(delegate (CrossPlatformUI.Point p) {
                         var origin = w.Frame.Location;
-                        return new CrossPlatformUI.Point(p.X - (double) origin.X, p.Y - (double) origin.Y);
+                        return new CrossPlatformUI.Point(p.X - origin.X, p.Y - origin.Y);
                     }));
 
                     // The frame is set only after height, width and topLeft have each produced a
@@ -146,7 +143,7 @@ public static partial class CrossPlatformToNativeUI {
                     // on its point alone, so a change only in its second item does not resize the
                     // window. topLeft is in flipped screen space, so the native (bottom-left) Y is its
                     // converted bottom edge.
-                    var frameD = container.height
+                    var frameSubscription = container.height
                         .CombineLatest(container.width.CombineLatest(win.topLeft.DistinctUntilChanged(x => x.Item1), (width, topLeft) => Tuple.Create(width, topLeft)),
                                        (height, rest) => Tuple.Create(height, rest))
                         .Subscribe(delegate (Tuple<FSharpOption<double>, Tuple<FSharpOption<double>, Tuple<CrossPlatformUI.Point, FSharpOption<string>>>> x) {
@@ -157,27 +154,27 @@ public static partial class CrossPlatformToNativeUI {
                             frm.Width = new NFloat(width.Value); frm.Height = new NFloat(height.Value);
                             w.SetFrame(frm, true);
                         });
-                    addToDisposableList.Invoke(frameD);
+                    addToDisposableList.Invoke(frameSubscription);
 
                     // When the user switches spaces, the overlay is pushed back to the front so it
                     // does not end up behind windows on the new space.
-                    var dc = NSWorkspace.SharedWorkspace.NotificationCenter.AddObserver(NSWorkspace.ActiveSpaceDidChangeNotification, delegate (NSNotification _) {
+                    var spaceChangeObserver = NSWorkspace.SharedWorkspace.NotificationCenter.AddObserver(NSWorkspace.ActiveSpaceDidChangeNotification, delegate (NSNotification _) {
                         w.OrderFrontRegardless();
                     });
 
-                    addToDisposableList.Invoke(dc);
+                    addToDisposableList.Invoke(spaceChangeObserver);
 
                     var uiScale = win.uiScale;
-                    var su = scaleFactor.Subscribe(delegate (double sc) {
+                    var uiScaleSubscription = scaleFactor.Subscribe(delegate (double sc) {
                         //have to force an update so mouse coordinates are calculated correctly.
                         uiScale.OnNext(sc);
                     });
 
-                    addToDisposableList.Invoke(su);
+                    addToDisposableList.Invoke(uiScaleSubscription);
                     var dispatch = win.dispatch;
                     // Callbacks are always run on the main thread, because AppKit objects may only
                     // be touched there. A null callback is logged and dropped.
-                    var su2 = dispatch.Subscribe(delegate (FSharpFunc<Unit, Unit> callback) {
+                    var dispatchSubscription = dispatch.Subscribe(delegate (FSharpFunc<Unit, Unit> callback) {
                         if (callback == null) {
                             Console.WriteLine("null dispatch object");
                             return;
@@ -187,10 +184,10 @@ public static partial class CrossPlatformToNativeUI {
                         });
                     });
 
-                    addToDisposableList.Invoke(su2);
+                    addToDisposableList.Invoke(dispatchSubscription);
 
                     var show = win.show;
-                    var sub3 = show.Subscribe(delegate (Unit _) {
+                    var showSubscription = show.Subscribe(delegate (Unit _) {
                         // Showing and closing the window have to happen on the main thread. The
                         // call is made directly when already on it and hopped over otherwise.
                         if (NSThread.Current != NSThread.MainThread) {
@@ -202,10 +199,10 @@ public static partial class CrossPlatformToNativeUI {
                         }
                     });
 
-                    addToDisposableList.Invoke(sub3);
+                    addToDisposableList.Invoke(showSubscription);
 
                     var close = win.close;
-                    var sub4 = close.Subscribe(delegate (Unit _) {
+                    var closeSubscription = close.Subscribe(delegate (Unit _) {
                         if (NSThread.Current != NSThread.MainThread) {
                             NSApplication.SharedApplication.InvokeOnMainThread(delegate {
                                 w.Close();
@@ -215,7 +212,7 @@ public static partial class CrossPlatformToNativeUI {
                         }
                     });
 
-                    addToDisposableList.Invoke(sub4);
+                    addToDisposableList.Invoke(closeSubscription);
 
                     // Closing the window releases the same list as deinit. The window itself is in
                     // that list, so it is disposed as part of this step.
@@ -236,34 +233,34 @@ public static partial class CrossPlatformToNativeUI {
 
                     var clickThrough = win.clickThrough;
 
-                    var subscription = clickThrough.Subscribe(delegate (bool _clickThrough) {
-                        w.IgnoresMouseEvents = _clickThrough;
+                    var clickThroughSubscription = clickThrough.Subscribe(delegate (bool isClickThrough) {
+                        w.IgnoresMouseEvents = isClickThrough;
                     });
 
-                    addToDisposableList.Invoke(subscription);
+                    addToDisposableList.Invoke(clickThroughSubscription);
 
                     var topMostMode = win.topMostMode;
-                    var sub = topMostMode.Subscribe(delegate (TopMostMode level) {
+                    var topMostModeSubscription = topMostMode.Subscribe(delegate (TopMostMode level) {
                         w.SetTopLevelWindowBehavior(level);
                     });
 
-                    addToDisposableList.Invoke(sub);
+                    addToDisposableList.Invoke(topMostModeSubscription);
 
                     var style = win.style;
-                    var sub_ = robustSubscribe(FSharpFunc<CrossPlatformUI.Style, Unit>.FromConverter(delegate (CrossPlatformUI.Style __style) {
-                        w.SetWindowStyle(__style);
+                    var styleSubscription = robustSubscribe(FSharpFunc<CrossPlatformUI.Style, Unit>.FromConverter(delegate (CrossPlatformUI.Style windowStyle) {
+                        w.SetWindowStyle(windowStyle);
                         return null;
                     }), style);
 
-                    addToDisposableList.Invoke(sub_);
+                    addToDisposableList.Invoke(styleSubscription);
 
                     var title = win.title;
-                    var sub_2 = robustSubscribe(FSharpFunc<string, Unit>.FromConverter(delegate (string title_) {
-                        w.Title = title_;
+                    var titleSubscription = robustSubscribe(FSharpFunc<string, Unit>.FromConverter(delegate (string windowTitle) {
+                        w.Title = windowTitle;
                         return null;
                     }), title);
 
-                    addToDisposableList.Invoke(sub_2);
+                    addToDisposableList.Invoke(titleSubscription);
 
                     // An alpha of zero makes the window background fully transparent, so the RGB
                     // values have no visible effect.
@@ -271,11 +268,11 @@ public static partial class CrossPlatformToNativeUI {
 
                     // The end of a live resize is reported as a move, so listeners recompute
                     // positions after the user drags an edge.
-                    var ss_ = Observable.FromEventPattern<EventHandler, EventArgs>(h => w.DidEndLiveResize += h, h => w.DidEndLiveResize -= h)
+                    var liveResizeSubscription = Observable.FromEventPattern<EventHandler, EventArgs>(h => w.DidEndLiveResize += h, h => w.DidEndLiveResize -= h)
                         .Subscribe(delegate (EventPattern<EventArgs> _) {
                             win.didMove.OnNext(null);
                         });
-                    addToDisposableList.Invoke(ss_);
+                    addToDisposableList.Invoke(liveResizeSubscription);
 
                     // The window level is applied again once the container has loaded, because the
                     // level set from the first topMostMode value can come before the window is
@@ -312,7 +309,7 @@ public static partial class CrossPlatformToNativeUI {
                 case Content.Tags.Canvas: {
                     var canvas = (Content.Canvas) abs;
                     var container = canvas.Item1;
-                    var _abs = canvas.Item2;
+                    var children = canvas.Item2;
                     var shapeCanvas = new ShapeCanvas();
                     addToDisposableList.Invoke(loadContainerProperties(container, abs, parentFrame.Value, ViewOrWindow.NewView(shapeCanvas)));
 
@@ -320,8 +317,8 @@ public static partial class CrossPlatformToNativeUI {
                     shapeCanvas.Layer.Actions = layerActions;
 
                     // A canvas only accepts shape children. Any other content kind throws here.
-                    var createShape = FSharpFunc<Content, ShapeAnimation>.FromConverter(delegate (Content _content) {
-                        var child = _content as Content.ContentShape;
+                    var createShape = FSharpFunc<Content, ShapeAnimation>.FromConverter(delegate (Content childContent) {
+                        var child = childContent as Content.ContentShape;
                         if (child != null) {
                             return Tuple.Create(child.Item1, new Subject<ShapeAnimationArgs>());
                         }
@@ -332,7 +329,7 @@ public static partial class CrossPlatformToNativeUI {
                     var removeShape = FSharpFunc<ShapeAnimation, Unit>.FromConverter(delegate (ShapeAnimation shape) {
                         return null;
                     });
-                    var childSubscription = childSubscriber(createShape, shapeCanvas.AddShape, removeShape, false, _abs);
+                    var childSubscription = childSubscriber(createShape, shapeCanvas.AddShape, removeShape, false, children);
 
                     addToDisposableList.Invoke(childSubscription);
 
@@ -343,14 +340,13 @@ public static partial class CrossPlatformToNativeUI {
                 case Content.Tags.Grid: {
                     var grid = (Content.Grid) abs;
                     var container = grid.Item1;
-                    var _abs = grid.Item2;
+                    var children = grid.Item2;
                     var bv = new EPView.EPBareView();
                     addToDisposableList.Invoke(loadContainerProperties(container, abs, parentFrame.Value, ViewOrWindow.NewView(bv)));
 
                     var childSubscription = childSubscriber(
-                        FSharpFunc<Content, NSView>.FromConverter(delegate (Content abstractGrid) {
-                            var nsgridview = absContentNSView(abstractGrid, appDelegate, FSharpOption<CGRect>.Some(bv.Frame), window, nwindow);
-                            return (NSView) nsgridview;
+                        FSharpFunc<Content, NSView>.FromConverter(delegate (Content childContent) {
+                            return (NSView) absContentNSView(childContent, appDelegate, FSharpOption<CGRect>.Some(bv.Frame), window, nwindow);
                         }),
                         FSharpFunc<NSView, Unit>.FromConverter(delegate (NSView child) {
                             bv.AddChildOnTop(child);
@@ -360,7 +356,7 @@ public static partial class CrossPlatformToNativeUI {
                             deinitChild(child);
                             return null;
                         }),
-                        false, _abs);
+                        false, children);
                     addToDisposableList.Invoke(childSubscription);
 
                     addToDisposableList.Invoke(bv);
@@ -381,9 +377,9 @@ public static partial class CrossPlatformToNativeUI {
                     // The observer is limited to this scroll view's content view, so other views'
                     // bounds changes do not reach this viewer.
                     var boundsChanged = NSNotificationCenter.DefaultCenter.AddObserver(NSView.BoundsChangedNotification, delegate (NSNotification _) {
-                        viewer.offset.OnNext(new CrossPlatformUI.Point((double) sv.ContentView.Bounds.X, (double) sv.ContentView.Bounds.Y));
-                        viewer.extent.OnNext(new CrossPlatformUI.Point((double) sv.DocumentView.Bounds.Width, (double) sv.DocumentView.Bounds.Height));
-                        viewer.viewPort.OnNext(new CrossPlatformUI.Point((double) sv.ContentView.Bounds.Width, (double) sv.ContentView.Bounds.Height));
+                        viewer.offset.OnNext(new CrossPlatformUI.Point(sv.ContentView.Bounds.X, sv.ContentView.Bounds.Y));
+                        viewer.extent.OnNext(new CrossPlatformUI.Point(sv.DocumentView.Bounds.Width, sv.DocumentView.Bounds.Height));
+                        viewer.viewPort.OnNext(new CrossPlatformUI.Point(sv.ContentView.Bounds.Width, sv.ContentView.Bounds.Height));
                     }, sv.ContentView);
 
                     addToDisposableList.Invoke(boundsChanged);
@@ -401,9 +397,8 @@ public static partial class CrossPlatformToNativeUI {
                     addToDisposableList.Invoke(loadContainerProperties(container, abs, parentFrame.Value, ViewOrWindow.NewView(sv)));
 
                     var contentOutSubscription = childSubscriber(
-                        FSharpFunc<Content, NSView>.FromConverter(delegate (Content abs_) {
-                            var child_ = absContentNSView(abs_, appDelegate, FSharpOption<CGRect>.Some(sv.Frame), window, nwindow);
-                            return (NSView) child_;
+                        FSharpFunc<Content, NSView>.FromConverter(delegate (Content childContent) {
+                            return (NSView) absContentNSView(childContent, appDelegate, FSharpOption<CGRect>.Some(sv.Frame), window, nwindow);
                         }),
                         FSharpFunc<NSView, Unit>.FromConverter(delegate (NSView content) {
                             // A scroll viewer has a single document view, so a newly added child
@@ -452,8 +447,8 @@ public static partial class CrossPlatformToNativeUI {
                                                    (height, rest) => Tuple.Create(height, rest))
                         .Subscribe(delegate (Tuple<FSharpOption<double>, Tuple<FSharpOption<double>, Tuple<double, double, double, double>>> values) {
                             var (height, (width, (left, top, right, bottom))) = values;
-                            var frameWidth = width != null ? width.Value : (double) parentFrame.Value.Width;
-                            var frameHeight = height != null ? height.Value : (double) parentFrame.Value.Height;
+                            var frameWidth = width != null ? width.Value : parentFrame.Value.Width;
+                            var frameHeight = height != null ? height.Value : parentFrame.Value.Height;
 
                             // For example, with width 100, height 50, left 2, top 1, right 3 and
                             // bottom 4, the frame becomes (2, 1, 95, 45).
@@ -463,9 +458,8 @@ public static partial class CrossPlatformToNativeUI {
                     bv.AddSubview(clippingSubview);
 
                     var childSubscription = childSubscriber(
-                        FSharpFunc<Content, NSView>.FromConverter(delegate (Content _abs) {
-                            var nsgridview = absContentNSView(_abs, appDelegate, FSharpOption<CGRect>.Some(bv.Frame), window, nwindow);
-                            return (NSView) nsgridview;
+                        FSharpFunc<Content, NSView>.FromConverter(delegate (Content childContent) {
+                            return (NSView) absContentNSView(childContent, appDelegate, FSharpOption<CGRect>.Some(bv.Frame), window, nwindow);
                         }),
                         FSharpFunc<NSView, Unit>.FromConverter(delegate (NSView content) {
                             // Children go into the clipping subview, not the border view, so they
@@ -488,10 +482,8 @@ public static partial class CrossPlatformToNativeUI {
                     var tb = (Content.TextBlock) abs;
                     var container = tb.Item1;
                     var tt = tb.Item2;
-                    var temp = createTextBlock(container, abs, tt.text, tt.fontSize, tt.fontWeight, tt.fontFamily, tt.color,
+                    return createTextBlock(container, abs, tt.text, tt.fontSize, tt.fontWeight, tt.fontFamily, tt.color,
                                       tt.textAlignment, tt.verticalAlignment, tt.expectedSize, tt.wordWrap, tt.maxWidth, null, addToDisposableList, parentFrame, nwindow);
-
-                    return temp;
                 }
                 case Content.Tags.TextBox: {
                     var tb = (Content.TextBox) abs;
@@ -506,7 +498,7 @@ public static partial class CrossPlatformToNativeUI {
                 }
                 case Content.Tags.Image: {
                     var image = (Content.Image) abs;
-                    var image_ = image.Item2;
+                    var imageSource = image.Item2;
                     var container = image.Item1;
 
                     var nsimageview = new EPImageView();
@@ -515,17 +507,17 @@ public static partial class CrossPlatformToNativeUI {
 
                     // A missing image leaves the previously shown bitmap in place. Only an
                     // emission with a value replaces it.
-                    var su = window.Value.uiScale.Select(x => x > 1 ? true : false).DistinctUntilChanged()
-                        .CombineLatest(image_, (isHighResolution, fsOpt) => Tuple.Create(isHighResolution, fsOpt))
-                        .Subscribe(delegate (Tuple<bool, FSharpOption<BitmapImage<NSImage>>> _) {
-                            var (isHighResolution, fsOpt) = _;
+                    var imageSubscription = window.Value.uiScale.Select(x => x > 1).DistinctUntilChanged()
+                        .CombineLatest(imageSource, (isHighResolution, fsOpt) => Tuple.Create(isHighResolution, fsOpt))
+                        .Subscribe(delegate (Tuple<bool, FSharpOption<BitmapImage<NSImage>>> val) {
+                            var (isHighResolution, fsOpt) = val;
                             if (fsOpt != null) {
                                 var bmi = fsOpt.Value;
-                                nsimageview.Image = (NSImage) bmi.bitmap;
+                                nsimageview.Image = bmi.bitmap;
                             }
                         });
 
-                    addToDisposableList.Invoke(su);
+                    addToDisposableList.Invoke(imageSubscription);
 
                     // This is a static event, so a drop raised anywhere clears this view's image
                     // until the view is torn down.
@@ -553,7 +545,7 @@ public static partial class CrossPlatformToNativeUI {
 
                     // Each emission, including a change in the high-resolution flag, tears down
                     // the current player and builds a new one from the source.
-                    var su = window.Value.uiScale.Select(x => x > 1 ? true : false).DistinctUntilChanged()
+                    var videoSubscription = window.Value.uiScale.Select(x => x > 1).DistinctUntilChanged()
                         .CombineLatest(video.source, (isHighResolution, source) => Tuple.Create(isHighResolution, source))
                         .Subscribe(delegate (Tuple<bool, FSharpOption<string>> val) {
                             // The old end-of-play observer is removed before a new one is added,
@@ -607,45 +599,45 @@ public static partial class CrossPlatformToNativeUI {
                             }
                         });
 
-                    addToDisposableList.Invoke(su);
+                    addToDisposableList.Invoke(videoSubscription);
                     addToDisposableList.Invoke(nsView);
                     return nsView;
                 }
 
                 case Content.Tags.Ellipse: {
-                    var ellipseView_ = (Content.Ellipse) abs;
-                    var container = ellipseView_.Item;
-                    var eev = new EPView.EPBareView();
+                    var ellipse = (Content.Ellipse) abs;
+                    var container = ellipse.Item;
+                    var ellipseView = new EPView.EPBareView();
 
-                    addToDisposableList.Invoke(loadContainerProperties(container, abs, parentFrame.Value, ViewOrWindow.NewView(eev)));
+                    addToDisposableList.Invoke(loadContainerProperties(container, abs, parentFrame.Value, ViewOrWindow.NewView(ellipseView)));
 
                     // The ellipse is redrawn from the width alone. Height changes do not trigger a
                     // redraw.
                     addToDisposableList.Invoke(container.width.Subscribe(delegate (FSharpOption<double> width) {
-                        eev.drawEllipse(width);
+                        ellipseView.drawEllipse(width);
                     }));
-                    ((EPView.IEPView) eev).DragsWindow = true;
+                    ((EPView.IEPView) ellipseView).DragsWindow = true;
 
-                    addToDisposableList.Invoke(eev);
-                    return eev;
+                    addToDisposableList.Invoke(ellipseView);
+                    return ellipseView;
                 }
 
                 case Content.Tags.Rectangle: {
                     var rectangle = (Content.Rectangle) abs;
                     var container = rectangle.Item1;
-                    var color = rectangle.Item2;
-                    var eev = new EPView.EPBareView();
+                    var cornerRadius = rectangle.Item2;
+                    var rectangleView = new EPView.EPBareView();
 
-                    addToDisposableList.Invoke(loadContainerProperties(container, abs, parentFrame.Value, ViewOrWindow.NewView(eev)));
+                    addToDisposableList.Invoke(loadContainerProperties(container, abs, parentFrame.Value, ViewOrWindow.NewView(rectangleView)));
 
-                    var subs_1 = robustSubscribe(FSharpFunc<double, Unit>.FromConverter(delegate (double value) {
-                        eev.setColor(value);
+                    var cornerRadiusSubscription = robustSubscribe(FSharpFunc<double, Unit>.FromConverter(delegate (double value) {
+                        rectangleView.setCornerRadius(value);
                         return null;
-                    }), color);
-                    addToDisposableList.Invoke(subs_1);
+                    }), cornerRadius);
+                    addToDisposableList.Invoke(cornerRadiusSubscription);
 
-                    addToDisposableList.Invoke(eev);
-                    return eev;
+                    addToDisposableList.Invoke(rectangleView);
+                    return rectangleView;
                 }
 
                 case Content.Tags.ContentShape: {
@@ -657,8 +649,8 @@ public static partial class CrossPlatformToNativeUI {
                 }
 
                 case Content.Tags.WPFElement: {
-                    var wpfElement_ = (Content.WPFElement) abs;
-                    return (NSObject) wpfElement_.Item;
+                    var wpfElement = (Content.WPFElement) abs;
+                    return (NSObject) wpfElement.Item;
                 }
             }
         }

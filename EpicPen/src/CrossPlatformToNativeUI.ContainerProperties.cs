@@ -209,7 +209,7 @@ public static partial class CrossPlatformToNativeUI
             disposables.contents = FSharpList<IDisposable>.Cons(FSharp.Control.Reactive.ObservableModule.subscribe(new FrameSizeUpdater(parentFrame, item), FSharp.Control.Reactive.ObservableModule.combineLatest(container.height, container.width).DistinctUntilChanged()), disposables.contents);
         }
         
-        disposables.contents = FSharpList<IDisposable>.Cons(FSharp.Control.Reactive.ObservableModule.subscribe(new RectangleChangeHandler(view), FSharp.Control.Reactive.ObservableModule.combineLatest(container.marginPrivate, container.margin).DistinctUntilChanged()), disposables.contents);
+        disposables.contents = FSharpList<IDisposable>.Cons(FSharp.Control.Reactive.ObservableModule.subscribe(new MarginPositionSetter(view), FSharp.Control.Reactive.ObservableModule.combineLatest(container.marginPrivate, container.margin).DistinctUntilChanged()), disposables.contents);
 
         if (view is ViewOrWindow.View containerView)
         {

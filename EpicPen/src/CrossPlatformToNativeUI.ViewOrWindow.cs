@@ -256,18 +256,17 @@ public static partial class CrossPlatformToNativeUI
 
             public override FSharpOption<object> Invoke(Unit unitVar0)
             {
-                var tupledArg = this.view;
                 object item;
 
                 // Whichever case is wrapped, the native object is returned as Some, so callers get
                 // a window or a view through a single path.
-                if (!(tupledArg is ViewOrWindow.View))
+                if (!(view is ViewOrWindow.View))
                 {
-                    item = ((ViewOrWindow.Window)tupledArg).item;
+                    item = ((ViewOrWindow.Window)view).item;
                 }
                 else
                 {
-                    item = ((ViewOrWindow.View)tupledArg).item;
+                    item = ((ViewOrWindow.View)view).item;
                 }
 
                 return new FSharpOption<object>(item);
@@ -286,43 +285,38 @@ public static partial class CrossPlatformToNativeUI
 
             public override Unit Invoke(Tuple<string, FSharpOption<string>> tupledArg)
             {
-                var tupledArg1 = this.view;
-                string prefix;
-                FSharpOption<string> suffix;
-                prefix = tupledArg.Item1;
-                suffix = tupledArg.Item2;
+                var prefix = tupledArg.Item1;
+                var suffix = tupledArg.Item2;
                 // Windows take no tooltip; only views are updated.
-                if (tupledArg1 is ViewOrWindow.Window)
+                if (view is ViewOrWindow.Window)
                 {
                 }
                 else
                 {
-                    var view2 = ((ViewOrWindow.View)tupledArg1).item;
+                    var item = ((ViewOrWindow.View)view).item;
 
                     // A zero native handle means the NSView behind the wrapper is no longer
                     // usable, so the tooltip update is dropped instead of touching it.
-                    if (LanguagePrimitives.HashCompare.GenericEqualityIntrinsic(view2.NSView.Handle, NativeHandle.Zero))
+                    if (LanguagePrimitives.HashCompare.GenericEqualityIntrinsic(item.NSView.Handle, NativeHandle.Zero))
                     {
                     }
                     else
                     {
-                        var view1 = view2.NSView;
-                        var prefix3 = prefix;
-                        string suffix3;
+                        var nsView = item.NSView;
+                        string suffixLine;
 
-                        if (suffix is FSharpOption<string> suffix1)
+                        if (suffix is FSharpOption<string> givenSuffix)
                         {
-                            var suffix2 = suffix1.Value;
                             // The optional second part goes on its own line after a carriage
                             // return. ("Pen", Some "P") gives "Pen\rP", and ("Pen", None) gives
                             // just "Pen".
-                            suffix3 = PrintfModule.PrintFormatToStringThen(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("\r%s")).Invoke(suffix2);
+                            suffixLine = PrintfModule.PrintFormatToStringThen(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("\r%s")).Invoke(givenSuffix.Value);
                         }
                         else
                         {
-                            suffix3 = "";
+                            suffixLine = "";
                         }
-                        view1.ToolTip = prefix3 + suffix3;
+                        nsView.ToolTip = prefix + suffixLine;
                         // F# represents Unit as null, so returning null is the normal result of
                         // these functions.
                         return null;
@@ -353,8 +347,7 @@ public static partial class CrossPlatformToNativeUI
                 }
                 else
                 {
-                    var t = tooltip;
-                    var obs = t.Value.Item1;
+                    var obs = tooltip.Value.Item1;
                     // The subscription is prepended to the shared list so that whoever owns
                     // dispList can dispose it along with the view. A None tooltip subscribes
                     // nothing. The Content half of the tuple is not used here.
@@ -378,15 +371,12 @@ public static partial class CrossPlatformToNativeUI
 
             public override Unit Invoke(Unit unitVar0)
             {
-                var tupledArg1 = this.view;
-
-                if (!(tupledArg1 is ViewOrWindow.Window))
+                if (!(view is ViewOrWindow.Window))
                 {
-                    var view = ((ViewOrWindow.View)tupledArg1).item;
+                    var item = ((ViewOrWindow.View)view).item;
                     // The wrapped IEPView must itself be an NSView, or this cast throws. Windows
                     // are never disposed here.
-                    var v = (NSView)view;
-                    DisposeUtils.DisposeEx(v);
+                    DisposeUtils.DisposeEx((NSView)item);
                     return null;
                 }
                 return null;
@@ -405,41 +395,39 @@ public static partial class CrossPlatformToNativeUI
 
             public override Unit Invoke(FSharpOption<string> name)
             {
-                var tupledArg = this.view;
-
                 // For both views and windows, None becomes an empty identifier rather than leaving
                 // the previous one in place.
-                if (!(tupledArg is ViewOrWindow.Window))
+                if (!(view is ViewOrWindow.Window))
                 {
-                    var view = ((ViewOrWindow.View)tupledArg).item;
-                    string name2;
+                    var item = ((ViewOrWindow.View)view).item;
+                    string identifier;
 
-                    if (name is FSharpOption<string> name1)
+                    if (name is FSharpOption<string> givenName)
                     {
-                        name2 = name1.Value;
+                        identifier = givenName.Value;
                     }
                     else
                     {
-                        name2 = "";
+                        identifier = "";
                     }
-                    view.NSView.Identifier = name2;
+                    item.NSView.Identifier = identifier;
                     return null;
                 }
                 else
                 {
-                    var win = ((ViewOrWindow.Window)tupledArg).item;
+                    var win = ((ViewOrWindow.Window)view).item;
                     // Set the window name
-                    string name2;
+                    string identifier;
 
-                    if (name is FSharpOption<string> name1)
+                    if (name is FSharpOption<string> givenName)
                     {
-                        name2 = name1.Value;
+                        identifier = givenName.Value;
                     }
                     else
                     {
-                        name2 = "";
+                        identifier = "";
                     }
-                    win.Identifier = name2;
+                    win.Identifier = identifier;
                     return null;
                 }
             }
@@ -457,18 +445,16 @@ public static partial class CrossPlatformToNativeUI
 
             public override FSharpOption<Content<NSKey, NSImage>> Invoke(Point pos)
             {
-                var tupledArg = this.view;
-
-                if (!(tupledArg is ViewOrWindow.Window))
+                if (!(view is ViewOrWindow.Window))
                 {
-                    var view = ((ViewOrWindow.View)tupledArg).item;
+                    var item = ((ViewOrWindow.View)view).item;
                     // pos is passed unchanged to HitTest, which AppKit reads in the coordinates of
                     // the view's superview.
-                    var v = view.NSView.HitTest(new CGPoint(pos.X, pos.Y));
+                    var v = item.NSView.HitTest(new CGPoint(pos.X, pos.Y));
 
                     // Hitting the view itself, or nothing at all, yields None. Only a descendant
                     // is searched for content.
-                    if (LanguagePrimitives.HashCompare.GenericEqualityIntrinsic(v, view.NSView))
+                    if (LanguagePrimitives.HashCompare.GenericEqualityIntrinsic(v, item.NSView))
                     {
                         return null;
                     }
@@ -512,39 +498,35 @@ public static partial class CrossPlatformToNativeUI
             /// </summary>
             public override Unit Invoke(Tuple<FSharpOption<double>, FSharpOption<double>> tupledArg)
             {
-                var tupledArg1 = tupledArg.Item1;
-                FSharpOption<double> heightOption;
-                heightOption = tupledArg1;
-                var tupledArg2 = tupledArg.Item2;
-                FSharpOption<double> widthOption;
-                widthOption = tupledArg2;
+                var heightOption = tupledArg.Item1;
+                var widthOption = tupledArg.Item2;
                 var frame = view.NSView.Frame;
-                double num = parentFrame.Width;
+                double parentSize = parentFrame.Width;
                 double width;
 
-                if (widthOption is FSharpOption<double> height)
+                if (widthOption is FSharpOption<double> givenWidth)
                 {
-                    width = height.Value;
+                    width = givenWidth.Value;
                 }
                 else
                 {
-                    width = num;
+                    width = parentSize;
                 }
 
                 frame.Width = new NFloat(width);
-                num = parentFrame.Height;
-                double height2;
+                parentSize = parentFrame.Height;
+                double height;
 
-                if (heightOption is FSharpOption<double> height1)
+                if (heightOption is FSharpOption<double> givenHeight)
                 {
-                    height2 = height1.Value;
+                    height = givenHeight.Value;
                 }
                 else
                 {
-                    height2 = num;
+                    height = parentSize;
                 }
 
-                frame.Height = new NFloat(height2);
+                frame.Height = new NFloat(height);
                 // Frame is a struct copy, so the edited rectangle must be written back for the
                 // resize to take effect.
                 view.NSView.Frame = frame;
@@ -553,15 +535,15 @@ public static partial class CrossPlatformToNativeUI
         }
 
         [System.Serializable]
-        internal sealed partial class RectangleChangeHandler : FSharpFunc<Tuple<Tuple<double, double, double, double>, Tuple<double, double, double, double>>, Unit>
+        internal sealed partial class MarginPositionSetter : FSharpFunc<Tuple<Tuple<double, double, double, double>, Tuple<double, double, double, double>>, Unit>
         {
             /// <summary>
-            /// This stores the wrapper that rectangle changes are applied to. Each tuple holds four
+            /// This stores the wrapper that the margins are applied to. Each tuple holds four
             /// doubles.
             /// </summary>
             public ViewOrWindow view;
 
-            internal RectangleChangeHandler(ViewOrWindow view)
+            internal MarginPositionSetter(ViewOrWindow view)
             {
                 this.view = view;
             }

@@ -16,14 +16,14 @@ using ObjCRuntime;
 
 public static partial class CrossPlatformToNativeUI {
   public static partial class NativeUI {
-    internal sealed partial class RectangleChangeHandler : FSharpFunc<Tuple<Tuple<Double, Double, Double, Double>, Tuple<Double, Double, Double, Double>>, Unit> {
+    internal sealed partial class MarginPositionSetter : FSharpFunc<Tuple<Tuple<Double, Double, Double, Double>, Tuple<Double, Double, Double, Double>>, Unit> {
       /// <summary>
       /// Moves a view so its frame origin is the sum of the two tuples' first two components. For
       /// example, 10 and 5 give X = 15. Windows are left where they are.
       /// </summary>
       public override Unit Invoke(Tuple<Tuple<Double, Double, Double, Double>, Tuple<Double, Double, Double, Double>> tupledArg) {
-        Tuple<Double, Double, Double, Double> a = tupledArg.Item1;
-        Tuple<Double, Double, Double, Double> a_1 = tupledArg.Item2;
+        Tuple<Double, Double, Double, Double> privateMargin = tupledArg.Item1;
+        Tuple<Double, Double, Double, Double> margin = tupledArg.Item2;
         if (view.IsWindow) {
           return null;
         }
@@ -32,8 +32,8 @@ public static partial class CrossPlatformToNativeUI {
           // CGRect is a struct, so the frame is copied, edited and then assigned back. Writing to
           // a temporary would not move the view.
           CGRect frame = v.item.NSView.Frame;
-          frame.X = new NFloat(a_1.Item1 + a.Item1);
-          frame.Y = new NFloat(a_1.Item2 + a.Item2);
+          frame.X = new NFloat(margin.Item1 + privateMargin.Item1);
+          frame.Y = new NFloat(margin.Item2 + privateMargin.Item2);
           v.item.NSView.Frame = frame;
           return null;
         }
@@ -49,14 +49,14 @@ public static partial class CrossPlatformToNativeUI {
         this.view = view;
       }
       
-      public override Unit Invoke(double w) {
+      public override Unit Invoke(double alpha) {
         // Alpha goes to the window itself for windows and to the hosted NSView otherwise. The
         // value is passed through unclamped.
         if (view.IsWindow) {
-          ((ViewOrWindow.Window)view).item.AlphaValue = new NFloat(w);
+          ((ViewOrWindow.Window)view).item.AlphaValue = new NFloat(alpha);
         }
         else {
-          ((ViewOrWindow.View)view).item.NSView.AlphaValue = new NFloat(w);
+          ((ViewOrWindow.View)view).item.NSView.AlphaValue = new NFloat(alpha);
         }
         return null;
       }
@@ -209,10 +209,10 @@ public static partial class CrossPlatformToNativeUI {
         // The completion callback only runs when the animation reached its end. An animation that
         // is removed or interrupted stops with Finished false and never calls it.
         if (a.Finished) {
-          NativeUI.runCompletion(this.complete, (Unit)null);
-          return (Unit)null;
+          NativeUI.runCompletion(this.complete, null);
+          return null;
         }
-        return (Unit)null;
+        return null;
       }
     }
     
@@ -306,13 +306,12 @@ public static partial class CrossPlatformToNativeUI {
         // A zero handle means the native view has already been released. Tracking areas and the
         // window shadow are only refreshed for a live view, but the animation is disposed in
         // either case.
-        if (!LanguagePrimitives.HashCompare.GenericEqualityIntrinsic<NativeHandle>(this.viewNative.Handle, new NativeHandle(IntPtr.Zero))) {
+        if (!LanguagePrimitives.HashCompare.GenericEqualityIntrinsic<NativeHandle>(this.viewNative.Handle, NativeHandle.Zero)) {
           this.viewNative.UpdateTrackingAreas();
-          NSWindow window = this.viewNative.Window;
-          window?.InvalidateShadow();
+          this.viewNative.Window?.InvalidateShadow();
         }
-        ((NSObject) this.anim).Dispose();
-        return (Unit) null;
+        this.anim.Dispose();
+        return null;
       }
     }
 
@@ -417,8 +416,8 @@ public static partial class CrossPlatformToNativeUI {
       /// ends or is removed, the view then already holds its final state rather than snapping back.
       /// </summary>
       public override Unit Invoke(EventArgs x) {
-        NativeUI.ApplyAnimationValue(this.animationType, this.toValue, this.viewNative, this.anim, this.toPosition, this.toBounds, (Unit) null);
-        return (Unit) null;
+        NativeUI.ApplyAnimationValue(this.animationType, this.toValue, this.viewNative, this.anim, this.toPosition, this.toBounds, null);
+        return null;
       }
     }
 
@@ -432,15 +431,14 @@ public static partial class CrossPlatformToNativeUI {
         foreach (var entry in anims) {
           // The native container is read through the subject's current value, so each entry uses
           // whichever native view is attached at the moment the list runs.
-          BehaviorSubject<FSharpFunc<Unit, FSharpOption<object>>> nativeContainer = (BehaviorSubject<FSharpFunc<Unit, FSharpOption<object>>>) entry.Item1.getNativeContainer;
-          NSView viewNative = (NSView) nativeContainer.Value.Invoke((Unit) null).Value;
+          NSView viewNative = (NSView) entry.Item1.getNativeContainer.Value.Invoke(null).Value;
           // Entries whose native view handle is zero are skipped, so animations only start on
           // views that are still alive.
-          if (!LanguagePrimitives.HashCompare.GenericEqualityIntrinsic<NativeHandle>(viewNative.Handle, new NativeHandle(IntPtr.Zero))) {
-            NativeUI.animateView(entry.Item2, entry.Item3, entry.Item4, entry.Item5, entry.Item6, entry.Item7, entry.Rest.Item1, viewNative, (Unit) null);
+          if (!LanguagePrimitives.HashCompare.GenericEqualityIntrinsic<NativeHandle>(viewNative.Handle, NativeHandle.Zero)) {
+            NativeUI.animateView(entry.Item2, entry.Item3, entry.Item4, entry.Item5, entry.Item6, entry.Item7, entry.Rest.Item1, viewNative, null);
           }
         }
-        return (Unit) null;
+        return null;
       }
 
       /// <summary>
@@ -466,14 +464,12 @@ public static partial class CrossPlatformToNativeUI {
       /// disposes nothing.
       /// </summary>
       void IDisposable.Dispose() {
-        FSharpList<System.IDisposable> fsharpList1 = this.dispList.contents;
-        FSharpList<System.IDisposable> fsharpList2 = fsharpList1;
-        FSharpList<System.IDisposable> tailOrNull = fsharpList2.TailOrNull;
+        FSharpList<System.IDisposable> node = this.dispList.contents;
+        FSharpList<System.IDisposable> tailOrNull = node.TailOrNull;
         while (tailOrNull != null) {
-          System.IDisposable headOrDefault = fsharpList2.HeadOrDefault;
-          headOrDefault.Dispose();
-          fsharpList2 = tailOrNull;
-          tailOrNull = fsharpList2.TailOrNull;
+          node.HeadOrDefault.Dispose();
+          node = tailOrNull;
+          tailOrNull = node.TailOrNull;
         }
       }
     }
@@ -488,12 +484,12 @@ public static partial class CrossPlatformToNativeUI {
       }
       
       public override bool Invoke(string str) {
-        // Tag 0 matches Light faces and every other weight tag matches Bold faces.
+        // Light matches Light faces and every other weight matches Bold faces.
         // EndsWith(string) uses the current culture and is case-sensitive.
         switch (this.weight.Tag) {
-          case 0:
+          case FontWeight.Tags.Light:
             return str.EndsWith("-Light");
-          case 1:
+          case FontWeight.Tags.Bold:
             return str.EndsWith("-Bold");
           default:
             return str.EndsWith("-Bold");

@@ -163,7 +163,7 @@ public static partial class EPView
         /// <summary>
         /// The value of a Rectangle content is the corner radius of its view.
         /// </summary>
-        public void setColor(double cornerRadius) => new CrossPlatformToNativeUI.NativeUI.CornerRadiusSetter(this).Invoke(cornerRadius);
+        public void setCornerRadius(double cornerRadius) => new CrossPlatformToNativeUI.NativeUI.CornerRadiusSetter(this).Invoke(cornerRadius);
     }
 
     public class EPScrollView : NSScrollView, IEPView
