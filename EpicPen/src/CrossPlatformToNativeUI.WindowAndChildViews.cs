@@ -20,23 +20,22 @@ public static partial class CrossPlatformToNativeUI
 
             public override Unit Invoke(TopMostMode mode)
             {
-                var self = nwindow;
                 NSWindowLevel level;
-                // Tag 1 maps to Status level and tag 2 to ScreenSaver level. Tag 0 and any other
-                // tag fall back to Normal level.
+                // Status maps to Status level and ScreenSaver to ScreenSaver level. Normal and any
+                // other tag fall back to Normal level.
                 switch (mode.Tag)
                 {
-                    case 1:
+                    case TopMostMode.Tags.Status:
                         level = NSWindowLevel.Status;
                         break;
-                    case 2:
+                    case TopMostMode.Tags.ScreenSaver:
                         level = NSWindowLevel.ScreenSaver;
                         break;
                     default:
                         level = NSWindowLevel.Normal;
                         break;
                 }
-                self.Level = level;
+                nwindow.Level = level;
                 // Unit is represented as null, so returning null is the unit result.
                 return null;
             }
@@ -55,9 +54,9 @@ public static partial class CrossPlatformToNativeUI
 
             public override Unit Invoke(Style s)
             {
-                // Tag 0 gives a titled, closable, movable, opaque window with a shadow. Every
-                // other tag gives a borderless, transparent, fixed, shadowless window.
-                if (!(s.Tag == 0))
+                // Standard gives a titled, closable, movable, opaque window with a shadow. Every
+                // other style gives a borderless, transparent, fixed, shadowless window.
+                if (!(s.Tag == Style.Tags.Standard))
                 {
                     nwindow.TitleVisibility = NSWindowTitleVisibility.Hidden;
                     nwindow.StyleMask = NSWindowStyle.Borderless;
@@ -133,9 +132,7 @@ public static partial class CrossPlatformToNativeUI
             /// </summary>
             public override bool Invoke(NSScreen screen)
             {
-                var nwindow = this.nwindow;
-                var screenFrame = screen.Frame;
-                return screenFrame.Contains(new CoreGraphics.CGPoint(x: nwindow.Frame.X + nwindow.Frame.Width / 2.0, y: nwindow.Frame.Y + nwindow.Frame.Height / 2.0));
+                return screen.Frame.Contains(new CoreGraphics.CGPoint(x: nwindow.Frame.X + nwindow.Frame.Width / 2.0, y: nwindow.Frame.Y + nwindow.Frame.Height / 2.0));
             }
         }
 
@@ -195,7 +192,7 @@ public static partial class CrossPlatformToNativeUI
 
         [Serializable]
         [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
-        [CompilationMapping((SourceConstructFlags)6)]
+        [CompilationMapping(SourceConstructFlags.Closure)]
         internal sealed class CallbackEventForwarder
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
@@ -235,7 +232,7 @@ public static partial class CrossPlatformToNativeUI
 
         [Serializable]
         [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
-        [CompilationMapping((SourceConstructFlags)6)]
+        [CompilationMapping(SourceConstructFlags.Closure)]
         internal sealed class WindowRefreshHandler
         {
             public Window<NSKey> win;
@@ -258,7 +255,7 @@ public static partial class CrossPlatformToNativeUI
 
         [Serializable]
         [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
-        [CompilationMapping((SourceConstructFlags)6)]
+        [CompilationMapping(SourceConstructFlags.Closure)]
         internal sealed class WindowRefreshTrigger
         {
             public Window<NSKey> win;
@@ -311,19 +308,19 @@ public static partial class CrossPlatformToNativeUI
                 {
                     var v = x[index];
                     v.RemoveFromSuperview();
-                    ((Foundation.NSObject)v).Dispose();
+                    v.Dispose();
                 }
                 // The new view gets the whole window frame as its size hint. It also gets both the
                 // cross-platform window and the native window, so content built inside it can
                 // reach either.
-                nwindow.ContentView.AddSubview((NSView)(object)absContentNSView(child, appDelegate, FSharpOption<CoreGraphics.CGRect>.Some(nwindow.Frame), FSharpOption<Window<NSKey>>.Some(win), FSharpOption<EPWindow>.Some(nwindow)));
+                nwindow.ContentView.AddSubview((NSView)absContentNSView(child, appDelegate, FSharpOption<CoreGraphics.CGRect>.Some(nwindow.Frame), FSharpOption<Window<NSKey>>.Some(win), FSharpOption<EPWindow>.Some(nwindow)));
                 return null;
             }
         }
 
         [Serializable]
         [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
-        [CompilationMapping((SourceConstructFlags)6)]
+        [CompilationMapping(SourceConstructFlags.Closure)]
         internal sealed class LoadedNotifier
         {
             public Container<NSKey, NSImage> container;
@@ -339,7 +336,7 @@ public static partial class CrossPlatformToNativeUI
             /// </summary>
             internal void Invoke()
             {
-                ((System.Reactive.Subjects.SubjectBase<Unit>)this.container.loaded).OnNext((Unit)null);
+                this.container.loaded.OnNext(null);
             }
         }
 
@@ -359,7 +356,7 @@ public static partial class CrossPlatformToNativeUI
 
             public override FSharpAsync<Unit> Invoke(Unit unitVar)
             {
-                ((Foundation.NSObject)this.nwindow).InvokeOnMainThread(new Action(new LoadedNotifier(this.container).Invoke));
+                this.nwindow.InvokeOnMainThread(new Action(new LoadedNotifier(this.container).Invoke));
                 return ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
             }
         }
@@ -378,11 +375,11 @@ public static partial class CrossPlatformToNativeUI
             public override Tuple<Shape, System.Reactive.Subjects.Subject<Tuple<AnimationType, FSharpOption<double>, double, FSharpOption<TimeSpan>, TimeSpan, AnimationEase, FSharpOption<FSharpFunc<Unit, Unit>>>>>
                 Invoke(Content<NSKey, NSImage> child)
             {
-                // Only tag 11, the shape case, is accepted. Any other content throws
+                // Only the ContentShape case is accepted. Any other content throws
                 // MatchFailureException, so callers must pass shape content only.
-                if (child.Tag == 11)
+                if (child.Tag == Content<NSKey, NSImage>.Tags.ContentShape)
                 {
-                    var contentShape = (Content<NSKey, NSImage>.ContentShape)(object)child;
+                    var contentShape = (Content<NSKey, NSImage>.ContentShape)child;
                     return new Tuple<Shape, System.Reactive.Subjects.Subject<Tuple<AnimationType, FSharpOption<double>, double, FSharpOption<TimeSpan>, TimeSpan, AnimationEase, FSharpOption<FSharpFunc<Unit, Unit>>>>>(contentShape.Item1, contentShape.Item2);
                 }
                 throw new MatchFailureException("/Users/runner/work/1/s/MelriTra.Mac/CrossPlatformUIToNative.fs", 1590, 22);
@@ -438,7 +435,7 @@ public static partial class CrossPlatformToNativeUI
             {
                 // Children are sized from the bare view's own frame at the moment each child is
                 // built.
-                return (NSView)(object)absContentNSView(child, this.appDelegate, FSharpOption<CoreGraphics.CGRect>.Some(this.view.Frame), this.window, this.nwindow);
+                return (NSView)absContentNSView(child, this.appDelegate, FSharpOption<CoreGraphics.CGRect>.Some(this.view.Frame), this.window, this.nwindow);
             }
         }
 
@@ -481,7 +478,7 @@ public static partial class CrossPlatformToNativeUI
 
         [Serializable]
         [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
-        [CompilationMapping((SourceConstructFlags)6)]
+        [CompilationMapping(SourceConstructFlags.Closure)]
         internal sealed class ScrollOffsetNotifier
         {
             public ScrollViewer scrollViewerCP;
@@ -499,8 +496,7 @@ public static partial class CrossPlatformToNativeUI
                 // The clip view's bounds origin moves as the document scrolls, so its Top is
                 // published as the scroll offset. It is published each time the notification
                 // fires, even if the value has not changed.
-                NFloat b = this.scrollViewer.ContentView.Bounds.Top;
-                ((System.Reactive.Subjects.SubjectBase<double>)this.scrollViewerCP.scrollOffset).OnNext((double)b);
+                this.scrollViewerCP.scrollOffset.OnNext(this.scrollViewer.ContentView.Bounds.Top);
             }
         }
 
@@ -532,7 +528,7 @@ public static partial class CrossPlatformToNativeUI
             {
                 // Children are sized from the clip view's frame, which is the visible scrolling
                 // area rather than the whole scroll view.
-                return (NSView)(object)absContentNSView(child, this.appDelegate, FSharpOption<CoreGraphics.CGRect>.Some(this.scrollViewer.ContentView.Frame), this.window, this.nwindow);
+                return (NSView)absContentNSView(child, this.appDelegate, FSharpOption<CoreGraphics.CGRect>.Some(this.scrollViewer.ContentView.Frame), this.window, this.nwindow);
             }
         }
 
@@ -570,7 +566,7 @@ public static partial class CrossPlatformToNativeUI
                 // The document view is cleared before the old view is disposed, so the scroll view
                 // never holds a disposed view.
                 this.scrollViewer.DocumentView = null;
-                ((Foundation.NSObject)v).Dispose();
+                v.Dispose();
                 return null;
             }
         }
@@ -608,13 +604,13 @@ public static partial class CrossPlatformToNativeUI
             {
                 // Item1 is the height and Item2 is the width, and a missing value becomes 0. For
                 // example, (Some 40, None) gives width 0 and height 40.
-                FSharpOption<double> item = tupledArg.Item1;
-                FSharpOption<double> item2 = tupledArg.Item2;
+                FSharpOption<double> height = tupledArg.Item1;
+                FSharpOption<double> width = tupledArg.Item2;
                 // CGRect is a struct, so the copy is edited and then written back through Frame.
                 // Changing Frame.Width in place would not resize the view.
                 var frame = this.borderView.Frame;
-                frame.Width = new NFloat((item2 == null) ? 0.0 : item2.Value);
-                frame.Height = new NFloat((item == null) ? 0.0 : item.Value);
+                frame.Width = new NFloat((width == null) ? 0.0 : width.Value);
+                frame.Height = new NFloat((height == null) ? 0.0 : height.Value);
                 this.borderView.Frame = frame;
                 return null;
             }

@@ -129,7 +129,7 @@ public static partial class CrossPlatformToNativeUI
             /// </summary>
             public override Unit Invoke(EventArgs a)
             {
-                windowScale.OnNext((double)nwindow.BackingScaleFactor);
+                windowScale.OnNext(nwindow.BackingScaleFactor);
                 return null;
             }
         }
@@ -154,11 +154,11 @@ public static partial class CrossPlatformToNativeUI
                 {
                     // Frame.Bottom is Y + Height, which in AppKit's bottom-up screen space is the
                     // window's top edge, so converting it gives the top-left Y in flipped space.
-                    double topLeftY = CrossPlatformToNativeUI.nativeScreenSpaceToFlippedScreenSpace((double)nwindow.Frame.Bottom);
+                    double topLeftY = CrossPlatformToNativeUI.nativeScreenSpaceToFlippedScreenSpace(nwindow.Frame.Bottom);
 
                     // For example, a window at x 200 with its top at flipped y 100 maps the screen
                     // point (250, 130) to (50, 30).
-                    return new Point(point.X - (double)nwindow.Frame.X, point.Y - topLeftY);
+                    return new Point(point.X - nwindow.Frame.X, point.Y - topLeftY);
                 }
 
                 return point;

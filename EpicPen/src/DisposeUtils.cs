@@ -28,8 +28,6 @@ public static class DisposeUtils
 
 		try
 		{
-			string logMsg = string.Empty;
-
 			Boolean fire = true;
 
 			var subViews = new List<NSView>();
@@ -82,8 +80,6 @@ public static class DisposeUtils
                 default:
                     break;
             }
-			var gestureRecognizers = view.GestureRecognizers;
-
 			if (view.Layer != null)
 			{
 				view.Layer.RemoveAllAnimations();
@@ -96,14 +92,14 @@ public static class DisposeUtils
 
 			// The constraints are captured before removal so the same array can be disposed
 			// afterwards.
-			var originalContraints = view.Constraints;
+			var originalConstraints = view.Constraints;
 
 			// If any constraint is already released, none are removed or disposed.
-			if (originalContraints != null && originalContraints.Length > 0 && !originalContraints.Any(c => c.Handle == IntPtr.Zero))
+			if (originalConstraints != null && originalConstraints.Length > 0 && !originalConstraints.Any(c => c.Handle == IntPtr.Zero))
 			{
-				view.RemoveConstraints(originalContraints);
+				view.RemoveConstraints(originalConstraints);
 
-				Array.ForEach(originalContraints, constraint => constraint.Dispose());
+				Array.ForEach(originalConstraints, constraint => constraint.Dispose());
 			}
 
 			disposables.ForEach(otherDisposable => otherDisposable.Dispose());
@@ -112,11 +108,11 @@ public static class DisposeUtils
 			// subviews.
 			subViews.ForEach(otherView => DisposeEx(otherView));
 
-			var subViews2 = view.Subviews;
+			var childViews = view.Subviews;
 
-			if (subViews2 != null)
+			if (childViews != null)
 			{
-				Array.ForEach(subViews2, subView => DisposeEx(subView));
+				Array.ForEach(childViews, subView => DisposeEx(subView));
 			}
 
 			// Views implementing IEPView dispose themselves through SpecialDispose instead of

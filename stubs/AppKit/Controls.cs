@@ -279,8 +279,4 @@ namespace AppKit
     public class NSLayoutConstraint : NSObject
     {
     }
-
-    public class NSGestureRecognizer : NSObject
-    {
-    }
 }

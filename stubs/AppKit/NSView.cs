@@ -192,7 +192,6 @@ namespace AppKit
         public NSShadow Shadow { get; set; }
         public string ToolTip { get; set; }
         public string Identifier { get; set; }
-        public NSGestureRecognizer[] GestureRecognizers => Array.Empty<NSGestureRecognizer>();
         public NSLayoutConstraint[] Constraints => Array.Empty<NSLayoutConstraint>();
         public void RemoveConstraints(NSLayoutConstraint[] constraints) { }
         public void InvalidateIntrinsicContentSize() { }
