@@ -127,7 +127,7 @@ static public partial class EPView
         /// The first click on an inactive window is delivered to the view instead of being used
         /// only to activate the window.
         /// </summary>
-        public override bool AcceptsFirstMouse(NSEvent _arg1)
+        public override bool AcceptsFirstMouse(NSEvent _)
         {
             return true;
         }

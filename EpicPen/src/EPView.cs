@@ -132,8 +132,8 @@ public static partial class EPView
                 var container = cpContainer.contents;
                 if (container != null)
                 {
-                    container.Value.actualWidth.OnNext((double)value.Width);
-                    container.Value.actualHeight.OnNext((double)value.Height);
+                    container.Value.actualWidth.OnNext(value.Width);
+                    container.Value.actualHeight.OnNext(value.Height);
                 }
             }
         }
@@ -246,8 +246,8 @@ public static partial class EPView
                 var container = cpContainer.contents;
                 if (container != null)
                 {
-                    container.Value.actualWidth.OnNext((double)value.Width);
-                    container.Value.actualHeight.OnNext((double)value.Height);
+                    container.Value.actualWidth.OnNext(value.Width);
+                    container.Value.actualHeight.OnNext(value.Height);
                 }
             }
         }
@@ -342,8 +342,8 @@ public static partial class EPView
                 var container = cpContainer.contents;
                 if (container != null)
                 {
-                    container.Value.actualWidth.OnNext((double)value.Width);
-                    container.Value.actualHeight.OnNext((double)value.Height);
+                    container.Value.actualWidth.OnNext(value.Width);
+                    container.Value.actualHeight.OnNext(value.Height);
                 }
             }
         }
@@ -368,27 +368,27 @@ public static partial class EPView
         /// <summary>
         /// Linear scan with default equality. An empty list gives false.
         /// </summary>
-        internal static bool IsTabletEventType<T>(T e, FSharpList<T> xs1)
+        internal static bool IsTabletEventType<T>(T e, FSharpList<T> eventTypes)
         {
-            while (!xs1.IsEmpty)
+            while (!eventTypes.IsEmpty)
             {
-                if (EqualityComparer<T>.Default.Equals(e, xs1.Head))
+                if (EqualityComparer<T>.Default.Equals(e, eventTypes.Head))
                     return true;
 
-                xs1 = xs1.Tail;
+                eventTypes = eventTypes.Tail;
             }
 
             return false;
         }
 
-        internal static bool IsPointerEventType<T>(T e, FSharpList<T> xs1)
+        internal static bool IsPointerEventType<T>(T e, FSharpList<T> eventTypes)
         {
-            while (!xs1.IsEmpty)
+            while (!eventTypes.IsEmpty)
             {
-                if (EqualityComparer<T>.Default.Equals(e, xs1.Head))
+                if (EqualityComparer<T>.Default.Equals(e, eventTypes.Head))
                     return true;
 
-                xs1 = xs1.Tail;
+                eventTypes = eventTypes.Tail;
             }
 
             return false;
@@ -405,7 +405,7 @@ public static partial class EPView
             FSharpOption<StylusPoint[]> stylusPoints =
                 pressure == null
                     ? null
-                    : FSharpOption<StylusPoint[]>.Some(new[] { new StylusPoint(point, (double)pressure.Value) });
+                    : FSharpOption<StylusPoint[]>.Some(new[] { new StylusPoint(point, pressure.Value) });
 
             return new MouseArgs(point, stylusPoints, leftMouseDown, new MarkHandledFunc(handled));
         }
@@ -430,20 +430,20 @@ public static partial class EPView
             // attach no stylus points.
             FSharpOption<float> pressure = isTabletPoint ? FSharpOption<float>.Some(ev.Pressure) : null;
 
-            var transformedFrameContainer = @this.ConvertRectToView(@this.Bounds, (NSView)null);
+            var frameInWindow = @this.ConvertRectToView(@this.Bounds, null);
 
             // CurrentPressedMouseButtons is a bitmask. It equals 1 only when the left button alone
             // is down, so left plus right (3) gives false.
-            var lmd = (int)NSEvent.CurrentPressedMouseButtons == 1;
+            var leftMouseDown = (int)NSEvent.CurrentPressedMouseButtons == 1;
 
             // Converts window coordinates (origin bottom-left) to this flipped view's top-down y.
             // Example: view origin at window y=100 and frame height 50, event at window y=130
             // gives 50 - (130 - 100) = 20 from the top.
             return BuildMouseArgs(
                 pressure,
-                (double)(ev.LocationInWindow.X - transformedFrameContainer.X),
-                (double)(@this.Frame.Height - (ev.LocationInWindow.Y - transformedFrameContainer.Y)),
-                lmd,
+                ev.LocationInWindow.X - frameInWindow.X,
+                @this.Frame.Height - (ev.LocationInWindow.Y - frameInWindow.Y),
+                leftMouseDown,
                 handled);
         }
 
@@ -521,7 +521,7 @@ public static partial class EPView
         public static bool scrollWheel(NSView @this, FSharpOption<Container<NSKey, NSImage>> cpContainer, NSEvent ev)
         {
             if (cpContainer != null)
-                cpContainer.Value.mouseWheel.OnNext((double)ev.ScrollingDeltaY);
+                cpContainer.Value.mouseWheel.OnNext(ev.ScrollingDeltaY);
             return true;
         }
 

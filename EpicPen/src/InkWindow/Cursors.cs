@@ -8,24 +8,24 @@ namespace InkWindow
     {
         public static class Cursors
         {
-            internal static NSCursor makeCursor(NSColor col1, NSColor col2) 
+            internal static NSCursor makeCursor(NSColor squareColor, NSColor circleColor) 
             {
-                // Each cursor is a 30x30 image: a square filled with col1 and a centred circle
-                // filled with col2.
+                // Each cursor is a 30x30 image: a square filled with squareColor and a centred circle
+                // filled with circleColor.
                 var img = new NSImage(new CGSize(30, 30));
                 // The flipped focus puts the origin at the top-left, so the rectangles below are
                 // given in top-left coordinates.
                 img.LockFocusFlipped(true);
 
-                NSBezierPath path1 = NSBezierPath.FromRect(new CGRect(0.0, 0.0, 30.0, 30.0));
-                col1.Set();
-                path1.Fill();
+                NSBezierPath squarePath = NSBezierPath.FromRect(new CGRect(0.0, 0.0, 30.0, 30.0));
+                squareColor.Set();
+                squarePath.Fill();
 
                 // The circle is 80% of the side and inset by 10% on each edge: 30 * (1 - 0.8) / 2
                 // = 3, so the oval is (3, 3, 24, 24).
-                NSBezierPath path2 = NSBezierPath.FromOvalInRect(new CGRect(30 * ((1.0 - 0.8) / 2.0), 30 * ((1.0 - 0.8) / 2.0), 0.8 * 30, 0.8 * 30));
-                col2.Set();
-                path2.Fill();
+                NSBezierPath circlePath = NSBezierPath.FromOvalInRect(new CGRect(30 * ((1.0 - 0.8) / 2.0), 30 * ((1.0 - 0.8) / 2.0), 0.8 * 30, 0.8 * 30));
+                circleColor.Set();
+                circlePath.Fill();
 
                 img.UnlockFocus();
 
@@ -53,15 +53,15 @@ namespace InkWindow
             /// Pen, Highlighter and Eraser get a cursor; Cursor and any other case give None
             /// (null).
             /// </summary>
-            public static FSharpOption<NSCursor> brushModeToCursor(ViewModel.BrushMode _arg1)
+            public static FSharpOption<NSCursor> brushModeToCursor(ViewModel.BrushMode brushMode)
             {
-                if (_arg1.IsCursor)
+                if (brushMode.IsCursor)
                     return null;
-                else if (_arg1.IsPen)
+                else if (brushMode.IsPen)
                     return FSharpOption<NSCursor>.Some(pencil);
-                else if (_arg1.IsHighlighter)
+                else if (brushMode.IsHighlighter)
                     return FSharpOption<NSCursor>.Some(highlighter);
-                else if (_arg1.IsEraser)
+                else if (brushMode.IsEraser)
                     return FSharpOption<NSCursor>.Some(eraser);
                 else
                     return null;

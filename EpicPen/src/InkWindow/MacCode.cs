@@ -28,7 +28,7 @@ namespace InkWindow
         /// <summary>
         /// Maps a 0..255 colour channel to 0..1, for example 128 -&gt; about 0.502.
         /// </summary>
-        public static NFloat byteToNFloat(byte b) { return new NFloat((float) b / 255.0); }
+        public static NFloat byteToNFloat(byte b) { return new NFloat(b / 255.0); }
 
         /// <summary>
         /// The two paths carry the same segments; the stroke's points and pressures are kept as
@@ -188,19 +188,19 @@ namespace InkWindow
             container.height.OnNext(FSharpOption<double>.Some(height));
             container.name.OnNext(FSharpOption<string>.Some("NativeInkCanvas"));
 
-            var container2 = CrossPlatformUI.createNewContainer<NSKey, NSImage>();
-            container2.width.OnNext(FSharpOption<double>.Some(width));
-            container2.height.OnNext(FSharpOption<double>.Some(height));
-            container2.name.OnNext(FSharpOption<string>.Some("PreviewNativeInkCanvas"));
+            var containerPreview = CrossPlatformUI.createNewContainer<NSKey, NSImage>();
+            containerPreview.width.OnNext(FSharpOption<double>.Some(width));
+            containerPreview.height.OnNext(FSharpOption<double>.Some(height));
+            containerPreview.name.OnNext(FSharpOption<string>.Some("PreviewNativeInkCanvas"));
 
-            var container3 = CrossPlatformUI.createNewContainer<NSKey, NSImage>();
-            container3.width.OnNext(FSharpOption<double>.Some(width));
-            container3.height.OnNext(FSharpOption<double>.Some(height));
-            container3.name.OnNext(FSharpOption<string>.Some("NativeInkCanvasParent"));
+            var outerContainer = CrossPlatformUI.createNewContainer<NSKey, NSImage>();
+            outerContainer.width.OnNext(FSharpOption<double>.Some(width));
+            outerContainer.height.OnNext(FSharpOption<double>.Some(height));
+            outerContainer.name.OnNext(FSharpOption<string>.Some("NativeInkCanvasParent"));
 
             NativeUI.loadContainerProperties(container, content, inkCanvasView.Frame, NativeUI.ViewOrWindow.NewView(inkCanvasView));
-            NativeUI.loadContainerProperties(container2, contentPreview, inkCanvasViewPreview.Frame, NativeUI.ViewOrWindow.NewView(inkCanvasViewPreview));
-            NativeUI.loadContainerProperties(container3, outerContent, nativeInkCanvas.Frame, NativeUI.ViewOrWindow.NewView(nativeInkCanvas));
+            NativeUI.loadContainerProperties(containerPreview, contentPreview, inkCanvasViewPreview.Frame, NativeUI.ViewOrWindow.NewView(inkCanvasViewPreview));
+            NativeUI.loadContainerProperties(outerContainer, outerContent, nativeInkCanvas.Frame, NativeUI.ViewOrWindow.NewView(nativeInkCanvas));
 
             // The cursor is set twice, the second time 200 ms later, so the ink cursor is put back
             // if the cursor is set again after the mouse event.
@@ -219,7 +219,7 @@ namespace InkWindow
 
             // The drag stream comes from the preview container, the top subview, and both drawing
             // and erasing subscribe to it.
-            var standardDragObservable = EpicPen.MouseUtils.getDragObservableCrossPlatformWithStylus<NSKey, NSImage>(container2, new BehaviorSubject<bool>(false), new BehaviorSubject<bool>(false), true);
+            var standardDragObservable = EpicPen.MouseUtils.getDragObservableCrossPlatformWithStylus<NSKey, NSImage>(containerPreview, new BehaviorSubject<bool>(false), new BehaviorSubject<bool>(false), true);
 
             // A placeholder until the first drag start; onDrag only adds to it while a drag is in
             // progress.
@@ -372,8 +372,8 @@ namespace InkWindow
                 }
             }
 
-            var drawingStrokeDisp2 = Microsoft.FSharp.Control.ObservableModule.Pairwise(standardDragObservable).Subscribe(onErase);
-            dispList.contents = FSharpList<IDisposable>.Cons(drawingStrokeDisp2, dispList.contents);
+            var erasingStrokeDisp = Microsoft.FSharp.Control.ObservableModule.Pairwise(standardDragObservable).Subscribe(onErase);
+            dispList.contents = FSharpList<IDisposable>.Cons(erasingStrokeDisp, dispList.contents);
 
             FSharpFunc<EpicPen.InkWindow.InkCursor, Unit> setCursor = FuncConvert.FromAction<EpicPen.InkWindow.InkCursor>(cursor =>
             {
@@ -394,7 +394,7 @@ namespace InkWindow
             FSharpFunc<Color, Unit> colorChanged = FuncConvert.FromAction<Color>(color => selectedColor = color);
             FSharpFunc<double, Unit> penSizeChanged = FuncConvert.FromAction<double>(size => currentPenSize = size);
             FSharpFunc<EpicPen.InkWindow.StandardInkCanvasEditMode, Unit> editingModeChanged = FuncConvert.FromAction<EpicPen.InkWindow.StandardInkCanvasEditMode>(mode => currentEditingMode = mode);
-            FSharpFunc<bool, Unit> isHighlighterChanged = FuncConvert.FromAction<bool>(isHighlihgter => isHighlighter = isHighlihgter);
+            FSharpFunc<bool, Unit> isHighlighterChanged = FuncConvert.FromAction<bool>(highlighter => isHighlighter = highlighter);
 
             FSharpFunc<EpicPen.InkCanvas.Stroke, Unit> loadStroke = FuncConvert.FromAction<EpicPen.InkCanvas.Stroke>(stroke =>
                 addStandardStrokeView(inkCanvasView, fadingInkCanvasViews, stroke, null));
@@ -434,9 +434,9 @@ namespace InkWindow
                 propertyChanged,
                 disposeAll);
 
-            // The outer view and container3 are returned, because they hold both the stroke view
+            // The outer view and outerContainer are returned, because they hold both the stroke view
             // and the preview view.
-            return new Tuple<EpicPen.InkWindow.StandardInkCanvas, CrossPlatformUI.Container<NSKey, NSImage>, CrossPlatformUI.Content<NSKey, NSImage>>(standardInkCanvas, container3, outerContent);
+            return new Tuple<EpicPen.InkWindow.StandardInkCanvas, CrossPlatformUI.Container<NSKey, NSImage>, CrossPlatformUI.Content<NSKey, NSImage>>(standardInkCanvas, outerContainer, outerContent);
         }
 
         public sealed class InkLine : IEquatable<InkLine>, IStructuralEquatable
@@ -486,16 +486,16 @@ namespace InkWindow
         public sealed class NativeInkStroke : IEquatable<NativeInkStroke>, IStructuralEquatable
         {
             public NativeInkStroke(
-                NSBezierPath nSPath,
-                CGPath cGPath,
+                NSBezierPath nsPath,
+                CGPath cgPath,
                 List<Tuple<Point, double>> points,
                 double thickness,
                 NSColor color,
                 Color cpColor,
                 bool isHighlighter)
             {
-                this.NSPath = nSPath;
-                this.CGPath = cGPath;
+                this.NSPath = nsPath;
+                this.CGPath = cgPath;
                 this.points = points;
                 this.thickness = thickness;
                 this.color = color;
@@ -548,7 +548,7 @@ namespace InkWindow
                     && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<List<Tuple<Point, double>>>(comp, points, nativeInkStroke.points)
                     && thickness == nativeInkStroke.thickness
                     && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<NSColor>(comp, color, nativeInkStroke.color)
-                    && cpColor.Equals((object)nativeInkStroke.cpColor, comp)
+                    && cpColor.Equals(nativeInkStroke.cpColor, comp)
                     && isHighlighter == nativeInkStroke.isHighlighter;
             }
 
@@ -797,7 +797,7 @@ namespace InkWindow
                 var points = new Point[sectionsNeeded + 1];
                 for (int i = 0; i < points.Length; i++)
                 {
-                    double t = sectionsNeeded == 0 ? 0.0 : (double)i / (double)sectionsNeeded;
+                    double t = sectionsNeeded == 0 ? 0.0 : (double)i / sectionsNeeded;
                     points[i] = new Point(point1.X * (1.0 - t) + point2.X * t, point1.Y * (1.0 - t) + point2.Y * t);
                 }
                 return ListModule.OfArray(points);

@@ -154,9 +154,9 @@ namespace EpicPen.Mac
         internal Unit takeScreenshot(Tuple<FSharpOption<Tuple<Rect, ScreenInfo>>, bool> request)
         {
             var (region, toPasteboard) = request;
-            var main = NSScreen.Screens.FirstOrDefault(s => region != null && s.LocalizedName == region.Value.Item2.freindlyName) ?? NSScreen.Screens[0];
-            double scale = (double)main.BackingScaleFactor;
-            Rect rect = region == null ? new Rect(0, 0, (int)(main.Frame.Width * scale), (int)(main.Frame.Height * scale)) : region.Value.Item1;
+            var targetScreen = NSScreen.Screens.FirstOrDefault(s => region != null && s.LocalizedName == region.Value.Item2.freindlyName) ?? NSScreen.Screens[0];
+            double scale = targetScreen.BackingScaleFactor;
+            Rect rect = region == null ? new Rect(0, 0, (int)(targetScreen.Frame.Width * scale), (int)(targetScreen.Frame.Height * scale)) : region.Value.Item1;
             Rect screen = region == null ? new Rect(0, 0, 0, 0) : region.Value.Item2.bounds;
             var bounds = new CGRect((screen.x + rect.x) / scale, (screen.y + rect.y) / scale, rect.width / scale, rect.height / scale);
             var image = CGImage.ScreenImage(0, bounds, CGWindowListOption.All, CGWindowImageOption.Default);

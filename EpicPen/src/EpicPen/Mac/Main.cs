@@ -129,8 +129,7 @@ namespace EpicPen.Mac
             Mac.MacOSInfo other = (Mac.MacOSInfo)obj;
             if (this == null)
             {
-                Mac.MacOSInfo macOsInfo = (Mac.MacOSInfo)obj;
-                if (macOsInfo == null)
+                if (other == null)
                 {
                     return 0;
                 }
@@ -161,23 +160,21 @@ namespace EpicPen.Mac
                 hash = -1640531527 + (patchNumber + ((hash << 6) + (hash >> 2)));
                 hash = -1640531527 + (minorNumber + ((hash << 6) + (hash >> 2)));
                 hash = -1640531527 + (majorNumber + ((hash << 6) + (hash >> 2)));
-                int seed = -1640531527;
-                var nameValue = productName;
                 int nameHash;
                 // A null name adds 0 instead of throwing, matching Equals, which treats two null
                 // names as equal.
-                if (nameValue == null)
+                if (productName == null)
                 {
                     nameHash = 0;
                 }
                 else
                 {
-                    nameHash = nameValue.GetHashCode();
+                    nameHash = productName.GetHashCode();
                 }
 
                 // This uses the same four fields that Equals compares, so equal records always
                 // hash equally. Changing either method alone breaks that.
-                hash = seed + (nameHash + ((hash << 6) + (hash >> 2)));
+                hash = -1640531527 + (nameHash + ((hash << 6) + (hash >> 2)));
                 return hash;
             }
         }
@@ -431,7 +428,7 @@ namespace EpicPen.Mac
             // a single click stream. F# unit is null in .NET, so OnNext(null) sends a unit value.
             statusBarItemClick.OnNext(null);
         }
-        public override bool ApplicationShouldHandleReopen(NSApplication _arg1, bool _arg2)
+        public override bool ApplicationShouldHandleReopen(NSApplication sender, bool hasVisibleWindows)
         {
             // A reopen (such as clicking the Dock icon while the app runs) counts as a status-bar
             // click.
@@ -447,13 +444,11 @@ namespace EpicPen.Mac
             // If decoding throws, the caller gets an empty NSImage instead of an exception.
             try
             {
-                var imageS = NSImage.FromStream(stream);
-                return imageS;
+                return NSImage.FromStream(stream);
             }
-            catch (Exception exn)
+            catch (Exception)
             {
-                var image = new NSImage();
-                return image;
+                return new NSImage();
             }
         }
     }

@@ -66,8 +66,7 @@ namespace EpicPen.Mac
         /// </summary>
         public static string pointerToStr(IntPtr p)
         {
-            var x = p.ToInt64();
-            return x.ToString("X16");
+            return p.ToInt64().ToString("X16");
         }
 
         /// <summary>
@@ -77,7 +76,7 @@ namespace EpicPen.Mac
         /// </summary>
         [Serializable]
         [global::Microsoft.FSharp.Core.CompilationMappingAttribute(global::Microsoft.FSharp.Core.SourceConstructFlags.ObjectType)]
-        public delegate int MacOSEventHandler(IntPtr p0, IntPtr p1, IntPtr p2);
+        public delegate int MacOSEventHandler(IntPtr nextHandler, IntPtr theEvent, IntPtr userData);
         
 /// <summary>
 /// Explicit offsets 0 and 4 give an 8-byte value with class then kind. An array of these is
@@ -373,7 +372,7 @@ public struct EventHotKeyID : IEquatable<EventHotKeyID>, global::System.Collecti
         /// reference is returned.
         /// </summary>
         [DllImport("/System/Library/Frameworks/Carbon.framework/Versions/Current/Carbon", EntryPoint = "InstallEventHandler")]
-        public static extern int InstallEventHandler(IntPtr AttributeTargets, IntPtr handlerProc, int numTypes, EventTypeSpec[] typeList, IntPtr userData, IntPtr handlerRef);
+        public static extern int InstallEventHandler(IntPtr target, IntPtr handlerProc, int numTypes, EventTypeSpec[] typeList, IntPtr userData, IntPtr handlerRef);
 
         /// <summary>
         /// Passes the event on to the next handler in the chain. The handler can return its
