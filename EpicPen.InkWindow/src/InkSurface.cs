@@ -84,12 +84,12 @@ public static class InkSurface
         addToDispList.Invoke(
             Utils.subscribeOnThread(
                 FSharpFunc<Tuple<bool, Tuple<BrushMode, Tuple<PenSize, PenSize>>>, Unit>.FromConverter(
-                _arg1 =>
+                tupledArg =>
                 {
-                    var trackOwnSize = _arg1.Item1;
-                    var brushMode = _arg1.Item2.Item1;
-                    var highlighterSize = _arg1.Item2.Item2.Item1;
-                    var penSize = _arg1.Item2.Item2.Item2;
+                    var trackOwnSize = tupledArg.Item1;
+                    var brushMode = tupledArg.Item2.Item1;
+                    var highlighterSize = tupledArg.Item2.Item2.Item1;
+                    var penSize = tupledArg.Item2.Item2.Item2;
 
                     return inkCanvasStandard.SetPenSize.Invoke(
                         EpicPen.Core.penSizeToFloat.Invoke(trackOwnSize && brushMode.Tag == BrushMode.Tags.Highlighter
@@ -103,7 +103,7 @@ public static class InkSurface
 
         addToDispList.Invoke(
             Utils.subscribeOnThread(
-                FSharpFunc<ViewModel.Color, Unit>.FromConverter(_arg1 => inkCanvasStandard.SetColor.Invoke(ViewModel.Utils.VMColorToCPColor(_arg1))),
+                FSharpFunc<ViewModel.Color, Unit>.FromConverter(color => inkCanvasStandard.SetColor.Invoke(ViewModel.Utils.VMColorToCPColor(color))),
                 toolsViewModel.CurrentColor
             )
         );
@@ -111,12 +111,12 @@ public static class InkSurface
         addToDispList.Invoke(
             Utils.subscribeOnThread(
                 FSharpFunc<BrushMode, Unit>.FromConverter(
-                _arg1 =>
+                brushMode =>
                 {
                     // Cursor, edit mode and highlighter flag are always set together, so switching
                     // tools never leaves a setting from the last mode behind. Any unlisted mode
                     // falls to the default case and disables inking.
-                    switch (_arg1.Tag)
+                    switch (brushMode.Tag)
                     {
                         case BrushMode.Tags.Pen:
                             inkCanvasStandard.SetCursor.Invoke(InkCursor.Pencil);
@@ -157,23 +157,22 @@ public static class InkSurface
             )
         );
 
-        BehaviorSubject<double> curScale = new BehaviorSubject<double>(1.0);
+        BehaviorSubject<double> currentPenSize = new BehaviorSubject<double>(1.0);
 
-        // Every value pushed into curScale overrides the canvas pen size, and BehaviorSubject
+        // Every value pushed into currentPenSize overrides the canvas pen size, and BehaviorSubject
         // replays its 1.0 seed at once, so the canvas starts at size 1.0 until the tool settings
         // subscription emits again. An emit from either source wins over the other.
         addToDispList.Invoke(ObservableModule.subscribe(
-            FSharpFunc<double, Unit>.FromConverter(size => inkCanvasStandard.SetPenSize.Invoke(size)), curScale));
+            FSharpFunc<double, Unit>.FromConverter(size => inkCanvasStandard.SetPenSize.Invoke(size)), currentPenSize));
 
         FSharpList<IObservable<Unit>> list = FSharpList<IObservable<Unit>>.Cons(inkCanvasStandard.StrokeCollected, FSharpList<IObservable<Unit>>.Cons(inkCanvasStandard.StrokeErased, FSharpList<IObservable<Unit>>.Cons(inkCanvasStandard.StrokesReplaced, FSharpList<IObservable<Unit>>.Empty)));
 
         // A new undo state is raised on any stroke collected, erased or replaced. Callers that
         // snapshot on this stream will also see programmatic replacements, such as the initial
         // SetStrokes on load.
-        IObservable<Unit> newUndoState = Observable.Merge(
-            (IEnumerable<IObservable<Unit>>)list);
+        IObservable<Unit> newUndoState = Observable.Merge(list);
 
-        addToDispList.Invoke(Utils.robustSubscribe(FSharpFunc<Unit, Unit>.FromConverter(_arg3 => { Utils.trace("InkSurfaceStandard.newUndoState"); return null; }), newUndoState));
+        addToDispList.Invoke(Utils.robustSubscribe(FSharpFunc<Unit, Unit>.FromConverter(_ => { Utils.trace("InkSurfaceStandard.newUndoState"); return null; }), newUndoState));
 
         return new Tuple<Content<Keys, NativeBitmapImage>, Container<Keys, NativeBitmapImage>, InkSurfaceController>(inkCanvasControl, inkCanvasStandardContainer
             , new InkSurfaceController(
@@ -181,7 +180,7 @@ public static class InkSurface
                 inkCanvasStandard.GetStrokes,
                 inkCanvasStandard.SetStrokes,
                 new BehaviorSubject<Color>(Colors.black),
-                curScale,
+                currentPenSize,
                 newUndoState));
     }
 

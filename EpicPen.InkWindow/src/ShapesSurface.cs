@@ -633,10 +633,10 @@ public static partial class ShapesSurface
     return LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<double>(comparer, num2, num3);
   }
 
-  internal static int compareArrowsWith(System.Collections.IComparer comp, ShapesSurface.DrawnShape shape, ShapesSurface.DrawnShape objTemp, Unit unitVar)
+  internal static int compareArrowsWith(System.Collections.IComparer comp, ShapesSurface.DrawnShape shape, ShapesSurface.DrawnShape obj, Unit unitVar)
   {
     ShapesSurface.DrawnShape.Arrow arrow1 = (ShapesSurface.DrawnShape.Arrow) shape;
-    ShapesSurface.DrawnShape.Arrow arrow2 = (ShapesSurface.DrawnShape.Arrow) objTemp;
+    ShapesSurface.DrawnShape.Arrow arrow2 = (ShapesSurface.DrawnShape.Arrow) obj;
     int num1 = arrow1.item1.CompareTo((object) arrow2.item1, comp);
     if (num1 != 0)
       return num1;
@@ -649,10 +649,10 @@ public static partial class ShapesSurface
     return arrow1.item4.CompareTo((object) arrow2.item4, comp);
   }
 
-  internal static int compareEllipsesWith(System.Collections.IComparer comp, ShapesSurface.DrawnShape shape, ShapesSurface.DrawnShape objTemp, Unit unitVar)
+  internal static int compareEllipsesWith(System.Collections.IComparer comp, ShapesSurface.DrawnShape shape, ShapesSurface.DrawnShape obj, Unit unitVar)
   {
     ShapesSurface.DrawnShape.Ellipse ellipse1 = (ShapesSurface.DrawnShape.Ellipse) shape;
-    ShapesSurface.DrawnShape.Ellipse ellipse2 = (ShapesSurface.DrawnShape.Ellipse) objTemp;
+    ShapesSurface.DrawnShape.Ellipse ellipse2 = (ShapesSurface.DrawnShape.Ellipse) obj;
     int num1 = ellipse1.item1.CompareTo((object) ellipse2.item1, comp);
     if (num1 != 0)
       return num1;
@@ -682,10 +682,10 @@ public static partial class ShapesSurface
     return LanguagePrimitives.HashCompare.GenericComparisonWithComparerIntrinsic<double>(comp, num2, num3);
   }
 
-  internal static int compareRectanglesWith(System.Collections.IComparer comp, ShapesSurface.DrawnShape shape, ShapesSurface.DrawnShape objTemp, Unit unitVar)
+  internal static int compareRectanglesWith(System.Collections.IComparer comp, ShapesSurface.DrawnShape shape, ShapesSurface.DrawnShape obj, Unit unitVar)
   {
     ShapesSurface.DrawnShape.Rectangle rectangle1 = (ShapesSurface.DrawnShape.Rectangle) shape;
-    ShapesSurface.DrawnShape.Rectangle rectangle2 = (ShapesSurface.DrawnShape.Rectangle) objTemp;
+    ShapesSurface.DrawnShape.Rectangle rectangle2 = (ShapesSurface.DrawnShape.Rectangle) obj;
     int num1 = rectangle1.item1.CompareTo((object) rectangle2.item1, comp);
     if (num1 != 0)
       return num1;
@@ -932,7 +932,7 @@ public static partial class ShapesSurface
   /// This builds the finished shape from the two drag points, hands it on with colour and pen size,
   /// then hides every preview stroke.
   /// </summary>
-  internal static void commitShape(FSharpFunc<Tuple<ShapesSurface.DrawnShape, CrossPlatformUI.Color, double, bool>, Unit> newLine, System.Reactive.Subjects.BehaviorSubject<ViewModel.Color> color, System.Reactive.Subjects.BehaviorSubject<ViewModel.BrushMode> brushMode, CrossPlatformUI.Point startPoint, ViewModel.PenSize penSize, CrossPlatformUI.Point dragPoint, CrossPlatformUI.StrokeProperties lineStroke, CrossPlatformUI.StrokeProperties ellipseStroke, CrossPlatformUI.StrokeProperties rectangleStroke, CrossPlatformUI.StrokeProperties arrowHeadStroke1, CrossPlatformUI.StrokeProperties arrowHeadStroke2, Unit unitVar)
+  internal static void commitShape(FSharpFunc<Tuple<ShapesSurface.DrawnShape, CrossPlatformUI.Color, double, bool>, Unit> newShape, System.Reactive.Subjects.BehaviorSubject<ViewModel.Color> color, System.Reactive.Subjects.BehaviorSubject<ViewModel.BrushMode> brushMode, CrossPlatformUI.Point startPoint, ViewModel.PenSize penSize, CrossPlatformUI.Point dragPoint, CrossPlatformUI.StrokeProperties lineStroke, CrossPlatformUI.StrokeProperties ellipseStroke, CrossPlatformUI.StrokeProperties rectangleStroke, CrossPlatformUI.StrokeProperties arrowHeadStroke1, CrossPlatformUI.StrokeProperties arrowHeadStroke2, Unit unitVar)
   {
     // The mode is read from the subject's current value at commit time, not from the value paired
     // with the drag event. A mode change during a drag therefore decides which shape is committed.
@@ -966,14 +966,13 @@ public static partial class ShapesSurface
       // Any mode that is not ellipse, rectangle or arrow is committed as a line.
       drawnShape = ShapesSurface.DrawnShape.NewLine(startPoint, dragPoint);
     }
-    ShapesSurface.DrawnShape drawnShape1 = drawnShape;
-    ViewModel.Color color1 = color.Value;
+    ViewModel.Color penColor = color.Value;
     // Alpha is always forced to 255, so the committed shape is fully opaque whatever the view
     // model colour holds.
-    CrossPlatformUI.Color color2 = new CrossPlatformUI.Color((byte) byte.MaxValue, color1.Red, color1.Green, color1.Blue);
+    CrossPlatformUI.Color shapeColor = new CrossPlatformUI.Color(byte.MaxValue, penColor.Red, penColor.Green, penColor.Blue);
     // The pen size is passed as the number from penSizeToFloat. The trailing flag is always false
     // on this path.
-    newLine.Invoke(new Tuple<ShapesSurface.DrawnShape, CrossPlatformUI.Color, double, bool>(drawnShape1, color2, EpicPen.Core.penSizeToFloat.Invoke(penSize), false));
+    newShape.Invoke(new Tuple<ShapesSurface.DrawnShape, CrossPlatformUI.Color, double, bool>(drawnShape, shapeColor, EpicPen.Core.penSizeToFloat.Invoke(penSize), false));
     // All five preview strokes are hidden after the shape is handed on, whichever mode was active.
     // This clears any preview left over from a mode switch during the drag.
     lineStroke.visible.OnNext(false);
@@ -989,24 +988,23 @@ public static partial class ShapesSurface
   /// </summary>
   internal static string unionCaseName<T>(T x)
   {
-    Tuple<Microsoft.FSharp.Reflection.UnionCaseInfo, object[]> tuple = Microsoft.FSharp.Reflection.FSharpValue.GetUnionFields((object) x, typeof (T), (FSharpOption<System.Reflection.BindingFlags>) null);
-    return tuple.Item1.Name;
+    return Microsoft.FSharp.Reflection.FSharpValue.GetUnionFields(x, typeof (T), null).Item1.Name;
   }
 
   /// <summary>
   /// This builds the transparent canvas with one preview shape per kind and wires up mode, colour,
   /// size and drag streams. Each subscription is passed to addToDispList, which owns disposing it.
   /// </summary>
-  public static CrossPlatformUI.Content<Keys, NativeBitmapImage> createShapesSurface<Keys, NativeBitmapImage>(System.Reactive.Subjects.BehaviorSubject<ViewModel.BrushMode> brushMode, System.Reactive.Subjects.BehaviorSubject<ViewModel.Color> color, ViewModel.ToolsViewModel viewModel, System.Reactive.Subjects.BehaviorSubject<bool> toolsTrackTheirOwnSize, FSharpFunc<Tuple<ShapesSurface.DrawnShape, CrossPlatformUI.Color, double, bool>, Unit> newLine, System.Reactive.Subjects.BehaviorSubject<bool> isShiftDown, System.Reactive.Subjects.BehaviorSubject<double> uiScale, ViewModel.OSType osType, FSharpFunc<IDisposable, Unit> addToDispList)
+  public static CrossPlatformUI.Content<Keys, NativeBitmapImage> createShapesSurface<Keys, NativeBitmapImage>(System.Reactive.Subjects.BehaviorSubject<ViewModel.BrushMode> brushMode, System.Reactive.Subjects.BehaviorSubject<ViewModel.Color> color, ViewModel.ToolsViewModel viewModel, System.Reactive.Subjects.BehaviorSubject<bool> toolsTrackTheirOwnSize, FSharpFunc<Tuple<ShapesSurface.DrawnShape, CrossPlatformUI.Color, double, bool>, Unit> newShape, System.Reactive.Subjects.BehaviorSubject<bool> isShiftDown, System.Reactive.Subjects.BehaviorSubject<double> uiScale, ViewModel.OSType osType, FSharpFunc<IDisposable, Unit> addToDispList)
   {
-    CrossPlatformUI.Container<Keys, NativeBitmapImage> container1 = CrossPlatformUI.createNewContainer<Keys, NativeBitmapImage>();
-    container1.name.OnNext(FSharpOption<string>.Some("ShapesSurfaceCanvas"));
-    container1.background.OnNext(FSharpOption<CrossPlatformUI.Color>.Some(CrossPlatformUI.Colors.transparent));
+    CrossPlatformUI.Container<Keys, NativeBitmapImage> canvasContainer = CrossPlatformUI.createNewContainer<Keys, NativeBitmapImage>();
+    canvasContainer.name.OnNext(FSharpOption<string>.Some("ShapesSurfaceCanvas"));
+    canvasContainer.background.OnNext(FSharpOption<CrossPlatformUI.Color>.Some(CrossPlatformUI.Colors.transparent));
     // This starts empty and is filled by the addChild calls below before the canvas is returned.
-    System.Reactive.Subjects.BehaviorSubject<CrossPlatformUI.Content<Keys, NativeBitmapImage>[]> behaviorSubject = new System.Reactive.Subjects.BehaviorSubject<CrossPlatformUI.Content<Keys, NativeBitmapImage>[]>(new CrossPlatformUI.Content<Keys, NativeBitmapImage>[0]);
+    System.Reactive.Subjects.BehaviorSubject<CrossPlatformUI.Content<Keys, NativeBitmapImage>[]> canvasChildren = new System.Reactive.Subjects.BehaviorSubject<CrossPlatformUI.Content<Keys, NativeBitmapImage>[]>(new CrossPlatformUI.Content<Keys, NativeBitmapImage>[0]);
     // The canvas only takes hit tests in a shape mode, so in other modes pointer input passes
     // through it.
-    addToDispList.Invoke(brushMode.Subscribe(new System.Action<ViewModel.BrushMode>(new ShapesSurface.ShapesModeHandler<Keys, NativeBitmapImage>(container1).Invoke)));
+    addToDispList.Invoke(brushMode.Subscribe(new System.Action<ViewModel.BrushMode>(new ShapesSurface.ShapesModeHandler<Keys, NativeBitmapImage>(canvasContainer).Invoke)));
     CrossPlatformUI.StrokeProperties lineStroke = CrossPlatformUI.createStrokeProperties();
     lineStroke.visible.OnNext(false);
     // Every preview point starts at the zero point and every stroke starts hidden, so nothing
@@ -1041,33 +1039,33 @@ public static partial class ShapesSurface
     IObservable<Tuple<ViewModel.PenSize, Tuple<ViewModel.PenSize, Tuple<ViewModel.PenSize, ViewModel.PenSize>>>> rectangleAndOtherSizes = FSharp.Control.Reactive.ObservableModule.combineLatest<ViewModel.PenSize, Tuple<ViewModel.PenSize, Tuple<ViewModel.PenSize, ViewModel.PenSize>>>(viewModel.RectangleSize, ellipseAndOtherSizes);
     IObservable<Tuple<ViewModel.PenSize, Tuple<ViewModel.PenSize, Tuple<ViewModel.PenSize, Tuple<ViewModel.PenSize, ViewModel.PenSize>>>>> allSizes = FSharp.Control.Reactive.ObservableModule.combineLatest<ViewModel.PenSize, Tuple<ViewModel.PenSize, Tuple<ViewModel.PenSize, Tuple<ViewModel.PenSize, ViewModel.PenSize>>>>(viewModel.PenSize, rectangleAndOtherSizes);
     IObservable<Tuple<ViewModel.BrushMode, Tuple<ViewModel.PenSize, Tuple<ViewModel.PenSize, Tuple<ViewModel.PenSize, Tuple<ViewModel.PenSize, ViewModel.PenSize>>>>>> modeAndSizes = FSharp.Control.Reactive.ObservableModule.combineLatest<ViewModel.BrushMode, Tuple<ViewModel.PenSize, Tuple<ViewModel.PenSize, Tuple<ViewModel.PenSize, Tuple<ViewModel.PenSize, ViewModel.PenSize>>>>>(viewModel.BrushMode, allSizes);
-    IObservable<ViewModel.PenSize> penSize1 = FSharp.Control.Reactive.ObservableModule.map<Tuple<bool, Tuple<ViewModel.BrushMode, Tuple<ViewModel.PenSize, Tuple<ViewModel.PenSize, Tuple<ViewModel.PenSize, Tuple<ViewModel.PenSize, ViewModel.PenSize>>>>>>, ViewModel.PenSize>(penSizeSelector, FSharp.Control.Reactive.ObservableModule.combineLatest<bool, Tuple<ViewModel.BrushMode, Tuple<ViewModel.PenSize, Tuple<ViewModel.PenSize, Tuple<ViewModel.PenSize, Tuple<ViewModel.PenSize, ViewModel.PenSize>>>>>>(toolsTrackTheirOwnSize, modeAndSizes));
+    IObservable<ViewModel.PenSize> activePenSize = FSharp.Control.Reactive.ObservableModule.map<Tuple<bool, Tuple<ViewModel.BrushMode, Tuple<ViewModel.PenSize, Tuple<ViewModel.PenSize, Tuple<ViewModel.PenSize, Tuple<ViewModel.PenSize, ViewModel.PenSize>>>>>>, ViewModel.PenSize>(penSizeSelector, FSharp.Control.Reactive.ObservableModule.combineLatest<bool, Tuple<ViewModel.BrushMode, Tuple<ViewModel.PenSize, Tuple<ViewModel.PenSize, Tuple<ViewModel.PenSize, Tuple<ViewModel.PenSize, ViewModel.PenSize>>>>>>(toolsTrackTheirOwnSize, modeAndSizes));
     // uiScale is combined in so a scale change re-emits the thickness, but ThicknessUpdater reads
     // only the pen size from the pair.
-    addToDispList.Invoke(EpicPenCommonUtils.Utils.robustSubscribe<Tuple<double, ViewModel.PenSize>>(new ShapesSurface.ThicknessUpdater(lineStroke, ellipseStroke, rectangleStroke, arrowHeadStroke1, arrowHeadStroke2), FSharp.Control.Reactive.ObservableModule.combineLatest<double, ViewModel.PenSize>(uiScale, penSize1)));
+    addToDispList.Invoke(EpicPenCommonUtils.Utils.robustSubscribe<Tuple<double, ViewModel.PenSize>>(new ShapesSurface.ThicknessUpdater(lineStroke, ellipseStroke, rectangleStroke, arrowHeadStroke1, arrowHeadStroke2), FSharp.Control.Reactive.ObservableModule.combineLatest<double, ViewModel.PenSize>(uiScale, activePenSize)));
     // This flag says whether the mode is line or arrow and is handed to the drag source alongside
     // the shift state.
-    IObservable<bool> observable = FSharp.Control.Reactive.ObservableModule.map<ViewModel.BrushMode, bool>(new ShapesSurface.LineOrArrowMode(), brushMode);
-    addToDispList.Invoke(EpicPenCommonUtils.Utils.robustSubscribe<CrossPlatformUI.MouseArgs>(new ShapesSurface.MouseDownTracer(), container1.mouseDown));
-    ShapesSurface.ShapeCommitter shapeCommitter = new ShapesSurface.ShapeCommitter(brushMode, color, newLine, lineStroke, ellipseStroke, rectangleStroke, arrowHeadStroke1, arrowHeadStroke2);
+    IObservable<bool> isLineOrArrowMode = FSharp.Control.Reactive.ObservableModule.map<ViewModel.BrushMode, bool>(new ShapesSurface.LineOrArrowMode(), brushMode);
+    addToDispList.Invoke(EpicPenCommonUtils.Utils.robustSubscribe<CrossPlatformUI.MouseArgs>(new ShapesSurface.MouseDownTracer(), canvasContainer.mouseDown));
+    ShapesSurface.ShapeCommitter shapeCommitter = new ShapesSurface.ShapeCommitter(brushMode, color, newShape, lineStroke, ellipseStroke, rectangleStroke, arrowHeadStroke1, arrowHeadStroke2);
     ShapesSurface.DragStateKey dragStateKey = new ShapesSurface.DragStateKey();
     ShapesSurface.DragPreviewer dragPreviewer = new ShapesSurface.DragPreviewer(lineStroke, lineStart, lineEnd, ellipseStroke, ellipsePosition, ellipseSize, rectangleStroke, rectanglePosition, rectangleSize, arrowHeadStroke1, arrowHeadStart1, arrowHeadEnd1, arrowHeadStroke2, arrowHeadStart2, arrowHeadEnd2);
     // The last argument is true on every OS that is not Windows.
-    IObservable<Tuple<CrossPlatformUI.Point, CrossPlatformUI.Point, EpicPen.MouseUtils.DragState>> dragObservable = EpicPen.MouseUtils.getDragObservableCrossPlatform<Keys, NativeBitmapImage>(container1, isShiftDown, observable, !osType.IsWindows);
+    IObservable<Tuple<CrossPlatformUI.Point, CrossPlatformUI.Point, EpicPen.MouseUtils.DragState>> dragObservable = EpicPen.MouseUtils.getDragObservableCrossPlatform<Keys, NativeBitmapImage>(canvasContainer, isShiftDown, isLineOrArrowMode, !osType.IsWindows);
     // The shape pipeline runs in this order: combine drag events with mode and active pen size,
     // preview in DragPreviewer, drop events whose drag state equals the previous one, then let
     // ShapeCommitter act on the drag end. Because distinctUntilChangedKey compares only the drag
     // state, a run of move events with the same state reaches the committer once, but the preview
     // has already been drawn for every event inside the map.
-    addToDispList.Invoke(EpicPenCommonUtils.Utils.robustSubscribe<Tuple<CrossPlatformUI.Point, CrossPlatformUI.Point, EpicPen.MouseUtils.DragState, ViewModel.PenSize>>(shapeCommitter, FSharp.Control.Reactive.ObservableModule.distinctUntilChangedKey<Tuple<CrossPlatformUI.Point, CrossPlatformUI.Point, EpicPen.MouseUtils.DragState, ViewModel.PenSize>, EpicPen.MouseUtils.DragState>(dragStateKey, FSharp.Control.Reactive.ObservableModule.map<Tuple<ViewModel.PenSize, Tuple<ViewModel.BrushMode, Tuple<CrossPlatformUI.Point, CrossPlatformUI.Point, EpicPen.MouseUtils.DragState>>>, Tuple<CrossPlatformUI.Point, CrossPlatformUI.Point, EpicPen.MouseUtils.DragState, ViewModel.PenSize>>(dragPreviewer, FSharp.Control.Reactive.ObservableModule.combineLatest<ViewModel.PenSize, Tuple<ViewModel.BrushMode, Tuple<CrossPlatformUI.Point, CrossPlatformUI.Point, EpicPen.MouseUtils.DragState>>>(penSize1, FSharp.Control.Reactive.ObservableModule.combineLatest<ViewModel.BrushMode, Tuple<CrossPlatformUI.Point, CrossPlatformUI.Point, EpicPen.MouseUtils.DragState>>(brushMode, dragObservable))))));
+    addToDispList.Invoke(EpicPenCommonUtils.Utils.robustSubscribe<Tuple<CrossPlatformUI.Point, CrossPlatformUI.Point, EpicPen.MouseUtils.DragState, ViewModel.PenSize>>(shapeCommitter, FSharp.Control.Reactive.ObservableModule.distinctUntilChangedKey<Tuple<CrossPlatformUI.Point, CrossPlatformUI.Point, EpicPen.MouseUtils.DragState, ViewModel.PenSize>, EpicPen.MouseUtils.DragState>(dragStateKey, FSharp.Control.Reactive.ObservableModule.map<Tuple<ViewModel.PenSize, Tuple<ViewModel.BrushMode, Tuple<CrossPlatformUI.Point, CrossPlatformUI.Point, EpicPen.MouseUtils.DragState>>>, Tuple<CrossPlatformUI.Point, CrossPlatformUI.Point, EpicPen.MouseUtils.DragState, ViewModel.PenSize>>(dragPreviewer, FSharp.Control.Reactive.ObservableModule.combineLatest<ViewModel.PenSize, Tuple<ViewModel.BrushMode, Tuple<CrossPlatformUI.Point, CrossPlatformUI.Point, EpicPen.MouseUtils.DragState>>>(activePenSize, FSharp.Control.Reactive.ObservableModule.combineLatest<ViewModel.BrushMode, Tuple<CrossPlatformUI.Point, CrossPlatformUI.Point, EpicPen.MouseUtils.DragState>>(brushMode, dragObservable))))));
     // The order of these children is the order they are added to the canvas. The arrow heads come
     // right after the shaft line they share the preview with.
-    CrossPlatformUI.addChild<Keys, NativeBitmapImage>(behaviorSubject, CrossPlatformUI.Content<Keys, NativeBitmapImage>.NewContentShape(CrossPlatformUI.Shape.NewLine(lineStroke, new Tuple<System.Reactive.Subjects.BehaviorSubject<CrossPlatformUI.Point>, System.Reactive.Subjects.BehaviorSubject<CrossPlatformUI.Point>>(lineStart, lineEnd))));
-    CrossPlatformUI.addChild<Keys, NativeBitmapImage>(behaviorSubject, CrossPlatformUI.Content<Keys, NativeBitmapImage>.NewContentShape(CrossPlatformUI.Shape.NewLine(arrowHeadStroke1, new Tuple<System.Reactive.Subjects.BehaviorSubject<CrossPlatformUI.Point>, System.Reactive.Subjects.BehaviorSubject<CrossPlatformUI.Point>>(arrowHeadStart1, arrowHeadEnd1))));
-    CrossPlatformUI.addChild<Keys, NativeBitmapImage>(behaviorSubject, CrossPlatformUI.Content<Keys, NativeBitmapImage>.NewContentShape(CrossPlatformUI.Shape.NewLine(arrowHeadStroke2, new Tuple<System.Reactive.Subjects.BehaviorSubject<CrossPlatformUI.Point>, System.Reactive.Subjects.BehaviorSubject<CrossPlatformUI.Point>>(arrowHeadStart2, arrowHeadEnd2))));
-    CrossPlatformUI.addChild<Keys, NativeBitmapImage>(behaviorSubject, CrossPlatformUI.Content<Keys, NativeBitmapImage>.NewContentShape(CrossPlatformUI.Shape.NewEllipse(ellipseStroke, new Tuple<System.Reactive.Subjects.BehaviorSubject<CrossPlatformUI.Point>, System.Reactive.Subjects.BehaviorSubject<CrossPlatformUI.Point>>(ellipsePosition, ellipseSize))));
-    CrossPlatformUI.addChild<Keys, NativeBitmapImage>(behaviorSubject, CrossPlatformUI.Content<Keys, NativeBitmapImage>.NewContentShape(CrossPlatformUI.Shape.NewRectangle(rectangleStroke, new Tuple<System.Reactive.Subjects.BehaviorSubject<CrossPlatformUI.Point>, System.Reactive.Subjects.BehaviorSubject<CrossPlatformUI.Point>>(rectanglePosition, rectangleSize))));
-    return CrossPlatformUI.Content<Keys, NativeBitmapImage>.NewCanvas(container1, behaviorSubject);
+    CrossPlatformUI.addChild<Keys, NativeBitmapImage>(canvasChildren, CrossPlatformUI.Content<Keys, NativeBitmapImage>.NewContentShape(CrossPlatformUI.Shape.NewLine(lineStroke, new Tuple<System.Reactive.Subjects.BehaviorSubject<CrossPlatformUI.Point>, System.Reactive.Subjects.BehaviorSubject<CrossPlatformUI.Point>>(lineStart, lineEnd))));
+    CrossPlatformUI.addChild<Keys, NativeBitmapImage>(canvasChildren, CrossPlatformUI.Content<Keys, NativeBitmapImage>.NewContentShape(CrossPlatformUI.Shape.NewLine(arrowHeadStroke1, new Tuple<System.Reactive.Subjects.BehaviorSubject<CrossPlatformUI.Point>, System.Reactive.Subjects.BehaviorSubject<CrossPlatformUI.Point>>(arrowHeadStart1, arrowHeadEnd1))));
+    CrossPlatformUI.addChild<Keys, NativeBitmapImage>(canvasChildren, CrossPlatformUI.Content<Keys, NativeBitmapImage>.NewContentShape(CrossPlatformUI.Shape.NewLine(arrowHeadStroke2, new Tuple<System.Reactive.Subjects.BehaviorSubject<CrossPlatformUI.Point>, System.Reactive.Subjects.BehaviorSubject<CrossPlatformUI.Point>>(arrowHeadStart2, arrowHeadEnd2))));
+    CrossPlatformUI.addChild<Keys, NativeBitmapImage>(canvasChildren, CrossPlatformUI.Content<Keys, NativeBitmapImage>.NewContentShape(CrossPlatformUI.Shape.NewEllipse(ellipseStroke, new Tuple<System.Reactive.Subjects.BehaviorSubject<CrossPlatformUI.Point>, System.Reactive.Subjects.BehaviorSubject<CrossPlatformUI.Point>>(ellipsePosition, ellipseSize))));
+    CrossPlatformUI.addChild<Keys, NativeBitmapImage>(canvasChildren, CrossPlatformUI.Content<Keys, NativeBitmapImage>.NewContentShape(CrossPlatformUI.Shape.NewRectangle(rectangleStroke, new Tuple<System.Reactive.Subjects.BehaviorSubject<CrossPlatformUI.Point>, System.Reactive.Subjects.BehaviorSubject<CrossPlatformUI.Point>>(rectanglePosition, rectangleSize))));
+    return CrossPlatformUI.Content<Keys, NativeBitmapImage>.NewCanvas(canvasContainer, canvasChildren);
   }
 
   [System.Runtime.CompilerServices.SpecialName]
@@ -1084,10 +1082,8 @@ public static partial class ShapesSurface
     {
       // Every mode change is traced, including modes that turn hit testing off.
       EpicPenCommonUtils.Utils.trace(PrintfModule.PrintFormatToStringThen<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("shapes mode: %s")).Invoke(mode.ToString()));
-      System.Reactive.Subjects.BehaviorSubject<bool> hitTestVisible = this.canvasContainer.hitTestVisible;
       // Any other brush mode makes the canvas ignore hit tests.
-      bool flag = mode.IsLine || mode.IsEllipse || mode.IsRectangle || mode.IsArrow;
-      hitTestVisible.OnNext(flag);
+      this.canvasContainer.hitTestVisible.OnNext(mode.IsLine || mode.IsEllipse || mode.IsRectangle || mode.IsArrow);
     }
   }
 
@@ -1116,14 +1112,14 @@ public static partial class ShapesSurface
     /// VMColorToCPColor turns the view model colour into a platform colour once, and that one value goes to all
     /// five strokes.
     /// </summary>
-    public override Unit Invoke(ViewModel.Color color1)
+    public override Unit Invoke(ViewModel.Color color)
     {
-      CrossPlatformUI.Color color2 = ViewModel.Utils.VMColorToCPColor(color1);
-      this.lineStroke.color.OnNext(color2);
-      this.arrowHeadStroke1.color.OnNext(color2);
-      this.arrowHeadStroke2.color.OnNext(color2);
-      this.ellipseStroke.color.OnNext(color2);
-      this.rectangleStroke.color.OnNext(color2);
+      CrossPlatformUI.Color strokeColor = ViewModel.Utils.VMColorToCPColor(color);
+      this.lineStroke.color.OnNext(strokeColor);
+      this.arrowHeadStroke1.color.OnNext(strokeColor);
+      this.arrowHeadStroke2.color.OnNext(strokeColor);
+      this.ellipseStroke.color.OnNext(strokeColor);
+      this.rectangleStroke.color.OnNext(strokeColor);
       return null;
     }
   }
@@ -1141,7 +1137,7 @@ public static partial class ShapesSurface
     /// </summary>
     public override ViewModel.PenSize Invoke(Tuple<bool, Tuple<ViewModel.BrushMode, Tuple<ViewModel.PenSize, Tuple<ViewModel.PenSize, Tuple<ViewModel.PenSize, Tuple<ViewModel.PenSize, ViewModel.PenSize>>>>>> tupledArg)
     {
-      bool flag = tupledArg.Item1;
+      bool toolsTrackTheirOwnSize = tupledArg.Item1;
       Tuple<ViewModel.BrushMode, Tuple<ViewModel.PenSize, Tuple<ViewModel.PenSize, Tuple<ViewModel.PenSize, Tuple<ViewModel.PenSize, ViewModel.PenSize>>>>> tuple = tupledArg.Item2;
       ViewModel.BrushMode brushMode = tuple.Item1;
       ViewModel.PenSize penSize = tuple.Item2.Item1;
@@ -1151,7 +1147,7 @@ public static partial class ShapesSurface
       ViewModel.PenSize lineSize = tuple.Item2.Item2.Item2.Item2.Item2;
       // This check must run before the per-mode checks, because the shared size overrides every
       // tool.
-      if (!flag)
+      if (!toolsTrackTheirOwnSize)
         return penSize;
       if (brushMode.IsEllipse)
         return ellipseSize;
@@ -1189,12 +1185,12 @@ public static partial class ShapesSurface
       ViewModel.PenSize penSize = tupledArg.Item2;
       // Every preview stroke gets the same thickness, so switching mode needs no update here. A
       // new value comes only from a size or scale change.
-      double num = EpicPen.Core.penSizeToFloat.Invoke(penSize);
-      this.lineStroke.thickness.OnNext(num);
-      this.arrowHeadStroke1.thickness.OnNext(num);
-      this.arrowHeadStroke2.thickness.OnNext(num);
-      this.ellipseStroke.thickness.OnNext(num);
-      this.rectangleStroke.thickness.OnNext(num);
+      double thickness = EpicPen.Core.penSizeToFloat.Invoke(penSize);
+      this.lineStroke.thickness.OnNext(thickness);
+      this.arrowHeadStroke1.thickness.OnNext(thickness);
+      this.arrowHeadStroke2.thickness.OnNext(thickness);
+      this.ellipseStroke.thickness.OnNext(thickness);
+      this.rectangleStroke.thickness.OnNext(thickness);
       return null;
     }
   }
@@ -1235,7 +1231,7 @@ public static partial class ShapesSurface
   {
     public System.Reactive.Subjects.BehaviorSubject<ViewModel.BrushMode> brushMode;
     public System.Reactive.Subjects.BehaviorSubject<ViewModel.Color> color;
-    public FSharpFunc<Tuple<ShapesSurface.DrawnShape, CrossPlatformUI.Color, double, bool>, Unit> newLine;
+    public FSharpFunc<Tuple<ShapesSurface.DrawnShape, CrossPlatformUI.Color, double, bool>, Unit> newShape;
     [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
     public CrossPlatformUI.StrokeProperties lineStroke;
     [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
@@ -1246,11 +1242,11 @@ public static partial class ShapesSurface
     public CrossPlatformUI.StrokeProperties arrowHeadStroke1;
     [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
     public CrossPlatformUI.StrokeProperties arrowHeadStroke2;
-    internal ShapeCommitter(System.Reactive.Subjects.BehaviorSubject<ViewModel.BrushMode> brushMode, System.Reactive.Subjects.BehaviorSubject<ViewModel.Color> color, FSharpFunc<Tuple<ShapesSurface.DrawnShape, CrossPlatformUI.Color, double, bool>, Unit> newLine, CrossPlatformUI.StrokeProperties lineStroke, CrossPlatformUI.StrokeProperties ellipseStroke, CrossPlatformUI.StrokeProperties rectangleStroke, CrossPlatformUI.StrokeProperties arrowHeadStroke1, CrossPlatformUI.StrokeProperties arrowHeadStroke2)
+    internal ShapeCommitter(System.Reactive.Subjects.BehaviorSubject<ViewModel.BrushMode> brushMode, System.Reactive.Subjects.BehaviorSubject<ViewModel.Color> color, FSharpFunc<Tuple<ShapesSurface.DrawnShape, CrossPlatformUI.Color, double, bool>, Unit> newShape, CrossPlatformUI.StrokeProperties lineStroke, CrossPlatformUI.StrokeProperties ellipseStroke, CrossPlatformUI.StrokeProperties rectangleStroke, CrossPlatformUI.StrokeProperties arrowHeadStroke1, CrossPlatformUI.StrokeProperties arrowHeadStroke2)
     {
       this.brushMode = brushMode;
       this.color = color;
-      this.newLine = newLine;
+      this.newShape = newShape;
       this.lineStroke = lineStroke;
       this.ellipseStroke = ellipseStroke;
       this.rectangleStroke = rectangleStroke;
@@ -1268,7 +1264,7 @@ public static partial class ShapesSurface
       // Only the drag end turns into a shape. Earlier states are just traced here because the
       // preview was already drawn upstream in DragPreviewer.
       if (dragState.IsDragEnd)
-        ShapesSurface.commitShape(this.newLine, this.color, this.brushMode, startPoint, penSize, dragPoint, this.lineStroke, this.ellipseStroke, this.rectangleStroke, this.arrowHeadStroke1, this.arrowHeadStroke2, null);
+        ShapesSurface.commitShape(this.newShape, this.color, this.brushMode, startPoint, penSize, dragPoint, this.lineStroke, this.ellipseStroke, this.rectangleStroke, this.arrowHeadStroke1, this.arrowHeadStroke2, null);
       return null;
     }
   }
@@ -1285,8 +1281,7 @@ public static partial class ShapesSurface
     /// </summary>
     public override EpicPen.MouseUtils.DragState Invoke(Tuple<CrossPlatformUI.Point, CrossPlatformUI.Point, EpicPen.MouseUtils.DragState, ViewModel.PenSize> tupledArg)
     {
-      EpicPen.MouseUtils.DragState dragState = tupledArg.Item3;
-      return dragState;
+      return tupledArg.Item3;
     }
   }
 
@@ -1379,9 +1374,9 @@ public static partial class ShapesSurface
     /// </summary>
     public override CrossPlatformUI.Point Invoke(CrossPlatformUI.Point p)
     {
-      double num1 = Math.Sin(this.angle);
-      double num2 = Math.Cos(this.angle);
-      return new CrossPlatformUI.Point(p.X * num2 - p.Y * num1, p.X * num1 + p.Y * num2);
+      double sin = Math.Sin(this.angle);
+      double cos = Math.Cos(this.angle);
+      return new CrossPlatformUI.Point(p.X * cos - p.Y * sin, p.X * sin + p.Y * cos);
     }
   }
 }

@@ -160,14 +160,14 @@ public static partial class TextSurface
 		BehaviorSubject<double> liveTextGridVerticalOffset,
 		CrossPlatformUI.TextBox liveTextTextBox,
 		CrossPlatformUI.Container<Keys, NativeBitmapImage> liveTextGrid,
-		BehaviorSubject<CrossPlatformUI.Content<Keys, NativeBitmapImage>[]> patternInput_1,
+		BehaviorSubject<CrossPlatformUI.Content<Keys, NativeBitmapImage>[]> commitContents,
 		Unit unitVar0)
 	{
 		if (string.Equals(liveTextTextBox.text.Value, ""))
 		{
 			return;
 		}
-		liveTextBoxHasLostFocusImpl<Keys, NativeBitmapImage>(penColor, addNewUndoState, textItems, penSize, liveTextGridVerticalOffset, liveTextTextBox, liveTextGrid, patternInput_1, null);
+		liveTextBoxHasLostFocusImpl<Keys, NativeBitmapImage>(penColor, addNewUndoState, textItems, penSize, liveTextGridVerticalOffset, liveTextTextBox, liveTextGrid, commitContents, null);
 	}
 
 	/// <summary>
@@ -292,7 +292,7 @@ public static partial class TextSurface
 		// When tools track their own size, text uses the TextSize setting; otherwise it uses the
 		// shared PenSize. The combination waits until every source has produced a value.
 		addToDispList.Invoke(EpicPenCommonUtils.Utils.robustSubscribe(
-			action<ViewModel.PenSize>(arg00 => penSize.OnNext(arg00)),
+			action<ViewModel.PenSize>(size => penSize.OnNext(size)),
 			ObservableModule.map(
 				func<Tuple<bool, Tuple<ViewModel.BrushMode, Tuple<ViewModel.PenSize, ViewModel.PenSize>>>, ViewModel.PenSize>(x => x.Item1 ? x.Item2.Item2.Item2 : x.Item2.Item2.Item1),
 				ObservableModule.combineLatest<bool, Tuple<ViewModel.BrushMode, Tuple<ViewModel.PenSize, ViewModel.PenSize>>>(
@@ -328,7 +328,7 @@ public static partial class TextSurface
 			ObservableModule.combineLatest<double, Tuple<double, double>>(textBox.fontSize, textBox.expectedSize)));
 		// A shadow record of the live text: its content, size, position and color. Every
 		// subscription below that changes one of these rewrites it.
-		var textBoxTag = new FSharpRef<TextItem>(new TextItem("", ViewModel.PenSize.VerySmall, CrossPlatformUI.zeroPoint, CrossPlatformUI.Colors.black));
+		var liveTextItem = new FSharpRef<TextItem>(new TextItem("", ViewModel.PenSize.VerySmall, CrossPlatformUI.zeroPoint, CrossPlatformUI.Colors.black));
 
 		var textBlock = CrossPlatformUI.createNewTextBox();
 		textBlock.verticalAlignment.OnNext(CrossPlatformUI.VerticalTextAlignment.Top);
@@ -344,7 +344,7 @@ public static partial class TextSurface
 				textBlock.text.OnNext(str);
 				// TextItem is rebuilt rather than mutated, so each update copies the other three
 				// fields.
-				textBoxTag.contents = new TextItem(str, textBoxTag.contents.Size, textBoxTag.contents.Position, textBoxTag.contents.Color);
+				liveTextItem.contents = new TextItem(str, liveTextItem.contents.Size, liveTextItem.contents.Position, liveTextItem.contents.Color);
 			}),
 			textBox.text));
 
@@ -404,7 +404,7 @@ public static partial class TextSurface
 		// outside the handle still stops the drag.
 		var isDragging = new BehaviorSubject<bool>(false);
 		addToDispList.Invoke(EpicPenCommonUtils.Utils.robustSubscribe(
-			action<bool>(arg00 => isDragging.OnNext(arg00)),
+			action<bool>(dragging => isDragging.OnNext(dragging)),
 			System.Reactive.Linq.Observable.Merge(
 				System.Reactive.Linq.Observable.Merge(
 					ObservableModule.map(func<CrossPlatformUI.MouseArgs, bool>(_ => true), moveCircle.mouseDown),
@@ -426,7 +426,7 @@ public static partial class TextSurface
 				EpicPenCommonUtils.Utils.trace(string.Format(CultureInfo.InvariantCulture, "moveCircle.mouseDown-liveTextGrid.margin.OnNext ({0:F6}, {1:F6})", x - 400.0, y - 400.0));
 				liveTextGrid.margin.OnNext(Tuple.Create(x, y, 0.0, 0.0));
 				// The stored position adds back the 400 offset so it is in surface coordinates.
-				textBoxTag.contents = new TextItem(textBoxTag.contents.Text, textBoxTag.contents.Size, new CrossPlatformUI.Point(x + 400.0, y + 400.0), textBoxTag.contents.Color);
+				liveTextItem.contents = new TextItem(liveTextItem.contents.Text, liveTextItem.contents.Size, new CrossPlatformUI.Point(x + 400.0, y + 400.0), liveTextItem.contents.Color);
 			}),
 			ObservableModule.filter(
 				func<Tuple<CrossPlatformUI.Point, Tuple<CrossPlatformUI.Point, CrossPlatformUI.Point>>, bool>(_ => isDragging.Value),
@@ -466,7 +466,7 @@ public static partial class TextSurface
 				// 3 the margin is 355, which puts the handle centre at 373, about 27 units
 				// above-left of (400, 400).
 				moveCircle.margin.OnNext(Tuple.Create(400 - (multiplier * (75.0 / 5)), 400 - (multiplier * (75.0 / 5)), 0.0, 0.0));
-				textBoxTag.contents = new TextItem(textBoxTag.contents.Text, size, textBoxTag.contents.Position, textBoxTag.contents.Color);
+				liveTextItem.contents = new TextItem(liveTextItem.contents.Text, size, liveTextItem.contents.Position, liveTextItem.contents.Color);
 				// Emitted last, after the font size has changed, so the carat repositioning reads
 				// the new metrics.
 				penSizeDelayed.OnNext(size);
@@ -488,7 +488,7 @@ public static partial class TextSurface
 			{
 				textBox.color.OnNext(ViewModel.Utils.VMColorToCPColor(col));
 				moveCircleCircle.background.OnNext(FSharpOption<CrossPlatformUI.Color>.Some(ViewModel.Utils.VMColorToCPColor(col)));
-				textBoxTag.contents = new TextItem(textBoxTag.contents.Text, textBoxTag.contents.Size, textBoxTag.contents.Position, ViewModel.Utils.VMColorToCPColor(col));
+				liveTextItem.contents = new TextItem(liveTextItem.contents.Text, liveTextItem.contents.Size, liveTextItem.contents.Position, ViewModel.Utils.VMColorToCPColor(col));
 			}),
 			penColor));
 
@@ -505,7 +505,7 @@ public static partial class TextSurface
 		// The mouse cursor bar shows only in Text mode, while the pointer is on the surface and
 		// not over the live text.
 		addToDispList.Invoke(EpicPenCommonUtils.Utils.robustSubscribe(
-			action<bool>(mouseOnSurf => cursorRect.visible.OnNext(mouseOnSurf)),
+			action<bool>(cursorVisible => cursorRect.visible.OnNext(cursorVisible)),
 			ObservableModule.map(
 				func<Tuple<bool, bool>, bool>(x => x.Item1 && x.Item2),
 				ObservableModule.combineLatest<bool, bool>(
@@ -607,7 +607,7 @@ public static partial class TextSurface
 					textBoxContainer.margin.OnNext(Tuple.Create(400.0, 400.0 - liveTextGridVerticalOffset.Value, 0.0, 0.0));
 					EpicPenCommonUtils.Utils.trace(string.Format(CultureInfo.InvariantCulture, "previewCanvasContainer.mouseDown-liveTextGrid.margin.OnNext ({0:F6}, {1:F6})", x - 400.0, y - 400.0));
 					liveTextGrid.margin.OnNext(Tuple.Create(x - 400.0, y - 400.0, 0.0, 0.0));
-					textBoxTag.contents = new TextItem(textBoxTag.contents.Text, textBoxTag.contents.Size, new CrossPlatformUI.Point(x, y), textBoxTag.contents.Color);
+					liveTextItem.contents = new TextItem(liveTextItem.contents.Text, liveTextItem.contents.Size, new CrossPlatformUI.Point(x, y), liveTextItem.contents.Color);
 					textBox.focus.OnNext(null);
 				}
 			}),
@@ -636,7 +636,7 @@ public static partial class TextSurface
 			textItems.contents = FSharpList<Tuple<TextItem, CrossPlatformUI.Content<Keys, NativeBitmapImage>>>.Empty;
 			return null;
 		});
-		FSharpFunc<Unit, IEnumerable<TextItem>> textAreaTextToArray = FSharpFunc<Unit, IEnumerable<TextItem>>.FromConverter(_arg4 =>
+		FSharpFunc<Unit, IEnumerable<TextItem>> textAreaTextToArray = FSharpFunc<Unit, IEnumerable<TextItem>>.FromConverter(_ =>
 		{
 			return ListModule.Map(func<Tuple<TextItem, CrossPlatformUI.Content<Keys, NativeBitmapImage>>, TextItem>(x => x.Item1), textItems.contents);
 		});

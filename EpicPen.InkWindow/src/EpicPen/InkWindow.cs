@@ -24,17 +24,14 @@ namespace EpicPen
   {
     internal static void mouseWheelSubscription<Keys, NativeBitmapImage>(LoadInkWindowParams<Keys, NativeBitmapImage> pars, FSharpFunc<IDisposable, Unit> addToDispList, Container<Keys, NativeBitmapImage> elem) 
     {
-      System.Reactive.Subjects.Subject<double> objectArg = elem.mouseWheel;
       // The subscription is registered for disposal so it ends together with the window.
-      addToDispList.Invoke(Utils.robustSubscribe<double>(new InkWindow.MouseWheelSizeChange<Keys, NativeBitmapImage>(pars), objectArg));
+      addToDispList.Invoke(Utils.robustSubscribe<double>(new InkWindow.MouseWheelSizeChange<Keys, NativeBitmapImage>(pars), elem.mouseWheel));
     }
     internal static string CleanedUpName<T>(T x) 
     {
       // x must be an F# union value, or GetUnionFields throws. Only the case name is returned and
       // any fields are dropped.
-      Tuple<UnionCaseInfo, object[]> patternInput = FSharpValue.GetUnionFields(x, typeof(T), (FSharpOption<BindingFlags>)null);
-      UnionCaseInfo unionCase = patternInput.Item1;
-      return unionCase.Name;
+      return FSharpValue.GetUnionFields(x, typeof(T), null).Item1.Name;
     }
 
     /// <summary>
@@ -59,7 +56,7 @@ namespace EpicPen
     /// </summary>
     internal static FSharpOption<Content<Keys, NativeBitmapImage>> findNamed<Keys, NativeBitmapImage>(string name, Content<Keys, NativeBitmapImage> content)
     {
-      object[] fields = FSharpValue.GetUnionFields(content, typeof(Content<Keys, NativeBitmapImage>), (FSharpOption<BindingFlags>)null).Item2;
+      object[] fields = FSharpValue.GetUnionFields(content, typeof(Content<Keys, NativeBitmapImage>), null).Item2;
       Container<Keys, NativeBitmapImage> container = unionField<Container<Keys, NativeBitmapImage>, Keys, NativeBitmapImage>(content);
       if (container != null && container.name.Value != null && container.name.Value.Value == name)
       {
@@ -84,7 +81,7 @@ namespace EpicPen
     /// The first field of the element that is a T (its container, its child list), or null.
     /// </summary>
     internal static T unionField<T, Keys, NativeBitmapImage>(Content<Keys, NativeBitmapImage> content) where T : class =>
-      (T)Array.Find(FSharpValue.GetUnionFields(content, typeof(Content<Keys, NativeBitmapImage>), (FSharpOption<BindingFlags>)null).Item2, field => field is T);
+      (T)Array.Find(FSharpValue.GetUnionFields(content, typeof(Content<Keys, NativeBitmapImage>), null).Item2, field => field is T);
 
     internal static Container<Keys, NativeBitmapImage> namedContainer<Keys, NativeBitmapImage>(string name)
     {
@@ -262,8 +259,8 @@ namespace EpicPen
         window.title.OnNext(string.Format(CultureInfo.InvariantCulture, "Epic Pen Content Surface: {0}", name != null ? name : ""));
         getTextBlock<Keys, NativeBitmapImage>(getContent, "titleTextBlock").text.OnNext(string.Format(CultureInfo.InvariantCulture, "Device Name: {0}\rUI Scale: {1:F2}", screenInfo.freindlyName, uiScale));
         // The window is moved to its screen's origin each time the scale changes.
-        window.left.OnNext((double)screenInfo.bounds.x);
-        window.top.OnNext((double)screenInfo.bounds.y);
+        window.left.OnNext(screenInfo.bounds.x);
+        window.top.OnNext(screenInfo.bounds.y);
         return null;
       }
     }
@@ -314,10 +311,10 @@ namespace EpicPen
       internal TraceClickThrough()
       {
       }
-      public override bool Invoke(bool vis)
+      public override bool Invoke(bool clickThrough)
       {
-        Utils.trace("CLICK THROUGH distinct: " + (vis ? "true" : "false"));
-        return vis;
+        Utils.trace("CLICK THROUGH distinct: " + (clickThrough ? "true" : "false"));
+        return clickThrough;
       }
     }
 
@@ -479,9 +476,9 @@ namespace EpicPen
       {
         this.pars = pars;
       }
-      public override Unit Invoke(TextItem[] tcs)
+      public override Unit Invoke(TextItem[] texts)
       {
-        return pars.addNewUndoState.Invoke(UndoState.NewText(tcs));
+        return pars.addNewUndoState.Invoke(UndoState.NewText(texts));
       }
     }
 
@@ -581,7 +578,7 @@ namespace EpicPen
       public override Unit Invoke(Tuple<FSharpOption<Rect>, bool> tupledArg)
       {
         FSharpOption<Rect> region = tupledArg.Item1;
-        bool flag = tupledArg.Item2;
+        bool clipboard = tupledArg.Item2;
         // A previous mode of ScreenCapture falls back to Cursor, so leaving capture does not
         // return into capture. The brush mode is restored before the screenshot is requested.
         BrushMode restored = previousBrushMode.contents.IsScreenCapture ? BrushMode.Cursor : previousBrushMode.contents;
@@ -590,7 +587,7 @@ namespace EpicPen
         // No region stays None. A region is paired with this window's screen so the screenshot
         // knows which monitor it belongs to.
         FSharpOption<Tuple<Rect, ScreenInfo>> regionOnScreen = region == null ? null : FSharpOption<Tuple<Rect, ScreenInfo>>.Some(new Tuple<Rect, ScreenInfo>(region.Value, pars.screenInfo));
-        return pars.takeScreenshot.Invoke(new Tuple<FSharpOption<Tuple<Rect, ScreenInfo>>, bool>(regionOnScreen, flag));
+        return pars.takeScreenshot.Invoke(new Tuple<FSharpOption<Tuple<Rect, ScreenInfo>>, bool>(regionOnScreen, clipboard));
       }
     }
 
@@ -757,13 +754,13 @@ namespace EpicPen
       {
         this.pars = pars;
       }
-      public override Unit Invoke(double args)
+      public override Unit Invoke(double delta)
       {
         if (pars.mouseWheelChangesSize.Value)
         {
           // A negative wheel delta enlarges the pen. A positive or zero delta shrinks it. The
           // setting is read on every event, so toggling it takes effect without resubscribing.
-          if (args < 0d)
+          if (delta < 0d)
           {
             return pars.penSizeUp.Invoke(null);
           }

@@ -13,9 +13,9 @@ namespace EpicPen
     public static partial class InkWindow {
     public static partial class CaptureSurface
 	{
-		private const int ScreenshotBrushModeTag = 9;
+		private const int ScreenshotBrushModeTag = ViewModel.BrushMode.Tags.ScreenCapture;
 
-		private const int ScreenshotRegionBrushModeTag = 10;
+		private const int ScreenshotRegionBrushModeTag = ViewModel.BrushMode.Tags.RegionCapture;
 
 		/// <summary>
 		/// How many red test bars AddDebugRectangleFunc draws in the capture canvas: none.
@@ -148,17 +148,17 @@ namespace EpicPen
 			var rct = captureRect.Value;
 			// The top-left corner moves out by expand plus one pixel, then divides by the UI
 			// scale. For example, x=100, expand=2 and scale=2 give (100-2-1)/2 = 48.5.
-			Point p1final = new Point((rct.x - expand - 1) / window.uiScale.Value, (rct.y - expand - 1) / window.uiScale.Value);
+			Point newPosition = new Point((rct.x - expand - 1) / window.uiScale.Value, (rct.y - expand - 1) / window.uiScale.Value);
 			// This second point holds a size, not a corner. Each side grows by expand on both
 			// sides plus one pixel on both sides, which is the +1 taken off the corner above and
 			// added again. For example, width=50, expand=2 and scale=2 give (50+4+2)/2 = 28.
-			var p2raw = new Point((rct.width + expand * 2 + 2) / window.uiScale.Value, (rct.height + expand * 2 + 2) / window.uiScale.Value);
+			var newSize = new Point((rct.width + expand * 2 + 2) / window.uiScale.Value, (rct.height + expand * 2 + 2) / window.uiScale.Value);
 			Utils.trace(string.Format(CultureInfo.InvariantCulture, "input rect: x,y: ({0}, {1}), width, height: ({2}, {3})", rct.x, rct.y, rct.width, rct.height));
-			Utils.trace(string.Format(CultureInfo.InvariantCulture, "selectionRect: x,y: ({0:F6}, {1:F6}), width, height: ({2:F6}, {3:F6})", p1final.X, p1final.Y, p2raw.X, p2raw.Y));
+			Utils.trace(string.Format(CultureInfo.InvariantCulture, "selectionRect: x,y: ({0:F6}, {1:F6}), width, height: ({2:F6}, {3:F6})", newPosition.X, newPosition.Y, newSize.X, newSize.Y));
             // p1 is pushed before p2, so a subscriber that reads both sees the new corner before
             // the new size.
-            p1.OnNext(p1final);
-            p2.OnNext(p2raw);
+            p1.OnNext(newPosition);
+            p2.OnNext(newSize);
 			// The rectangle is made visible only after both points are set, so it never shows with
 			// stale points.
 			s.visible.OnNext(true);
@@ -169,23 +169,23 @@ namespace EpicPen
         /// that matches the drag direction, and always locks the rectangle against further
         /// dragging.
         /// </summary>
-        internal static void completeSelection<Keys, NativeBitmapImage>(Container<Keys, NativeBitmapImage> captureButtonsRevealGrid, BehaviorSubject<bool> rectDragable, FSharpRef<FSharpOption<EpicPen.InkWindow.Rect>> currentRect, FSharpFunc<Tuple<Point, Point>, FSharpOption<EpicPen.InkWindow.Rect>> pointsToCaptureRect, bool shouldShowButtonsInsideRect, FSharpOption<Tuple<Point, Point>> rect, Unit unitVar)
+        internal static void completeSelection<Keys, NativeBitmapImage>(Container<Keys, NativeBitmapImage> captureButtonsRevealGrid, BehaviorSubject<bool> rectDragable, FSharpRef<FSharpOption<EpicPen.InkWindow.Rect>> currentRect, FSharpFunc<Tuple<Point, Point>, FSharpOption<EpicPen.InkWindow.Rect>> pointsToCaptureRect, bool shouldShowButtonsInsideRect, FSharpOption<Tuple<Point, Point>> points, Unit unitVar)
 		{
 			// A None input maps to None, so currentRect keeps its previous value and no animation
 			// runs. A Some input can still map to None when the region is under one pixel.
-			var p = OptionModule.Map<Tuple<Point, Point>, FSharpOption<EpicPen.InkWindow.Rect>>(pointsToCaptureRect, rect);
-			if (p != null)
+			var captureRect = OptionModule.Map<Tuple<Point, Point>, FSharpOption<EpicPen.InkWindow.Rect>>(pointsToCaptureRect, points);
+			if (captureRect != null)
 			{
-				currentRect.contents = p.Value;
+				currentRect.contents = captureRect.Value;
 
-				if (rect != null)
+				if (points != null)
 				{
-					var rect_ = rect.Value;
+					var startAndEnd = points.Value;
 					// The strip slides from -46 to -16 when "dragged downward" equals "buttons
 					// outside". That holds for a downward drag with the buttons below the rect, or
 					// an upward drag with the buttons inside it. Every other case slides from +46
 					// to +16. The offsets pair with the ±46 reveal margins set in updateDrag.
-					if (rect_.Item1.Y < rect_.Item2.Y == !shouldShowButtonsInsideRect)
+					if (startAndEnd.Item1.Y < startAndEnd.Item2.Y == !shouldShowButtonsInsideRect)
 					{
 						captureButtonsRevealGrid.animate.OnNext(FSharpList<Tuple<Container<Keys, NativeBitmapImage>, AnimationType, FSharpOption<double>, double, FSharpOption<TimeSpan>, TimeSpan, AnimationEase, Tuple<FSharpOption<FSharpFunc<Unit, Unit>>>>>.Cons(new Tuple<Container<Keys, NativeBitmapImage>, AnimationType, FSharpOption<double>, double, FSharpOption<TimeSpan>, TimeSpan, AnimationEase, Tuple<FSharpOption<FSharpFunc<Unit, Unit>>>>(captureButtonsRevealGrid, AnimationType.Top, new FSharpOption<double>(-30.0 - 16.0), -16.0, null, TimeSpan.FromMilliseconds(200.0), AnimationEase.NewExpodential(7.0), new Tuple<FSharpOption<FSharpFunc<Unit, Unit>>>(null)), FSharpList<Tuple<Container<Keys, NativeBitmapImage>, AnimationType, FSharpOption<double>, double, FSharpOption<TimeSpan>, TimeSpan, AnimationEase, Tuple<FSharpOption<FSharpFunc<Unit, Unit>>>>>.Empty));
 					}
@@ -237,7 +237,7 @@ namespace EpicPen
 			cutoutContainer.visible.OnNext(true);
 
 			// On a rightward drag, the strip is right-aligned so its right edge sits at the rect's
-			// right edge. The 90 appears to be the strip's width. A leftward or zero-width drag
+			// right edge. The 90 is the strip's width. A leftward or zero-width drag
 			// aligns the strip to the rect's left edge.
 			if (startPoint.X < dragPoint.X)  
 			{
@@ -311,16 +311,16 @@ namespace EpicPen
 
 			// The scale is read from uiScale twice. Both reads must return the same value for the
 			// one-unit padding below to match.
-			FRect raw = CaptureSurface.scaleRect(window.uiScale.Value).Invoke(selRect);
+			FRect scaled = CaptureSurface.scaleRect(window.uiScale.Value).Invoke(selRect);
 			// 1/scale is added to each side before shrinking by one, so a one-point drag is not
 			// rounded away. For example, with scale=2 the padding is 0.5.
-			FRect tmp1 = new FRect(raw.x, raw.y, raw.width + 1.0 / scale, raw.height + 1.0 / scale);
+			FRect padded = new FRect(scaled.x, scaled.y, scaled.width + 1.0 / scale, scaled.height + 1.0 / scale);
 
-			Utils.trace(string.Format(CultureInfo.InvariantCulture, "pointsToCaptureRect: x: {0:F6}, width: {1:F6}", tmp1.x, tmp1.width));
+			Utils.trace(string.Format(CultureInfo.InvariantCulture, "pointsToCaptureRect: x: {0:F6}, width: {1:F6}", padded.x, padded.width));
 
 			// expandRect(-1) shrinks the rect by one unit, and frectToRect then converts it to the
 			// integer Rect.
-			EpicPen.InkWindow.Rect final = CaptureSurface.frectToRect(CaptureSurface.expandRect(-1.0).Invoke(tmp1));
+			EpicPen.InkWindow.Rect final = CaptureSurface.frectToRect(CaptureSurface.expandRect(-1.0).Invoke(padded));
 
 			// A rect with zero or negative width or height is rejected here. DragFunc relies on
 			// this to cancel a click that did not drag.
@@ -377,7 +377,7 @@ namespace EpicPen
 				{
 					// This may be None, and release is called with None in that case too.
 					var rectOption = currentRect.contents;
-					Utils.trace(string.Format("capture rect: {0}", rectOption == null ? "norect" : ((object)rectOption.Value).ToString()));
+					Utils.trace(string.Format("capture rect: {0}", rectOption == null ? "norect" : rectOption.Value.ToString()));
 					// Release runs first and the outlines are hidden afterwards. Reversing the
 					// order would hide them before release sees them.
 					release.Invoke(Tuple.Create(currentRect.contents, clipboard));
@@ -422,18 +422,18 @@ namespace EpicPen
 			var normalStrokeImage = strokeImageOf.Invoke(normalStrokeColor);
 			var hoverStrokeImage = strokeImageOf.Invoke(hoverStrokeColor);
 			var downStrokeImage = strokeImageOf.Invoke(downStrokeColor);
-			var buttonParent = CrossPlatformUI.createNewContainer<Keys, NativeBitmapImage>();
-			buttonParent.width.OnNext(new FSharpOption<double>(30));
-			buttonParent.height.OnNext(new FSharpOption<double>(30));
+			var fillContainer = CrossPlatformUI.createNewContainer<Keys, NativeBitmapImage>();
+			fillContainer.width.OnNext(new FSharpOption<double>(30));
+			fillContainer.height.OnNext(new FSharpOption<double>(30));
 			var fillImage = new BehaviorSubject<FSharpOption<BitmapImage<NativeBitmapImage>>>(new FSharpOption<BitmapImage<NativeBitmapImage>>(normalFillImage));
 			// The fill layer is added first and the stroke layer second. That order puts the
 			// stroke above the fill, assuming later children draw on top.
-			CrossPlatformUI.addChild<Keys, NativeBitmapImage>(buttonChildren, Content<Keys, NativeBitmapImage>.NewImage(buttonParent, fillImage));
-			var buttonParent2 = CrossPlatformUI.createNewContainer<Keys, NativeBitmapImage>();
-			buttonParent2.width.OnNext(new FSharpOption<double>(30));
-			buttonParent2.height.OnNext(new FSharpOption<double>(30));
+			CrossPlatformUI.addChild<Keys, NativeBitmapImage>(buttonChildren, Content<Keys, NativeBitmapImage>.NewImage(fillContainer, fillImage));
+			var strokeContainer = CrossPlatformUI.createNewContainer<Keys, NativeBitmapImage>();
+			strokeContainer.width.OnNext(new FSharpOption<double>(30));
+			strokeContainer.height.OnNext(new FSharpOption<double>(30));
 			var strokeImage = new BehaviorSubject<FSharpOption<BitmapImage<NativeBitmapImage>>>(new FSharpOption<BitmapImage<NativeBitmapImage>>(normalStrokeImage));
-			CrossPlatformUI.addChild<Keys, NativeBitmapImage>(buttonChildren, Content<Keys, NativeBitmapImage>.NewImage(buttonParent2, strokeImage));
+			CrossPlatformUI.addChild<Keys, NativeBitmapImage>(buttonChildren, Content<Keys, NativeBitmapImage>.NewImage(strokeContainer, strokeImage));
 			// The subscription goes into addToDispList, which owns it. Without that, the
 			// button-state stream would stay subscribed.
 			addToDispList.Invoke(Utils.robustSubscribe<UIUtils.ButtonState>(FSharpFunc<UIUtils.ButtonState, Unit>.FromConverter(state =>
@@ -459,8 +459,8 @@ namespace EpicPen
 		/// <summary>
 		/// Maps each language change to the text for that language via LocalizedTextFunc.
 		/// </summary>
-		internal static IObservable<Tuple<string, FSharpOption<string>>> localizedText(BehaviorSubject<ViewModel.Lang> lang, FSharpList<Tuple<ViewModel.Lang, string>> str, string hotKeyStr) =>
-			global::FSharp.Control.Reactive.ObservableModule.map<FSharpFunc<FSharpList<Tuple<ViewModel.Lang, string>>, string>, Tuple<string, FSharpOption<string>>>(new LocalizedTextFunc(str), UIUtils.langMap(lang));
+		internal static IObservable<Tuple<string, FSharpOption<string>>> localizedText(BehaviorSubject<ViewModel.Lang> lang, FSharpList<Tuple<ViewModel.Lang, string>> texts, string hotKeyStr) =>
+			global::FSharp.Control.Reactive.ObservableModule.map<FSharpFunc<FSharpList<Tuple<ViewModel.Lang, string>>, string>, Tuple<string, FSharpOption<string>>>(new LocalizedTextFunc(texts), UIUtils.langMap(lang));
 
         /// <summary>
         /// The rect spanned by two corner points, whichever way they lie.
@@ -496,8 +496,8 @@ namespace EpicPen
             stroke.thickness.OnNext(1.0 / scale);
         }
 
-        internal static void completeSelectionWith<Keys, NativeBitmapImage>(Container<Keys, NativeBitmapImage> captureButtonsRevealGrid, BehaviorSubject<bool> rectDragable, FSharpRef<FSharpOption<EpicPen.InkWindow.Rect>> currentRect, FSharpFunc<Tuple<Point, Point>, FSharpOption<EpicPen.InkWindow.Rect>> pointsToCaptureRect, FSharpOption<Tuple<Point, Point>> rect, bool shouldShowButtonsInsideRect) =>
-            CaptureSurface.completeSelection<Keys, NativeBitmapImage>(captureButtonsRevealGrid, rectDragable, currentRect, pointsToCaptureRect, shouldShowButtonsInsideRect, rect, null);
+        internal static void completeSelectionWith<Keys, NativeBitmapImage>(Container<Keys, NativeBitmapImage> captureButtonsRevealGrid, BehaviorSubject<bool> rectDragable, FSharpRef<FSharpOption<EpicPen.InkWindow.Rect>> currentRect, FSharpFunc<Tuple<Point, Point>, FSharpOption<EpicPen.InkWindow.Rect>> pointsToCaptureRect, FSharpOption<Tuple<Point, Point>> points, bool shouldShowButtonsInsideRect) =>
+            CaptureSurface.completeSelection<Keys, NativeBitmapImage>(captureButtonsRevealGrid, rectDragable, currentRect, pointsToCaptureRect, shouldShowButtonsInsideRect, points, null);
 
         /// <summary>
         /// The FRect order after x: y, width, then height.
@@ -627,14 +627,14 @@ namespace EpicPen
 			/// </summary>
 			public int CompareTo(object obj, IComparer comp)
 			{
-				var obj_ = (CaptureSurface.FRect)obj;
+				var other = (CaptureSurface.FRect)obj;
 
 				if (this != null)
 				{
-					if ((object)obj_ != null)
+					if ((object)other != null)
 					{
 						double left = _x;
-						double right = obj_._x;
+						double right = other._x;
 						int result;
 						if (left < right)
 						{
@@ -661,13 +661,13 @@ namespace EpicPen
 							return result;
 						}
 
-						return CaptureSurface.compareFieldsWith(comp, this, obj_, null);
+						return CaptureSurface.compareFieldsWith(comp, this, other, null);
 					}
 
 					return 1;
 				}
 
-				if ((object)obj_ != null)
+				if ((object)other != null)
 				{
 					return -1;
 				}
@@ -706,10 +706,10 @@ namespace EpicPen
 			{
 				if (this != null)
 				{
-					var self = obj as CaptureSurface.FRect;
+					var other = obj as CaptureSurface.FRect;
 
 					// Uses ==, so an FRect that holds NaN is never equal to itself here.
-					return self != null && (_x == self._x && _y == self._y && _width == self._width && _height == self._height);
+					return other != null && (_x == other._x && _y == other._y && _width == other._width && _height == other._height);
 				}
 
 				return obj == null;
@@ -727,9 +727,9 @@ namespace EpicPen
 
 			public sealed override bool Equals(object obj)
 			{
-				var self = obj as CaptureSurface.FRect;
+				var other = obj as CaptureSurface.FRect;
 
-				return self != null && Equals(self);
+				return other != null && Equals(other);
 			}
 		}
 
@@ -1285,11 +1285,11 @@ namespace EpicPen
 
 		internal sealed partial class LocalizedTextFunc : FSharpFunc<FSharpFunc<FSharpList<Tuple<ViewModel.Lang, string>>, string>, Tuple<string, FSharpOption<string>>>
 		{
-			internal readonly FSharpList<Tuple<ViewModel.Lang, string>> str;
+			internal readonly FSharpList<Tuple<ViewModel.Lang, string>> texts;
 
-			internal LocalizedTextFunc(FSharpList<Tuple<ViewModel.Lang, string>> str)
+			internal LocalizedTextFunc(FSharpList<Tuple<ViewModel.Lang, string>> texts)
 			{
-				this.str = str;
+				this.texts = texts;
 			}
 
 			/// <summary>
@@ -1298,7 +1298,7 @@ namespace EpicPen
 			/// </summary>
 			public override Tuple<string, FSharpOption<string>> Invoke(FSharpFunc<FSharpList<Tuple<ViewModel.Lang, string>>, string> pick)
 			{
-				return new Tuple<string, FSharpOption<string>>(pick.Invoke(str), null);
+				return new Tuple<string, FSharpOption<string>>(pick.Invoke(texts), null);
 			}
 		}
 
