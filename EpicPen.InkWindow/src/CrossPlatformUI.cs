@@ -161,12 +161,12 @@ public static class CrossPlatformUI
     [CompilationMapping(SourceConstructFlags.UnionCase, 5)] public static AnimationType ShapeY { get; } = new AnimationType(5);
     [CompilationMapping(SourceConstructFlags.UnionCase, 6)] public static AnimationType ShapeWidth { get; } = new AnimationType(6);
     [CompilationMapping(SourceConstructFlags.UnionCase, 7)] public static AnimationType ShapeHeight { get; } = new AnimationType(7);
-    public bool IsOpacity => Tag == 0;
-    public bool IsZoom => Tag == 1;
-    public bool IsPositionX => Tag == 2;
-    public bool IsShapeX => Tag == 3;
-    public bool IsShapeWidth => Tag == 6;
-    public bool IsShapeHeight => Tag == 7;
+    public bool IsOpacity => Tag == Tags.Opacity;
+    public bool IsZoom => Tag == Tags.Zoom;
+    public bool IsPositionX => Tag == Tags.PositionX;
+    public bool IsShapeX => Tag == Tags.ShapeX;
+    public bool IsShapeWidth => Tag == Tags.ShapeWidth;
+    public bool IsShapeHeight => Tag == Tags.ShapeHeight;
   }
 
   /// <summary>
@@ -186,7 +186,7 @@ public static class CrossPlatformUI
     [CompilationMapping(SourceConstructFlags.UnionCase, 0)] public static AnimationEase Linear { get; } = new AnimationEase(0);
     [CompilationMapping(SourceConstructFlags.UnionCase, 1)]
     public static AnimationEase NewExpodential(double item) => new Expodential(item);
-    public bool IsLinear => Tag == 0;
+    public bool IsLinear => Tag == Tags.Linear;
     [Serializable]
     public class Expodential : AnimationEase
     {
@@ -343,7 +343,7 @@ public static class CrossPlatformUI
     public static Shape NewEllipse(StrokeProperties item1, Tuple<BehaviorSubject<Point>, BehaviorSubject<Point>> item2) => new Ellipse(item1, item2);
     [CompilationMapping(SourceConstructFlags.UnionCase, 3)]
     public static Shape NewPolygon(BehaviorSubject<Color> item1, BehaviorSubject<Point[]> item2) => new Polygon(item1, item2);
-    public bool IsEllipse => Tag == 2;
+    public bool IsEllipse => Tag == Tags.Ellipse;
     [Serializable]
     public class Line : Shape
     {

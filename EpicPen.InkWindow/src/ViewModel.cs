@@ -38,16 +38,16 @@ namespace ViewModel
     [CompilationMapping(SourceConstructFlags.UnionCase, 8)] public static BrushMode Text { get; } = new BrushMode(8);
     [CompilationMapping(SourceConstructFlags.UnionCase, 9)] public static BrushMode ScreenCapture { get; } = new BrushMode(9);
     [CompilationMapping(SourceConstructFlags.UnionCase, 10)] public static BrushMode RegionCapture { get; } = new BrushMode(10);
-    public bool IsCursor => Tag == 0;
-    public bool IsPen => Tag == 1;
-    public bool IsHighlighter => Tag == 2;
-    public bool IsEraser => Tag == 3;
-    public bool IsLine => Tag == 4;
-    public bool IsArrow => Tag == 5;
-    public bool IsRectangle => Tag == 6;
-    public bool IsEllipse => Tag == 7;
-    public bool IsScreenCapture => Tag == 9;
-    public bool IsRegionCapture => Tag == 10;
+    public bool IsCursor => Tag == Tags.Cursor;
+    public bool IsPen => Tag == Tags.Pen;
+    public bool IsHighlighter => Tag == Tags.Highlighter;
+    public bool IsEraser => Tag == Tags.Eraser;
+    public bool IsLine => Tag == Tags.Line;
+    public bool IsArrow => Tag == Tags.Arrow;
+    public bool IsRectangle => Tag == Tags.Rectangle;
+    public bool IsEllipse => Tag == Tags.Ellipse;
+    public bool IsScreenCapture => Tag == Tags.ScreenCapture;
+    public bool IsRegionCapture => Tag == Tags.RegionCapture;
     public override string ToString()
     {
       return ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<BrushMode, string>, Unit, string, string, BrushMode>("%+A")).Invoke(this);
@@ -93,9 +93,9 @@ namespace ViewModel
     [CompilationMapping(SourceConstructFlags.UnionCase, 0)] public static WhiteboardMode Off { get; } = new WhiteboardMode(0);
     [CompilationMapping(SourceConstructFlags.UnionCase, 1)] public static WhiteboardMode Whiteboard { get; } = new WhiteboardMode(1);
     [CompilationMapping(SourceConstructFlags.UnionCase, 2)] public static WhiteboardMode Blackboard { get; } = new WhiteboardMode(2);
-    public bool IsOff => Tag == 0;
-    public bool IsWhiteboard => Tag == 1;
-    public bool IsBlackboard => Tag == 2;
+    public bool IsOff => Tag == Tags.Off;
+    public bool IsWhiteboard => Tag == Tags.Whiteboard;
+    public bool IsBlackboard => Tag == Tags.Blackboard;
   }
 
   [Serializable]
@@ -139,7 +139,7 @@ namespace ViewModel
     public int Tag { get; }
     [CompilationMapping(SourceConstructFlags.UnionCase, 0)] public static OSType Windows { get; } = new OSType(0);
     [CompilationMapping(SourceConstructFlags.UnionCase, 1)] public static OSType MacOS { get; } = new OSType(1);
-    public bool IsWindows => Tag == 0;
+    public bool IsWindows => Tag == Tags.Windows;
   }
 
   /// <summary>

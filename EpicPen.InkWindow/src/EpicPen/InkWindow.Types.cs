@@ -44,8 +44,8 @@ namespace EpicPen
       [CompilationMapping(SourceConstructFlags.UnionCase, 0)] public static StandardInkCanvasEditMode Ink { get; } = new StandardInkCanvasEditMode(0);
       [CompilationMapping(SourceConstructFlags.UnionCase, 1)] public static StandardInkCanvasEditMode EraseByStroke { get; } = new StandardInkCanvasEditMode(1);
       [CompilationMapping(SourceConstructFlags.UnionCase, 2)] public static StandardInkCanvasEditMode None { get; } = new StandardInkCanvasEditMode(2);
-      public bool IsInk => Tag == 0;
-      public bool IsEraseByStroke => Tag == 1;
+      public bool IsInk => Tag == Tags.Ink;
+      public bool IsEraseByStroke => Tag == Tags.EraseByStroke;
     }
 
     [Serializable]
@@ -65,9 +65,9 @@ namespace EpicPen
       [CompilationMapping(SourceConstructFlags.UnionCase, 1)] public static InkCursor Highlighter { get; } = new InkCursor(1);
       [CompilationMapping(SourceConstructFlags.UnionCase, 2)] public static InkCursor Eraser { get; } = new InkCursor(2);
       [CompilationMapping(SourceConstructFlags.UnionCase, 3)] public static InkCursor None { get; } = new InkCursor(3);
-      public bool IsPencil => Tag == 0;
-      public bool IsHighlighter => Tag == 1;
-      public bool IsEraser => Tag == 2;
+      public bool IsPencil => Tag == Tags.Pencil;
+      public bool IsHighlighter => Tag == Tags.Highlighter;
+      public bool IsEraser => Tag == Tags.Eraser;
     }
 
     /// <summary>

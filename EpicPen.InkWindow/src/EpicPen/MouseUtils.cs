@@ -25,9 +25,9 @@ namespace EpicPen
       [CompilationMapping(SourceConstructFlags.UnionCase, 0)] public static DragState DragStart { get; } = new DragState(0);
       [CompilationMapping(SourceConstructFlags.UnionCase, 1)] public static DragState Dragging { get; } = new DragState(1);
       [CompilationMapping(SourceConstructFlags.UnionCase, 2)] public static DragState DragEnd { get; } = new DragState(2);
-      public bool IsDragStart => Tag == 0;
-      public bool IsDragging => Tag == 1;
-      public bool IsDragEnd => Tag == 2;
+      public bool IsDragStart => Tag == Tags.DragStart;
+      public bool IsDragging => Tag == Tags.Dragging;
+      public bool IsDragEnd => Tag == Tags.DragEnd;
     }
 
     /// <summary>
