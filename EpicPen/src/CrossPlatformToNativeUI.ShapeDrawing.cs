@@ -468,10 +468,10 @@ public static partial class CrossPlatformToNativeUI
             NSView self = view;
             while (true)
             {
-                var view1 = self as EPView.EPBareView;
-                if (view1 != null)
+                var bareView = self as EPView.EPBareView;
+                if (bareView != null)
                 {
-                    return view1;
+                    return bareView;
                 }
                 else
                 {

@@ -217,10 +217,9 @@ namespace AppKit
             var text = Owner.Value;
             var index = (int)glyphRange.Location;
             if (index < 0 || index >= text.Length) return new CGRect(0, 0, 0, 0);
-            var size = (double)(Owner.Font?.PointSize ?? 12);
-            var before = text.Substring(0, index);
-            var line = before.Split('\n');
-            return new CGRect(line[^1].Length * 0.6 * size, (line.Length - 1) * 1.2 * size, 0.6 * size, 1.2 * size);
+            var size = Owner.Font?.PointSize ?? 12;
+            var lines = text.Substring(0, index).Split('\n');
+            return new CGRect(lines[^1].Length * 0.6 * size, (lines.Length - 1) * 1.2 * size, 0.6 * size, 1.2 * size);
         }
     }
 

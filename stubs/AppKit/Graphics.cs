@@ -132,7 +132,7 @@ namespace AppKit
         public string Name { get; set; }
 
         /// <summary>The image it was made from, else a new blank image of its size.</summary>
-        public CGImage CGImage => image ?? new CGImage((nint)(double)Size.Width, (nint)(double)Size.Height);
+        public CGImage CGImage => image ?? new CGImage((nint)Size.Width, (nint)Size.Height);
 
         /// <summary>Drawing until UnlockFocus records into the image.</summary>
         public void LockFocus() => NSGraphicsContext.Push(new CGContext());

@@ -46,7 +46,7 @@ namespace AppKit
                 case "drag":
                 case "up":
                 case "move":
-                    Mouse(w[0], Num(w[1]), Num(w[2]), w.Length > 3 ? (float)Num(w[3]) : (float?)null);
+                    Mouse(w[0], Num(w[1]), Num(w[2]), w.Length > 3 ? (float)Num(w[3]) : null);
                     break;
                 case "wheel":
                     Wheel(Num(w[1]));

@@ -96,8 +96,7 @@ namespace AppKit
         {
             if (theTarget != null) return Perform(theTarget, theAction.Name, sender);
             var chain = new List<object>();
-            var key = NSWindow.Key;
-            for (NSResponder r = key?.FirstResponder; r != null; r = r.Next) chain.Add(r);
+            for (NSResponder r = NSWindow.Key?.FirstResponder; r != null; r = r.Next) chain.Add(r);
             chain.Add(this);
             chain.Add(Delegate);
             return chain.Distinct().Any(t => Perform(t, theAction.Name, sender));

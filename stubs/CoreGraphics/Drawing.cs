@@ -36,7 +36,7 @@ namespace CoreGraphics
         public NFloat[] Components => (NFloat[])components.Clone();
 
         /// <summary>"#RRGGBBAA", the form the stand-in prints colours in.</summary>
-        internal string Hex => "#" + string.Concat(components.Select(c => ((int)Math.Round(Math.Clamp((double)c, 0, 1) * 255)).ToString("X2")));
+        internal string Hex => "#" + string.Concat(components.Select(c => ((int)Math.Round(Math.Clamp(c, 0, 1) * 255)).ToString("X2")));
     }
 
     public class CGPath : NativeObject
@@ -84,7 +84,7 @@ namespace CoreGraphics
         public static CGImage ScreenImage(int windowNumber, CGRect bounds, CGWindowListOption listOption, CGWindowImageOption imageOption)
         {
             Console.Error.WriteLine($"screen captured {CGRect.Num(bounds.Width)}x{CGRect.Num(bounds.Height)} at {CGRect.Num(bounds.X)},{CGRect.Num(bounds.Y)}");
-            return new CGImage((nint)(double)bounds.Width, (nint)(double)bounds.Height);
+            return new CGImage((nint)bounds.Width, (nint)bounds.Height);
         }
 
         /// <summary>A valid PNG of the image: every pixel transparent black.</summary>

@@ -142,7 +142,7 @@ namespace EpicPen
 		}
 
 		internal static void updateSelectionRectangle<Keys>(Window<Keys> window, FSharpOption<EpicPen.InkWindow.Rect> captureRect, StrokeProperties s, 
-			BehaviorSubject<Point> p2, BehaviorSubject<Point> p1, int expand, Unit unitVar)
+			BehaviorSubject<Point> size, BehaviorSubject<Point> position, int expand, Unit unitVar)
 		{
 			// captureRect must be Some; a None here is null, so reading Value throws.
 			var rct = captureRect.Value;
@@ -155,10 +155,10 @@ namespace EpicPen
 			var newSize = new Point((rct.width + expand * 2 + 2) / window.uiScale.Value, (rct.height + expand * 2 + 2) / window.uiScale.Value);
 			Utils.trace(string.Format(CultureInfo.InvariantCulture, "input rect: x,y: ({0}, {1}), width, height: ({2}, {3})", rct.x, rct.y, rct.width, rct.height));
 			Utils.trace(string.Format(CultureInfo.InvariantCulture, "selectionRect: x,y: ({0:F6}, {1:F6}), width, height: ({2:F6}, {3:F6})", newPosition.X, newPosition.Y, newSize.X, newSize.Y));
-            // p1 is pushed before p2, so a subscriber that reads both sees the new corner before
+            // position is pushed before size, so a subscriber that reads both sees the new corner before
             // the new size.
-            p1.OnNext(newPosition);
-            p2.OnNext(newSize);
+            position.OnNext(newPosition);
+            size.OnNext(newSize);
 			// The rectangle is made visible only after both points are set, so it never shows with
 			// stale points.
 			s.visible.OnNext(true);
@@ -491,7 +491,7 @@ namespace EpicPen
         /// <summary>
         /// Keeps an outline one pixel wide at every UI scale.
         /// </summary>
-        internal static void scaleSelectionRectangle(double scale, StrokeProperties stroke, BehaviorSubject<Point> p1, BehaviorSubject<Point> p2, bool outer)
+        internal static void scaleSelectionRectangle(double scale, StrokeProperties stroke, BehaviorSubject<Point> position, BehaviorSubject<Point> size, bool outer)
         {
             stroke.thickness.OnNext(1.0 / scale);
         }
@@ -829,18 +829,18 @@ namespace EpicPen
 				StrokeProperties stroke = CrossPlatformUI.createStrokeProperties();
 				stroke.visible.OnNext(true);
 				stroke.color.OnNext(CrossPlatformUI.Colors.red);
-				var p1 = new BehaviorSubject<Point>(CrossPlatformUI.zeroPoint);
-				var p2 = new BehaviorSubject<Point>(CrossPlatformUI.zeroPoint);
+				var position = new BehaviorSubject<Point>(CrossPlatformUI.zeroPoint);
+				var size = new BehaviorSubject<Point>(CrossPlatformUI.zeroPoint);
 				Utils.robustSubscribe<double>(FSharpFunc<double, Unit>.FromConverter(scale =>
 				{
 					// This subscription fires again on every uiScale change and is never handed to
 					// a disposal list.
 					stroke.thickness.OnNext(1.0 / scale);
-					p1.OnNext(new Point(i * 4.0 / scale, 0.0));
-					p2.OnNext(new Point(3.0 / scale, 300.0 / scale));
+					position.OnNext(new Point(i * 4.0 / scale, 0.0));
+					size.OnNext(new Point(3.0 / scale, 300.0 / scale));
 					return null;
 				}), window.uiScale);
-				Content<Keys, NativeBitmapImage> shape = Content<Keys, NativeBitmapImage>.NewContentShape(Shape.NewRectangle(stroke, new Tuple<BehaviorSubject<Point>, BehaviorSubject<Point>>(p1, p2)));
+				Content<Keys, NativeBitmapImage> shape = Content<Keys, NativeBitmapImage>.NewContentShape(Shape.NewRectangle(stroke, new Tuple<BehaviorSubject<Point>, BehaviorSubject<Point>>(position, size)));
 				CrossPlatformUI.addChild<Keys, NativeBitmapImage>(captureSurfaceGetChildren.Invoke("captureCanvas"), shape);
 				return null;
 			}
