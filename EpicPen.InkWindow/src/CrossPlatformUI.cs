@@ -37,12 +37,12 @@ public static class CrossPlatformUI
     public double X => x;
     [CompilationMapping(SourceConstructFlags.Field, 1)]
     public double Y => y;
-    public int CompareTo(Point obj) => CompareTo((object) obj, LanguagePrimitives.GenericComparer);
+    public int CompareTo(Point obj) => CompareTo(obj, LanguagePrimitives.GenericComparer);
     public int CompareTo(object obj) => CompareTo((Point) obj);
     public int CompareTo(object obj, IComparer comp)
     {
       Point that = (Point) obj;
-      if ((object) that == null)
+      if (that == null)
         return 1;
       int result = compareFloat(comp, x, that.x);
       return result != 0 ? result : compareFloat(comp, y, that.y);
@@ -61,7 +61,7 @@ public static class CrossPlatformUI
     /// <summary>
     /// NaN equals NaN here, matching the hash.
     /// </summary>
-    public bool Equals(Point obj) => (object) obj != null && x.Equals(obj.x) && y.Equals(obj.y);
+    public bool Equals(Point obj) => obj != null && x.Equals(obj.x) && y.Equals(obj.y);
     public override bool Equals(object obj) => obj is Point that && Equals(that);
   }
 
@@ -90,7 +90,7 @@ public static class CrossPlatformUI
     public int GetHashCode(IEqualityComparer comp) => ((A * 31 + R) * 31 + G) * 31 + B;
     public override int GetHashCode() => GetHashCode(LanguagePrimitives.GenericEqualityComparer);
     public bool Equals(object obj, IEqualityComparer comp) => obj is Color that && Equals(that);
-    public bool Equals(Color obj) => (object) obj != null && A == obj.A && R == obj.R && G == obj.G && B == obj.B;
+    public bool Equals(Color obj) => obj != null && A == obj.A && R == obj.R && G == obj.G && B == obj.B;
     public override bool Equals(object obj) => obj is Color that && Equals(that);
   }
 
@@ -746,7 +746,7 @@ public static class CrossPlatformUI
       }
       return true;
     }
-    public bool Equals(Content<K, I> obj) => Equals((object) obj, LanguagePrimitives.GenericEqualityComparer);
+    public bool Equals(Content<K, I> obj) => Equals(obj, LanguagePrimitives.GenericEqualityComparer);
     public override bool Equals(object obj) => Equals(obj, LanguagePrimitives.GenericEqualityComparer);
     public int GetHashCode(IEqualityComparer comp) => Tag;
     public override int GetHashCode() => Tag;

@@ -94,9 +94,9 @@ public static partial class ShapesSurface
     /// </summary>
     public int CompareTo(DrawnShape obj)
     {
-      if ((object) this != null)
+      if (this != null)
       {
-        if ((object) obj != null)
+        if (obj != null)
         {
           int thisTag = this._tag;
           int thatTag = obj._tag;
@@ -110,11 +110,11 @@ public static partial class ShapesSurface
               return ShapesSurface.compareArrows(this, obj, null);
             DrawnShape.Line line1 = (DrawnShape.Line) this;
             DrawnShape.Line line2 = (DrawnShape.Line) obj;
-            int num1 = line1.item1.CompareTo((object) line2.item1, LanguagePrimitives.GenericComparer);
+            int num1 = line1.item1.CompareTo(line2.item1, LanguagePrimitives.GenericComparer);
             if (num1 != 0)
               return num1;
             else
-              return line1.item2.CompareTo((object) line2.item2, LanguagePrimitives.GenericComparer);
+              return line1.item2.CompareTo(line2.item2, LanguagePrimitives.GenericComparer);
           }
           else
             return thisTag - thatTag;
@@ -122,7 +122,7 @@ public static partial class ShapesSurface
         else
           return 1;
       }
-      if ((object) obj != null)
+      if (obj != null)
         return -1;
       else
         return 0;
@@ -140,9 +140,9 @@ public static partial class ShapesSurface
     {
       // The cast throws if obj is not a DrawnShape. A null obj takes the null branch below.
       ShapesSurface.DrawnShape that = (ShapesSurface.DrawnShape) obj;
-      if ((object) this != null)
+      if (this != null)
       {
-        if ((object) that != null)
+        if (that != null)
         {
           int tag1 = this._tag;
           int tag2 = that._tag;
@@ -156,11 +156,11 @@ public static partial class ShapesSurface
               return ShapesSurface.compareArrowsWith(comp, this, that, null);
             DrawnShape.Line line1 = (DrawnShape.Line) this;
             DrawnShape.Line line2 = (DrawnShape.Line) that;
-            int num1 = line1.item1.CompareTo((object) line2.item1, comp);
+            int num1 = line1.item1.CompareTo(line2.item1, comp);
             if (num1 != 0)
               return num1;
             else
-              return line1.item2.CompareTo((object) line2.item2, comp);
+              return line1.item2.CompareTo(line2.item2, comp);
           }
           else
             return tag1 - tag2;
@@ -168,7 +168,7 @@ public static partial class ShapesSurface
         else
           return 1;
       }
-      if ((object) that != null)
+      if (that != null)
         return -1;
       else
         return 0;
@@ -179,7 +179,7 @@ public static partial class ShapesSurface
     /// </summary>
     public int GetHashCode(System.Collections.IEqualityComparer comp)
     {
-      if ((object) this != null)
+      if (this != null)
         return ShapesSurface.hashShape(comp, this, null);
       else
         return 0;
@@ -198,7 +198,7 @@ public static partial class ShapesSurface
     /// </summary>
     public bool Equals(object obj, System.Collections.IEqualityComparer comp)
     {
-      if ((object) this != null)
+      if (this != null)
       {
         ShapesSurface.DrawnShape drawnShape = obj as ShapesSurface.DrawnShape;
         if (drawnShape != null)
@@ -214,13 +214,13 @@ public static partial class ShapesSurface
           return false;
       }
       else
-        return (object) obj == null;
+        return obj == null;
     }
     public bool Equals(ShapesSurface.DrawnShape obj)
     {
-      if ((object) this != null)
+      if (this != null)
       {
-        if ((object) obj != null)
+        if (obj != null)
         {
           int thisTag = this._tag;
           int thatTag = obj._tag;
@@ -233,7 +233,7 @@ public static partial class ShapesSurface
           return false;
       }
       else
-        return (object) obj == null;
+        return obj == null;
     }
     /// <summary>
     /// Non-shape objects and null give false without calling the typed Equals.
@@ -552,23 +552,23 @@ public static partial class ShapesSurface
   {
     ShapesSurface.DrawnShape.Arrow arrow1 = (ShapesSurface.DrawnShape.Arrow) shape;
     ShapesSurface.DrawnShape.Arrow arrow2 = (ShapesSurface.DrawnShape.Arrow) obj;
-    int num1 = arrow1.item1.CompareTo((object) arrow2.item1, LanguagePrimitives.GenericComparer);
+    int num1 = arrow1.item1.CompareTo(arrow2.item1, LanguagePrimitives.GenericComparer);
     if (num1 != 0)
       return num1;
-    int num2 = arrow1.item2.CompareTo((object) arrow2.item2, LanguagePrimitives.GenericComparer);
+    int num2 = arrow1.item2.CompareTo(arrow2.item2, LanguagePrimitives.GenericComparer);
     if (num2 != 0)
       return num2;
-    int num3 = arrow1.item3.CompareTo((object) arrow2.item3, LanguagePrimitives.GenericComparer);
+    int num3 = arrow1.item3.CompareTo(arrow2.item3, LanguagePrimitives.GenericComparer);
     if (num3 != 0)
       return num3;
-    return arrow1.item4.CompareTo((object) arrow2.item4, LanguagePrimitives.GenericComparer);
+    return arrow1.item4.CompareTo(arrow2.item4, LanguagePrimitives.GenericComparer);
   }
 
   internal static int compareEllipses(ShapesSurface.DrawnShape shape, ShapesSurface.DrawnShape obj, Unit unitVar)
   {
     ShapesSurface.DrawnShape.Ellipse ellipse1 = (ShapesSurface.DrawnShape.Ellipse) shape;
     ShapesSurface.DrawnShape.Ellipse ellipse2 = (ShapesSurface.DrawnShape.Ellipse) obj;
-    int num1 = ellipse1.item1.CompareTo((object) ellipse2.item1, LanguagePrimitives.GenericComparer);
+    int num1 = ellipse1.item1.CompareTo(ellipse2.item1, LanguagePrimitives.GenericComparer);
     if (num1 != 0)
       return num1;
     System.Collections.IComparer comparer = LanguagePrimitives.GenericComparer;
@@ -604,7 +604,7 @@ public static partial class ShapesSurface
   {
     ShapesSurface.DrawnShape.Rectangle rectangle1 = (ShapesSurface.DrawnShape.Rectangle) shape;
     ShapesSurface.DrawnShape.Rectangle rectangle2 = (ShapesSurface.DrawnShape.Rectangle) obj;
-    int num1 = rectangle1.item1.CompareTo((object) rectangle2.item1, LanguagePrimitives.GenericComparer);
+    int num1 = rectangle1.item1.CompareTo(rectangle2.item1, LanguagePrimitives.GenericComparer);
     if (num1 != 0)
       return num1;
     System.Collections.IComparer comparer = LanguagePrimitives.GenericComparer;
@@ -637,23 +637,23 @@ public static partial class ShapesSurface
   {
     ShapesSurface.DrawnShape.Arrow arrow1 = (ShapesSurface.DrawnShape.Arrow) shape;
     ShapesSurface.DrawnShape.Arrow arrow2 = (ShapesSurface.DrawnShape.Arrow) obj;
-    int num1 = arrow1.item1.CompareTo((object) arrow2.item1, comp);
+    int num1 = arrow1.item1.CompareTo(arrow2.item1, comp);
     if (num1 != 0)
       return num1;
-    int num2 = arrow1.item2.CompareTo((object) arrow2.item2, comp);
+    int num2 = arrow1.item2.CompareTo(arrow2.item2, comp);
     if (num2 != 0)
       return num2;
-    int num3 = arrow1.item3.CompareTo((object) arrow2.item3, comp);
+    int num3 = arrow1.item3.CompareTo(arrow2.item3, comp);
     if (num3 != 0)
       return num3;
-    return arrow1.item4.CompareTo((object) arrow2.item4, comp);
+    return arrow1.item4.CompareTo(arrow2.item4, comp);
   }
 
   internal static int compareEllipsesWith(System.Collections.IComparer comp, ShapesSurface.DrawnShape shape, ShapesSurface.DrawnShape obj, Unit unitVar)
   {
     ShapesSurface.DrawnShape.Ellipse ellipse1 = (ShapesSurface.DrawnShape.Ellipse) shape;
     ShapesSurface.DrawnShape.Ellipse ellipse2 = (ShapesSurface.DrawnShape.Ellipse) obj;
-    int num1 = ellipse1.item1.CompareTo((object) ellipse2.item1, comp);
+    int num1 = ellipse1.item1.CompareTo(ellipse2.item1, comp);
     if (num1 != 0)
       return num1;
     double num2 = ellipse1.item2;
@@ -686,7 +686,7 @@ public static partial class ShapesSurface
   {
     ShapesSurface.DrawnShape.Rectangle rectangle1 = (ShapesSurface.DrawnShape.Rectangle) shape;
     ShapesSurface.DrawnShape.Rectangle rectangle2 = (ShapesSurface.DrawnShape.Rectangle) obj;
-    int num1 = rectangle1.item1.CompareTo((object) rectangle2.item1, comp);
+    int num1 = rectangle1.item1.CompareTo(rectangle2.item1, comp);
     if (num1 != 0)
       return num1;
     double num2 = rectangle1.item2;
@@ -769,7 +769,7 @@ public static partial class ShapesSurface
     {
       ShapesSurface.DrawnShape.Rectangle rectangle1 = (ShapesSurface.DrawnShape.Rectangle) shape;
       ShapesSurface.DrawnShape.Rectangle rectangle2 = (ShapesSurface.DrawnShape.Rectangle) that;
-      if (rectangle1.item1.Equals((object) rectangle2.item1, comp))
+      if (rectangle1.item1.Equals(rectangle2.item1, comp))
         return rectangle1.item2 == rectangle2.item2 && rectangle1.item3 == rectangle2.item3;
       return false;
     }
@@ -777,7 +777,7 @@ public static partial class ShapesSurface
     {
       ShapesSurface.DrawnShape.Ellipse ellipse1 = (ShapesSurface.DrawnShape.Ellipse) shape;
       ShapesSurface.DrawnShape.Ellipse ellipse2 = (ShapesSurface.DrawnShape.Ellipse) that;
-      if (ellipse1.item1.Equals((object) ellipse2.item1, comp))
+      if (ellipse1.item1.Equals(ellipse2.item1, comp))
         return ellipse1.item2 == ellipse2.item2 && ellipse1.item3 == ellipse2.item3;
       return false;
     }
@@ -785,15 +785,15 @@ public static partial class ShapesSurface
     {
       ShapesSurface.DrawnShape.Arrow arrow1 = (ShapesSurface.DrawnShape.Arrow) shape;
       ShapesSurface.DrawnShape.Arrow arrow2 = (ShapesSurface.DrawnShape.Arrow) that;
-      return arrow1.item1.Equals((object) arrow2.item1, comp)
-        && arrow1.item2.Equals((object) arrow2.item2, comp)
-        && arrow1.item3.Equals((object) arrow2.item3, comp)
-        && arrow1.item4.Equals((object) arrow2.item4, comp);
+      return arrow1.item1.Equals(arrow2.item1, comp)
+        && arrow1.item2.Equals(arrow2.item2, comp)
+        && arrow1.item3.Equals(arrow2.item3, comp)
+        && arrow1.item4.Equals(arrow2.item4, comp);
     }
     ShapesSurface.DrawnShape.Line line1 = (ShapesSurface.DrawnShape.Line) shape;
     ShapesSurface.DrawnShape.Line line2 = (ShapesSurface.DrawnShape.Line) that;
-    if (line1.item1.Equals((object) line2.item1, comp))
-      return line1.item2.Equals((object) line2.item2, comp);
+    if (line1.item1.Equals(line2.item1, comp))
+      return line1.item2.Equals(line2.item2, comp);
     else
       return false;
   }
@@ -1219,9 +1219,9 @@ public static partial class ShapesSurface
       // This only traces the press position. It has no part in starting a drag.
       EpicPenCommonUtils.Utils.trace(PrintfModule.PrintFormatToStringThen<string>(new PrintfFormat<string, Unit, string, string, Tuple<double, double>>("canvasContainer.mouseDown (%P(), %P())", new object[2]
       {
-        (object) args.point.X,
-        (object) args.point.Y
-      }, (Type[]) null)));
+        args.point.X,
+        args.point.Y
+      }, null)));
       return null;
     }
   }

@@ -570,7 +570,7 @@ namespace EpicPen
 			{
 				if (this != null)
 				{
-					if ((object)obj != null)
+					if (obj != null)
 					{
 						IComparer genericComparer = LanguagePrimitives.GenericComparer;
 						double left = _x;
@@ -609,7 +609,7 @@ namespace EpicPen
 					return 1;
 				}
 
-				if ((object)obj != null)
+				if (obj != null)
 				{
 					return -1;
 				}
@@ -631,7 +631,7 @@ namespace EpicPen
 
 				if (this != null)
 				{
-					if ((object)other != null)
+					if (other != null)
 					{
 						double left = _x;
 						double right = other._x;
@@ -667,7 +667,7 @@ namespace EpicPen
 					return 1;
 				}
 
-				if ((object)other != null)
+				if (other != null)
 				{
 					return -1;
 				}
