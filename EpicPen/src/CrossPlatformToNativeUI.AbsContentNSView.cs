@@ -288,8 +288,8 @@ public static partial class CrossPlatformToNativeUI {
 
                     // Each canvases emission replaces the whole content with a single new child,
                     // so only the most recent canvas is ever shown.
-                    var canvasesSubscriber = canvases.Subscribe(delegate (Content _abs) {
-                        var child = (NSView) absContentNSView(_abs, appDelegate, FSharpOption<CGRect>.Some(w.Frame), FSharpOption<CrossPlatformUI.Window<NSKey>>.Some(win), FSharpOption<EPWindow>.Some(w));
+                    var canvasesSubscriber = canvases.Subscribe(delegate (Content childContent) {
+                        var child = (NSView) absContentNSView(childContent, appDelegate, FSharpOption<CGRect>.Some(w.Frame), FSharpOption<CrossPlatformUI.Window<NSKey>>.Some(win), FSharpOption<EPWindow>.Some(w));
                         foreach (var subview in w.ContentView.Subviews) {
                             subview.RemoveFromSuperview();
                         }
