@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.Reactive.Subjects;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using static CrossPlatformUI;

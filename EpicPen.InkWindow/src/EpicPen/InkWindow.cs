@@ -12,7 +12,6 @@ using static InkSurface;
 using EpicPenCommonUtils;
 using static ShapesSurface;
 using Microsoft.FSharp.Reflection;
-using System.Reflection;
 using System.Globalization;
 using Microsoft.FSharp.Collections;
 using Color = CrossPlatformUI.Color;
